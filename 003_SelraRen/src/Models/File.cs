@@ -1,0 +1,7 @@
+namespace SelraRen.Models
+{
+    public class File
+    {
+        public string FileName { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace SelraRen.Models
+{
+    public class InnerItemLink
+    {
+        public string Link { get; set; }
+        public int ZoomLevel { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using AldeLix.Services.Auth;
+
+namespace AldeLix.Helpers
+{
+    public static class CurrentUserHelper
+    {
+        public static string GetCurrentUserId()
+        {
+            // Builds a new TokenManager on every call to read the user id.
+            var userId = new TokenManager().UserId;
+            return userId;
+        }
+    }
+}

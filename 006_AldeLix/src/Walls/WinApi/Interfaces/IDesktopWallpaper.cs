@@ -1,0 +1,48 @@
+using AldeLix.Helpers;
+using System.Runtime.InteropServices;
+
+namespace AldeLix.Walls.WinApi.Interfaces
+{
+        /// <summary>
+        /// COM interface of the Windows shell desktop wallpaper object; the Guid and IUnknown
+        /// layout must match the shell's definition.
+        /// </summary>
+        [ComImport]
+        [Guid("B92B56A9-8B55-4E14-9A89-0199BBB6F93B")]
+        [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        public interface IDesktopWallpaper
+        {
+            /// <summary>
+            /// Methods follow the native vtable order, so reordering or removing one calls the
+            /// wrong slot.
+            /// </summary>
+            void SetWallpaper([MarshalAs(UnmanagedType.LPWStr)] string monitorID, [MarshalAs(UnmanagedType.LPWStr)] string wallpaper);
+
+            [return: MarshalAs(UnmanagedType.LPWStr)]
+            string GetWallpaper([MarshalAs(UnmanagedType.LPWStr)] string monitorID);
+
+            /// <summary>
+            /// Monitor ids come from GetMonitorDevicePathAt for indexes 0 up to
+            /// GetMonitorDevicePathCount minus one.
+            /// </summary>
+            [return: MarshalAs(UnmanagedType.LPWStr)]
+            string GetMonitorDevicePathAt(uint monitorIndex);
+
+            [return: MarshalAs(UnmanagedType.U4)]
+            uint GetMonitorDevicePathCount();
+
+            /// <summary>
+            /// The rectangle is returned as a struct, so MonitorInfo.Rect must match the native
+            /// layout.
+            /// </summary>
+            [return: MarshalAs(UnmanagedType.Struct)]
+            MonitorInfo.Rect GetMonitorRECT([MarshalAs(UnmanagedType.LPWStr)] string monitorID);
+
+            void SetBackgroundColor([MarshalAs(UnmanagedType.U4)] uint color);
+
+            [return: MarshalAs(UnmanagedType.U4)]
+            uint GetBackgroundColor();
+
+            bool Enable();
+        }
+}
