@@ -11,11 +11,6 @@ namespace Microsoft.AspNet.Identity.EntityFramework
             Id = Guid.NewGuid().ToString();
         }
 
-        public IdentityUser(string userName) : this()
-        {
-            UserName = userName;
-        }
-
         public virtual string Id { get; set; }
 
         public virtual string UserName { get; set; }

@@ -28,8 +28,6 @@ namespace Microsoft.AspNet.Identity
 
         public virtual Task<TUser> FindByIdAsync(string userId) => Store.FindByIdAsync(userId);
 
-        public virtual Task<TUser> FindByNameAsync(string userName) => Store.FindByNameAsync(userName);
-
         public virtual Task<TUser> FindByEmailAsync(string email) => Store.FindByEmailAsync(email);
 
         public virtual IList<string> GetRoles(string userId) => Store.GetRolesAsync(userId).GetAwaiter().GetResult();
