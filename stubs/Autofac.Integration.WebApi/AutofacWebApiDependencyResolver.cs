@@ -19,8 +19,6 @@ namespace Autofac.Integration.WebApi
             _rootScope = new AutofacWebApiDependencyScope(container);
         }
 
-        public ILifetimeScope Container => _container;
-
         public object GetService(Type serviceType) => _rootScope.GetService(serviceType);
 
         public IEnumerable<object> GetServices(Type serviceType) => _rootScope.GetServices(serviceType);

@@ -20,7 +20,7 @@ namespace Google.Authenticator
 
             var key = secretIsBase32 ? Base32Encoding.ToBytes(accountSecretKey) : Encoding.UTF8.GetBytes(accountSecretKey);
             var steps = (int)(DefaultClockDriftTolerance.TotalSeconds / 30);
-            return new Totp(key).VerifyTotp(twoFactorCodeFromClient.Trim(), out _, new VerificationWindow(steps, steps));
+            return new Totp(key).VerifyTotp(twoFactorCodeFromClient, out _, new VerificationWindow(steps, steps));
         }
     }
 }
