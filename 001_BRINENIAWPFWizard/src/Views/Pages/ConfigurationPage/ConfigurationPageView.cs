@@ -1,5 +1,4 @@
 using Zenlelin.Common.Domain.Constants;
-using BRINENIA.WPFWizard.Configurations;
 using BRINENIA.WPFWizard.Constants;
 using BRINENIA.WPFWizard.Helpers;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;

@@ -66,7 +66,7 @@ namespace BRINENIA.WPFWizard.Views.Pages.FinishErrorPage
 
                     // Any unlisted status is shown as its raw number inside the generic message.
                     default:
-                        return string.Format(Localisation.FinishErrorPage_FinishErrorUnknown, WizardViewModel.Status);
+                        return Localisation.FinishErrorPage_FinishErrorUnknown.Replace("[1]", WizardViewModel.Status.ToString());
                 }
             }
         }
