@@ -29,6 +29,8 @@ namespace BurnEngine
             _chain = chain.ToList();
         }
 
+        public IBootstrapperApplication Application => _application;
+
         public List<string> LogLines { get; } = new List<string>();
 
         /// <summary>

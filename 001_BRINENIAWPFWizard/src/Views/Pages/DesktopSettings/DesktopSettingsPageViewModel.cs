@@ -21,12 +21,13 @@ namespace BRINENIA.WPFWizard.Views.Pages.DesktopSettings
             ConnectToRemoteServer = new ExecuteCommands(_ => {
                 using (var tcpClient = new TcpClient())
                 {
-                    // Convert.ToInt32 throws on a non-numeric port; that lands in the catch below
-                    // and shows "Connection failed".
-                    var result = tcpClient.BeginConnect(wizardViewModel.PackageCombinationConfiguration.DesktopSettingsDomain, Convert.ToInt32(wizardViewModel.PackageCombinationConfiguration.DesktopSettingsPort), null, null);
-                    var waitHandle = result.AsyncWaitHandle;
+                    System.Threading.WaitHandle waitHandle = null;
                     try
                     {
+                        // Convert.ToInt32 throws on a non-numeric port; that lands in the catch below
+                        // and shows "Connection failed".
+                        var result = tcpClient.BeginConnect(wizardViewModel.PackageCombinationConfiguration.DesktopSettingsDomain, Convert.ToInt32(wizardViewModel.PackageCombinationConfiguration.DesktopSettingsPort), null, null);
+                        waitHandle = result.AsyncWaitHandle;
                         // Caps the wait at 2 seconds, since BeginConnect on its own could wait for
                         // the OS connect timeout.
                         if (!result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(2), false))
@@ -50,7 +51,7 @@ namespace BRINENIA.WPFWizard.Views.Pages.DesktopSettings
                     {
                         // The wait handle belongs to the async result and is released here on
                         // every path.
-                        waitHandle.Close();
+                        waitHandle?.Close();
                     }
                 }
             }, _ => true);
