@@ -59,9 +59,15 @@ namespace BRINENIA.WPFWizard.Views
             }
         }
 
+        /// <summary>
+        /// The license page is the first one here.
+        /// </summary>
         public void GoToPreviousPage()
         {
-            CurrentPage--;
+            if (CurrentPage > WizardPage.License)
+            {
+                CurrentPage--;
+            }
         }
 
         /// <summary>
