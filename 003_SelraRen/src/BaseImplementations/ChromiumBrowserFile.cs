@@ -2,6 +2,7 @@ using CefSharp;
 using CefSharp.Handler;
 using CefSharp.WinForms;
 using log4net;
+using SelraRen.Handlers;
 using SelraRen.Helpers;
 using SelraRen.Models;
 using System;
@@ -139,6 +140,10 @@ namespace SelraRen.BaseImplementations
 			if (disposing && (components != null))
 			{
 				components.Dispose();
+			}
+			if (disposing)
+			{
+				_monitoringTimer.Dispose();
 			}
 
 			base.Dispose(disposing);

@@ -99,7 +99,7 @@ namespace SelraRen.Models
 
                                     if (this.RssTickerSettings.IncludeContent && item.Description != null)
                                     {
-                                        doc.LoadHtml(" • " + item.Description);
+                                        doc.LoadHtml(doc.DocumentNode.OuterHtml + " • " + item.Description);
                                     }
 
                                     var input = doc.DocumentNode.InnerText.Replace("\n", " ");
