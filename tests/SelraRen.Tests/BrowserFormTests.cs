@@ -1,0 +1,149 @@
+using CefSharp;
+using Newtonsoft.Json.Linq;
+using SelraRen;
+using SelraRen.BaseImplementations;
+using SelraRen.Enums;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SelraRen.Tests
+{
+    // The player window as 006 starts it: its JSON argument read by BrowserForm.ReadPlaylist, the window shown (under
+    // xvfb-run) with the CefSharp stand-in, the message loop pumped here.
+    public class BrowserFormTests
+    {
+        private static readonly string LauncherFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Constants.PublisherName, Constants.ChromeLauncherFilesFolder);
+
+        private static string Page(string name)
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + name + ".html");
+            System.IO.File.WriteAllText(path, "<h1>" + name + "</h1>");
+            return new Uri(path).AbsoluteUri;
+        }
+
+        // 006's argument (ScreenManager.MclStartNewProcess): the anonymous object it serializes.
+        private static JObject Argument(string screenId, object[] itemLinks, LayoutSplitViewType layout = LayoutSplitViewType.OneXOne)
+        {
+            return JObject.FromObject(new
+            {
+                ItemLinks = itemLinks,
+                MutexName = "SelraRen" + screenId,
+                IncognitoMode = true,
+                IsMuted = true,
+                IsContentStretched = true,
+                LayoutSplitViewType = layout,
+                RssConfigs = (object)null,
+                BordersSettings = new { Color = "rgb(255,128,0)", Size = 10 }
+            });
+        }
+
+        private static BrowserForm Show(JObject argument)
+        {
+            var form = new BrowserForm((string)argument["MutexName"], BrowserForm.ReadPlaylist(argument));
+            form.Show();
+            return form;
+        }
+
+        private static List<ChromiumBrowserFile> Browsers(Form form)
+        {
+            return form.Controls.OfType<TableLayoutPanel>().Single().Controls.OfType<ChromiumBrowserFile>().ToList();
+        }
+
+        private static void Pump(Func<bool> until)
+        {
+            for (var end = DateTime.Now.AddSeconds(15); !until() && DateTime.Now < end; Thread.Sleep(20))
+            {
+                Application.DoEvents();
+            }
+        }
+
+        [Fact]
+        public void ArgumentShowsTheLinksFilePageByPageInTheLayoutUnderTheScreenTitle()
+        {
+            var pages = new[] { Page("one"), Page("two"), Page("three") };
+            var linksFile = Path.GetTempFileName();
+            System.IO.File.WriteAllLines(linksFile, pages);
+            var screenId = Guid.NewGuid().ToString();
+            var argument = Argument(screenId, new object[]
+            {
+                new { Link = linksFile, ZoomLevel = 100, Duration = TimeSpan.FromSeconds(1) },
+                new { Link = Page("other"), ZoomLevel = 100, Duration = TimeSpan.FromMinutes(1) }
+            }, LayoutSplitViewType.ThreeXOne1W2_2);
+
+            using (var form = Show(argument))
+            {
+                var layout = form.Controls.OfType<TableLayoutPanel>().Single();
+                var browsers = Browsers(form);
+                var shown = new List<string>();
+                browsers[0].FrameLoadEnd += (sender, e) => shown.Add(e.Browser.MainFrame.Url);
+                Pump(() => shown.Count >= 4);
+
+                Assert.Equal(new[] { pages[0], pages[1], pages[2], pages[0] }, shown.Take(4));
+                Assert.Contains(screenId, form.Text);
+                Assert.Equal(2, layout.GetColumnSpan(browsers[0]));
+                Assert.Equal(2, layout.GetPositionFromControl(browsers[1]).Column);
+                Assert.Equal(Color.FromArgb(255, 128, 0).ToArgb(), layout.BackColor.ToArgb());
+                Assert.NotNull(browsers[0].RequestContext);
+            }
+        }
+
+        [Fact]
+        public void PerScreenFileBringsTheNextItemAndStopClosesTheWindow()
+        {
+            var screenId = Guid.NewGuid().ToString();
+            var file = Path.Combine(LauncherFolder, screenId);
+            var next = Page("next");
+            try
+            {
+                var form = Show(Argument(screenId, new object[] { new { Link = Page("first"), ZoomLevel = 100, Duration = TimeSpan.FromMinutes(1) } }));
+
+                // ContentManager.WriteUrlForNextSelraRenApplication: the items under "items", a line end after them.
+                System.IO.File.WriteAllText(file, JObject.FromObject(new { items = new[] { new { Link = next, ZoomLevel = 100, Duration = TimeSpan.FromMinutes(1) } }, IncognitoMode = false }) + Environment.NewLine);
+                Pump(() => Browsers(form).Single().Address == next);
+                Assert.Equal(next, Browsers(form).Single().Address);
+                Assert.Null(Browsers(form).Single().RequestContext);
+
+                System.IO.File.WriteAllText(file, "stop");
+                Pump(() => form.IsDisposed);
+                Assert.True(form.IsDisposed);
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void CtrlPlusAndMinusStepTheZoomFromTheLinksLevel()
+        {
+            var argument = Argument(Guid.NewGuid().ToString(), new object[] { new { Link = Page("zoom"), ZoomLevel = 144, Duration = TimeSpan.FromMinutes(1) } });
+            using (var form = Show(argument))
+            {
+                var browser = Browsers(form).Single();
+                IBrowser loaded = null;
+                browser.FrameLoadEnd += (sender, e) => loaded = e.Browser;
+                Pump(() => loaded != null);
+                Func<double> zoom = () => loaded.GetZoomLevelAsync().Result;
+                var isShortcut = false;
+                Assert.Equal(2, zoom(), 6);
+
+                Assert.True(browser.KeyboardHandler.OnPreKeyEvent(browser, loaded, KeyType.RawKeyDown, (int)Keys.Add, 0, CefEventFlags.ControlDown, false, ref isShortcut));
+                Assert.Equal(3, zoom(), 6);
+                browser.KeyboardHandler.OnPreKeyEvent(browser, loaded, KeyType.RawKeyDown, (int)Keys.OemMinus, 0, CefEventFlags.ControlDown, false, ref isShortcut);
+                browser.KeyboardHandler.OnPreKeyEvent(browser, loaded, KeyType.RawKeyDown, (int)Keys.OemMinus, 0, CefEventFlags.ControlDown, false, ref isShortcut);
+                Assert.Equal(1, zoom(), 6);
+
+                Assert.False(browser.KeyboardHandler.OnPreKeyEvent(browser, loaded, KeyType.RawKeyDown, (int)Keys.Add, 0, CefEventFlags.ControlDown | CefEventFlags.ShiftDown, false, ref isShortcut));
+                Assert.Equal(1, zoom(), 6);
+            }
+        }
+    }
+}
