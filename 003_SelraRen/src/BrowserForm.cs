@@ -146,13 +146,13 @@ namespace SelraRen
 
         /// <summary>
         /// Moves the running text by ScrollSpeed; once it has left the bar, the next piece of the feed comes in
-        /// from the other side (the feed goes round).
+        /// from the other side (the feed goes round). At speed 0 the first piece stands still.
         /// </summary>
         private void TickerTimer_Tick(object sender, EventArgs e)
         {
             var step = _rssItem.RssTickerSettings.ScrollDirection == ScrollDirection.LeftToRight ? _rssItem.RssTickerSettings.ScrollSpeed : -_rssItem.RssTickerSettings.ScrollSpeed;
             _tickerLabel.Left += step;
-            if (_tickerLabel.Right > 0 && _tickerLabel.Left < _tickerPanel.Width)
+            if (_tickerLabel.Text.Length > 0 && _tickerLabel.Right > 0 && _tickerLabel.Left < _tickerPanel.Width)
             {
                 return;
             }
@@ -161,7 +161,7 @@ namespace SelraRen
                 _tickerLabel.Text = _rssItem.RssFeed.Dequeue();
                 _rssItem.RssFeed.Enqueue(_tickerLabel.Text);
             }
-            _tickerLabel.Left = step < 0 ? _tickerPanel.Width : -_tickerLabel.PreferredWidth;
+            _tickerLabel.Left = step < 0 ? _tickerPanel.Width : step > 0 ? -_tickerLabel.PreferredWidth : 0;
         }
 
         /// <summary>

@@ -7,16 +7,12 @@ namespace CefSharp
     public enum CefState
     {
         Default,
-        Enabled,
-        Disabled
+        Enabled
     }
 
     public enum KeyType
     {
-        RawKeyDown,
-        KeyDown,
-        KeyUp,
-        Char
+        RawKeyDown
     }
 
     [Flags]
@@ -34,7 +30,6 @@ namespace CefSharp.Enums
     public enum CefErrorCode
     {
         None = 0,
-        Failed = -2,
         FileNotFound = -6,
         ConnectionFailed = -104,
         CertCommonNameInvalid = -200,
