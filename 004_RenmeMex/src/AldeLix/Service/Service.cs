@@ -14,7 +14,7 @@ using System.ServiceModel.Web;
 using System.ServiceProcess;
 using System.Threading;
 
-namespace AldeLix.Service
+namespace RenmeMex.Client.Service
 {
     public class Service : ServiceBase
     {
@@ -82,7 +82,14 @@ namespace AldeLix.Service
                     AldeLix.SaveConfigPath(_clientConfigPath);
                 }
 
-                AldeLix.Run();
+                try
+                {
+                    AldeLix.Run();
+                }
+                catch (Exception ex)
+                {
+                    EventLogger.WriteEntry("Failed to run the client. \n" + ex.Message, EventLogEntryType.Error);
+                }
 
                 _schedulesWorker = new SchedulesWorker();
                 var schedule = SchedulesWorker.GetSchedules();

@@ -4,7 +4,6 @@ using RenmeMex.Service.Helpers;
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Windows;
 
 namespace RenmeMex.Service.ClientControl
 {
@@ -13,7 +12,7 @@ namespace RenmeMex.Service.ClientControl
     /// <summary>
     /// Starts, stops and queries the desktop client, whose executable path is kept under HKLM.
     /// </summary>
-    class AldeLix : Application
+    class AldeLix
     {
         private static readonly object _processOpenedLock = new object();
 

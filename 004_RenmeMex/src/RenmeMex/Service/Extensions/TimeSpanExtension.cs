@@ -1,5 +1,4 @@
 using RenmeMex.Service.AutoShutdown;
-using RenmeMex.Service.Utils;
 using System;
 
 namespace RenmeMex.Service.Extensions

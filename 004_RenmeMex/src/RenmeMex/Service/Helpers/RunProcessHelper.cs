@@ -77,6 +77,10 @@ namespace RenmeMex.Service.Helpers
             public int bInheritHandle;
         }
 
+        private enum SECURITY_IMPERSONATION_LEVEL { SecurityAnonymous, SecurityIdentification, SecurityImpersonation, SecurityDelegation }
+
+        private enum TOKEN_TYPE { TokenPrimary = 1, TokenImpersonation }
+
         [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
         internal static extern bool OpenProcessToken(IntPtr h, int acc, ref IntPtr phToken);
 

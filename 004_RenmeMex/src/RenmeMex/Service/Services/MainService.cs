@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using AldeLix.Service;
 using RenmeMex.Service.Services;
 
 namespace RenmeMex.Service.Services
