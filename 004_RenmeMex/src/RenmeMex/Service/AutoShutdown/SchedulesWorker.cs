@@ -65,9 +65,13 @@ namespace RenmeMex.Service.AutoShutdown
             }
         }
 
+        /// <summary>
+        /// Acts from the next minute on, so a machine restarted within an action's minute does not act on it again.
+        /// </summary>
         public void Start()
         {
             _running = true;
+            _lastMinute = DateTime.Now;
             while (_running)
             {
                 var now = DateTime.Now;

@@ -11,7 +11,7 @@ namespace RenmeMex.Service.Services
         public static readonly EventLog EventLogger = new EventLog("Application");
         private FileSystemWatcher watcher;
         private Thread cleanupThread;
-        private readonly string directoryToWatch = "C:\\ProgramData\\Bravavan Technologies\\zenlelin-client\\playlist-data";
+        private readonly string directoryToWatch = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bravavan Technologies", "zenlelin-client", "playlist-data");
         private readonly TimeSpan cleanupAgeDays = TimeSpan.FromDays(30);
 
         public FileWatcherService()

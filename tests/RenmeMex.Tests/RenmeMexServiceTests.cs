@@ -1,0 +1,114 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Web.Script.Serialization;
+using Xunit;
+using Zenlelin.Domain.Core.ViewModels.ScheduleViewModels;
+
+namespace RenmeMex.Tests
+{
+    // The service started under mono-service from an install tree, driven through its REST API (one port, so these
+    // tests run one after another).
+    public class RenmeMexServiceTests
+    {
+        private static ScheduleData GetSchedule()
+        {
+            var serializer = new JavaScriptSerializer();
+            return serializer.Deserialize<ScheduleData>(serializer.Deserialize<string>(ServiceInstall.Get("GetSchedule")));
+        }
+
+        [Fact]
+        public void ScheduleSetThroughTheApiIsKeptAcrossRestartAndActedOnAtItsMinute()
+        {
+            using (var install = new ServiceInstall("Desktop.Client"))
+            {
+                while (DateTime.Now.Second > 50) Thread.Sleep(1000);
+                var due = DateTime.Now.AddMinutes(1);
+                install.Start();
+
+                var answer = ServiceInstall.Post("SetMachineSchedule/JSON/", "{\"ScheduleType\":0,"
+                    + $"\"RestartTimeHour\":{due.Hour},\"RestartTimeMinute\":{due.Minute},\"DisplaysOffTimeHour\":{due.Hour},\"DisplaysOffTimeMinute\":{due.Minute}}}");
+                install.Stop();
+                install.Start();
+                var schedule = GetSchedule();
+
+                Assert.Equal("\"OK\"", answer);
+                Assert.Equal(due.Hour, schedule.RestartTimeHour);
+                Assert.Equal(due.Minute, schedule.RestartTimeMinute);
+                Assert.Null(schedule.ShutdownTimeHour);
+                Assert.Equal("", install.Programs);
+                Assert.True(ServiceInstall.WaitFor(() => install.Programs.Contains("powershell.exe"), 75), install.Programs);
+                Assert.Contains("shutdown.exe /r /f /t 0", install.Programs);
+                Assert.Contains("SendMessage(0xFFFF, 0x0112, 0xF170, 2)", install.Programs);
+                Assert.DoesNotContain("shutdown.exe /s", install.Programs);
+            }
+        }
+
+        [Fact]
+        public void ShutDownRunsTheShutdownProgram()
+        {
+            using (var install = new ServiceInstall("Desktop.Client"))
+            {
+                install.Start();
+
+                Assert.Equal("\"OK\"", ServiceInstall.Get("ShutDown"));
+                Assert.True(ServiceInstall.WaitFor(() => install.Programs != "", 10));
+                Assert.Equal("shutdown.exe /s /f /t 0\n", install.Programs);
+            }
+        }
+
+        [Fact]
+        public void UpdateClientRefusesAServerDomainWithASpace()
+        {
+            using (var install = new ServiceInstall("Desktop.Client"))
+            {
+                install.Start();
+
+                Assert.Equal("\"Invalid server domain.\"", ServiceInstall.Get("UpdateClient?clientInstallerPath=setup.exe&serverDomain=a%20b&serverPortNumber=80"));
+            }
+        }
+
+        [Fact]
+        public void ClientPathGivenAtStartIsRememberedAndGivesTheClientVersion()
+        {
+            using (var install = new ServiceInstall("Desktop.Client"))
+            {
+                var client = Path.Combine(install.Root, "Desktop.Client", "AldeLix.exe");
+                File.Copy("/usr/lib/mono/4.5/mono-service.exe", client);
+                install.Start($"\"--clientpath={client}\"");
+                install.Stop();
+                install.Start();
+
+                Assert.Equal($"\"{FileVersionInfo.GetVersionInfo(client).FileVersion}\"", ServiceInstall.Get("GetClientVersion"));
+            }
+        }
+
+        [Fact]
+        public void CleanupRemovesAnOldPlaylistFileAndKeepsANewOne()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "Bravavan Technologies", "zenlelin-client", "playlist-data")).FullName;
+            var oldFile = Path.Combine(folder, Guid.NewGuid() + ".rss");
+            var newFile = Path.Combine(folder, Guid.NewGuid() + ".rss");
+            File.WriteAllText(oldFile, "old");
+            File.WriteAllText(newFile, "new");
+            File.SetLastAccessTime(oldFile, DateTime.Now.AddDays(-31));
+            File.SetLastAccessTime(newFile, DateTime.Now.AddDays(-29));
+            try
+            {
+                using (var install = new ServiceInstall("Desktop.Client"))
+                {
+                    install.Start();
+
+                    Assert.True(ServiceInstall.WaitFor(() => !File.Exists(oldFile), 10));
+                    Assert.True(File.Exists(newFile));
+                }
+            }
+            finally
+            {
+                File.Delete(newFile);
+            }
+        }
+    }
+}
