@@ -46,6 +46,26 @@ namespace RenmeMex.Tests
         }
 
         [Fact]
+        public void WeeklyScheduleActsOnTodaysEntryOnly()
+        {
+            using (var install = new ServiceInstall("Desktop.Client"))
+            {
+                while (DateTime.Now.Second > 50) Thread.Sleep(1000);
+                var due = DateTime.Now.AddMinutes(1);
+                var time = $"TimeHour\":{due.Hour},";
+                install.Start();
+
+                ServiceInstall.Post("SetMachineSchedule/JSON/", $"{{\"ScheduleType\":1,\"Shutdown{time}\"ShutdownTimeMinute\":{due.Minute},\"MachineDailySchedules\":["
+                    + $"{{\"DayOfWeek\":{(int)due.DayOfWeek},\"Restart{time}\"RestartTimeMinute\":{due.Minute}}},"
+                    + $"{{\"DayOfWeek\":{((int)due.DayOfWeek + 1) % 7},\"DisplaysOff{time}\"DisplaysOffTimeMinute\":{due.Minute}}}]}}");
+
+                Assert.True(ServiceInstall.WaitFor(() => install.Programs != "", 75));
+                Thread.Sleep(2000);
+                Assert.Equal("shutdown.exe /r /f /t 0\n", install.Programs);
+            }
+        }
+
+        [Fact]
         public void ShutDownRunsTheShutdownProgram()
         {
             using (var install = new ServiceInstall("Desktop.Client"))

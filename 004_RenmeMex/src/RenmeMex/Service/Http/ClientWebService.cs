@@ -2,6 +2,7 @@ using Zenlelin.Domain.Core.Entities;
 using Zenlelin.Domain.Core.Helpers;
 using Zenlelin.Domain.Core.ViewModels.ScheduleViewModels;
 using RenmeMex.Service.AutoShutdown;
+using Schedule = RenmeMex.Service.AutoShutdown.Schedule;
 using System.Diagnostics;
 using System.Linq;
 using System.Web.Script.Serialization;
