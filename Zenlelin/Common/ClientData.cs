@@ -121,7 +121,7 @@ namespace Zenlelin.Common
             {
                 return "Unknown";
             }
-            return name + "Version: " + Registry.GetValue(DesktopConstants.CurrentVersionRegistryKey, "ReleaseId", string.Empty) + "OS Build" + Registry.GetValue(DesktopConstants.CurrentVersionRegistryKey, DesktopConstants.CurrentBuildNumber, string.Empty) + "." + Registry.GetValue(DesktopConstants.CurrentVersionRegistryKey, "UBR", string.Empty);
+            return name + "Version: " + Microsoft.Win32.Registry.GetValue(DesktopConstants.CurrentVersionRegistryKey, "ReleaseId", string.Empty) + "OS Build" + Microsoft.Win32.Registry.GetValue(DesktopConstants.CurrentVersionRegistryKey, DesktopConstants.CurrentBuildNumber, string.Empty) + "." + Microsoft.Win32.Registry.GetValue(DesktopConstants.CurrentVersionRegistryKey, "UBR", string.Empty);
         }
 
         private string GetHostName()

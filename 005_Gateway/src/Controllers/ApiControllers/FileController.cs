@@ -2,7 +2,6 @@ using Autofac;
 using Zenlelin.Common.Domain.Constants.Licensing;
 using Zenlelin.Common.Encryption;
 using Zenlelin.Common.Helpers;
-using Zenlelin.Domain.Core.Constants.Files;
 using Zenlelin.Domain.Core.Constants.Web;
 using Zenlelin.Domain.Core.Constants.Web.SignalR;
 using Zenlelin.Infrastructure.Interfaces;

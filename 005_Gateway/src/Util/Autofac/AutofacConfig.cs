@@ -1,0 +1,47 @@
+using System.Reflection;
+using System.Web.Http;
+using Autofac;
+using Autofac.Integration.WebApi;
+using AutoMapper;
+using Gateway.Authentication;
+using Gateway.Hubs;
+using log4net;
+using Microsoft.AspNet.SignalR;
+using Owin;
+using Zenlelin.Infrastructure;
+using Zenlelin.Infrastructure.Interfaces;
+using Zenlelin.Services;
+using Zenlelin.Services.Interfaces;
+
+namespace Gateway.Util.Autofac
+{
+    /// <summary>
+    /// The Gateway's container: the Web API controllers and every service, repository and provider that exists.
+    /// </summary>
+    public static class AutofacConfig
+    {
+        public static IContainer ConfigureContainer(IAppBuilder app, HttpConfiguration config)
+        {
+            var builder = new ContainerBuilder();
+
+            builder.RegisterApiControllers(Assembly.GetExecutingAssembly());
+
+            builder.Register(c => LogManager.GetLogger(typeof(Startup))).As<ILog>().SingleInstance();
+            builder.Register(c => AutoMapperConfig.Mapper).As<IMapper>();
+            builder.Register(c => GlobalHost.ConnectionManager.GetHubContext<GatewayHub>()).As<IHubContext>();
+
+            builder.RegisterType<UnitOfWork>().As<IUnitOfWork>().SingleInstance();
+            builder.RegisterType<UserDapperService>().As<IUserDapperService>().SingleInstance();
+            builder.RegisterType<CurrentUserDataService>().As<ICurrentUserDataService>();
+            builder.RegisterType<DirectoriesCheckerService>().As<IDirectoriesCheckerService>().SingleInstance();
+
+            // Every edition lets any user with an account sign in; none is limited to administrators.
+            builder.Register(c => new ApplicationOAuthProvider(c.Resolve<ILog>(), false))
+                .As<IAuthAuthorizationServerProviderCommonEdition>()
+                .As<IAuthAuthorizationServerProviderdDesktopEdition>()
+                .As<IAuthAuthorizationServerProviderdAndroidEdition>();
+
+            return builder.Build();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.Entities
+{
+    /// <summary>
+    /// A playlist shared with a user.
+    /// </summary>
+    public class UserPlaylistRelation
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.Enumerations
+{
+    /// <summary>
+    /// The rotation a machine's screen is set to.
+    /// </summary>
+    public enum ScreenRotationMode
+    {
+    }
+}

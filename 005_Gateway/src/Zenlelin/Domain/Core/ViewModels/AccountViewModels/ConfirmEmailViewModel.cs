@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
+{
+    /// <summary>
+    /// The confirmation of a user's e-mail address.
+    /// </summary>
+    public class ConfirmEmailViewModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
+{
+    /// <summary>
+    /// A request for a password-reset e-mail.
+    /// </summary>
+    public class ForgotPasswordViewModel
+    {
+    }
+}

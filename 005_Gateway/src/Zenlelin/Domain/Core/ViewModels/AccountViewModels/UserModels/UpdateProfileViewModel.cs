@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels.UserModels
+{
+    /// <summary>
+    /// A user's own profile change.
+    /// </summary>
+    public class UpdateProfileViewModel
+    {
+    }
+}

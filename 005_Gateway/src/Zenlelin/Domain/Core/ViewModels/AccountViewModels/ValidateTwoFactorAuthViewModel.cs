@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
+{
+    /// <summary>
+    /// A two-factor code to check.
+    /// </summary>
+    public class ValidateTwoFactorAuthViewModel
+    {
+    }
+}

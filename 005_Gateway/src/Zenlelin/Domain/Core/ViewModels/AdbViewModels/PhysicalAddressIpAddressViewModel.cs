@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.AdbViewModels
+{
+    /// <summary>
+    /// An Android device by its machine and IP address.
+    /// </summary>
+    public class PhysicalAddressIpAddressViewModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.DeviceCategoriesViewModels
+{
+    /// <summary>
+    /// A new device category.
+    /// </summary>
+    public class CreateCategoryViewModel
+    {
+    }
+}

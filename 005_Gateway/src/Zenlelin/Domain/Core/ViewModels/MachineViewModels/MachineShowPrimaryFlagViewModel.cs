@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.MachineViewModels
+{
+    /// <summary>
+    /// Whether a machine marks its primary screen.
+    /// </summary>
+    public class MachineShowPrimaryFlagViewModel
+    {
+    }
+}

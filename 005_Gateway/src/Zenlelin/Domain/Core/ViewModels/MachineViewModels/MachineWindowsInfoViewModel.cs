@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.MachineViewModels
+{
+    /// <summary>
+    /// The windows open on a machine.
+    /// </summary>
+    public class MachineWindowsInfoViewModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.MachineViewModels
+{
+    /// <summary>
+    /// A user's location.
+    /// </summary>
+    public class UpdateUserLocationViewModel
+    {
+    }
+}

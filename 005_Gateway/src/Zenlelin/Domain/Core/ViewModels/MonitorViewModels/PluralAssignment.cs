@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
+{
+    /// <summary>
+    /// Playlists assigned to monitors.
+    /// </summary>
+    public class PluralAssignment
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
+{
+    /// <summary>
+    /// Whether a monitor's full-screen view is open to anonymous viewers.
+    /// </summary>
+    public class SetFullscreenAnonymousViewModel
+    {
+    }
+}

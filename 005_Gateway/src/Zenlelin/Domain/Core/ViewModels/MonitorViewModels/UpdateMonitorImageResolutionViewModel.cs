@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
+{
+    /// <summary>
+    /// The snapshot resolution of a monitor.
+    /// </summary>
+    public class UpdateMonitorImageResolutionViewModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.PlaylistViewModels
+{
+    /// <summary>
+    /// A new playlist.
+    /// </summary>
+    public class CreatePlaylistViewModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.PlaylistViewModels
+{
+    /// <summary>
+    /// A playlist's change.
+    /// </summary>
+    public class UpdatePlaylistViewModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.ViewModels.WallsViewModels.WallMonitorViewModels
+{
+    /// <summary>
+    /// A monitor's adjustment in a video wall.
+    /// </summary>
+    public class MonitorAdjustmentViewModel
+    {
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using Zenlelin.Infrastructure.Interfaces;
+using Zenlelin.Infrastructure.Repositories;
+
+namespace Zenlelin.Infrastructure
+{
+    /// <summary>
+    /// The Gateway's repositories. Each opens a connection per operation, so one instance serves every thread.
+    /// Repositories whose jobs are not served yet say so when they are asked for.
+    /// </summary>
+    public class UnitOfWork : IUnitOfWork
+    {
+        public IUserRepository UserRepository { get; } = new UserRepository();
+
+        public IMachinesRepository MachinesRepository => throw NotServed(nameof(MachinesRepository));
+
+        public IMonitorsRepository MonitorsRepository => throw NotServed(nameof(MonitorsRepository));
+
+        public IFilesRepository FilesRepository => throw NotServed(nameof(FilesRepository));
+
+        public IDeviceCategoryRepository DeviceCategoryRepository => throw NotServed(nameof(DeviceCategoryRepository));
+
+        private static NotImplementedException NotServed(string repository)
+        {
+            return new NotImplementedException(repository + " is not served yet");
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+using Zenlelin.Domain.Core.ViewModels.AndroidViewModels;
+
+namespace Zenlelin.Services.Interfaces
+{
+    /// <summary>
+    /// Android devices.
+    /// </summary>
+    public interface IAndroidService
+    {
+        Task<TemporarySessionViewModel> Assign(string deviceId);
+    }
+}

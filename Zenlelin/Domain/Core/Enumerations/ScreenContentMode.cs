@@ -1,0 +1,10 @@
+namespace Zenlelin.Domain.Core.Enumerations
+{
+    /// <summary>
+    /// What a screen of a machine is showing.
+    /// </summary>
+    public enum ScreenContentMode
+    {
+        App
+    }
+}

@@ -1,0 +1,12 @@
+namespace Zenlelin.Domain.Core.RealtimeInteraction.Notifications
+{
+    /// <summary>
+    /// An error a machine reports, for the whole machine or for one of its monitors.
+    /// </summary>
+    public class ErrorReport
+    {
+        public string PhysicalAddress { get; set; }
+
+        public string MonitorHandler { get; set; }
+    }
+}
