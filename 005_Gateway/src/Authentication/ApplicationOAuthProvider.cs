@@ -12,7 +12,6 @@ namespace Gateway.Authentication
     using Zenlelin.Common.Encryption;
     using Zenlelin.Common.Domain.Constants.Licensing;
     using Zenlelin.Domain.Core.Constants.Desktop;
-    using Zenlelin.Domain.Core.Entities;
     using Zenlelin.Domain.Core.Enumerations;
     using Zenlelin.Infrastructure.Interfaces;
     using Zenlelin.Services.Constants;

@@ -3,7 +3,6 @@ using Zenlelin.Common.Domain.Constants.Licensing;
 using Zenlelin.Common.Encryption;
 using Zenlelin.Common.Helpers;
 using Zenlelin.Domain.Core.Constants.Web;
-using Zenlelin.Domain.Core.Constants.Web.SignalR;
 using Zenlelin.Infrastructure.Interfaces;
 using Zenlelin.Services.Interfaces;
 using MediaToolkit.Model;
