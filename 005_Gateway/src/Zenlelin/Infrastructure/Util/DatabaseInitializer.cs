@@ -12,7 +12,7 @@ namespace Zenlelin.Infrastructure.Util
 {
     /// <summary>
     /// Creates the Gateway's database from App_Data/schema.sql when it has no tables, and the first administrator
-    /// from the install's settings in Web.config (InstallUserEmail, InstallUserPassword) when it has no user.
+    /// from the install's settings in Web.config (the wizard's UserEmailHelper, UserPasswordHelper) when it has no user.
     /// </summary>
     public static class DatabaseInitializer
     {
@@ -31,8 +31,8 @@ namespace Zenlelin.Infrastructure.Util
                 }
             }
 
-            var email = ConfigurationManager.AppSettings["InstallUserEmail"];
-            var password = ConfigurationManager.AppSettings["InstallUserPassword"];
+            var email = ConfigurationManager.AppSettings["UserEmailHelper"];
+            var password = ConfigurationManager.AppSettings["UserPasswordHelper"];
             if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
             {
                 return;

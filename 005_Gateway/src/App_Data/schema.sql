@@ -1,0 +1,41 @@
+-- The Gateway's SQLite database, created at the first start when it has no tables (DatabaseInitializer).
+CREATE TABLE AspNetUsers (
+    Id TEXT NOT NULL PRIMARY KEY,
+    UserName TEXT NOT NULL UNIQUE COLLATE NOCASE,
+    Email TEXT COLLATE NOCASE,
+    EmailConfirmed BOOLEAN NOT NULL DEFAULT 0,
+    PasswordHash TEXT,
+    TwoFactorEnabled BOOLEAN NOT NULL DEFAULT 0,
+    AccountStatus INTEGER NOT NULL DEFAULT 0,
+    IsActive BOOLEAN NOT NULL DEFAULT 1,
+    ShouldConfirmEmail BOOLEAN NOT NULL DEFAULT 0,
+    ShouldPasswordExpire BOOLEAN NOT NULL DEFAULT 0,
+    LastPasswordUpdateDate DATETIME NOT NULL,
+    LastLoginDate DATETIME,
+    ShouldAcceptLegalConsent BOOLEAN NOT NULL DEFAULT 0,
+    IsLegalConsentAccepted BOOLEAN NOT NULL DEFAULT 0,
+    CompanyId INTEGER
+);
+
+CREATE TABLE AspNetRoles (
+    Id TEXT NOT NULL PRIMARY KEY,
+    Name TEXT NOT NULL UNIQUE
+);
+
+CREATE TABLE AspNetUserRoles (
+    UserId TEXT NOT NULL REFERENCES AspNetUsers (Id),
+    RoleId TEXT NOT NULL REFERENCES AspNetRoles (Id),
+    PRIMARY KEY (UserId, RoleId)
+);
+
+CREATE TABLE UserApiTokens (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    UserId TEXT NOT NULL REFERENCES AspNetUsers (Id),
+    Name TEXT,
+    ApiTokenHash TEXT NOT NULL,
+    DateCreated DATETIME NOT NULL
+);
+
+-- Role ids are the values of UserRole.
+INSERT INTO AspNetRoles (Id, Name) VALUES ('1', 'Administrator');
+INSERT INTO AspNetRoles (Id, Name) VALUES ('2', 'Category Manager');
