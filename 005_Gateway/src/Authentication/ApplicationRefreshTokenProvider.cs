@@ -39,7 +39,7 @@ namespace Gateway.Authentication
             context.OwinContext.Response.Headers.Add("Access-Control-Allow-Private-Network", new[] { "*" });
 
             context.DeserializeTicket(context.Token);
-            var identity = context.Ticket.Identity;
+            var identity = context.Ticket?.Identity;
             
             if (identity != null)
             {
