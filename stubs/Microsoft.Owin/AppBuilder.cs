@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Owin;
 using AppFunc = System.Func<System.Collections.Generic.IDictionary<string, object>, System.Threading.Tasks.Task>;
@@ -44,8 +43,8 @@ namespace Microsoft.Owin.Builder
             return Task.FromResult(0);
         }
 
-        // A Func<AppFunc, AppFunc>, a handler taking the context and the next step, an OwinMiddleware type (constructor: next, args...) or a type whose constructor
-        // takes the next AppFunc and args and whose Invoke takes the environment.
+        // A Func<AppFunc, AppFunc>, a handler taking the context and the next step, or an OwinMiddleware type
+        // (constructor: next, args...).
         static Func<AppFunc, AppFunc> ToFactory(object middleware, object[] args)
         {
             if (middleware is Func<AppFunc, AppFunc> factory) return factory;
@@ -58,13 +57,6 @@ namespace Microsoft.Owin.Builder
                 {
                     var instance = (OwinMiddleware)Activator.CreateInstance(type, new object[] { new AppFuncMiddleware(next) }.Concat(args).ToArray());
                     return env => instance.Invoke(new OwinContext(env));
-                };
-            if (middleware is Type appType)
-                return next =>
-                {
-                    object instance = Activator.CreateInstance(appType, new object[] { next }.Concat(args).ToArray());
-                    MethodInfo invoke = appType.GetMethod("Invoke", new[] { typeof(IDictionary<string, object>) });
-                    return env => (Task)invoke.Invoke(instance, new object[] { env });
                 };
             throw new NotSupportedException("Unsupported middleware: " + middleware);
         }

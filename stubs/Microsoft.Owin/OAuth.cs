@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Security.Claims;
 using System.Text;
 using System.Threading.Tasks;
@@ -92,11 +91,9 @@ namespace Microsoft.Owin.Security.OAuth
     {
         public OAuthTokenEndpointContext(IOwinContext context, OAuthAuthorizationServerOptions options, AuthenticationTicket ticket) : base(context, options)
         {
-            Identity = ticket.Identity;
             Properties = ticket.Properties;
         }
 
-        public ClaimsIdentity Identity { get; }
         public AuthenticationProperties Properties { get; }
         public IDictionary<string, object> AdditionalResponseParameters { get; } = new Dictionary<string, object>(StringComparer.Ordinal);
     }

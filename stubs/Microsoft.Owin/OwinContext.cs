@@ -17,7 +17,6 @@ namespace Microsoft.Owin
         IOwinRequest Request { get; }
         IOwinResponse Response { get; }
         T Get<T>(string key);
-        IOwinContext Set<T>(string key, T value);
     }
 
     public interface IOwinRequest
@@ -64,12 +63,6 @@ namespace Microsoft.Owin
         public IOwinResponse Response { get; }
 
         public T Get<T>(string key) => Environment.TryGetValue(key, out object value) && value is T t ? t : default(T);
-
-        public IOwinContext Set<T>(string key, T value)
-        {
-            Environment[key] = value;
-            return this;
-        }
     }
 
     public class OwinRequest : IOwinRequest
@@ -139,7 +132,6 @@ namespace Microsoft.Owin
     {
         string this[string key] { get; }
         string Get(string key);
-        IList<string> GetValues(string key);
     }
 
     public interface IFormCollection : IReadableStringCollection { }
@@ -154,8 +146,6 @@ namespace Microsoft.Owin
 
         // several values of one key come back joined with commas
         public string Get(string key) => store.TryGetValue(key, out string[] values) ? string.Join(",", values) : null;
-
-        public IList<string> GetValues(string key) => store.TryGetValue(key, out string[] values) ? values : null;
 
         public IEnumerator<KeyValuePair<string, string[]>> GetEnumerator() => store.GetEnumerator();
 
@@ -199,7 +189,6 @@ namespace Microsoft.Owin
         string[] IDictionary<string, string[]>.this[string key] { get => store[key]; set => store[key] = value; }
 
         public string Get(string key) => store.TryGetValue(key, out string[] values) ? string.Join(",", values) : null;
-        public IList<string> GetValues(string key) => store.TryGetValue(key, out string[] values) ? values : null;
 
         public ICollection<string> Keys => store.Keys;
         public ICollection<string[]> Values => store.Values;
@@ -264,15 +253,8 @@ namespace Microsoft.Owin
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class OwinStartupAttribute : Attribute
     {
-        public OwinStartupAttribute(Type startupType) : this(startupType, "Configuration") { }
-
-        public OwinStartupAttribute(Type startupType, string methodName)
-        {
-            StartupType = startupType;
-            MethodName = methodName;
-        }
+        public OwinStartupAttribute(Type startupType) { StartupType = startupType; }
 
         public Type StartupType { get; }
-        public string MethodName { get; }
     }
 }

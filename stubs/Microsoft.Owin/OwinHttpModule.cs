@@ -57,8 +57,8 @@ namespace Microsoft.Owin.Host.SystemWeb
                 env[PassedOnKey] = true;
                 return Task.FromResult(0);
             });
-            MethodInfo configuration = startup.StartupType.GetMethod(startup.MethodName, new[] { typeof(global::Owin.IAppBuilder) });
-            configuration.Invoke(configuration.IsStatic ? null : Activator.CreateInstance(startup.StartupType), new object[] { app });
+            MethodInfo configuration = startup.StartupType.GetMethod("Configuration", new[] { typeof(global::Owin.IAppBuilder) });
+            configuration.Invoke(Activator.CreateInstance(startup.StartupType), new object[] { app });
             return (AppFunc)app.Build(typeof(AppFunc));
         }
 
@@ -71,10 +71,8 @@ namespace Microsoft.Owin.Host.SystemWeb
             foreach (string name in request.Headers.AllKeys) requestHeaders[name] = request.Headers.GetValues(name);
             return new Dictionary<string, object>(StringComparer.Ordinal)
             {
-                ["owin.Version"] = "1.0",
                 ["owin.RequestMethod"] = request.HttpMethod,
                 ["owin.RequestScheme"] = request.IsSecureConnection ? "https" : "http",
-                ["owin.RequestProtocol"] = request.ServerVariables["SERVER_PROTOCOL"] ?? "HTTP/1.1",
                 ["owin.RequestPathBase"] = pathBase,
                 ["owin.RequestPath"] = request.Path.Substring(pathBase.Length),
                 ["owin.RequestQueryString"] = query < 0 ? "" : request.RawUrl.Substring(query + 1),
@@ -83,13 +81,9 @@ namespace Microsoft.Owin.Host.SystemWeb
                 ["owin.ResponseStatusCode"] = 200,
                 ["owin.ResponseHeaders"] = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase),
                 ["owin.ResponseBody"] = body,
-                ["owin.CallCancelled"] = CancellationToken.None,
-                ["server.RemoteIpAddress"] = request.UserHostAddress,
                 ["server.LocalIpAddress"] = request.ServerVariables["LOCAL_ADDR"],
                 ["server.LocalPort"] = request.Url.Port.ToString(),
-                ["server.IsLocal"] = request.IsLocal,
                 ["server.User"] = context.User,
-                ["System.Web.HttpContextBase"] = new HttpContextWrapper(context),
             };
         }
 

@@ -304,8 +304,6 @@ namespace Microsoft.Owin.Security.Provider
             Ticket = ticket;
             return Validated();
         }
-
-        public bool Validated(ClaimsIdentity identity) => Validated(new AuthenticationTicket(identity, Ticket?.Properties ?? new AuthenticationProperties()));
     }
 }
 
