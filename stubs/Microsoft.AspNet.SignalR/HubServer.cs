@@ -222,8 +222,11 @@ namespace Microsoft.AspNet.SignalR
         {
             if (_hubs == null || !_hubs.ContainsKey(hubName ?? ""))
             {
-                _hubs = AppDomain.CurrentDomain.GetAssemblies().SelectMany(LoadableTypes)
-                    .Where(t => t.IsClass && !t.IsAbstract && typeof(Hub).IsAssignableFrom(t))
+                var signalR = typeof(Hub).Assembly.GetName().Name;
+                _hubs = AppDomain.CurrentDomain.GetAssemblies()
+                    .Where(a => a.GetReferencedAssemblies().Any(r => r.Name == signalR))
+                    .SelectMany(LoadableTypes)
+                    .Where(t => t.IsClass && !t.IsAbstract && t.IsSubclassOf(typeof(Hub)))
                     .GroupBy(NameOf, StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             }

@@ -39,3 +39,39 @@ CREATE TABLE UserApiTokens (
 -- Role ids are the values of UserRole.
 INSERT INTO AspNetRoles (Id, Name) VALUES ('1', 'Administrator');
 INSERT INTO AspNetRoles (Id, Name) VALUES ('2', 'Category Manager');
+
+-- Machines as their desktop or Android client registers them (hub), owned by a user; monitors are their screens.
+CREATE TABLE Machines (
+    PhysicalAddress TEXT NOT NULL PRIMARY KEY,
+    Title TEXT,
+    UserId TEXT REFERENCES AspNetUsers (Id),
+    CategoryId INTEGER
+);
+
+CREATE TABLE Monitors (
+    MachinePhysicalAddress TEXT NOT NULL REFERENCES Machines (PhysicalAddress),
+    MonitorHandler TEXT NOT NULL,
+    IsFullscreen BOOLEAN NOT NULL DEFAULT 0,
+    IsAnonymousAllowed BOOLEAN NOT NULL DEFAULT 0,
+    PRIMARY KEY (MachinePhysicalAddress, MonitorHandler)
+);
+
+-- Machines, monitors and device categories shared with users besides the machine's owner.
+CREATE TABLE UserMachineRelations (
+    MachinePhysicalAddress TEXT NOT NULL,
+    UserId TEXT NOT NULL,
+    PRIMARY KEY (MachinePhysicalAddress, UserId)
+);
+
+CREATE TABLE UserMonitorRelations (
+    MachinePhysicalAddress TEXT NOT NULL,
+    MonitorHandler TEXT NOT NULL,
+    UserId TEXT NOT NULL,
+    PRIMARY KEY (MachinePhysicalAddress, MonitorHandler, UserId)
+);
+
+CREATE TABLE UserDeviceCategoryRelations (
+    CategoryId INTEGER NOT NULL,
+    UserId TEXT NOT NULL,
+    PRIMARY KEY (CategoryId, UserId)
+);

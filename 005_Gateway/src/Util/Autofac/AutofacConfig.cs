@@ -31,6 +31,7 @@ namespace Gateway.Util.Autofac
             builder.Register(c => GlobalHost.ConnectionManager.GetHubContext<GatewayHub>()).As<IHubContext>();
 
             builder.RegisterType<UnitOfWork>().As<IUnitOfWork>().SingleInstance();
+            builder.RegisterType<MonitorCache>().As<IMonitorCache>().SingleInstance();
             builder.RegisterType<UserDapperService>().As<IUserDapperService>().SingleInstance();
             builder.RegisterType<CurrentUserDataService>().As<ICurrentUserDataService>();
             builder.RegisterType<DirectoriesCheckerService>().As<IDirectoriesCheckerService>().SingleInstance();

@@ -12,13 +12,13 @@ namespace Zenlelin.Infrastructure
     {
         public IUserRepository UserRepository { get; } = new UserRepository();
 
-        public IMachinesRepository MachinesRepository => throw NotServed(nameof(MachinesRepository));
+        public IMachinesRepository MachinesRepository { get; } = new MachinesRepository();
 
-        public IMonitorsRepository MonitorsRepository => throw NotServed(nameof(MonitorsRepository));
+        public IMonitorsRepository MonitorsRepository { get; } = new MonitorsRepository();
 
         public IFilesRepository FilesRepository => throw NotServed(nameof(FilesRepository));
 
-        public IDeviceCategoryRepository DeviceCategoryRepository => throw NotServed(nameof(DeviceCategoryRepository));
+        public IDeviceCategoryRepository DeviceCategoryRepository { get; } = new DeviceCategoryRepository();
 
         private static NotImplementedException NotServed(string repository)
         {

@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Dapper;
+using Zenlelin.Domain.Core.Entities;
+using Zenlelin.Infrastructure.Interfaces;
+using static Zenlelin.Infrastructure.Repositories.MachinesRepository;
+
+namespace Zenlelin.Infrastructure.Repositories
+{
+    /// <summary>
+    /// Monitors (Monitors, with their full-screen and anonymous-view flags) and the users they are shared with
+    /// (UserMonitorRelations).
+    /// </summary>
+    public class MonitorsRepository : IMonitorsRepository
+    {
+        /// <summary>
+        /// Stores the machine as it registers (title, owner, category) and adds the monitor if it is new.
+        /// </summary>
+        public Task RefreshAsync(Machine machine, Monitor monitor)
+        {
+            Query(c =>
+            {
+                c.Execute(
+                    "INSERT INTO Machines (PhysicalAddress, Title, UserId, CategoryId) VALUES (@PhysicalAddress, @Title, @UserId, @CategoryId) " +
+                    "ON CONFLICT (PhysicalAddress) DO UPDATE SET Title = excluded.Title, UserId = excluded.UserId, CategoryId = excluded.CategoryId",
+                    machine);
+                return c.Execute(
+                    "INSERT OR IGNORE INTO Monitors (MachinePhysicalAddress, MonitorHandler) VALUES (@PhysicalAddress, @MonitorHandler)",
+                    new { machine.PhysicalAddress, monitor.MonitorHandler });
+            });
+            return Task.FromResult(0);
+        }
+
+        public bool IsAllowedAnonymousHandler(string physicalAddress, string monitorHandler)
+        {
+            return Query(c => c.ExecuteScalar<bool>(
+                "SELECT EXISTS (SELECT 1 FROM Monitors WHERE MachinePhysicalAddress = @physicalAddress AND MonitorHandler = @monitorHandler AND IsAnonymousAllowed = 1)",
+                new { physicalAddress, monitorHandler }));
+        }
+
+        /// <summary>
+        /// Whether the monitor is shared with the user.
+        /// </summary>
+        public bool CheckUserMonitorAccess(string userId, string physicalAddress, string monitorHandler)
+        {
+            return Query(c => c.ExecuteScalar<bool>(
+                "SELECT EXISTS (SELECT 1 FROM UserMonitorRelations WHERE MachinePhysicalAddress = @physicalAddress AND MonitorHandler = @monitorHandler AND UserId = @userId)",
+                new { userId, physicalAddress, monitorHandler }));
+        }
+
+        public void SetFullscreen(string physicalAddress, string monitorHandler, bool isFullscreen)
+        {
+            Execute("UPDATE Monitors SET IsFullscreen = @isFullscreen WHERE MachinePhysicalAddress = @physicalAddress AND MonitorHandler = @monitorHandler",
+                new { physicalAddress, monitorHandler, isFullscreen });
+        }
+
+        /// <summary>
+        /// The machine's owner, and the users its monitors are shared with if asked.
+        /// </summary>
+        public Task<List<string>> GetUsersRelatedToMachineAsync(string physicalAddress, bool includeShared)
+        {
+            return Task.FromResult(Query(c => c.Query<string>(
+                "SELECT UserId FROM Machines WHERE PhysicalAddress = @physicalAddress AND UserId IS NOT NULL " +
+                "UNION SELECT UserId FROM UserMonitorRelations WHERE @includeShared = 1 AND MachinePhysicalAddress = @physicalAddress",
+                new { physicalAddress, includeShared }).ToList()));
+        }
+
+        public Task<IEnumerable<Monitor>> GetByMachineAsync(string physicalAddress)
+        {
+            return Task.FromResult(Query(c => c.Query<Monitor>("SELECT * FROM Monitors WHERE MachinePhysicalAddress = @physicalAddress", new { physicalAddress }).ToList().AsEnumerable()));
+        }
+
+        public Task AddUserMonitorRelationAsync(UserMonitorRelation relation)
+        {
+            return Execute("INSERT OR IGNORE INTO UserMonitorRelations (MachinePhysicalAddress, MonitorHandler, UserId) VALUES (@MachinePhysicalAddress, @MonitorHandler, @UserId)", relation);
+        }
+
+        public Task RemoveUserMonitorRelationAsync(UserMonitorRelation relation)
+        {
+            return Execute("DELETE FROM UserMonitorRelations WHERE MachinePhysicalAddress = @MachinePhysicalAddress AND MonitorHandler = @MonitorHandler AND UserId = @UserId", relation);
+        }
+    }
+}
