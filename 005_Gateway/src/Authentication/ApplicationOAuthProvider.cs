@@ -66,7 +66,7 @@ namespace Gateway.Authentication
                         return;
                     }
 
-                    if (user.AccountStatus == AccountStatus.Disable)
+                    if (user.AccountStatus == AccountStatus.Disabled)
                     {
                         _log.Info(string.Format("{0} Failed login attempt for user {1}. Account disabled", ++_loginAttempts, context.UserName));
                         context.SetError("disabled_account");
@@ -286,7 +286,7 @@ namespace Gateway.Authentication
 
         private bool ValidateTwoFactorAuthenticationCodeAsync(ApplicationUser user, string code)
         {
-            if (user == null || user.AccountStatus == AccountStatus.Disable || !user.IsActive)
+            if (user == null || user.AccountStatus == AccountStatus.Disabled || !user.IsActive)
             {
                 throw new Exception("unknown_user");
             }

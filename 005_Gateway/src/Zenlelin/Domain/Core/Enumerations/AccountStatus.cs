@@ -9,7 +9,7 @@ namespace Zenlelin.Domain.Core.Enumerations
         Disabled = 1,
 
         /// <summary>
-        /// The same status as <see cref="Disabled"/>, under the name the token provider uses.
+        /// The same status as <see cref="Disabled"/>, under the other name the code has used for it.
         /// </summary>
         Disable = Disabled
     }
