@@ -51,6 +51,14 @@ namespace Gateway.Tests
         }
 
         [Fact]
+        public async Task CustomAuthorizeRefusesAnonymousRequests()
+        {
+            var response = await _gateway.Get("api/File/GetRecentFiles?Count=1");
+
+            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        }
+
+        [Fact]
         public async Task AnonymousHomePageRenders()
         {
             var response = await _gateway.Get("");

@@ -50,7 +50,7 @@ namespace Zenlelin.Common.Registry
         /// <summary>
         /// The decrypted licence record of the software type, or null when it has none or it does not decrypt.
         /// </summary>
-        public static string GetLicenseRecord(SoftwareTypes softwareType)
+        internal static string GetLicenseRecord(SoftwareTypes softwareType)
         {
             return DecryptOrNull(ReadValue(LicensingConstants.LicenseRegistryKey + "\\" + softwareType, LicensingConstants.LicenseRecordValueName));
         }
