@@ -12,7 +12,6 @@ namespace Gateway.Authentication
     using Zenlelin.Common.Encryption;
     using Zenlelin.Common.Domain.Constants.Licensing;
     using Zenlelin.Domain.Core.Constants.Desktop;
-    using Zenlelin.Domain.Core.Entities;
     using Zenlelin.Domain.Core.Enumerations;
     using Zenlelin.Infrastructure.Interfaces;
     using Zenlelin.Services.Constants;
@@ -67,7 +66,7 @@ namespace Gateway.Authentication
                         return;
                     }
 
-                    if (user.AccountStatus == AccountStatus.Disable)
+                    if (user.AccountStatus == AccountStatus.Disabled)
                     {
                         _log.Info(string.Format("{0} Failed login attempt for user {1}. Account disabled", ++_loginAttempts, context.UserName));
                         context.SetError("disabled_account");
@@ -287,7 +286,7 @@ namespace Gateway.Authentication
 
         private bool ValidateTwoFactorAuthenticationCodeAsync(ApplicationUser user, string code)
         {
-            if (user == null || user.AccountStatus == AccountStatus.Disable || !user.IsActive)
+            if (user == null || user.AccountStatus == AccountStatus.Disabled || !user.IsActive)
             {
                 throw new Exception("unknown_user");
             }
