@@ -14,6 +14,7 @@ using Xunit;
 using Zenlelin.Common.Domain.Models;
 using Zenlelin.Domain.Core.Entities;
 using Zenlelin.Domain.Core.RealtimeInteraction.ReceivedDataModels;
+using Zenlelin.Services;
 using AppFunc = System.Func<System.Collections.Generic.IDictionary<string, object>, System.Threading.Tasks.Task>;
 
 namespace Gateway.Tests
@@ -35,11 +36,13 @@ namespace Gateway.Tests
         public async Task DesktopGetsFetchLocalDataWhenItsUserTriggersIt()
         {
             var token = await Token(GatewayFixture.AdminEmail, GatewayFixture.AdminPassword);
+            var cacheChanged = new TaskCompletionSource<bool>();
+            var web = await Hub.ConnectAsync(_gateway.Client.BaseAddress, token, p => p.On("ScreenCacheChanged", () => cacheChanged.TrySetResult(true)));
+            await web.Invoke("RegisterToWebUserGroup");
             var fetched = new TaskCompletionSource<string>();
             var desktop = await Hub.ConnectAsync(_gateway.Client.BaseAddress, token, p => p.On<string>("FetchLocalData", c => fetched.TrySetResult(c)));
             await desktop.Invoke("RegisterToDesktopMachineGroup", Hub.Machine("AA-00-00-00-00-01"));
-            var web = await Hub.ConnectAsync(_gateway.Client.BaseAddress, token);
-            await web.Invoke("RegisterToWebUserGroup");
+            Assert.True(await Hub.Within(cacheChanged.Task));
 
             await web.Invoke("TriggerFetchingLocalData", "AA-00-00-00-00-01");
 
@@ -178,6 +181,24 @@ namespace Gateway.Tests
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }
+        }
+    }
+
+    public class MonitorCacheTests
+    {
+        [Fact]
+        public void ActiveMonitorsAreThoseOfTheLatestSnapshotWithinThePolicy()
+        {
+            var cache = new MonitorCache(null, null);
+            cache.SetAll(new List<ClientScreen> { new ClientScreen { ScreenId = "s1" }, new ClientScreen { ScreenId = "s2" } }, "M1");
+            cache.SetAll(new List<ClientScreen> { new ClientScreen { ScreenId = "s3" } }, "M1");
+            cache.SetAll(new List<ClientScreen> { new ClientScreen { ScreenId = "s4" } }, "M2");
+            cache.ChangeCachePolicy(0, "M2");
+            System.Threading.Thread.Sleep(20);
+
+            var active = cache.FilterActiveMachines(new[] { "M1", "M2", "M3" }.Select(a => new Machine { PhysicalAddress = a }));
+
+            Assert.Equal(new[] { "M1 s3" }, active.Select(k => k.PhysicalAddress + " " + k.MonitorHandler));
         }
     }
 
