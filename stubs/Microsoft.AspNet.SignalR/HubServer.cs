@@ -171,7 +171,7 @@ namespace Microsoft.AspNet.SignalR
             {
                 var hubType = FindHub(hubName) ?? throw new InvalidOperationException($"'{hubName}' Hub could not be resolved.");
                 var method = hubType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                    .FirstOrDefault(m => m.DeclaringType != typeof(Hub) && m.DeclaringType != typeof(object)
+                    .FirstOrDefault(m => m.GetBaseDefinition().DeclaringType != typeof(Hub) && m.DeclaringType != typeof(object)
                         && string.Equals(m.Name, methodName, StringComparison.OrdinalIgnoreCase) && m.GetParameters().Length == args.Count)
                     ?? throw new InvalidOperationException($"'{methodName}' method could not be resolved on hub '{hubName}' with {args.Count} argument(s).");
                 var values = method.GetParameters().Select((p, i) => args[i].ToObject(p.ParameterType, _serializer)).ToArray();
