@@ -94,8 +94,6 @@ namespace Microsoft.AspNet.SignalR
 
         public object Caller => Proxy(c => c.Id == _connectionId);
 
-        public object Others => Proxy(c => c.Id != _connectionId);
-
         public object Client(string connectionId) => Proxy(c => c.Id == connectionId);
 
         public object User(string userId) => Proxy(c => c.UserName == userId);
@@ -175,7 +173,5 @@ namespace Microsoft.AspNet.SignalR.Hubs
     public interface IHubCallerConnectionContext<T> : IHubConnectionContext<T>
     {
         T Caller { get; }
-
-        T Others { get; }
     }
 }
