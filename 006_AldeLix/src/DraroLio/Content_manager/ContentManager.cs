@@ -1,11 +1,9 @@
-using Zenlelin.Common.Domain.Interfaces;
 using Zenlelin.Domain.Core.Constants.Desktop;
 using Zenlelin.Domain.Core.Enumerations;
 using Zenlelin.Domain.Core.Exceptions;
 using Zenlelin.Domain.Core.ViewModels.PlaylistViewModels.PlaylistItemViewModels.PlaylistItemLinkViewModel;
 using AldeLix.Constants;
 using AldeLix.Helpers;
-using AldeLix.Interfaces;
 using AldeLix.DraroLio.Content_manager.ScheduleFactory;
 using AldeLix.DraroLio.Content_manager.ScheduleFactory.Interfaces;
 using AldeLix.DraroLio.Data_management;

@@ -11,7 +11,6 @@ using AldeLix.Walls.Helpers;
 using Zenlelin.Domain.Core.Constants.Desktop;
 using Zenlelin.Domain.Core.Entities;
 using Zenlelin.Domain.Core.Enumerations;
-using Zenlelin.Domain.Core.RealtimeInteraction.ContentModels;
 using Zenlelin.Domain.Core.RealtimeInteraction.LocalDataModels;
 using Zenlelin.Domain.Core.RealtimeInteraction.Notifications;
 using Zenlelin.Domain.Core.RealtimeInteraction.ReceivedDataModels;

@@ -1,6 +1,5 @@
 using AldeLix.CommandPackageEntities;
 using AldeLix.Helpers;
-using AldeLix.DraroLio.RemoteControl;
 using AldeLix.DraroLio.SystemManagement;
 using AldeLix.DraroLio.Util;
 using AldeLix.DraroLio.Util.Exceptions;
@@ -83,10 +82,10 @@ namespace AldeLix.Services.Singletones
 
             var urlBuilder = new UriBuilder
             {
-                Scheme = SettingsService.Instance.Config.UseHttpsConnection ? Uri.UriSchemeHttps : Uri.UriSchemeHttp,
-                Host = SettingsService.Instance.Config.GatewayIp,
-                Port = SettingsService.Instance.Config.GatewayPort,
-                Path = SettingsService.Instance.Config.SignalRPath
+                Scheme = SettingsService.SettingsService.Instance.Config.UseHttpsConnection ? Uri.UriSchemeHttps : Uri.UriSchemeHttp,
+                Host = SettingsService.SettingsService.Instance.Config.GatewayIp,
+                Port = SettingsService.SettingsService.Instance.Config.GatewayPort,
+                Path = SettingsService.SettingsService.Instance.Config.SignalRPath
             };
 
             var token = new TokenManager().Token;
@@ -95,7 +94,7 @@ namespace AldeLix.Services.Singletones
 
             var cert = CertificateHelper.GetClientCertificate();
 
-            if (SettingsService.Instance.Config.UseHttpsConnection && cert != null)
+            if (SettingsService.SettingsService.Instance.Config.UseHttpsConnection && cert != null)
             {
                 try
                 {
@@ -108,7 +107,7 @@ namespace AldeLix.Services.Singletones
                 { }
             }
 
-            proxy = hubConnection.CreateHubProxy(SettingsService.Instance.Config.HubName);
+            proxy = hubConnection.CreateHubProxy(SettingsService.SettingsService.Instance.Config.HubName);
 
             // Add Remote Control instance of proxy
             RemoteControlService.Proxy = proxy;
@@ -148,7 +147,7 @@ namespace AldeLix.Services.Singletones
 
         public void RegisterMachine()
         {
-            var locationName = SettingsService.Instance.Config.LocationName;
+            var locationName = SettingsService.SettingsService.Instance.Config.LocationName;
 
             var clientVersion = ClientService.GetClientVersion();
 
@@ -330,8 +329,8 @@ namespace AldeLix.Services.Singletones
                 Title = DesktopConstants.ConnectedToGateway,
                 Message = string.Format(
                     "{0}:{1}",
-                    SettingsService.Instance.Config.GatewayIp,
-                    SettingsService.Instance.Config.GatewayPort
+                    SettingsService.SettingsService.Instance.Config.GatewayIp,
+                    SettingsService.SettingsService.Instance.Config.GatewayPort
                     ),
             });
 

@@ -117,14 +117,14 @@ namespace AldeLix.Services.UIworkers
         /// seconds is converted to milliseconds for the balloon, and also sets the deadline used to
         /// re-show it; e.g. 5 gives 5000 ms and now+5 s.
         /// </summary>
-        public void ShowNotification(string title, string text, int seconds = 1, ToolTipIcon icon = ToolTipIcon.Info)
+        public void ShowNotification(string title, string text, int delay = 1, ToolTipIcon toolTipIcon = ToolTipIcon.Info)
         {
             notifyIcon.BalloonTipTitle = title;
             notifyIcon.BalloonTipText = text;
-            notifyIcon.BalloonTipIcon = icon;
+            notifyIcon.BalloonTipIcon = toolTipIcon;
 
-            notifyIcon.ShowBalloonTip(seconds * 1000);
-            m_showUntil = DateTime.Now.AddSeconds(seconds);
+            notifyIcon.ShowBalloonTip(delay * 1000);
+            m_showUntil = DateTime.Now.AddSeconds(delay);
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ namespace Zenlelin.Common.Domain.Constants
     /// </summary>
     public static class CommonConstants
     {
+        public const string IEExecutionAppName = "iexplore.exe";
         public const string FfmpegInstallationDirectoryName = "ffmpeg";
 
         public const string FfmpegZipFilePath = "\\Common\\ffmpeg.zip";

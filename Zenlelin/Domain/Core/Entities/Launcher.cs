@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Zenlelin.Domain.Core.Entities
 {
     /// <summary>
@@ -8,5 +10,9 @@ namespace Zenlelin.Domain.Core.Entities
         public int Id { get; set; }
 
         public string Title { get; set; }
+
+        public string ExecutableName { get; set; }
+
+        public List<LauncherPath> Paths { get; set; } = new List<LauncherPath>();
     }
 }

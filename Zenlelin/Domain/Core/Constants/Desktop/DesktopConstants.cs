@@ -6,6 +6,42 @@ namespace Zenlelin.Domain.Core.Constants.Desktop
     public static class DesktopConstants
     {
         public const string DesktopClientName = "AldeLix";
+        public const string ClientMutexName = "Global\\AldeLixSingleInstance";
+        public const string DesktopClientNameWithVersion = "AldeLix {0}";
+        public const string LookingForGateway = "Looking for the Gateway";
+        public const string PleaseWait = "Please wait...";
+        public const string ConnectedToGateway = "Connected to the Gateway";
+        public const string GatewayMessage = "Message from the Gateway";
+        public const string Unauthorized = "Unauthorized";
+        public const string OperationFailed = "Operation failed";
+        public const string ErrorMessage = "Error";
+        public const string RenmeMexServiceIsNotRunningMessage = "The RenmeMex service is not running";
+        public const string NetworkComputerPath = "WinNT:";
+        public const string SchemaClassName = "Computer";
+        public const string OSBaseFolderName = "OSBase";
+        public const int ExitCode1 = 1;
+        public const string GreenwareFolderName = "Bravavan Technologies";
+        public const string ChromeLauncherFilesFolderName = "chrome-launcher-files";
+        /// <summary>
+        /// Starts the MutexName of the browser player (SelraRen); the screen id ends it.
+        /// </summary>
+        public const string FilePrefix = "SelraRen";
+        public static readonly string UpdateClientInstallerPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "AldeLixSetup.exe");
+        public const int MaxLoopCountForFixBrowserProcess = 20;
+        public const int MaxLoopCountForFixHandle = 20;
+        public const int LoopDelayToFixBrowserProcess = 500;
+        public const int WaitingForHandleTime = 500;
+        public const int StartContentFreezingTime = 1000;
+        public const int FreezeThreadTime = 1000;
+        public const int FreezeBetweenStartingBigPpt = 5000;
+        public const int FreezeBetweenStartingBigRealVNC = 5000;
+        public const int FreezeThreadTimeToLoadChromeProcess = 3000;
+        public const int FreezeThreadTimeToLoadEdgeProcess = 3000;
+        public const int FreezeThreadTimeToRunExcel = 3000;
+        public const int FreezeThreadTimeToRunMCL = 2000;
+        public const int FreezeThreadTimeToRunPowerPoint = 3000;
+        public const int FreezeThreadTimeToRunRealVNC = 3000;
+        public const int FreezeThreadTimeToRunVLC = 2000;
         public const string ClientRegistryKey = @"SOFTWARE\Bravavan Technologies\zenlelin-client";
         public const string ClientPathRegistryValueName = "ClientPath";
         public const string CurrentVersionRegistryKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";

@@ -1,3 +1,5 @@
+using System;
+
 namespace Zenlelin.Domain.Core.ViewModels.AdbViewModels
 {
     /// <summary>
@@ -5,5 +7,8 @@ namespace Zenlelin.Domain.Core.ViewModels.AdbViewModels
     /// </summary>
     public class UpdateConfigurationDeviceViewModel
     {
+        public string IpAddress { get; set; }
+
+        public Guid DeviceKey { get; set; }
     }
 }

@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace DisplayDevInformation
+{
+    /// <summary>
+    /// The monitors attached to the machine's displays, one entry per monitor of a display
+    /// (Windows lists them in its registry; here they come from the screens WinForms reports).
+    /// </summary>
+    public class DisplayDevInformation
+    {
+        public DisplayDevInformation()
+        {
+            AllMonitors = Screen.AllScreens.Select((screen, index) => new MONITOR_INFORMATION
+            {
+                Device_Name = screen.DeviceName + "\\Monitor0",
+                Device_ID = "MONITOR" + index,
+                Device_String = screen.DeviceName,
+                Hardware_ID = "MONITOR\\Default_Monitor",
+                Registry_Key = string.Empty
+            }).ToList();
+        }
+
+        public List<MONITOR_INFORMATION> AllMonitors { get; }
+
+        public class MONITOR_INFORMATION
+        {
+            public string Device_Name { get; set; }
+            public string Device_ID { get; set; }
+            public string Device_String { get; set; }
+            public string Hardware_ID { get; set; }
+            public string Registry_Key { get; set; }
+        }
+    }
+}

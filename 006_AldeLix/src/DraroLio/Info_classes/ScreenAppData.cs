@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+namespace AldeLix.DraroLio.Info_classes
+{
+    /// <summary>
+    /// A screen with the applications it runs.
+    /// </summary>
+    public class ScreenAppData
+    {
+        public ScreenAppData(ScreenInfo1 screenInfo)
+        {
+            ScreenInfo = screenInfo;
+        }
+
+        public ScreenInfo1 ScreenInfo { get; }
+
+        public List<ApplicationInfo> ApplicationsData = new List<ApplicationInfo>();
+    }
+}

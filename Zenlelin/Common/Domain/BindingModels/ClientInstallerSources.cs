@@ -1,0 +1,8 @@
+namespace Zenlelin.Common.Domain.BindingModels
+{
+    public enum ClientInstallerSources
+    {
+        FromSecondAppStorage,
+        FromRenmemexApp
+    }
+}

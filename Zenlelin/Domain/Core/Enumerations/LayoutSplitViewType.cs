@@ -1,0 +1,9 @@
+namespace Zenlelin.Domain.Core.Enumerations
+{
+    public enum LayoutSplitViewType
+    {
+        None,
+        Vertical,
+        Horizontal
+    }
+}

@@ -1,0 +1,10 @@
+namespace Zenlelin.Domain.Core.Enumerations
+{
+    public enum ScheduleAction
+    {
+        Create,
+        Update,
+        TurnOn,
+        TurnOff
+    }
+}

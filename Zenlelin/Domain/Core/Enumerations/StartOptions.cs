@@ -1,0 +1,8 @@
+namespace Zenlelin.Domain.Core.Enumerations
+{
+    public enum StartOptions
+    {
+        None,
+        AutoStart
+    }
+}
