@@ -20,7 +20,7 @@ namespace AldeLix.Constants
         public const string RestorePagesWindowTitle = "Restore pages";
         public const string UntitleWindowTitle = "Untitled";
         public const string FUL_PATH_DEFAULT_TEXT = "Full path";
-        public const string PatternForGettingClearDisplayName = @"\\\\\.\\DISPLAY\d+";
+        public const string PatternForGettingClearDisplayName = @"\\\\\.\\DISPLAY\d+\\";
         public const int DefaultTaskPanelHeight = 40;
     }
 }

@@ -24,7 +24,7 @@ namespace AldeLix.Helpers
         /// </summary>
         public static string FormJsonArguments(object data)
         {
-            return "\"" + JsonConvert.SerializeObject(data, Formatting.None).Replace("\"", "\"\"") + "\"";
+            return "\"" + JsonConvert.SerializeObject(data, Formatting.None).Replace("\"", "\\\"") + "\"";
         }
 
         /// <summary>

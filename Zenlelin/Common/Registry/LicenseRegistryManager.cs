@@ -31,6 +31,20 @@ namespace Zenlelin.Common.Registry
         }
 
         /// <summary>
+        /// How many monitors the licence allows: its fourth field; no limit when the licence names none, and
+        /// none when there is no licence.
+        /// </summary>
+        public static int? GetLicensedMonitorsCount(SoftwareTypes softwareType)
+        {
+            var fields = GetLicenseRecord(softwareType)?.Split(';');
+            if (fields == null)
+            {
+                return 0;
+            }
+            return fields.Length > 3 && int.TryParse(fields[3], out var count) ? count : (int?)null;
+        }
+
+        /// <summary>
         /// A licence whose version is below the application's must carry the date it expires; one that does not was
         /// not issued as such.
         /// </summary>

@@ -11,6 +11,7 @@ using AldeLix.Services.Singletones.SettingsService;
 using AldeLix.Walls.Helpers;
 using AldeLix.Walls.Managers;
 using Zenlelin.Domain.Core.Constants.Desktop;
+using Zenlelin.Common.Domain.BindingModels;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
 using System;

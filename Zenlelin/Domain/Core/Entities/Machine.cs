@@ -11,6 +11,12 @@ namespace Zenlelin.Domain.Core.Entities
 
         public string Title { get; set; }
 
+        public string Version { get; set; }
+
+        public string HostName { get; set; }
+
+        public string IpAddress { get; set; }
+
         public string UserId { get; set; }
 
         public int? CategoryId { get; set; }

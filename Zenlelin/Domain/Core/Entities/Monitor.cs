@@ -1,3 +1,5 @@
+using Zenlelin.Domain.Core.Enumerations;
+
 namespace Zenlelin.Domain.Core.Entities
 {
     /// <summary>
@@ -8,5 +10,21 @@ namespace Zenlelin.Domain.Core.Entities
         public string MachinePhysicalAddress { get; set; }
 
         public string MonitorHandler { get; set; }
+
+        public string MonitorTitle { get; set; }
+
+        public string DesktopVersion { get; set; }
+
+        public bool IsPrimary { get; set; }
+
+        public StartOptions StartOptions { get; set; }
+
+        public int? IdAssignedPlaylist { get; set; }
+
+        public Playlist AssignedPlaylist { get; set; }
+
+        public string ScreenUniqueId { get; set; }
+
+        public string DuplicatedDeviceId { get; set; }
     }
 }

@@ -16,7 +16,7 @@ namespace Zenlelin.Domain.Core.Entities
 
         public string FileId { get; set; }
 
-        public File File { get; set; }
+        public PlaylistFile File { get; set; }
 
         public int ZoomLevel { get; set; }
 

@@ -9,7 +9,7 @@ namespace Zenlelin.Domain.Core.Entities
 
         public string FileId { get; set; }
 
-        public File File { get; set; }
+        public PlaylistFile File { get; set; }
 
         public int TextSize { get; set; }
 

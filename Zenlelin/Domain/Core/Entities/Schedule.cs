@@ -35,9 +35,9 @@ namespace Zenlelin.Domain.Core.Entities
 
         public Playlist Playlist { get; set; }
 
-        public IEnumerable<int> GetDaysOfWeek()
+        public List<int> GetDaysOfWeek()
         {
-            return (DaysOfWeek ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse);
+            return (DaysOfWeek ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
         }
     }
 }

@@ -5,6 +5,12 @@ namespace Zenlelin.Domain.Core.Enumerations
     /// </summary>
     public enum ScreenContentMode
     {
+        NoContent,
+        Application,
+        Playlist,
+        Scheduler,
+        Calendar,
+        WorkingHours,
         App
     }
 }

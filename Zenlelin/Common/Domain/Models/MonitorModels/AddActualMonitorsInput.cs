@@ -7,8 +7,8 @@ namespace Zenlelin.Common.Domain.Models.MonitorModels
     {
         public string MonitorUniqueKey { get; set; }
 
-        public int BoundX { get; set; }
+        public string BoundX { get; set; }
 
-        public int BoundY { get; set; }
+        public string BoundY { get; set; }
     }
 }

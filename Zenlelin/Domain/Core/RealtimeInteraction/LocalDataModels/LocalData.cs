@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Zenlelin.Domain.Core.ViewModels.LauncherViewModels;
 
@@ -9,6 +10,8 @@ namespace Zenlelin.Domain.Core.RealtimeInteraction.LocalDataModels
     public class LocalData
     {
         public string PhysicalAddress { get; set; }
+
+        public DateTime LastUpdated { get; set; }
 
         public List<LocalLauncherViewModel> LocalLaunchers { get; set; } = new List<LocalLauncherViewModel>();
     }

@@ -1,3 +1,5 @@
+using Zenlelin.Domain.Core.Enumerations;
+
 namespace Zenlelin.Domain.Core.RealtimeInteraction.Notifications
 {
     /// <summary>
@@ -8,5 +10,15 @@ namespace Zenlelin.Domain.Core.RealtimeInteraction.Notifications
         public string PhysicalAddress { get; set; }
 
         public string MonitorHandler { get; set; }
+
+        public string MachineTitle { get; set; }
+
+        public string MonitorTitle { get; set; }
+
+        public ErrorType ErrorType { get; set; }
+
+        public string Message { get; set; }
+
+        public System.Exception Exception { get; set; }
     }
 }

@@ -22,6 +22,10 @@ namespace Zenlelin.Domain.Core.RealtimeInteraction.ReceivedDataModels
 
         public bool IsPrimary { get; set; }
 
+        public int? ScheduleId { get; set; }
+
+        public bool ToDecreaseSnapshot { get; set; }
+
         public bool IsSplashEnabled { get; set; }
 
         public bool IsSimplifiedSplashEnabled { get; set; }
