@@ -6,7 +6,8 @@ namespace DisplayDevInformation
 {
     /// <summary>
     /// The monitors attached to the machine's displays, one entry per monitor of a display
-    /// (Windows lists them in its registry; here they come from the screens WinForms reports).
+    /// (Windows lists them in its registry; here they come from the screens WinForms reports, each display named
+    /// as the client names it: up to a space or NUL).
     /// </summary>
     public class DisplayDevInformation
     {
@@ -14,15 +15,17 @@ namespace DisplayDevInformation
         {
             AllMonitors = Screen.AllScreens.Select((screen, index) => new MONITOR_INFORMATION
             {
-                Device_Name = screen.DeviceName + "\\Monitor0",
+                Device_Name = DisplayName(screen) + "\\Monitor0",
                 Device_ID = "MONITOR" + index,
-                Device_String = screen.DeviceName,
+                Device_String = DisplayName(screen),
                 Hardware_ID = "MONITOR\\Default_Monitor",
                 Registry_Key = string.Empty
             }).ToList();
         }
 
         public List<MONITOR_INFORMATION> AllMonitors { get; }
+
+        public static string DisplayName(Screen screen) => screen.DeviceName.Split(' ', '\0')[0];
 
         public class MONITOR_INFORMATION
         {

@@ -62,8 +62,10 @@ namespace AldeLix.DraroLio.ScreenManager
         [DllImport("user32.dll")]
         public static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
-        [DllImport("user32.dll")]
-        private static extern bool GetSystemMetrics(int nIndex);
+        /// <summary>
+        /// Only the remote-session metric is asked for; WinForms reads it (from Windows' GetSystemMetrics there).
+        /// </summary>
+        private static bool GetSystemMetrics(int nIndex) => nIndex == REMOTE_SESSION && SystemInformation.TerminalServerSession;
 
         [DllImport("user32.dll")]
         private static extern IntPtr GetForegroundWindow();

@@ -20,7 +20,7 @@ namespace AldeLix.Helpers.MonitorInfo
 
         public static Rectangle GetBounds(string windowsName)
         {
-            return Screen.AllScreens.FirstOrDefault(screen => screen.DeviceName == windowsName)?.Bounds ?? Rectangle.Empty;
+            return Screen.AllScreens.FirstOrDefault(screen => DisplayDevInformation.DisplayDevInformation.DisplayName(screen) == windowsName)?.Bounds ?? Rectangle.Empty;
         }
     }
 }

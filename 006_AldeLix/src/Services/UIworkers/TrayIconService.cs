@@ -44,6 +44,7 @@ namespace AldeLix.Services.UIworkers
         private bool isSettingLoaded = false;
 
         private DateTime m_showUntil = DateTime.MinValue;
+        private bool m_reshowing;
 
         #endregion
 
@@ -109,8 +110,13 @@ namespace AldeLix.Services.UIworkers
         /// </summary>
         private void ni_BalloonTipClosed(object sender, EventArgs e)
         {
-            if (m_showUntil > DateTime.Now)
+            // Mono closes the shown balloon, raising this event, inside ShowBalloonTip itself.
+            if (m_showUntil > DateTime.Now && !m_reshowing)
+            {
+                m_reshowing = true;
                 notifyIcon.ShowBalloonTip(60000);
+                m_reshowing = false;
+            }
         }
 
         /// <summary>
