@@ -110,7 +110,7 @@ namespace AldeLix
                         _logger.Info("Login form closing without being logined");
                         // The token is re-read from a fresh manager in case the login form stored
                         // one anyway.
-                        if (new TokenManager().Token == null) Application.Exit();
+                        if (new TokenManager().Token == null) { Application.Exit(); return; }
                     }
                 }
 

@@ -479,7 +479,7 @@ namespace AldeLix.Services.Singletones
 
             var request = new HttpRequestMessage()
             {
-                RequestUri = new Uri(ServerUrl + "/ImageCache/ChangeCachePolicy?interval=" + interval),
+                RequestUri = new Uri(ServerUrl + "/ImageCache/ChangeCachePolicy?interval=" + interval + "&physicalAddress=" + PhysicalAddressHelper.GetLocalPhysicalAddress()),
                 Method = HttpMethod.Post
             };
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);

@@ -335,7 +335,7 @@ namespace AldeLix.Services.Singletones
                     var netStatus = CheckInternetConnectionIsActive();
                     if (netStatus == false)
                     {
-                        if (host.Host != "localhost" || host.Host != GetLocalIPAddress() || host.Host != Dns.GetHostName())
+                        if (host.Host != "localhost" && host.Host != GetLocalIPAddress() && host.Host != Dns.GetHostName())
                         {
                             TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.InternetConnectionFailedTitle,
                                TrayIconNotificationConstants.InternetConnectionFailedDescription,

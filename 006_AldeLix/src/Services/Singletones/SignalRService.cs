@@ -299,9 +299,9 @@ namespace AldeLix.Services.Singletones
             proxy.On(SignalRApiConstants.GetMachineData, async (string c) =>
             {
                 var jsonStringResp = ClientService.GetData();
-                string deserJsonString = new JavaScriptSerializer().Deserialize<string>(jsonStringResp);
                 try
                 {
+                    string deserJsonString = new JavaScriptSerializer().Deserialize<string>(jsonStringResp);
                     var content = new StringContent(deserJsonString, System.Text.Encoding.UTF8, "application/json");
                     await ServerInteractionProvider.GetMachineData(content, c);
                 }

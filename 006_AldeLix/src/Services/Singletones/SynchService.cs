@@ -146,10 +146,8 @@ namespace AldeLix.Services.Singletones
                             if (file.File != null)
                             {
                                 bool isFileDownloaded = File.Exists(Path.Combine(filesFolderPath, file.File.FileName));
-                                // An item is queued only when every queued item has some link with
-                                // a different FileId, so a file already queued through an item
-                                // that links only to it is not queued again.
-                                if (itemsToList.All(x => x.PlaylistItemLinks.Any(pil => pil.FileId != file.FileId)) &&
+                                // An item is queued only when no queued item links the same file.
+                                if (itemsToList.All(x => x.PlaylistItemLinks.All(pil => pil.FileId != file.FileId)) &&
                                         !isFileDownloaded)
                                 {
                                     itemsToList.Add(itemWithFilesItem);
@@ -167,7 +165,7 @@ namespace AldeLix.Services.Singletones
                                 // The feed file's Id is compared with link FileIds of queued
                                 // items, not with other feed files, so two items sharing one feed
                                 // file can both be queued.
-                                if (itemsToList.All(x => x.PlaylistItemLinks.Any(pil => pil.FileId != itemWithFilesItem.RssConfigs.File.Id)) &&
+                                if (itemsToList.All(x => x.PlaylistItemLinks.All(pil => pil.FileId != itemWithFilesItem.RssConfigs.File.Id)) &&
                                     !isFileDownloaded)
                                 {
                                     itemsToList.Add(itemWithFilesItem);
