@@ -10,8 +10,10 @@ using Zenlelin.Domain.Core.Entities;
 namespace AldeLix.Tests
 {
     /// <summary>
-    /// ClientService against a listener in place of the RenmeMex service's REST API.
+    /// ClientService against a listener in place of the RenmeMex service's REST API (in the Gateway tests' collection:
+    /// they move the service's address too).
     /// </summary>
+    [Collection("Gateway")]
     public class ClientServiceTests
     {
         private static async Task<(string Method, string Path, string Body)> Answer(HttpListener listener, string json)

@@ -1,18 +1,21 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using AldeLix.Constants;
 using AldeLix.DraroLio.ScreenManager;
 using AldeLix.Services.Auth;
+using AldeLix.Services.ClientControl;
 using AldeLix.Services.Singletones;
 using AldeLix.Walls.Helpers;
+using Microsoft.AspNet.SignalR.Client;
 using Mono.Data.Sqlite;
 using Xunit;
 
 namespace AldeLix.Tests
 {
     /// <summary>
-    /// The client's jobs against the Gateway its settings name: signing in, synchronising (behind the licence) and
-    /// registering on the hub.
+    /// The client's jobs against the Gateway its settings name: signing in, synchronising (behind the licence),
+    /// registering on the hub and taking its commands.
     /// </summary>
     [Collection("Gateway")]
     public class GatewayJobsTests
@@ -58,10 +61,13 @@ namespace AldeLix.Tests
             Assert.Null(ServerInteractionProvider.SynchMachineWithServer());
         }
 
+        /// <summary>
+        /// Registers on the hub, then a web user's request for the machine's schedule reaches the RenmeMex service.
+        /// </summary>
         [Fact]
-        public async Task HubRegistersTheMachineAndItsScreens()
+        public async Task HubRegistersTheMachineAndPassesItsCommands()
         {
-            await LogIn();
+            var token = await LogIn();
             ScreenManager.Init(false);
             SignalRService.Connection.OnCommandStarted += e => { };
 
@@ -80,6 +86,24 @@ namespace AldeLix.Tests
                     Assert.Equal(ScreenManager.ScreenInfoList.First().ScreenID, reader.GetString(0));
                 }
             }
+
+            var service = new System.Net.HttpListener();
+            service.Prefixes.Add("http://127.0.0.1:18654/");
+            service.Start();
+            ClientService.Uri = "http://127.0.0.1:18654/";
+            using (var web = new HubConnection("http://127.0.0.1:18651/", new Dictionary<string, string> { { "access_token", token } }))
+            {
+                var request = service.GetContextAsync();
+                var hub = web.CreateHubProxy("GatewayHub");
+                await web.Start();
+                await hub.Invoke("TriggerScheduleData", PhysicalAddressHelper.GetLocalPhysicalAddress());
+
+                Assert.Same(request, await Task.WhenAny(request, Task.Delay(30000)));
+                var context = await request;
+                Assert.Equal("/GetSchedule", context.Request.Url.AbsolutePath);
+                context.Response.Close();
+            }
+            service.Close();
         }
     }
 }
