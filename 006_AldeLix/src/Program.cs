@@ -2,19 +2,15 @@ using Ionic.Zip;
 using log4net;
 using log4net.Config;
 using AldeLix.Forms;
-using AldeLix.Services.Api;
 using AldeLix.Services.Auth;
 using AldeLix.Services.ClientControl;
 using AldeLix.Services.Singletones;
 using AldeLix.DraroLio.Util;
 using Zenlelin.Common.Domain.Constants;
-using Zenlelin.Common.Domain.RequestModels.Agents;
 using Zenlelin.Domain.Core.Constants.Desktop;
 using AldeLix.Walls;
 using AldeLix.Walls.Helpers;
-using AldeLix.Walls.Ipc;
 using AldeLix.Walls.Managers;
-using AldeLix.Walls.MessagesToAgent;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -114,7 +110,7 @@ namespace AldeLix
                         _logger.Info("Login form closing without being logined");
                         // The token is re-read from a fresh manager in case the login form stored
                         // one anyway.
-                        if (new TokenManager().Token == null) Application.Exit();
+                        if (new TokenManager().Token == null) { Application.Exit(); return; }
                     }
                 }
 

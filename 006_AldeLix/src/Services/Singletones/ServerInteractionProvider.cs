@@ -11,7 +11,6 @@ using AldeLix.Walls.Helpers;
 using Zenlelin.Domain.Core.Constants.Desktop;
 using Zenlelin.Domain.Core.Entities;
 using Zenlelin.Domain.Core.Enumerations;
-using Zenlelin.Domain.Core.RealtimeInteraction.ContentModels;
 using Zenlelin.Domain.Core.RealtimeInteraction.LocalDataModels;
 using Zenlelin.Domain.Core.RealtimeInteraction.Notifications;
 using Zenlelin.Domain.Core.RealtimeInteraction.ReceivedDataModels;
@@ -480,7 +479,7 @@ namespace AldeLix.Services.Singletones
 
             var request = new HttpRequestMessage()
             {
-                RequestUri = new Uri(ServerUrl + "/ImageCache/ChangeCachePolicy?interval=" + interval),
+                RequestUri = new Uri(ServerUrl + "/ImageCache/ChangeCachePolicy?interval=" + interval + "&physicalAddress=" + PhysicalAddressHelper.GetLocalPhysicalAddress()),
                 Method = HttpMethod.Post
             };
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);

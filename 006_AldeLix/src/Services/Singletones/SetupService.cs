@@ -1,21 +1,16 @@
 using DisplayDevInformation;
 using log4net;
-using AldeLix.Extensions;
 using AldeLix.Forms;
 using AldeLix.Helpers;
-using AldeLix.Main;
 using AldeLix.DraroLio;
 using AldeLix.DraroLio.Data_management;
 using AldeLix.DraroLio.Data_management.Base;
 using AldeLix.DraroLio.Info_classes;
-using AldeLix.DraroLio.Network_managment;
-using AldeLix.DraroLio.Packages;
 using AldeLix.DraroLio.ScreenManager;
 using AldeLix.DraroLio.Util.Exceptions;
 using AldeLix.Services.Auth;
 using AldeLix.Services.ClientControl;
 using AldeLix.Services.UIworkers;
-using AldeLix.Walls.Forms;
 using AldeLix.Walls.Helpers;
 using System;
 using System.Collections.Generic;
@@ -38,9 +33,7 @@ using Zenlelin.Services.Enums;
 using Zenlelin.Services.Helpers;
 using Zenlelin.Services.Constants;
 using Zenlelin.Domain.Core.Entities;
-using ServiceConstants = Zenlelin.Domain.Core.Constants.Constants;
 using Monitor = Zenlelin.Domain.Core.Entities.Monitor;
-using ServiceConstans = Zenlelin.Domain.Core.Constants.Constants;
 using Zenlelin.Domain.Core.Constants.Desktop;
 using Zenlelin.Domain.Core.Enumerations;
 using System.Net.NetworkInformation;
@@ -342,7 +335,7 @@ namespace AldeLix.Services.Singletones
                     var netStatus = CheckInternetConnectionIsActive();
                     if (netStatus == false)
                     {
-                        if (host.Host != "localhost" || host.Host != GetLocalIPAddress() || host.Host != Dns.GetHostName())
+                        if (host.Host != "localhost" && host.Host != GetLocalIPAddress() && host.Host != Dns.GetHostName())
                         {
                             TrayIconService.Instance.ShowNotification(TrayIconNotificationConstants.InternetConnectionFailedTitle,
                                TrayIconNotificationConstants.InternetConnectionFailedDescription,

@@ -44,6 +44,7 @@ namespace AldeLix.Services.UIworkers
         private bool isSettingLoaded = false;
 
         private DateTime m_showUntil = DateTime.MinValue;
+        private bool m_reshowing;
 
         #endregion
 
@@ -109,22 +110,27 @@ namespace AldeLix.Services.UIworkers
         /// </summary>
         private void ni_BalloonTipClosed(object sender, EventArgs e)
         {
-            if (m_showUntil > DateTime.Now)
+            // Mono closes the shown balloon, raising this event, inside ShowBalloonTip itself.
+            if (m_showUntil > DateTime.Now && !m_reshowing)
+            {
+                m_reshowing = true;
                 notifyIcon.ShowBalloonTip(60000);
+                m_reshowing = false;
+            }
         }
 
         /// <summary>
         /// seconds is converted to milliseconds for the balloon, and also sets the deadline used to
         /// re-show it; e.g. 5 gives 5000 ms and now+5 s.
         /// </summary>
-        public void ShowNotification(string title, string text, int seconds = 1, ToolTipIcon icon = ToolTipIcon.Info)
+        public void ShowNotification(string title, string text, int delay = 1, ToolTipIcon toolTipIcon = ToolTipIcon.Info)
         {
             notifyIcon.BalloonTipTitle = title;
             notifyIcon.BalloonTipText = text;
-            notifyIcon.BalloonTipIcon = icon;
+            notifyIcon.BalloonTipIcon = toolTipIcon;
 
-            notifyIcon.ShowBalloonTip(seconds * 1000);
-            m_showUntil = DateTime.Now.AddSeconds(seconds);
+            notifyIcon.ShowBalloonTip(delay * 1000);
+            m_showUntil = DateTime.Now.AddSeconds(delay);
         }
 
         /// <summary>
