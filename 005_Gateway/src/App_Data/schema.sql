@@ -45,7 +45,9 @@ CREATE TABLE Machines (
     PhysicalAddress TEXT NOT NULL PRIMARY KEY,
     Title TEXT,
     UserId TEXT REFERENCES AspNetUsers (Id),
-    CategoryId INTEGER
+    CategoryId INTEGER,
+    Version TEXT,
+    IpAddress TEXT
 );
 
 CREATE TABLE Monitors (
@@ -53,7 +55,28 @@ CREATE TABLE Monitors (
     MonitorHandler TEXT NOT NULL,
     IsFullscreen BOOLEAN NOT NULL DEFAULT 0,
     IsAnonymousAllowed BOOLEAN NOT NULL DEFAULT 0,
+    MonitorTitle TEXT,
+    DesktopVersion TEXT,
+    IsPrimary BOOLEAN NOT NULL DEFAULT 0,
+    StartOptions INTEGER NOT NULL DEFAULT 0,
+    IdAssignedPlaylist INTEGER,
+    ScreenUniqueId TEXT,
+    DuplicatedDeviceId TEXT,
     PRIMARY KEY (MachinePhysicalAddress, MonitorHandler)
+);
+
+-- Device categories a manager groups machines in; launchers kept for one machine (its local launchers).
+CREATE TABLE DeviceCategories (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT NOT NULL,
+    UserId TEXT REFERENCES AspNetUsers (Id)
+);
+
+CREATE TABLE Launchers (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Title TEXT,
+    ExecutableName TEXT,
+    MachinePhysicalAddress TEXT
 );
 
 -- Machines, monitors and device categories shared with users besides the machine's owner.

@@ -36,6 +36,13 @@ namespace Gateway.Util.Autofac
             builder.RegisterType<CurrentUserDataService>().As<ICurrentUserDataService>();
             builder.RegisterType<DirectoriesCheckerService>().As<IDirectoriesCheckerService>().SingleInstance();
 
+            // Machines, monitors, device categories (job J6).
+            builder.RegisterType<MachineService>().As<IMachineService>();
+            builder.RegisterType<MonitorService>().As<IMonitorService>();
+            builder.RegisterType<DeviceCategoriesService>().As<IDeviceCategoriesService>();
+            builder.RegisterType<LauncherService>().As<ILauncherService>();
+            builder.RegisterType<ClientService>().As<IClientService>();
+
             // Every edition lets any user with an account sign in; none is limited to administrators.
             builder.Register(c => new ApplicationOAuthProvider(c.Resolve<ILog>(), false))
                 .As<IAuthAuthorizationServerProviderCommonEdition>()

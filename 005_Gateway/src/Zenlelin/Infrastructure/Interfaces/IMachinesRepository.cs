@@ -28,5 +28,17 @@ namespace Zenlelin.Infrastructure.Interfaces
         Task AddUserMachineRelationAsync(UserMachineRelation relation);
 
         Task RemoveUserMachineRelationAsync(UserMachineRelation relation);
+
+        Task<IEnumerable<Machine>> GetByUserAsync(string userId, bool includeShared);
+
+        Task<IEnumerable<string>> GetAddressesByCategoryAsync(int categoryId);
+
+        Task UpdateTitleAsync(string physicalAddress, string title);
+
+        Task UpdateIpAddressAsync(string physicalAddress, string ipAddress);
+
+        Task UpdateVersionAsync(string physicalAddress, string version);
+
+        Task UpdatePhysicalAddressAsync(string oldPhysicalAddress, string newPhysicalAddress);
     }
 }

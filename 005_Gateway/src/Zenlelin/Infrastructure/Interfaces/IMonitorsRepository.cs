@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Zenlelin.Domain.Core.Entities;
+using Zenlelin.Domain.Core.Enumerations;
 
 namespace Zenlelin.Infrastructure.Interfaces
 {
@@ -24,5 +25,15 @@ namespace Zenlelin.Infrastructure.Interfaces
         Task AddUserMonitorRelationAsync(UserMonitorRelation relation);
 
         Task RemoveUserMonitorRelationAsync(UserMonitorRelation relation);
+
+        Task<Monitor> GetOneAsync(string physicalAddress, string monitorHandler);
+
+        Task<IEnumerable<Monitor>> GetByUserAsync(string userId, bool onlyFullscreen);
+
+        Task UpdateTitleAsync(string physicalAddress, string monitorHandler, string title);
+
+        Task UpdateStartOptionsAsync(string physicalAddress, string monitorHandler, StartOptions startOptions);
+
+        Task SetAnonymousAllowedAsync(string physicalAddress, string monitorHandler, bool isAnonymousAllowed);
     }
 }

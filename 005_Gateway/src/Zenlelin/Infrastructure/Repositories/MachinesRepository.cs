@@ -91,6 +91,58 @@ namespace Zenlelin.Infrastructure.Repositories
             return Execute("DELETE FROM UserMachineRelations WHERE MachinePhysicalAddress = @MachinePhysicalAddress AND UserId = @UserId", relation);
         }
 
+        /// <summary>
+        /// The machines the user owns, and those shared with them if asked, with their monitors.
+        /// </summary>
+        public Task<IEnumerable<Machine>> GetByUserAsync(string userId, bool includeShared)
+        {
+            return Task.FromResult(Query(c =>
+            {
+                var machines = c.Query<Machine>(
+                    "SELECT * FROM Machines WHERE UserId = @userId OR (@includeShared = 1 AND PhysicalAddress IN " +
+                    "(SELECT MachinePhysicalAddress FROM UserMachineRelations WHERE UserId = @userId))",
+                    new { userId, includeShared }).ToList();
+                var monitors = c.Query<Monitor>("SELECT * FROM Monitors WHERE MachinePhysicalAddress IN @addresses",
+                    new { addresses = machines.Select(m => m.PhysicalAddress).ToList() }).ToLookup(m => m.MachinePhysicalAddress);
+                machines.ForEach(m => m.Monitors = monitors[m.PhysicalAddress].ToList());
+                return machines.AsEnumerable();
+            }));
+        }
+
+        public Task<IEnumerable<string>> GetAddressesByCategoryAsync(int categoryId)
+        {
+            return Task.FromResult(Query(c => c.Query<string>("SELECT PhysicalAddress FROM Machines WHERE CategoryId = @categoryId", new { categoryId }).ToList().AsEnumerable()));
+        }
+
+        public Task UpdateTitleAsync(string physicalAddress, string title)
+        {
+            return Execute("UPDATE Machines SET Title = @title WHERE PhysicalAddress = @physicalAddress", new { physicalAddress, title });
+        }
+
+        public Task UpdateIpAddressAsync(string physicalAddress, string ipAddress)
+        {
+            return Execute("UPDATE Machines SET IpAddress = @ipAddress WHERE PhysicalAddress = @physicalAddress", new { physicalAddress, ipAddress });
+        }
+
+        public Task UpdateVersionAsync(string physicalAddress, string version)
+        {
+            return Execute("UPDATE Machines SET Version = @version WHERE PhysicalAddress = @physicalAddress", new { physicalAddress, version });
+        }
+
+        /// <summary>
+        /// The machine, its monitors and their sharing move to the new address.
+        /// </summary>
+        public Task UpdatePhysicalAddressAsync(string oldPhysicalAddress, string newPhysicalAddress)
+        {
+            return Execute(
+                "UPDATE Machines SET PhysicalAddress = @newPhysicalAddress WHERE PhysicalAddress = @oldPhysicalAddress; " +
+                "UPDATE Monitors SET MachinePhysicalAddress = @newPhysicalAddress WHERE MachinePhysicalAddress = @oldPhysicalAddress; " +
+                "UPDATE UserMachineRelations SET MachinePhysicalAddress = @newPhysicalAddress WHERE MachinePhysicalAddress = @oldPhysicalAddress; " +
+                "UPDATE UserMonitorRelations SET MachinePhysicalAddress = @newPhysicalAddress WHERE MachinePhysicalAddress = @oldPhysicalAddress; " +
+                "UPDATE Launchers SET MachinePhysicalAddress = @newPhysicalAddress WHERE MachinePhysicalAddress = @oldPhysicalAddress",
+                new { oldPhysicalAddress, newPhysicalAddress });
+        }
+
         internal static T Query<T>(Func<IDbConnection, T> query)
         {
             using (var connection = DbConnectionFactory.Open())

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
 using Zenlelin.Domain.Core.Entities;
+using Zenlelin.Domain.Core.Enumerations;
 using Zenlelin.Infrastructure.Interfaces;
 using static Zenlelin.Infrastructure.Repositories.MachinesRepository;
 
@@ -22,12 +23,14 @@ namespace Zenlelin.Infrastructure.Repositories
             Query(c =>
             {
                 c.Execute(
-                    "INSERT INTO Machines (PhysicalAddress, Title, UserId, CategoryId) VALUES (@PhysicalAddress, @Title, @UserId, @CategoryId) " +
-                    "ON CONFLICT (PhysicalAddress) DO UPDATE SET Title = excluded.Title, UserId = excluded.UserId, CategoryId = excluded.CategoryId",
+                    "INSERT INTO Machines (PhysicalAddress, Title, UserId, CategoryId, Version) VALUES (@PhysicalAddress, @Title, @UserId, @CategoryId, @Version) " +
+                    "ON CONFLICT (PhysicalAddress) DO UPDATE SET Title = excluded.Title, UserId = excluded.UserId, CategoryId = excluded.CategoryId, Version = excluded.Version",
                     machine);
                 return c.Execute(
-                    "INSERT OR IGNORE INTO Monitors (MachinePhysicalAddress, MonitorHandler) VALUES (@PhysicalAddress, @MonitorHandler)",
-                    new { machine.PhysicalAddress, monitor.MonitorHandler });
+                    "INSERT OR IGNORE INTO Monitors (MachinePhysicalAddress, MonitorHandler, MonitorTitle, DesktopVersion, IsPrimary, StartOptions, IdAssignedPlaylist, ScreenUniqueId, DuplicatedDeviceId) " +
+                    "VALUES (@PhysicalAddress, @MonitorHandler, @MonitorTitle, @DesktopVersion, @IsPrimary, @StartOptions, @IdAssignedPlaylist, @ScreenUniqueId, @DuplicatedDeviceId)",
+                    new { machine.PhysicalAddress, monitor.MonitorHandler, monitor.MonitorTitle, monitor.DesktopVersion, monitor.IsPrimary, monitor.StartOptions,
+                        monitor.IdAssignedPlaylist, monitor.ScreenUniqueId, monitor.DuplicatedDeviceId });
             });
             return Task.FromResult(0);
         }
@@ -79,6 +82,44 @@ namespace Zenlelin.Infrastructure.Repositories
         public Task RemoveUserMonitorRelationAsync(UserMonitorRelation relation)
         {
             return Execute("DELETE FROM UserMonitorRelations WHERE MachinePhysicalAddress = @MachinePhysicalAddress AND MonitorHandler = @MonitorHandler AND UserId = @UserId", relation);
+        }
+
+        public Task<Monitor> GetOneAsync(string physicalAddress, string monitorHandler)
+        {
+            return Task.FromResult(Query(c => c.QueryFirstOrDefault<Monitor>(
+                "SELECT * FROM Monitors WHERE MachinePhysicalAddress = @physicalAddress AND MonitorHandler = @monitorHandler", new { physicalAddress, monitorHandler })));
+        }
+
+        /// <summary>
+        /// The monitors of the machines the user owns or that are shared with them, and the monitors shared with them;
+        /// only those in full-screen view if asked.
+        /// </summary>
+        public Task<IEnumerable<Monitor>> GetByUserAsync(string userId, bool onlyFullscreen)
+        {
+            return Task.FromResult(Query(c => c.Query<Monitor>(
+                "SELECT * FROM Monitors mo WHERE (@onlyFullscreen = 0 OR mo.IsFullscreen = 1) AND (" +
+                "EXISTS (SELECT 1 FROM Machines WHERE PhysicalAddress = mo.MachinePhysicalAddress AND UserId = @userId) " +
+                "OR EXISTS (SELECT 1 FROM UserMachineRelations WHERE MachinePhysicalAddress = mo.MachinePhysicalAddress AND UserId = @userId) " +
+                "OR EXISTS (SELECT 1 FROM UserMonitorRelations WHERE MachinePhysicalAddress = mo.MachinePhysicalAddress AND MonitorHandler = mo.MonitorHandler AND UserId = @userId))",
+                new { userId, onlyFullscreen }).ToList().AsEnumerable()));
+        }
+
+        public Task UpdateTitleAsync(string physicalAddress, string monitorHandler, string title)
+        {
+            return Execute("UPDATE Monitors SET MonitorTitle = @title WHERE MachinePhysicalAddress = @physicalAddress AND MonitorHandler = @monitorHandler",
+                new { physicalAddress, monitorHandler, title });
+        }
+
+        public Task UpdateStartOptionsAsync(string physicalAddress, string monitorHandler, StartOptions startOptions)
+        {
+            return Execute("UPDATE Monitors SET StartOptions = @startOptions WHERE MachinePhysicalAddress = @physicalAddress AND MonitorHandler = @monitorHandler",
+                new { physicalAddress, monitorHandler, startOptions });
+        }
+
+        public Task SetAnonymousAllowedAsync(string physicalAddress, string monitorHandler, bool isAnonymousAllowed)
+        {
+            return Execute("UPDATE Monitors SET IsAnonymousAllowed = @isAnonymousAllowed WHERE MachinePhysicalAddress = @physicalAddress AND MonitorHandler = @monitorHandler",
+                new { physicalAddress, monitorHandler, isAnonymousAllowed });
         }
     }
 }

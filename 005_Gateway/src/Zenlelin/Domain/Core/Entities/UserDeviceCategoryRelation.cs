@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.Entities
     /// </summary>
     public class UserDeviceCategoryRelation
     {
+        public int CategoryId { get; set; }
+
+        public string UserId { get; set; }
     }
 }

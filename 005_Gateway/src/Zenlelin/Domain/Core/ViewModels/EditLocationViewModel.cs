@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.ViewModels
     /// </summary>
     public class EditLocationViewModel
     {
+        public string MachineAddress { get; set; }
+
+        public string LocationName { get; set; }
     }
 }

@@ -18,5 +18,8 @@ namespace Zenlelin.Domain.Core.Constants.Web
         public const string YouHaveNotPermissionToAccessMachine = "You have not permission to access this machine";
 
         public const string ClientInstallationNotFound = "Client installation not found";
+        public const string MachineNotFound = "Machine not found";
+        public const string MonitorNotFound = "Monitor not found";
+        public const string DeviceCategoryNotFound = "Device category not found";
     }
 }

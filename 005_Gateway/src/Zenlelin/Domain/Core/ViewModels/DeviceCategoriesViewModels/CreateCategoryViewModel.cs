@@ -5,5 +5,6 @@ namespace Zenlelin.Domain.Core.ViewModels.DeviceCategoriesViewModels
     /// </summary>
     public class CreateCategoryViewModel
     {
+        public string Name { get; set; }
     }
 }

@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.ViewModels.DeviceCategoriesViewModels
     /// </summary>
     public class UpdateCategoryViewModel
     {
+        public int Id { get; set; }
+
+        public string Name { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Zenlelin.Domain.Core.ViewModels.MachineViewModels
 {
     /// <summary>
@@ -5,5 +7,8 @@ namespace Zenlelin.Domain.Core.ViewModels.MachineViewModels
     /// </summary>
     public class AssignDeviceToCategoryViewModel
     {
+        public List<string> PhysicalAddresses { get; set; } = new List<string>();
+
+        public int? CategoryId { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
 {
     /// <summary>
@@ -5,5 +7,8 @@ namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
     /// </summary>
     public class ResetMonitorImageResolutionViewModel
     {
+        public string PhysicalAddress { get; set; }
+
+        public List<string> MonitorHandlers { get; set; } = new List<string>();
     }
 }

@@ -5,5 +5,10 @@ namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
     /// </summary>
     public class SetFullscreenAnonymousViewModel
     {
+        public string PhysicalAddress { get; set; }
+
+        public string MonitorHandler { get; set; }
+
+        public bool IsAnonymousAllowed { get; set; }
     }
 }

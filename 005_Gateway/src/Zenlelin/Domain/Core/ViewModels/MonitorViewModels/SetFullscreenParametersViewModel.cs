@@ -5,5 +5,12 @@ namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
     /// </summary>
     public class SetFullscreenParametersViewModel
     {
+        public string PhysicalAddress { get; set; }
+
+        public string MonitorHandler { get; set; }
+
+        public bool IsFullscreen { get; set; }
+
+        public int? RefreshRate { get; set; }
     }
 }

@@ -5,5 +5,12 @@ namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
     /// </summary>
     public class UpdateMonitorImageResolutionViewModel
     {
+        public string PhysicalAddress { get; set; }
+
+        public string MonitorHandler { get; set; }
+
+        public int ImageResolutionWidth { get; set; }
+
+        public int ImageResolutionHeight { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using Zenlelin.Domain.Core.Enumerations;
+
 namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
 {
     /// <summary>
@@ -5,5 +7,10 @@ namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
     /// </summary>
     public class UpdateMonitorStartOptionsViewModel
     {
+        public string MachinePhysicalAddress { get; set; }
+
+        public string MonitorHandler { get; set; }
+
+        public StartOptions StartOptions { get; set; }
     }
 }
