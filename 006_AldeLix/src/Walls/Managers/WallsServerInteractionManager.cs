@@ -2,10 +2,13 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Threading.Tasks;
 using AldeLix.Constants;
 using AldeLix.Helpers;
 using AldeLix.Services.Auth;
+using Newtonsoft.Json;
+using Zenlelin.Common.Domain.Models.WallsModels;
 
 namespace AldeLix.Walls.Managers
 {
@@ -14,11 +17,28 @@ namespace AldeLix.Walls.Managers
     /// </summary>
     public static class WallsServerInteractionManager
     {
-        public static async Task SendIsClientWasRestartedAsync(string userId, bool isRestarted)
+        public static Task SendIsClientWasRestartedAsync(string userId, bool isRestarted) => SendAsync($"api/walls/wall-management/notify-user-with-restarting-status/{userId}?isRestarted={isRestarted}");
+
+        public static async Task SendPresetAsync(string userId, Preset preset)
         {
             using (var client = CreateClient())
             {
-                await client.GetAsync($"api/walls/wall-management/notify-user-with-restarting-status/{userId}?isRestarted={isRestarted}");
+                var content = new StringContent(JsonConvert.SerializeObject(preset), Encoding.UTF8, "application/json");
+                await client.PostAsync($"api/walls/presets/notify-user-with-preset/{userId}", content);
+            }
+        }
+
+        public static Task SendApplicationNameAsync(string userId, string applicationName) => SendAsync($"api/walls/wall-drivers/notify-user-with-application-name/{userId}?applicationName={Uri.EscapeDataString(applicationName ?? string.Empty)}");
+
+        public static Task SendIsClientRunningAsAdminAsync(string userId, bool isRunningAsAdmin) => SendAsync($"api/walls/wall-management/notify-user-with-client-rights/{userId}?isRunningAsAdmin={isRunningAsAdmin}");
+
+        public static Task SendIsClientReadyToUsageAsync(string userId, bool isContentRunning) => SendAsync($"api/walls/wall-management/notify-user-with-client-availability/{userId}?isContentRunning={isContentRunning}");
+
+        private static async Task SendAsync(string route)
+        {
+            using (var client = CreateClient())
+            {
+                await client.GetAsync(route);
             }
         }
 

@@ -1,60 +1,150 @@
+using System;
 using System.Diagnostics;
 using System.Reflection;
+using System.Security.Principal;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AldeLix.Constants;
 using AldeLix.DraroLio.ScreenManager;
+using AldeLix.Walls.Helpers;
+using AldeLix.Walls.Interfaces;
+using AldeLix.Walls.Services.SpaceWallServices;
 using log4net;
+using Newtonsoft.Json;
 using Zenlelin.Common.Domain.Models.WallsModels;
 
 namespace AldeLix.Walls.Managers
 {
     /// <summary>
-    /// The hub's video-wall commands. The wall drivers (spacedesk, OSBase) are Windows drivers that this
-    /// machine lacks, so their commands are only logged; identification, content and restarts are done here.
+    /// The hub's video-wall commands, run through the Walls services of the installed wall driver
+    /// (WallsSettingsManager); their answers go back to the Gateway (WallsServerInteractionManager).
     /// </summary>
     public static class WallsSignalRInteractionManager
     {
         private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private static Task NoDriver(string command)
+        private static async Task Run(string command, Func<Task> action)
         {
-            _logger.Warn($"{command}: no video-wall driver on this machine");
+            try
+            {
+                await Task.Run(action);
+            }
+            catch (Exception e)
+            {
+                _logger.Error(command, e);
+            }
+        }
+
+        private static Task RunWithPresetService(string command, Func<IPresetService, Task> action)
+        {
+            return Run(command, () =>
+            {
+                var presetService = WallsSettingsManager.GetPresetService();
+                if (presetService == null)
+                {
+                    _logger.Warn($"{command}: no video-wall driver on this machine");
+                    return Task.CompletedTask;
+                }
+                return action(presetService);
+            });
+        }
+
+        public static Task RecognizeWallsApplicationAsync(string userId)
+        {
+            return Run("RecognizeWallsApplication", () => WallsServerInteractionManager.SendApplicationNameAsync(userId,
+                WallsSettingsManager.IsOsBaseInstalled ? "OSBase" : WallsSettingsManager.IsSpacedeskInstalled ? "spacedesk" : null));
+        }
+
+        public static Task StartPresetPackageCreationAsync(dynamic userId) => SendCurrentPresetAsync("StartPresetPackageCreation", (string)userId.ToString());
+
+        public static Task RefreshPresetAsync(dynamic userId) => SendCurrentPresetAsync("RefreshPreset", (string)userId.ToString());
+
+        private static Task SendCurrentPresetAsync(string command, string userId)
+        {
+            return RunWithPresetService(command, presetService => WallsServerInteractionManager.SendPresetAsync(userId, presetService.GetCurrentPreset()));
+        }
+
+        public static Task ApplyPresetAsync(string presetJson, string userId, int callCount)
+        {
+            return RunWithPresetService("ApplyPreset", presetService =>
+            {
+                presetService.ApplyPreset(JsonConvert.DeserializeObject<Preset>(presetJson));
+                return WallsServerInteractionManager.SendPresetAsync(userId, presetService.GetCurrentPreset());
+            });
+        }
+
+        public static Task ApplyMonitorAdjustmentAsync(MonitorAdjustment monitorAdjustment)
+        {
+            return RunWithPresetService("ApplyMonitorAdjustment", presetService =>
+                new MonitorAdjustmentService((ISpaceWallRegistryService)WallsSettingsManager.GetRegistryService()).ApplyMonitorAdjustmentAsync(monitorAdjustment, CancellationToken.None));
+        }
+
+        public static Task CalibrateWallAsync(Wall wall)
+        {
+            CalibrationHelper.SetBackgroundImage(wall.IsCalibrated, wall.WallIndex);
             return Task.CompletedTask;
         }
 
-        public static Task RecognizeWallsApplicationAsync(string userId) => NoDriver("RecognizeWallsApplication");
+        public static Task CheckIfClientIsAbleForUsageAsync(string userId)
+        {
+            return Run("CheckIfClientIsAbleForUsage", () => WallsServerInteractionManager.SendIsClientReadyToUsageAsync(userId, ScreenManager.CheckIsPlaylistsRunning()));
+        }
 
-        public static Task StartPresetPackageCreationAsync(dynamic userId) => NoDriver("StartPresetPackageCreation");
+        public static Task CheckIfClientIsRunningAsAdminAsync(string userId)
+        {
+            return Run("CheckIfClientIsRunningAsAdmin", () => WallsServerInteractionManager.SendIsClientRunningAsAdminAsync(userId,
+                new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)));
+        }
 
-        public static Task RefreshPresetAsync(dynamic userId) => NoDriver("RefreshPreset");
+        /// <summary>
+        /// Dissolves every wall and mirror group into extended monitors and sends the preset that results.
+        /// </summary>
+        public static Task ResetAsync(string userId)
+        {
+            return RunWithPresetService("Reset", async presetService =>
+            {
+                await presetService.SetAdjustedMonitorsAsExtended();
+                await WallsServerInteractionManager.SendPresetAsync(userId, presetService.GetCurrentPreset());
+            });
+        }
 
-        public static Task ApplyPresetAsync(string presetJson, string userId, int callCount) => NoDriver("ApplyPreset");
+        public static void GenerateOSBaseLicenseValues(string userId, string configurationId) => _logger.Warn("GenerateOSBaseLicenseFile: the OSBase licence is not handled by this client");
 
-        public static Task ApplyMonitorAdjustmentAsync(MonitorAdjustment monitorAdjustment) => NoDriver("ApplyMonitorAdjustment");
-
-        public static Task CalibrateWallAsync(Wall wall) => NoDriver("CalibrateWall");
-
-        public static Task CheckIfClientIsAbleForUsageAsync(string userId) => NoDriver("CheckIfClientIsAbleForUsage");
-
-        public static Task CheckIfClientIsRunningAsAdminAsync(string userId) => NoDriver("CheckIfClientIsRunningAsAdmin");
-
-        public static Task ResetAsync(string userId) => NoDriver("Reset");
-
-        public static void GenerateOSBaseLicenseValues(string userId, string configurationId) => NoDriver("GenerateOSBaseLicenseFile");
-
-        public static void ActivateOSBaseLicense(string userId, string filePath) => NoDriver("ActivateLicenseFile");
+        public static void ActivateOSBaseLicense(string userId, string filePath) => _logger.Warn("ActivateLicenseFile: the OSBase licence is not handled by this client");
 
         public static Task TurnOnScreenIdentificationAsync()
         {
-            ScreenManager.ScreenInfoList?.ForEach(screen => screen.ShowSplashNameId(screen.IndexByUID, false));
-            return Task.CompletedTask;
+            return Run("TurnOnScreenIdentification", () =>
+            {
+                var identifierService = WallsSettingsManager.GetScreenIdentifierService();
+                if (identifierService != null)
+                {
+                    identifierService.TurnOnIdentifyScreens();
+                }
+                else
+                {
+                    ScreenManager.ScreenInfoList?.ForEach(screen => screen.ShowSplashNameId(screen.IndexByUID, false));
+                }
+                return Task.CompletedTask;
+            });
         }
 
         public static Task TurnOffScreenIdentificationAsync()
         {
-            ScreenManager.ScreenInfoList?.ForEach(screen => screen.KillSplashNameId());
-            return Task.CompletedTask;
+            return Run("TurnOffScreenIdentification", () =>
+            {
+                var identifierService = WallsSettingsManager.GetScreenIdentifierService();
+                if (identifierService != null)
+                {
+                    identifierService.TurnOffIdentifyScreens();
+                }
+                else
+                {
+                    ScreenManager.ScreenInfoList?.ForEach(screen => screen.KillSplashNameId());
+                }
+                return Task.CompletedTask;
+            });
         }
 
         public static Task StopAllContentAsync()

@@ -1,4 +1,4 @@
-using AldeLix.Helpers;
+using MonitorInfo = AldeLix.Helpers.MonitorInfo;
 using System.Runtime.InteropServices;
 
 namespace AldeLix.Walls.WinApi.Interfaces

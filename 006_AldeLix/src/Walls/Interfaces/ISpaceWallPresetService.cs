@@ -1,0 +1,6 @@
+namespace AldeLix.Walls.Interfaces
+{
+    public interface ISpaceWallPresetService : IPresetService
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace AldeLix.Walls.Interfaces
+{
+    public interface IUSBWallPresetService : IPresetService
+    {
+        void ApplyRegistryChanges();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelin.Common.Domain.Models.WallsModels
+{
+    /// <summary>
+    /// Monitors that all show the same picture.
+    /// </summary>
+    public class MirrorGroup : AdjustedMonitorsGroup
+    {
+    }
+}
