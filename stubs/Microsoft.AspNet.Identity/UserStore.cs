@@ -66,6 +66,13 @@ namespace Microsoft.AspNet.Identity.EntityFramework
             return Task.FromResult(added);
         }
 
+        public Task RemoveFromRoleAsync(TUser user, string roleName)
+        {
+            return Task.FromResult(Execute(connection => connection.Execute(
+                "DELETE FROM AspNetUserRoles WHERE UserId = @Id AND RoleId IN (SELECT Id FROM AspNetRoles WHERE Name = @roleName COLLATE NOCASE)",
+                new { user.Id, roleName })));
+        }
+
         public void Dispose()
         {
         }

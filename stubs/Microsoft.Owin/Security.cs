@@ -75,6 +75,16 @@ namespace Microsoft.Owin.Security.DataProtection
         IDataProtector Create(params string[] purposes);
     }
 
+    // In place of DPAPI (Windows only): the application's purposes under the site's key below.
+    public class DpapiDataProtectionProvider : IDataProtectionProvider
+    {
+        readonly string appName;
+
+        public DpapiDataProtectionProvider(string appName) { this.appName = appName; }
+
+        public IDataProtector Create(params string[] purposes) => KeyDataProtectionProvider.Site.Create(new[] { appName }.Concat(purposes).ToArray());
+    }
+
     // One master key per site; each purpose gets its own encryption and signing keys derived from it.
     public class KeyDataProtectionProvider : IDataProtectionProvider
     {

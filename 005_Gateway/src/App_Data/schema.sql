@@ -75,3 +75,10 @@ CREATE TABLE UserDeviceCategoryRelations (
     UserId TEXT NOT NULL,
     PRIMARY KEY (CategoryId, UserId)
 );
+
+-- Accounts: the legal consent in force is the last one added.
+CREATE TABLE LegalConsents (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Text TEXT NOT NULL,
+    DateCreated DATETIME NOT NULL
+);

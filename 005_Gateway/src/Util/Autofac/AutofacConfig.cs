@@ -36,6 +36,9 @@ namespace Gateway.Util.Autofac
             builder.RegisterType<CurrentUserDataService>().As<ICurrentUserDataService>();
             builder.RegisterType<DirectoriesCheckerService>().As<IDirectoriesCheckerService>().SingleInstance();
 
+            // Accounts.
+            builder.RegisterType<AccountService>().As<IAccountService>();
+
             // Every edition lets any user with an account sign in; none is limited to administrators.
             builder.Register(c => new ApplicationOAuthProvider(c.Resolve<ILog>(), false))
                 .As<IAuthAuthorizationServerProviderCommonEdition>()

@@ -1,3 +1,5 @@
+using System;
+
 namespace Zenlelin.Domain.Core.Entities
 {
     /// <summary>
@@ -5,5 +7,10 @@ namespace Zenlelin.Domain.Core.Entities
     /// </summary>
     public class LegalConsent
     {
+        public int Id { get; set; }
+
+        public string Text { get; set; }
+
+        public DateTime DateCreated { get; set; }
     }
 }

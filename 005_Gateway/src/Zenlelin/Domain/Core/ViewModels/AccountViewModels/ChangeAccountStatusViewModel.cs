@@ -1,3 +1,5 @@
+using Zenlelin.Domain.Core.Enumerations;
+
 namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
 {
     /// <summary>
@@ -5,5 +7,8 @@ namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
     /// </summary>
     public class ChangeAccountStatusViewModel
     {
+        public string UserId { get; set; }
+
+        public AccountStatus AccountStatus { get; set; }
     }
 }

@@ -5,5 +5,10 @@ namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
     /// </summary>
     public class ChangeExpiredPasswordViewModel
     {
+        public string Email { get; set; }
+
+        public string OldPassword { get; set; }
+
+        public string NewPassword { get; set; }
     }
 }

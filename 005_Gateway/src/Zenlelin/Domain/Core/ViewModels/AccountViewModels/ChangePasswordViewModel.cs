@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
     /// </summary>
     public class ChangePasswordViewModel
     {
+        public string OldPassword { get; set; }
+
+        public string NewPassword { get; set; }
     }
 }

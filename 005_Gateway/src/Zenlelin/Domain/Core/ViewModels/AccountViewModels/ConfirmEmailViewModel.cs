@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
     /// </summary>
     public class ConfirmEmailViewModel
     {
+        public string UserId { get; set; }
+
+        public string Code { get; set; }
     }
 }

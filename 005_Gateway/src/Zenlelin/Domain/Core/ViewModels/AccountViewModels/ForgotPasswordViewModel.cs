@@ -5,5 +5,6 @@ namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
     /// </summary>
     public class ForgotPasswordViewModel
     {
+        public string Email { get; set; }
     }
 }

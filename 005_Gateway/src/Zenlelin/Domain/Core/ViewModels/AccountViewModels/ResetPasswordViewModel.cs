@@ -5,5 +5,10 @@ namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
     /// </summary>
     public class ResetPasswordViewModel
     {
+        public string Email { get; set; }
+
+        public string Code { get; set; }
+
+        public string Password { get; set; }
     }
 }

@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels
     /// </summary>
     public class ValidateTwoFactorAuthViewModel
     {
+        public string Email { get; set; }
+
+        public string Code { get; set; }
     }
 }

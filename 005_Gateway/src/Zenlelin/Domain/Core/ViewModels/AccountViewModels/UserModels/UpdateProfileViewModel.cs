@@ -5,5 +5,6 @@ namespace Zenlelin.Domain.Core.ViewModels.AccountViewModels.UserModels
     /// </summary>
     public class UpdateProfileViewModel
     {
+        public string Email { get; set; }
     }
 }
