@@ -102,11 +102,12 @@ namespace Microsoft.Owin.Security.DataProtection
                 return new Protector(hmac.ComputeHash(Encoding.UTF8.GetBytes(purpose + "\0encryption")), hmac.ComputeHash(Encoding.UTF8.GetBytes(purpose + "\0validation")));
         }
 
-        // Web.config's <machineKey> when it names keys; else a random key generated once for this site and kept
+        // Web.config's <machineKey> when it names keys (looked for only in a site's domain: elsewhere System.Web's first use
+        // puts the web configuration in place of the process's own); else a random key generated once for this site and kept
         // under the user's local application data (what IIS does for AutoGenerate,IsolateApps).
         static byte[] SiteKey()
         {
-            var machineKey = WebConfigurationManager.GetSection("system.web/machineKey") as MachineKeySection;
+            var machineKey = AppDomain.CurrentDomain.GetData(".appPath") != null ? WebConfigurationManager.GetSection("system.web/machineKey") as MachineKeySection : null;
             if (machineKey != null && !machineKey.DecryptionKey.StartsWith("AutoGenerate", StringComparison.OrdinalIgnoreCase))
                 using (var sha = SHA256.Create())
                     return sha.ComputeHash(Encoding.UTF8.GetBytes(machineKey.ValidationKey + ":" + machineKey.DecryptionKey));

@@ -14,26 +14,30 @@ namespace Gateway.Tests
 {
     /// <summary>
     /// The Gateway as it is started: a copy of the site (005_Gateway/src with its bin/, no database) served by the
-    /// IIS stand-in on 127.0.0.1:18510. The database is made by the site's first start.
+    /// IIS stand-in on 127.0.0.1:18510 (or the port given, with the copy prepared first). The database is made by the
+    /// site's first start.
     /// </summary>
-    public sealed class GatewayFixture : IDisposable
+    public class GatewayFixture : IDisposable
     {
         public const string AdminEmail = "admin@localhost";
         public const string AdminPassword = "Admin123!";
-        private const int Port = 18510;
-
         private readonly Process _host;
         private readonly string _work;
 
-        public GatewayFixture()
+        public GatewayFixture() : this(18510, site => { })
+        {
+        }
+
+        protected GatewayFixture(int port, Action<string> prepareSite)
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
             _work = Path.Combine(Path.GetTempPath(), "gateway-tests-" + Guid.NewGuid().ToString("N"));
             Site = Path.Combine(_work, "site");
             CopySite(Path.Combine(root, "005_Gateway/src"), Site);
             File.Delete(Path.Combine(Site, "App_Data/Gateway.sqlite"));
+            prepareSite(Site);
 
-            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(root, "stubs/AspNetHost/bin/Debug/net48/AspNetHost.exe")}\" \"{Site}\" {Port}")
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(root, "stubs/AspNetHost/bin/Debug/net48/AspNetHost.exe")}\" \"{Site}\" {port}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -47,7 +51,7 @@ namespace Gateway.Tests
             _host.BeginOutputReadLine();
             _host.BeginErrorReadLine();
 
-            Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/"), Timeout = TimeSpan.FromSeconds(120) };
+            Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromSeconds(120) };
             var deadline = DateTime.Now.AddSeconds(120);
             while (true)
             {
@@ -119,7 +123,7 @@ namespace Gateway.Tests
             }
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Client.Dispose();
             if (!_host.HasExited)
