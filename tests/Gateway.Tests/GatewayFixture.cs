@@ -14,27 +14,32 @@ namespace Gateway.Tests
 {
     /// <summary>
     /// The Gateway as it is started: a copy of the site (005_Gateway/src with its bin/, no database) served by the
-    /// IIS stand-in on 127.0.0.1:18510 (or the port given). The database is made by the site's first start.
+    /// IIS stand-in on 127.0.0.1:18510 (or the port given, with the copy prepared first). The database is made by the
+    /// site's first start.
     /// </summary>
-    public sealed class GatewayFixture : IDisposable
+    public class GatewayFixture : IDisposable
     {
         public const string AdminEmail = "admin@localhost";
         public const string AdminPassword = "Admin123!";
-
         private readonly Process _host;
         private readonly string _work;
 
-        public GatewayFixture() : this(18510)
+        public GatewayFixture() : this(18510, site => { })
         {
         }
 
-        public GatewayFixture(int port)
+        public GatewayFixture(int port) : this(port, site => { })
+        {
+        }
+
+        protected GatewayFixture(int port, Action<string> prepareSite)
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
             _work = Path.Combine(Path.GetTempPath(), "gateway-tests-" + Guid.NewGuid().ToString("N"));
             Site = Path.Combine(_work, "site");
             CopySite(Path.Combine(root, "005_Gateway/src"), Site);
             File.Delete(Path.Combine(Site, "App_Data/Gateway.sqlite"));
+            prepareSite(Site);
 
             var start = new ProcessStartInfo("mono", $"\"{Path.Combine(root, "stubs/AspNetHost/bin/Debug/net48/AspNetHost.exe")}\" \"{Site}\" {port}")
             {
@@ -122,7 +127,7 @@ namespace Gateway.Tests
             }
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Client.Dispose();
             if (!_host.HasExited)
