@@ -10,6 +10,9 @@ using Mono.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+// The Gateway's services called in process share one DataDirectory per test process: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Gateway.Tests
 {
     /// <summary>
@@ -28,11 +31,7 @@ namespace Gateway.Tests
         {
         }
 
-        public GatewayFixture(int port) : this(port, site => { })
-        {
-        }
-
-        protected GatewayFixture(int port, Action<string> prepareSite)
+        protected internal GatewayFixture(int port, Action<string> prepareSite)
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
             _work = Path.Combine(Path.GetTempPath(), "gateway-tests-" + Guid.NewGuid().ToString("N"));

@@ -193,7 +193,7 @@ namespace Gateway.Tests
 
         public sealed class Site : IDisposable
         {
-            public GatewayFixture Gateway { get; } = new GatewayFixture(18820);
+            public GatewayFixture Gateway { get; } = new GatewayFixture(18820, site => { });
 
             public void Dispose() => Gateway.Dispose();
         }
