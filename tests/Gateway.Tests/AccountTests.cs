@@ -242,6 +242,7 @@ namespace Gateway.Tests
         /// </summary>
         private AccountService AsUser(string email)
         {
+            AppConfig.Restore();
             AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(_gateway.Site, "App_Data") + Path.DirectorySeparatorChar);
             return new AccountService(new UnitOfWork(), new Caller(UserId(email), email));
         }

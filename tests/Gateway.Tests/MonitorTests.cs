@@ -32,6 +32,7 @@ namespace Gateway.Tests
         public MonitorTests(Site site)
         {
             _gateway = site.Gateway;
+            AppConfig.Restore();
             AppDomain.CurrentDomain.SetData("DataDirectory", System.IO.Path.Combine(_gateway.Site, "App_Data") + "/");
         }
 
