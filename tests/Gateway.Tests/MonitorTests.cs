@@ -25,6 +25,7 @@ namespace Gateway.Tests
     /// on 127.0.0.1:18820; the machine, device-category and client services sit behind the check (423 on a fresh
     /// install), so they are called in process over the same site's database.
     /// </summary>
+    [Collection("Site database")]
     public class MonitorTests : IClassFixture<MonitorTests.Site>
     {
         private readonly GatewayFixture _gateway;
@@ -177,7 +178,7 @@ namespace Gateway.Tests
             return _gateway.Client.SendAsync(request);
         }
 
-        private sealed class User : ICurrentUserDataService
+        internal sealed class User : ICurrentUserDataService
         {
             public User(string userId)
             {

@@ -98,3 +98,17 @@ CREATE TABLE UserDeviceCategoryRelations (
     UserId TEXT NOT NULL,
     PRIMARY KEY (CategoryId, UserId)
 );
+
+-- Media library (job J8): files uploaded by a user into the site's Files folder, or kept in a shared directory.
+-- Duration is the file's play time (TimeSpan text), Size its size in KB.
+CREATE TABLE Files (
+    Id TEXT NOT NULL PRIMARY KEY,
+    UserId TEXT REFERENCES AspNetUsers (Id),
+    IsActive BOOLEAN NOT NULL DEFAULT 0,
+    Title TEXT,
+    FileName TEXT NOT NULL,
+    SharedDirectoryPath TEXT,
+    Size REAL NOT NULL DEFAULT 0,
+    Duration TEXT,
+    DateCreated DATETIME NOT NULL
+);

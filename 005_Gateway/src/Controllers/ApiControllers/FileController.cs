@@ -88,7 +88,7 @@ namespace Gateway.Controllers.ApiControllers
                     fileDomain.Size = Math.Round(fileSize / 1024.0, 2);
 
                     long availableDiskSpace = DriveInfo.GetDrives()
-                        .FirstOrDefault(d => d.IsReady && d.Name == "C:\\")
+                        .FirstOrDefault(d => d.IsReady && d.Name == Path.GetPathRoot(_root))
                         .AvailableFreeSpace;
 
                     if (fileSize > availableDiskSpace)
@@ -140,7 +140,7 @@ namespace Gateway.Controllers.ApiControllers
                     }
 
                     long availableDiskSpace = DriveInfo.GetDrives()
-                        .FirstOrDefault(d => d.IsReady && d.Name == "C:\\")
+                        .FirstOrDefault(d => d.IsReady && d.Name == Path.GetPathRoot(_root))
                         .AvailableFreeSpace;
 
                     if (fileSize > availableDiskSpace)
@@ -606,7 +606,7 @@ namespace Gateway.Controllers.ApiControllers
             };
 
             long availableDiskSpace = DriveInfo.GetDrives()
-                .FirstOrDefault(d => d.IsReady && d.Name == "C:\\")
+                .FirstOrDefault(d => d.IsReady && d.Name == Path.GetPathRoot(_root))
                 .AvailableFreeSpace;
 
             if (fileSize > availableDiskSpace)

@@ -16,7 +16,7 @@ namespace Zenlelin.Infrastructure
 
         public IMonitorsRepository MonitorsRepository { get; } = new MonitorsRepository();
 
-        public IFilesRepository FilesRepository => throw NotServed(nameof(FilesRepository));
+        public IFilesRepository FilesRepository { get; } = new FilesRepository();
 
         public IDeviceCategoryRepository DeviceCategoryRepository { get; } = new DeviceCategoryRepository();
 

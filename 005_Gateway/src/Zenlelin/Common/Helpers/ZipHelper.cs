@@ -16,7 +16,6 @@ namespace Zenlelin.Common.Helpers
         {
             try
             {
-                Directory.CreateDirectory(destinationDirectory);
                 ZipFile.ExtractToDirectory(archivePath, destinationDirectory);
                 return true;
             }
