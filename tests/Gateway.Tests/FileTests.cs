@@ -127,6 +127,16 @@ namespace Gateway.Tests
             Assert.True(File.Exists(zip.Content));
         }
 
+        [Fact]
+        public async Task AgentLogsReplaceTheOnesSentBefore()
+        {
+            await Controller("logs-user", Multipart("aldelix.log", new byte[] { 1 })).GetFileFromAgent();
+
+            Assert.IsType<OkResult>(await Controller("logs-user", Multipart("aldelix.log", new byte[] { 2 })).GetFileFromAgent());
+
+            Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(Path.Combine(_gateway.Site, "Files", "aldelix.log")));
+        }
+
         [Theory]
         [InlineData(@"C:\Media\Clips", true)]
         [InlineData(@"\\server\share", true)]
