@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Text.RegularExpressions;
 
 namespace Gateway.Util
 {
@@ -8,11 +10,22 @@ namespace Gateway.Util
     public static class YoutubeHelper
     {
         /// <summary>
-        /// The duration of the video at the URL. Its look-up on YouTube comes with the job that needs it.
+        /// The duration of the video at the URL, read from its YouTube watch page (the page's "lengthSeconds");
+        /// needs the internet.
         /// </summary>
         public static TimeSpan GetYoutubeVideoDuration(string videoUrl)
         {
-            throw new NotImplementedException("YouTube look-ups are not available on this server");
+            using (var client = new WebClient())
+            {
+                var page = client.DownloadString(videoUrl);
+                var length = Regex.Match(page, "\"lengthSeconds\":\"(\\d+)\"");
+                if (!length.Success)
+                {
+                    throw new InvalidOperationException("No video duration on the page " + videoUrl);
+                }
+
+                return TimeSpan.FromSeconds(long.Parse(length.Groups[1].Value));
+            }
         }
     }
 }

@@ -38,11 +38,27 @@ namespace Zenlelin.Services.Singletones
                 }
             }
         }
+
+        /// <summary>
+        /// Writes the settings to the file in use, or to the site's own App_Data when there is none yet.
+        /// </summary>
+        public void Save(ServerConfig config)
+        {
+            var path = SettingsPaths.FirstOrDefault(File.Exists) ?? SettingsPaths[0];
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var stream = File.Create(path))
+            {
+                new XmlSerializer(typeof(ServerConfig)).Serialize(stream, config);
+            }
+        }
     }
 
     public class ServerConfig
     {
         public bool IpChangerDisabled { get; set; }
         public bool IsMTls { get; set; }
+        public string UpdateFileName { get; set; }
+        public string UpdateApkFileName { get; set; }
+        public string SpacedeskAPKVersion { get; set; }
     }
 }

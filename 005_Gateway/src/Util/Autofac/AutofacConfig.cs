@@ -43,6 +43,9 @@ namespace Gateway.Util.Autofac
             builder.RegisterType<LauncherService>().As<ILauncherService>();
             builder.RegisterType<ClientService>().As<IClientService>();
 
+            // Backups (job J13).
+            builder.RegisterType<BackupService>().As<IBackupService>();
+
             // Every edition lets any user with an account sign in; none is limited to administrators.
             builder.Register(c => new ApplicationOAuthProvider(c.Resolve<ILog>(), false))
                 .As<IAuthAuthorizationServerProviderCommonEdition>()
