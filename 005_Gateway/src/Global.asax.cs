@@ -17,6 +17,7 @@ namespace Gateway
     {
         protected void Application_Start()
         {
+            SwaggerConfig.Register();
             GlobalConfiguration.Configure(WebApiConfig.Register);
             AreaRegistration.RegisterAllAreas();
             RouteConfig.RegisterRoutes(RouteTable.Routes);

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
@@ -11,6 +13,7 @@ using Gateway.Controllers.ApiControllers;
 using Ionic.Zip;
 using log4net;
 using Mono.Data.Sqlite;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Zenlelin.Services;
 
@@ -20,6 +23,7 @@ namespace Gateway.Tests
     /// Backups (J13) and server settings (J14), behind the licence check, so called in process over the database of a
     /// site the IIS stand-in started on 127.0.0.1:18900; the Swagger document (J15) through that host.
     /// </summary>
+    [Collection("Site database")] // one at a time: each points the process-wide DataDirectory at its own site
     public class BackupTests : IClassFixture<BackupTests.Site>
     {
         private readonly GatewayFixture _gateway;
@@ -28,6 +32,7 @@ namespace Gateway.Tests
         {
             _gateway = site.Gateway;
             AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(_gateway.Site, "App_Data") + "/");
+            UseTheTestsConfig();
         }
 
         [Fact]
@@ -77,6 +82,22 @@ namespace Gateway.Tests
             Assert.Equal("1.0.7", ((OkNegotiatedContentResult<string>)utils.GetSpacedeskAPKVersion()).Content);
         }
 
+        [Fact]
+        public async Task SwaggerDocumentListsTheTokenOperationAndTheAuthorizationHeaderOutsideTheLicenceCheck()
+        {
+            var admin = await _gateway.PasswordGrant("desktopToken", GatewayFixture.AdminEmail, GatewayFixture.AdminPassword);
+
+            var response = await _gateway.Get("swagger/docs/v1", "Bearer", (string)admin["access_token"]);
+            var document = JObject.Parse(await response.Content.ReadAsStringAsync());
+
+            Assert.Equal("2.0", (string)document["swagger"]);
+            Assert.Equal(new[] { "grant_type", "username", "password" }, document["paths"]["/token"]["post"]["parameters"].Select(p => (string)p["name"]));
+            var clear = document["paths"]["/api/Admin/backups"]["delete"];
+            Assert.Contains(clear["parameters"], p => (string)p["name"] == "Authorization" && (string)p["in"] == "header");
+            Assert.StartsWith("DELETE on the bare prefix clears the export folder", (string)clear["summary"]);
+            Assert.Equal(HttpStatusCode.NotFound, (await _gateway.Get("swagger/docs/v2")).StatusCode);
+        }
+
         private System.Collections.Generic.List<string> Users()
         {
             using (var connection = new SqliteConnection("Data Source=" + Path.Combine(_gateway.Site, "App_Data/Gateway.sqlite")))
@@ -104,7 +125,20 @@ namespace Gateway.Tests
         {
             var head = Encoding.ASCII.GetBytes("--b\r\nContent-Disposition: form-data; name=\"file\"; filename=\"backup.zip\"\r\nContent-Type: application/zip\r\n\r\n");
             var tail = Encoding.ASCII.GetBytes("\r\n--b--\r\n");
-            return new HttpContext(new PostRequest(head.Concat(archive).Concat(tail).ToArray()));
+            var context = new HttpContext(new PostRequest(head.Concat(archive).Concat(tail).ToArray()));
+            UseTheTestsConfig();
+            return context;
+        }
+
+        /// <summary>
+        /// Starting System.Web's runtime (an HttpContext here or in another test) swaps Mono's config system for the
+        /// web one, which finds no site in this process; the tests' own config keeps the database reachable.
+        /// </summary>
+        private static void UseTheTestsConfig()
+        {
+            var client = Type.GetType("System.Configuration.ClientConfigurationSystem, System.Configuration", true);
+            typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, Activator.CreateInstance(client, true));
         }
 
         private sealed class PostRequest : SimpleWorkerRequest

@@ -28,7 +28,7 @@ namespace Gateway.Tests
         {
         }
 
-        public GatewayFixture(int port)
+        internal GatewayFixture(int port)
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
             _work = Path.Combine(Path.GetTempPath(), "gateway-tests-" + Guid.NewGuid().ToString("N"));

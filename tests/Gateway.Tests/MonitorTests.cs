@@ -25,6 +25,7 @@ namespace Gateway.Tests
     /// on 127.0.0.1:18820; the machine, device-category and client services sit behind the check (423 on a fresh
     /// install), so they are called in process over the same site's database.
     /// </summary>
+    [Collection("Site database")] // one at a time: each points the process-wide DataDirectory at its own site
     public class MonitorTests : IClassFixture<MonitorTests.Site>
     {
         private readonly GatewayFixture _gateway;

@@ -10,12 +10,9 @@ namespace Zenlelin.Infrastructure.Util
     /// </summary>
     public static class DbConnectionFactory
     {
-        // Read once: a process that later starts System.Web's runtime (as a request does) reads its config anew.
-        private static readonly string ConnectionString = ConfigurationManager.ConnectionStrings[ApplicationDbContext.ConnectionStringName].ConnectionString;
-
         public static IDbConnection Open()
         {
-            var connection = new SqliteConnection(ConnectionString);
+            var connection = new SqliteConnection(ConfigurationManager.ConnectionStrings[ApplicationDbContext.ConnectionStringName].ConnectionString);
             connection.Open();
             return connection;
         }
