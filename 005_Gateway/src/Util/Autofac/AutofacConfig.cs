@@ -46,6 +46,9 @@ namespace Gateway.Util.Autofac
             // Accounts.
             builder.RegisterType<AccountService>().As<IAccountService>();
 
+            // Backups (job J13).
+            builder.RegisterType<BackupService>().As<IBackupService>();
+
             // Every edition lets any user with an account sign in; none is limited to administrators.
             builder.Register(c => new ApplicationOAuthProvider(c.Resolve<ILog>(), false))
                 .As<IAuthAuthorizationServerProviderCommonEdition>()
