@@ -98,3 +98,58 @@ CREATE TABLE UserDeviceCategoryRelations (
     UserId TEXT NOT NULL,
     PRIMARY KEY (CategoryId, UserId)
 );
+
+-- Content and playback (job J7): playlists (their items' links, ticker and borders kept as JSON), the users they are
+-- shared with, schedules of playlists on monitors, monitor tags, and the launchers' company and place in the list.
+CREATE TABLE Playlists (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    PlaylistTitle TEXT,
+    IsRepeated BOOLEAN NOT NULL DEFAULT 0,
+    PdfPlaylistId INTEGER,
+    UserId TEXT NOT NULL
+);
+
+CREATE TABLE PlaylistItems (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    PlaylistId INTEGER NOT NULL REFERENCES Playlists (Id),
+    Position INTEGER NOT NULL,
+    Content TEXT NOT NULL
+);
+
+CREATE TABLE UserPlaylistRelations (
+    PlaylistId INTEGER NOT NULL,
+    UserId TEXT NOT NULL,
+    PRIMARY KEY (PlaylistId, UserId)
+);
+
+CREATE TABLE Schedules (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    PlaylistId INTEGER NOT NULL REFERENCES Playlists (Id),
+    MachinePhysicalAddress TEXT NOT NULL,
+    MonitorHandler TEXT NOT NULL,
+    ScheduleType INTEGER NOT NULL,
+    AllDay BOOLEAN NOT NULL DEFAULT 0,
+    StartTime TEXT,
+    EndTime TEXT,
+    StartDate DATETIME,
+    EndDate DATETIME,
+    DaysOfWeek TEXT,
+    IsActive BOOLEAN NOT NULL DEFAULT 1,
+    UserId TEXT NOT NULL
+);
+
+CREATE TABLE MonitorTags (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT NOT NULL,
+    UserId TEXT NOT NULL
+);
+
+CREATE TABLE MonitorTagMonitors (
+    MonitorTagId INTEGER NOT NULL REFERENCES MonitorTags (Id),
+    MachinePhysicalAddress TEXT NOT NULL,
+    MonitorHandler TEXT NOT NULL,
+    PRIMARY KEY (MonitorTagId, MachinePhysicalAddress, MonitorHandler)
+);
+
+ALTER TABLE Launchers ADD COLUMN CompanyId INTEGER;
+ALTER TABLE Launchers ADD COLUMN Position INTEGER NOT NULL DEFAULT 0;

@@ -43,6 +43,13 @@ namespace Gateway.Util.Autofac
             builder.RegisterType<LauncherService>().As<ILauncherService>();
             builder.RegisterType<ClientService>().As<IClientService>();
 
+            // Content and playback (job J7).
+            builder.RegisterType<PlaylistService>().As<IPlaylistService>();
+            builder.RegisterType<PlayerService>().As<IPlayerService>();
+            builder.RegisterType<ScheduleService>().As<IScheduleService>();
+            builder.RegisterType<ApplicationService>().As<IApplicationService>();
+            builder.RegisterType<MonitorTagService>().As<IMonitorTagService>();
+
             // Every edition lets any user with an account sign in; none is limited to administrators.
             builder.Register(c => new ApplicationOAuthProvider(c.Resolve<ILog>(), false))
                 .As<IAuthAuthorizationServerProviderCommonEdition>()

@@ -84,7 +84,11 @@ namespace Zenlelin.Services
             }
 
             EnsureAccess(physicalAddress);
-            return new MachineSynchPackage { MonitorProfiles = (await _unitOfWork.MonitorsRepository.GetByMachineAsync(physicalAddress)).ToList() };
+            return new MachineSynchPackage
+            {
+                ActiveSchedules = ScheduleService.GetByMachine(physicalAddress, false).ToList<Schedule>(),
+                MonitorProfiles = (await _unitOfWork.MonitorsRepository.GetByMachineAsync(physicalAddress)).ToList()
+            };
         }
 
         public async Task UpdateMachineTitleAsync(MachineTitleReportViewModel model)

@@ -61,14 +61,40 @@ namespace Zenlelin.Services
                 ?? throw new RecordNotFoundException(ExceptionMessagesWebConstants.MonitorNotFound);
         }
 
+        /// <summary>
+        /// The monitors get the playlist (none when it is null); the machines play it when asked or at their start.
+        /// </summary>
         public Task AssignPlaylistToMonitorsAsync(PluralAssignment assignments)
         {
-            throw NotServed(nameof(AssignPlaylistToMonitorsAsync));
+            if (assignments.PlaylistId != null)
+            {
+                PlaylistService.GetAccessible(_currentUser.UserId.Value, assignments.PlaylistId.Value, false);
+            }
+
+            foreach (var key in assignments.Monitors)
+            {
+                MachineAccess.EnsureMonitor(_unitOfWork, _currentUser.UserId.Value, key.PhysicalAddress, key.MonitorHandler);
+                Infrastructure.Repositories.MachinesRepository.Execute(
+                    "UPDATE Monitors SET IdAssignedPlaylist = @PlaylistId WHERE MachinePhysicalAddress = @PhysicalAddress AND MonitorHandler = @MonitorHandler",
+                    new { assignments.PlaylistId, key.PhysicalAddress, key.MonitorHandler });
+            }
+
+            return Task.FromResult(0);
         }
 
-        public Task AssignPlaylistToMonitorsAndPlayAsync(PluralAssignment assignments)
+        public async Task AssignPlaylistToMonitorsAndPlayAsync(PluralAssignment assignments)
         {
-            throw NotServed(nameof(AssignPlaylistToMonitorsAndPlayAsync));
+            await AssignPlaylistToMonitorsAsync(assignments);
+            if (assignments.PlaylistId == null)
+            {
+                return;
+            }
+
+            var playlist = PlaylistService.GetAccessible(_currentUser.UserId.Value, assignments.PlaylistId.Value, false);
+            foreach (var key in assignments.Monitors)
+            {
+                await PlayerService.ChangeScreenAsync(_hubContext, key.PhysicalAddress, key.MonitorHandler, playlist);
+            }
         }
 
         /// <summary>

@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.Entities
     /// </summary>
     public class UserPlaylistRelation
     {
+        public int PlaylistId { get; set; }
+
+        public string UserId { get; set; }
     }
 }

@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.ViewModels.LauncherViewModels
     /// </summary>
     public class LauncherPositionViewModel
     {
+        public int Id { get; set; }
+
+        public int Position { get; set; }
     }
 }

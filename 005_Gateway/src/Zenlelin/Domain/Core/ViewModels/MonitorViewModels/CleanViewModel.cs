@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
     /// </summary>
     public class CleanViewModel
     {
+        public string PhysicalAddress { get; set; }
+
+        public string[] MonitorHandlers { get; set; }
     }
 }

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using Zenlelin.Domain.Core.Common.MonitorKey;
+
 namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
 {
     /// <summary>
@@ -5,5 +8,8 @@ namespace Zenlelin.Domain.Core.ViewModels.MonitorViewModels
     /// </summary>
     public class PluralAssignment
     {
+        public int? PlaylistId { get; set; }
+
+        public List<MonitorKey> Monitors { get; set; } = new List<MonitorKey>();
     }
 }

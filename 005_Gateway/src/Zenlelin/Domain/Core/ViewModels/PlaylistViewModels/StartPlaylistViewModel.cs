@@ -5,5 +5,10 @@ namespace Zenlelin.Domain.Core.ViewModels.PlaylistViewModels
     /// </summary>
     public class StartPlaylistViewModel
     {
+        public string PhysicalAddress { get; set; }
+
+        public string MonitorHandler { get; set; }
+
+        public int PlaylistId { get; set; }
     }
 }

@@ -1,9 +1,9 @@
 namespace Zenlelin.Domain.Core.ViewModels.ScheduleViewModels
 {
     /// <summary>
-    /// A schedule's change.
+    /// A schedule's change (by its Id); it stays on its monitor.
     /// </summary>
-    public class UpdateScheduleDTO
+    public class UpdateScheduleDTO : CreateScheduleDTO
     {
     }
 }

@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Dapper;
+using Microsoft.AspNet.Identity;
+using Microsoft.AspNet.SignalR;
+using Zenlelin.Domain.Core.Common.MonitorKey;
+using Zenlelin.Domain.Core.Constants.Web;
+using Zenlelin.Domain.Core.Entities;
+using Zenlelin.Domain.Core.Enumerations;
+using Zenlelin.Domain.Core.Exceptions;
+using Zenlelin.Domain.Core.ViewModels.MonitorViewModels;
+using Zenlelin.Domain.Core.ViewModels.PlaylistViewModels;
+using Zenlelin.Infrastructure.Interfaces;
+using Zenlelin.Services.Interfaces;
+using static Zenlelin.Infrastructure.Repositories.MachinesRepository;
+using static Zenlelin.Services.MonitorService;
+
+namespace Zenlelin.Services
+{
+    /// <summary>
+    /// Playback on monitors: each command goes to the monitor's machine group under the names the desktop client
+    /// listens for (ChangeScreen, HandlePlaylist, StopContent, CleanMonitors). A physical button signs in with its
+    /// apiKey, "user:secret" as the ApiKey header, the secret being the user's password or one of the user's API tokens.
+    /// </summary>
+    public class PlayerService : IPlayerService
+    {
+        private readonly IUnitOfWork _unitOfWork;
+        private readonly ICurrentUserDataService _currentUser;
+        private readonly IHubContext _hubContext;
+
+        public PlayerService(IUnitOfWork unitOfWork, ICurrentUserDataService currentUser, IHubContext hubContext)
+        {
+            _unitOfWork = unitOfWork;
+            _currentUser = currentUser;
+            _hubContext = hubContext;
+        }
+
+        public async Task StartPlaylist(StartPlaylistViewModel model)
+        {
+            MachineAccess.EnsureMonitor(_unitOfWork, _currentUser.UserId.Value, model.PhysicalAddress, model.MonitorHandler);
+            var playlist = PlaylistService.GetAccessible(_currentUser.UserId.Value, model.PlaylistId, false);
+            await ChangeScreenAsync(_hubContext, model.PhysicalAddress, model.MonitorHandler, playlist);
+        }
+
+        public Task StartItemsOnMonitorFromButtonAsync(string machinePhysicalAddress, string apiKey, bool isLeadItem) => throw NotServed(nameof(StartItemsOnMonitorFromButtonAsync));
+
+        public Task StartItemsOnMonitorTagFromButtonAsync(int monitorTagId, string apiKey, bool isLeadItem) => throw NotServed(nameof(StartItemsOnMonitorTagFromButtonAsync));
+
+        /// <summary>
+        /// The monitors (those of the tag when one is given) start the playlists assigned to them, after the delay in
+        /// seconds; monitors with none assigned are left as they are.
+        /// </summary>
+        public async Task StartAssignedPlaylistAsync(TimeSpan? timerInterval = null, int? delay = null, int? monitorTagId = null, params MonitorKey[] keys)
+        {
+            if (timerInterval != null)
+            {
+                throw NotServed(nameof(StartAssignedPlaylistAsync) + " with a timer");
+            }
+
+            if (monitorTagId != null)
+            {
+                keys = MonitorTagService.GetTagMonitors(monitorTagId.Value, _currentUser.UserId.Value).ToArray();
+            }
+
+            if (delay > 0)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(delay.Value));
+            }
+
+            foreach (var key in keys)
+            {
+                MachineAccess.EnsureMonitor(_unitOfWork, _currentUser.UserId.Value, key.PhysicalAddress, key.MonitorHandler);
+                var playlist = Query(c => c.Query<int>(
+                        "SELECT IdAssignedPlaylist FROM Monitors WHERE MachinePhysicalAddress = @PhysicalAddress AND MonitorHandler = @MonitorHandler AND IdAssignedPlaylist IS NOT NULL", key)
+                    .Select(id => PlaylistService.Load(c, id)).FirstOrDefault());
+                if (playlist != null)
+                {
+                    await ChangeScreenAsync(_hubContext, key.PhysicalAddress, key.MonitorHandler, playlist);
+                }
+            }
+        }
+
+        public async Task StopPlaylist(params MonitorKey[] keys)
+        {
+            foreach (var key in keys)
+            {
+                MachineAccess.EnsureMonitor(_unitOfWork, _currentUser.UserId.Value, key.PhysicalAddress, key.MonitorHandler);
+                await _hubContext.Clients.Group(key.PhysicalAddress).StopContent(key.MonitorHandler);
+            }
+        }
+
+        public async Task CleanMonitor(CleanViewModel model)
+        {
+            MachineAccess.EnsureMachine(_unitOfWork, _currentUser.UserId.Value, model.PhysicalAddress);
+            await _hubContext.Clients.Group(model.PhysicalAddress).CleanMonitors(model.MonitorHandlers);
+        }
+
+        /// <summary>
+        /// The monitor plays its assigned playlist again as it now stands.
+        /// </summary>
+        public Task RefreshContent(MonitorKey key)
+        {
+            var playlistId = Query(c => c.ExecuteScalar<int?>(
+                "SELECT IdAssignedPlaylist FROM Monitors WHERE MachinePhysicalAddress = @PhysicalAddress AND MonitorHandler = @MonitorHandler", key));
+            return HandlePlaylistAsync(_currentUser.UserId.Value, key, PlayerAction.Refresh, playlistId == null ? null : Query(c => PlaylistService.Load(c, playlistId.Value)));
+        }
+
+        public Task PlayForward(MonitorKey key) => HandlePlaylistAsync(_currentUser.UserId.Value, key, PlayerAction.Next, null);
+
+        public Task PlayForwardFromButtonAsync(string machinePhysicalAddress, string monitorHandler, string apiKey)
+        {
+            return HandlePlaylistAsync(ButtonUser(apiKey), new MonitorKey { PhysicalAddress = machinePhysicalAddress, MonitorHandler = monitorHandler }, PlayerAction.Next, null);
+        }
+
+        public Task PlayBackward(MonitorKey key) => HandlePlaylistAsync(_currentUser.UserId.Value, key, PlayerAction.Previous, null);
+
+        /// <summary>
+        /// Every monitor of the user's machines that has the playlist assigned starts it.
+        /// </summary>
+        public async Task StartPlaylistOnAllAssignedMonitors(int playlistId)
+        {
+            var playlist = PlaylistService.GetAccessible(_currentUser.UserId.Value, playlistId, false);
+            foreach (var key in await AssignedMonitorsAsync(new[] { playlistId }))
+            {
+                await ChangeScreenAsync(_hubContext, key.PhysicalAddress, key.MonitorHandler, playlist);
+            }
+        }
+
+        public async Task StopPlaylistsOnAllAssignedMonitorsAsync(IEnumerable<int> playlistsIds)
+        {
+            await StopPlaylist((await AssignedMonitorsAsync(playlistsIds)).ToArray());
+        }
+
+        public Task HandleTimerOnPlaylistAsync(TimeSpan timerInterval, TimerAction timerAction, MonitorKey key) => throw NotServed(nameof(HandleTimerOnPlaylistAsync));
+
+        internal static async Task ChangeScreenAsync(IHubContext hubContext, string physicalAddress, string monitorHandler, Playlist playlist)
+        {
+            await hubContext.Clients.Group(physicalAddress).ChangeScreen(new { ScreenId = monitorHandler, Playlist = playlist });
+        }
+
+        private async Task HandlePlaylistAsync(string userId, MonitorKey key, PlayerAction action, Playlist playlist)
+        {
+            MachineAccess.EnsureMonitor(_unitOfWork, userId, key.PhysicalAddress, key.MonitorHandler);
+            await _hubContext.Clients.Group(key.PhysicalAddress).HandlePlaylist(new { ScreenId = key.MonitorHandler, PlayerAction = action, Playlist = playlist });
+        }
+
+        private async Task<IEnumerable<MonitorKey>> AssignedMonitorsAsync(IEnumerable<int> playlistsIds)
+        {
+            var ids = playlistsIds.ToList();
+            return (await _unitOfWork.MonitorsRepository.GetByUserAsync(_currentUser.UserId.Value, false))
+                .Where(m => m.IdAssignedPlaylist != null && ids.Contains(m.IdAssignedPlaylist.Value))
+                .Select(m => new MonitorKey { PhysicalAddress = m.MachinePhysicalAddress, MonitorHandler = m.MonitorHandler }).ToList();
+        }
+
+        /// <summary>
+        /// The user the button's key names, if the secret is the user's password or one of the user's API tokens.
+        /// </summary>
+        private string ButtonUser(string apiKey)
+        {
+            var separator = (apiKey ?? string.Empty).IndexOf(':');
+            var user = separator < 0 ? default : Query(c => c.Query<(string Id, string PasswordHash)>(
+                "SELECT Id, PasswordHash FROM AspNetUsers WHERE (UserName = @name OR Email = @name) AND IsActive = 1", new { name = apiKey.Substring(0, separator) }).FirstOrDefault());
+            var secret = separator < 0 ? null : apiKey.Substring(separator + 1);
+            var hasher = new PasswordHasher();
+            var hashes = user.Id == null ? new string[0] : new[] { user.PasswordHash }.Concat(_unitOfWork.UserRepository.GetUserApiTokensAsync(user.Id).Result.Select(t => t.ApiTokenHash));
+            if (!hashes.Any(h => h != null && hasher.VerifyHashedPassword(h, secret) == PasswordVerificationResult.Success))
+            {
+                throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToPerformAction);
+            }
+
+            return user.Id;
+        }
+    }
+}
