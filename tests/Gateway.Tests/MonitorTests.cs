@@ -177,7 +177,7 @@ namespace Gateway.Tests
             return _gateway.Client.SendAsync(request);
         }
 
-        private sealed class User : ICurrentUserDataService
+        internal sealed class User : ICurrentUserDataService
         {
             public User(string userId)
             {
