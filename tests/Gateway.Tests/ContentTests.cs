@@ -248,7 +248,7 @@ namespace Gateway.Tests
 
         public sealed class Site : IDisposable
         {
-            public GatewayFixture Gateway { get; } = new GatewayFixture(18860);
+            public GatewayFixture Gateway { get; } = new GatewayFixture(18860, site => { });
 
             public void Dispose() => Gateway.Dispose();
         }

@@ -50,6 +50,9 @@ namespace Gateway.Util.Autofac
             builder.RegisterType<ApplicationService>().As<IApplicationService>();
             builder.RegisterType<MonitorTagService>().As<IMonitorTagService>();
 
+            // Accounts.
+            builder.RegisterType<AccountService>().As<IAccountService>();
+
             // Every edition lets any user with an account sign in; none is limited to administrators.
             builder.Register(c => new ApplicationOAuthProvider(c.Resolve<ILog>(), false))
                 .As<IAuthAuthorizationServerProviderCommonEdition>()
