@@ -99,7 +99,6 @@ CREATE TABLE UserDeviceCategoryRelations (
     PRIMARY KEY (CategoryId, UserId)
 );
 
-<<<<<<< HEAD
 -- Content and playback (job J7): playlists (their items' links, ticker and borders kept as JSON), the users they are
 -- shared with, schedules of playlists on monitors, monitor tags, and the launchers' company and place in the list.
 CREATE TABLE Playlists (
@@ -154,11 +153,10 @@ CREATE TABLE MonitorTagMonitors (
 
 ALTER TABLE Launchers ADD COLUMN CompanyId INTEGER;
 ALTER TABLE Launchers ADD COLUMN Position INTEGER NOT NULL DEFAULT 0;
-=======
+
 -- Accounts: the legal consent in force is the last one added.
 CREATE TABLE LegalConsents (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     Text TEXT NOT NULL,
     DateCreated DATETIME NOT NULL
 );
->>>>>>> main
