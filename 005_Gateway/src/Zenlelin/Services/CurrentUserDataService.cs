@@ -28,7 +28,7 @@ namespace Zenlelin.Services
 
         private static string FindClaim(string claimType)
         {
-            var principal = HttpContext.Current?.User ?? Thread.CurrentPrincipal;
+            var principal = HttpContext.Current != null ? HttpContext.Current.User : Thread.CurrentPrincipal;
             return (principal?.Identity as ClaimsIdentity)?.FindFirst(claimType)?.Value;
         }
     }
