@@ -131,23 +131,27 @@ namespace Gateway.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
         }
 
-        public sealed class InProcessGateway : IDisposable
+        public class InProcessGateway : IDisposable
         {
             public static readonly Uri Url = new Uri("http://127.0.0.1:18602/");
             private readonly HttpListener _listener = new HttpListener();
             private readonly AppFunc _app;
 
-            public InProcessGateway()
+            public InProcessGateway() : this(Url)
+            {
+            }
+
+            protected InProcessGateway(Uri url)
             {
                 var builder = new AppBuilder();
                 new Startup().Configuration(builder);
                 _app = (AppFunc)builder.Build(typeof(AppFunc));
-                _listener.Prefixes.Add(Url.ToString());
+                _listener.Prefixes.Add(url.ToString());
                 _listener.Start();
                 Task.Run(Accept);
             }
 
-            public void Dispose() => _listener.Close();
+            public virtual void Dispose() => _listener.Close();
 
             private async Task Accept()
             {

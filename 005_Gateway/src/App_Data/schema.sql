@@ -174,3 +174,17 @@ CREATE TABLE Files (
     Duration TEXT,
     DateCreated DATETIME NOT NULL
 );
+
+-- Video walls and ADB (jobs J10, J11): presets of a machine's monitor layout (the client's Preset as JSON) and the
+-- device keys of Android devices by their IP address.
+CREATE TABLE Presets (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Title TEXT NOT NULL,
+    PhysicalAddress TEXT NOT NULL,
+    Content TEXT NOT NULL
+);
+
+CREATE TABLE AdbDeviceKeys (
+    IpAddress TEXT NOT NULL PRIMARY KEY,
+    DeviceKey TEXT NOT NULL
+);

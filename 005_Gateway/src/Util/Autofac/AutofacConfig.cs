@@ -12,6 +12,8 @@ using Zenlelin.Infrastructure;
 using Zenlelin.Infrastructure.Interfaces;
 using Zenlelin.Services;
 using Zenlelin.Services.Interfaces;
+using Zenlelin.Services.Interfaces.Walls;
+using Zenlelin.Services.Walls;
 
 namespace Gateway.Util.Autofac
 {
@@ -52,6 +54,13 @@ namespace Gateway.Util.Autofac
 
             // Accounts.
             builder.RegisterType<AccountService>().As<IAccountService>();
+
+            // ADB and video walls (jobs J10, J11).
+            builder.RegisterType<AdbService>().As<IAdbService>();
+            builder.RegisterType<PresetService>().As<IPresetService>();
+            builder.RegisterType<SpaceWallManagementService>().As<ISpaceWallManagementService>();
+            builder.RegisterType<WallDriversService>().As<IWallDriversService>();
+            builder.RegisterType<WallManagementService>().As<IWallManagementService>();
 
             // Backups (job J13).
             builder.RegisterType<BackupService>().As<IBackupService>();

@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.ViewModels.AdbViewModels
     /// </summary>
     public class PhysicalAddressIpAddressViewModel
     {
+        public string PhysicalAddress { get; set; }
+
+        public string IpAddress { get; set; }
     }
 }
