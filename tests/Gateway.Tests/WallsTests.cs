@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Security.Claims;
-using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
 using Microsoft.AspNet.SignalR.Client;
@@ -122,11 +120,7 @@ namespace Gateway.Tests
         /// <summary>
         /// A service as the Gateway's container makes it, for a request of the signed-in administrator.
         /// </summary>
-        private T Service<T>()
-        {
-            Thread.CurrentPrincipal = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("UserId", _site.UserId) }, "Bearer"));
-            return Startup.Container.Resolve<T>();
-        }
+        private T Service<T>() => Startup.Container.Resolve<T>(TypedParameter.From<ICurrentUserDataService>(new MonitorTests.User(_site.UserId)));
 
         private async Task ConnectDesktopAsync(Action<IHubProxy> handlers)
         {
