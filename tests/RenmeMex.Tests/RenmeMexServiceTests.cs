@@ -27,8 +27,10 @@ namespace RenmeMex.Tests
                 var due = DateTime.Now.AddMinutes(1);
                 install.Start();
 
+                // The client's restart, due at the same minute, fails under Mono.
                 var answer = ServiceInstall.Post("SetMachineSchedule/JSON/", "{\"ScheduleType\":0,"
-                    + $"\"RestartTimeHour\":{due.Hour},\"RestartTimeMinute\":{due.Minute},\"DisplaysOffTimeHour\":{due.Hour},\"DisplaysOffTimeMinute\":{due.Minute}}}");
+                    + $"\"RestartTimeHour\":{due.Hour},\"RestartTimeMinute\":{due.Minute},\"DisplaysOffTimeHour\":{due.Hour},\"DisplaysOffTimeMinute\":{due.Minute},"
+                    + $"\"RestartAppTimeHour\":{due.Hour},\"RestartAppTimeMinute\":{due.Minute}}}");
                 install.Stop();
                 install.Start();
                 var schedule = GetSchedule();
@@ -42,6 +44,23 @@ namespace RenmeMex.Tests
                 Assert.Contains("shutdown.exe /r /f /t 0", install.Programs);
                 Assert.Contains("SendMessage(0xFFFF, 0x0112, 0xF170, 2)", install.Programs);
                 Assert.DoesNotContain("shutdown.exe /s", install.Programs);
+            }
+        }
+
+        [Fact]
+        public void ScheduleThatCannotBeWrittenLeavesTheKeptOne()
+        {
+            using (var install = new ServiceInstall("Desktop.Client"))
+            {
+                install.Start();
+
+                ServiceInstall.Post("SetMachineSchedule/JSON/", "{\"ScheduleType\":0,\"ShutdownTimeHour\":22,\"ShutdownTimeMinute\":30}");
+                var answer = ServiceInstall.Post("SetMachineSchedule/JSON/", "{\"ScheduleType\":7,\"ShutdownTimeHour\":23,\"ShutdownTimeMinute\":0}");
+                install.Stop();
+                install.Start();
+
+                Assert.NotEqual("\"OK\"", answer);
+                Assert.Equal(22, GetSchedule().ShutdownTimeHour);
             }
         }
 

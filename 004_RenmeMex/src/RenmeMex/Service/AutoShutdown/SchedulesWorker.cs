@@ -55,10 +55,10 @@ namespace RenmeMex.Service.AutoShutdown
         {
             lock (ScheduleLock)
             {
-                using (var stream = File.Create(SchedulePath))
-                {
-                    new DataContractSerializer(typeof(Schedule)).WriteObject(stream, schedule);
-                }
+                // Serialized before the file is touched, so a schedule that cannot be written leaves the kept one.
+                var stream = new MemoryStream();
+                new DataContractSerializer(typeof(Schedule)).WriteObject(stream, schedule);
+                File.WriteAllBytes(SchedulePath, stream.ToArray());
 
                 _schedule = schedule;
                 return StaticData.OkResponse;
@@ -142,11 +142,6 @@ namespace RenmeMex.Service.AutoShutdown
                 ClientWebService.ShutDownExeOperation(true);
             }
 
-            if (IsDue(times[4], times[5], now))
-            {
-                AldeLix.Restart();
-            }
-
             if (IsDue(times[6], times[7], now) && !schedule.IsDisplaysStateOff)
             {
                 SetDisplaysState(schedule, true);
@@ -155,6 +150,12 @@ namespace RenmeMex.Service.AutoShutdown
             if (IsDue(times[8], times[9], now) && schedule.IsDisplaysStateOff)
             {
                 SetDisplaysState(schedule, false);
+            }
+
+            // Last: it throws when the client cannot be started (no client path kept, or off Windows).
+            if (IsDue(times[4], times[5], now))
+            {
+                AldeLix.Restart();
             }
         }
 
