@@ -72,30 +72,32 @@ namespace SelraRen
             return playlist;
         }
 
+        /// <summary>
+        /// The item's colours are read before a browser is made or anything shown changes, so a refused item (e.g. a
+        /// bad colour) leaves the window playing what it played.
+        /// </summary>
         private void ShowPlaylist(MclPlaylistDTO playlist)
         {
-            SuspendLayout();
-            _layout?.Dispose();
-
             // The layout's name gives columns X rows, then per cell how many rows (L) and columns (W) it spans.
             var match = Regex.Match(playlist.LayoutSplitViewType.ToString(), "^(One|Two|Three)X(One|Two|Three)(.*)$");
             var columns = Array.IndexOf(GridSizes, match.Groups[1].Value) + 1;
             var rows = Array.IndexOf(GridSizes, match.Groups[2].Value) + 1;
             var cells = match.Groups[3].Value.Split('_');
             var border = playlist.Borders?.Size ?? 0;
-            _layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = columns, RowCount = rows, Padding = new Padding((border + 1) / 2) };
+            var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = columns, RowCount = rows, Padding = new Padding((border + 1) / 2) };
             if (border > 0)
             {
-                _layout.BackColor = Color.FromArgb(255, CssColor(playlist.Borders.Color));
+                layout.BackColor = Color.FromArgb(255, CssColor(playlist.Borders.Color));
             }
             for (var i = 0; i < columns; i++)
             {
-                _layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / columns));
+                layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / columns));
             }
             for (var i = 0; i < rows; i++)
             {
-                _layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f / rows));
+                layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f / rows));
             }
+            ShowTicker(playlist.RssConfigs);
 
             for (var i = 0; i < playlist.Links.Count; i++)
             {
@@ -110,15 +112,17 @@ namespace SelraRen
                     browser.RequestContext = new RequestContext();
                 }
                 browser.FrameLoadEnd += (sender, e) => e.Browser.GetHost().SetAudioMuted(playlist.IsMuted);
-                _layout.Controls.Add(browser);
+                layout.Controls.Add(browser);
                 var cell = i < cells.Length ? cells[i] : "";
-                _layout.SetRowSpan(browser, Span(cell, 'L'));
-                _layout.SetColumnSpan(browser, Span(cell, 'W'));
+                layout.SetRowSpan(browser, Span(cell, 'L'));
+                layout.SetColumnSpan(browser, Span(cell, 'W'));
             }
+
+            SuspendLayout();
+            _layout?.Dispose();
+            _layout = layout;
             Controls.Add(_layout);
             _layout.BringToFront();
-
-            ShowTicker(playlist.RssConfigs);
             ResumeLayout();
         }
 
@@ -128,17 +132,19 @@ namespace SelraRen
             {
                 return;
             }
+            var rssItem = settings == null ? null : new RssItem(settings);
+            var colors = settings == null ? null : new[] { CssColor(settings.TextColor), Color.FromArgb(255, CssColor(settings.BackgroundColor)) };
             _tickerTimer.Stop();
-            _rssItem = settings == null ? null : new RssItem(settings);
+            _rssItem = rssItem;
             _tickerPanel.Visible = settings != null;
             if (settings == null)
             {
                 return;
             }
             _tickerLabel.Font = new Font(Font.FontFamily, settings.TextSize, GraphicsUnit.Pixel);
-            _tickerLabel.ForeColor = CssColor(settings.TextColor);
+            _tickerLabel.ForeColor = colors[0];
             _tickerLabel.Text = "";
-            _tickerPanel.BackColor = Color.FromArgb(255, CssColor(settings.BackgroundColor));
+            _tickerPanel.BackColor = colors[1];
             _tickerPanel.Height = _tickerLabel.PreferredHeight + 8;
             _tickerLabel.Top = 4;
             _tickerTimer.Start();

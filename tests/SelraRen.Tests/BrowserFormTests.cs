@@ -96,7 +96,7 @@ namespace SelraRen.Tests
         }
 
         [Fact]
-        public void PerScreenFileBringsTheNextItemAndStopClosesTheWindow()
+        public void PerScreenFileBringsTheNextItemPastRefusedOnesAndStopClosesTheWindow()
         {
             var screenId = Guid.NewGuid().ToString();
             var file = Path.Combine(LauncherFolder, screenId);
@@ -104,11 +104,25 @@ namespace SelraRen.Tests
             try
             {
                 var form = Show(Argument(screenId, new object[] { new { Link = Page("first"), ZoomLevel = 100, Duration = TimeSpan.FromMinutes(1) } }));
+                var first = Browsers(form).Single();
+
+                // Items refused for a bad border or ticker colour leave the first one playing, its ticker unchanged.
+                foreach (var refused in new[] { "{\"items\":[],\"BordersSettings\":{\"Color\":\"red\",\"Size\":5}}",
+                    "{\"items\":[],\"RssConfigs\":{\"Url\":\"news\",\"TextColor\":\"blue\",\"BackgroundColor\":\"rgb(0,0,0)\"}}" })
+                {
+                    System.IO.File.WriteAllText(file, refused);
+                    var read = DateTime.Now.AddSeconds(2);
+                    Pump(() => DateTime.Now > read);
+                }
+                Assert.Same(first, Browsers(form).Single());
+                Assert.False(first.IsDisposed);
+                Assert.False(form.Controls.OfType<Panel>().Single(panel => !(panel is TableLayoutPanel)).Visible);
 
                 // ContentManager.WriteUrlForNextSelraRenApplication: the items under "items", a line end after them.
                 System.IO.File.WriteAllText(file, JObject.FromObject(new { items = new[] { new { Link = next, ZoomLevel = 100, Duration = TimeSpan.FromMinutes(1) } }, IncognitoMode = false }) + Environment.NewLine);
                 Pump(() => Browsers(form).Single().Address == next);
                 Assert.Equal(next, Browsers(form).Single().Address);
+                Assert.Equal(form.ClientSize, form.Controls.OfType<TableLayoutPanel>().Single().Size);
                 Assert.Null(Browsers(form).Single().RequestContext);
 
                 System.IO.File.WriteAllText(file, "stop");
