@@ -46,10 +46,7 @@ namespace BRINENIA.WPFWizard
             var wizardView = new WizardView(WizardViewModel);
             wizardView.Closed += (sender, e) =>
             {
-                if (WizardViewModel.CurrentPage < WizardPage.Finish)
-                {
-                    WizardViewModel.Cancel();
-                }
+                WizardViewModel.Close();
                 Dispatcher.CurrentDispatcher.InvokeShutdown();
             };
             wizardView.Show();
@@ -135,7 +132,11 @@ namespace BRINENIA.WPFWizard
         private void Finish(int status)
         {
             WizardViewModel.Status = status;
-            if (IsSilent)
+            if (WizardViewModel.IsClosed)
+            {
+                Engine.Quit(status);
+            }
+            else if (IsSilent)
             {
                 _finished.Set();
             }

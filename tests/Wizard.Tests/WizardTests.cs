@@ -53,6 +53,23 @@ namespace Wizard.Tests
             Assert.Equal(unchecked((int)0x80070643), engine.ExitCode);
         }
 
+        // The window's close (WPF cannot show it here) during planning, on the application a silent run left.
+        [Fact]
+        public void ClosingTheWindowWhilePlanningCancelsAndQuitsWithTheStatus()
+        {
+            var engine = Install("InstallationType=Client");
+            var wizard = Wizard(engine);
+            ((WixBootstrapper)engine.Application).PlanPackageBegin += (sender, e) => wizard.Close();
+
+            wizard.GoToNextPage();
+            wizard.GoToNextPage();
+            wizard.GoToNextPage();
+
+            for (var i = 0; i < 100 && engine.ExitCode == 0; i++) Thread.Sleep(100);
+            Assert.Equal(unchecked((int)0x80070642), engine.ExitCode);
+            Assert.Empty(engine.PlannedPackages);
+        }
+
         [Fact]
         public void ServerConfigurationPicksSqlExpressAndClientOptionsPickTheirPackages()
         {

@@ -34,6 +34,8 @@ namespace BRINENIA.WPFWizard.Views
 
         public bool Canceled { get; private set; }
 
+        public bool IsClosed { get; private set; }
+
         public LaunchAction ExecutedAction { get; set; }
 
         public WizardPage CurrentPage
@@ -80,6 +82,19 @@ namespace BRINENIA.WPFWizard.Views
             if (CurrentPage != WizardPage.Plan)
             {
                 Bootstrapper.Engine.Quit(UserExitCode);
+            }
+        }
+
+        /// <summary>
+        /// The window closed: before the finish pages it cancels the setup; a plan or apply under way quits with its
+        /// status once it ends, as no page is left to show it.
+        /// </summary>
+        public void Close()
+        {
+            IsClosed = true;
+            if (CurrentPage < WizardPage.Finish)
+            {
+                Cancel();
             }
         }
     }
