@@ -32,7 +32,7 @@ namespace Gateway.Tests
     /// are called in process over the database of the site on 127.0.0.1:18860, with the hub's pushes recorded; the
     /// anonymous physical-button route is called through the Gateway and reaches a machine on its hub.
     /// </summary>
-    public class ContentTests : IClassFixture<ContentTests.Site>
+    public partial class ContentTests : IClassFixture<ContentTests.Site>
     {
         private readonly GatewayFixture _gateway;
         private readonly Pushes _hub = new Pushes();
@@ -166,7 +166,7 @@ namespace Gateway.Tests
             var tags = JObject.FromObject(await new MonitorTagService(new MonitorTests.User(owner)).GetAllMonitorTagsGroupedByUserAsync());
             Assert.Equal("screen-1", (string)tags["MonitorTags"][0]["Monitors"][0]["MonitorHandler"]);
 
-            var launchers = new LauncherService(new MonitorTests.User(owner));
+            var launchers = new LauncherService(new MonitorTests.User(owner), new UnitOfWork());
             var first = await launchers.SetLauncherAsync(new Launcher { Title = "Browser", ExecutableName = "browser.exe" });
             var second = await launchers.SetLauncherAsync(new Launcher { Title = "Player", ExecutableName = "player.exe" });
             await launchers.UpdateLaunchersPositions(new List<Zenlelin.Domain.Core.ViewModels.LauncherViewModels.LauncherPositionViewModel> { new() { Id = first.Id, Position = 5 } });

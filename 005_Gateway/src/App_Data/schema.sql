@@ -174,3 +174,22 @@ CREATE TABLE Files (
     Duration TEXT,
     DateCreated DATETIME NOT NULL
 );
+
+-- Content and playback, the rest (job J7): a launcher's image (a file of the media library, none for the default one),
+-- the features set on a launcher for a playlist item, and the users' widget applications (a title and a JSON schema).
+ALTER TABLE Launchers ADD COLUMN ImageFileId TEXT;
+
+CREATE TABLE LauncherFeatures (
+    LauncherId INTEGER NOT NULL REFERENCES Launchers (Id),
+    PlaylistItemId INTEGER NOT NULL,
+    Name TEXT NOT NULL,
+    Value TEXT,
+    PRIMARY KEY (LauncherId, PlaylistItemId, Name)
+);
+
+CREATE TABLE Applications (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Title TEXT,
+    Schema TEXT NOT NULL,
+    UserId TEXT NOT NULL
+);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using Microsoft.AspNet.Identity;
@@ -15,7 +16,6 @@ using Zenlelin.Domain.Core.ViewModels.PlaylistViewModels;
 using Zenlelin.Infrastructure.Interfaces;
 using Zenlelin.Services.Interfaces;
 using static Zenlelin.Infrastructure.Repositories.MachinesRepository;
-using static Zenlelin.Services.MonitorService;
 
 namespace Zenlelin.Services
 {
@@ -26,6 +26,8 @@ namespace Zenlelin.Services
     /// </summary>
     public class PlayerService : IPlayerService
     {
+        private static readonly Dictionary<string, CancellationTokenSource> Timers = new Dictionary<string, CancellationTokenSource>();
+
         private readonly IUnitOfWork _unitOfWork;
         private readonly ICurrentUserDataService _currentUser;
         private readonly IHubContext _hubContext;
@@ -44,21 +46,31 @@ namespace Zenlelin.Services
             await ChangeScreenAsync(_hubContext, model.PhysicalAddress, model.MonitorHandler, playlist);
         }
 
-        public Task StartItemsOnMonitorFromButtonAsync(string machinePhysicalAddress, string apiKey, bool isLeadItem) => throw NotServed(nameof(StartItemsOnMonitorFromButtonAsync));
+        /// <summary>
+        /// The physical button of a machine: its monitors start the lead (first) item of their assigned playlists, or
+        /// the items after it.
+        /// </summary>
+        public async Task StartItemsOnMonitorFromButtonAsync(string machinePhysicalAddress, string apiKey, bool isLeadItem)
+        {
+            var userId = ButtonUser(apiKey);
+            MachineAccess.EnsureMachine(_unitOfWork, userId, machinePhysicalAddress);
+            var keys = Query(c => c.Query<MonitorKey>(
+                "SELECT MachinePhysicalAddress AS PhysicalAddress, MonitorHandler FROM Monitors WHERE MachinePhysicalAddress = @machinePhysicalAddress", new { machinePhysicalAddress }).ToList());
+            await StartAssignedAsync(userId, keys, isLeadItem, null);
+        }
 
-        public Task StartItemsOnMonitorTagFromButtonAsync(int monitorTagId, string apiKey, bool isLeadItem) => throw NotServed(nameof(StartItemsOnMonitorTagFromButtonAsync));
+        public async Task StartItemsOnMonitorTagFromButtonAsync(int monitorTagId, string apiKey, bool isLeadItem)
+        {
+            var userId = ButtonUser(apiKey);
+            await StartAssignedAsync(userId, MonitorTagService.GetTagMonitors(monitorTagId, userId), isLeadItem, null);
+        }
 
         /// <summary>
         /// The monitors (those of the tag when one is given) start the playlists assigned to them, after the delay in
-        /// seconds; monitors with none assigned are left as they are.
+        /// seconds, and stop them when the timer's interval ends; monitors with none assigned are left as they are.
         /// </summary>
         public async Task StartAssignedPlaylistAsync(TimeSpan? timerInterval = null, int? delay = null, int? monitorTagId = null, params MonitorKey[] keys)
         {
-            if (timerInterval != null)
-            {
-                throw NotServed(nameof(StartAssignedPlaylistAsync) + " with a timer");
-            }
-
             if (monitorTagId != null)
             {
                 keys = MonitorTagService.GetTagMonitors(monitorTagId.Value, _currentUser.UserId.Value).ToArray();
@@ -69,17 +81,7 @@ namespace Zenlelin.Services
                 await Task.Delay(TimeSpan.FromSeconds(delay.Value));
             }
 
-            foreach (var key in keys)
-            {
-                MachineAccess.EnsureMonitor(_unitOfWork, _currentUser.UserId.Value, key.PhysicalAddress, key.MonitorHandler);
-                var playlist = Query(c => c.Query<int>(
-                        "SELECT IdAssignedPlaylist FROM Monitors WHERE MachinePhysicalAddress = @PhysicalAddress AND MonitorHandler = @MonitorHandler AND IdAssignedPlaylist IS NOT NULL", key)
-                    .Select(id => PlaylistService.Load(c, id)).FirstOrDefault());
-                if (playlist != null)
-                {
-                    await ChangeScreenAsync(_hubContext, key.PhysicalAddress, key.MonitorHandler, playlist);
-                }
-            }
+            await StartAssignedAsync(_currentUser.UserId.Value, keys, null, timerInterval);
         }
 
         public async Task StopPlaylist(params MonitorKey[] keys)
@@ -133,7 +135,50 @@ namespace Zenlelin.Services
             await StopPlaylist((await AssignedMonitorsAsync(playlistsIds)).ToArray());
         }
 
-        public Task HandleTimerOnPlaylistAsync(TimeSpan timerInterval, TimerAction timerAction, MonitorKey key) => throw NotServed(nameof(HandleTimerOnPlaylistAsync));
+        /// <summary>
+        /// The monitor's timer, kept by the Gateway: started (in place of one already running) or stopped. When its
+        /// interval ends the monitor stops its playlist.
+        /// </summary>
+        public Task HandleTimerOnPlaylistAsync(TimeSpan timerInterval, TimerAction timerAction, MonitorKey key)
+        {
+            var userId = _currentUser.UserId.Value;
+            MachineAccess.EnsureMonitor(_unitOfWork, userId, key.PhysicalAddress, key.MonitorHandler);
+            var name = key.PhysicalAddress + "\n" + key.MonitorHandler;
+            var timer = timerAction == TimerAction.Start ? new CancellationTokenSource() : null;
+            lock (Timers)
+            {
+                if (Timers.TryGetValue(name, out var running))
+                {
+                    running.Cancel();
+                    Timers.Remove(name);
+                }
+
+                if (timer != null)
+                {
+                    Timers[name] = timer;
+                }
+            }
+
+            if (timer != null)
+            {
+                Task.Delay(timerInterval, timer.Token).ContinueWith(async delay =>
+                {
+                    lock (Timers)
+                    {
+                        if (!Timers.TryGetValue(name, out var running) || running != timer)
+                        {
+                            return;
+                        }
+
+                        Timers.Remove(name);
+                    }
+
+                    await HandlePlaylistAsync(userId, key, PlayerAction.Stop, null);
+                });
+            }
+
+            return Task.CompletedTask;
+        }
 
         internal static async Task ChangeScreenAsync(IHubContext hubContext, string physicalAddress, string monitorHandler, Playlist playlist)
         {
@@ -144,6 +189,34 @@ namespace Zenlelin.Services
         {
             MachineAccess.EnsureMonitor(_unitOfWork, userId, key.PhysicalAddress, key.MonitorHandler);
             await _hubContext.Clients.Group(key.PhysicalAddress).HandlePlaylist(new { ScreenId = key.MonitorHandler, PlayerAction = action, Playlist = playlist });
+        }
+
+        /// <summary>
+        /// Each monitor starts its assigned playlist, only its lead (first) item or only the items after it when asked
+        /// (none left, the monitor is left as it is), and its timer when an interval is given.
+        /// </summary>
+        private async Task StartAssignedAsync(string userId, IEnumerable<MonitorKey> keys, bool? isLeadItem, TimeSpan? timerInterval)
+        {
+            foreach (var key in keys)
+            {
+                MachineAccess.EnsureMonitor(_unitOfWork, userId, key.PhysicalAddress, key.MonitorHandler);
+                var playlist = Query(c => c.Query<int>(
+                        "SELECT IdAssignedPlaylist FROM Monitors WHERE MachinePhysicalAddress = @PhysicalAddress AND MonitorHandler = @MonitorHandler AND IdAssignedPlaylist IS NOT NULL", key)
+                    .Select(id => PlaylistService.Load(c, id)).FirstOrDefault());
+                if (playlist != null && isLeadItem != null)
+                {
+                    playlist.PlaylistItems = isLeadItem.Value ? playlist.PlaylistItems.Take(1).ToList() : playlist.PlaylistItems.Skip(1).ToList();
+                }
+
+                if (playlist != null && (isLeadItem == null || playlist.PlaylistItems.Count > 0))
+                {
+                    await ChangeScreenAsync(_hubContext, key.PhysicalAddress, key.MonitorHandler, playlist);
+                    if (timerInterval != null)
+                    {
+                        await HandleTimerOnPlaylistAsync(timerInterval.Value, TimerAction.Start, key);
+                    }
+                }
+            }
         }
 
         private async Task<IEnumerable<MonitorKey>> AssignedMonitorsAsync(IEnumerable<int> playlistsIds)

@@ -11,7 +11,6 @@ using Zenlelin.Domain.Core.ViewModels.ScheduleViewModels;
 using Zenlelin.Infrastructure.Interfaces;
 using Zenlelin.Services.Interfaces;
 using static Zenlelin.Infrastructure.Repositories.MachinesRepository;
-using static Zenlelin.Services.MonitorService;
 
 namespace Zenlelin.Services
 {
@@ -36,9 +35,29 @@ namespace Zenlelin.Services
             _hubContext = hubContext;
         }
 
-        public Task<object> GetScheduleByScheduleRequestAsync(ScheduleRequestParameters parameters) => throw NotServed(nameof(GetScheduleByScheduleRequestAsync));
+        /// <summary>
+        /// The schedules of the user's monitors that meet the request's conditions (each one left empty meets all).
+        /// </summary>
+        public async Task<object> GetScheduleByScheduleRequestAsync(ScheduleRequestParameters parameters)
+        {
+            return await UserSchedulesAsync("WHERE (@PhysicalAddress IS NULL OR MachinePhysicalAddress = @PhysicalAddress) AND (@MonitorHandler IS NULL OR MonitorHandler = @MonitorHandler) " +
+                                            "AND (@PlaylistId IS NULL OR PlaylistId = @PlaylistId) AND (@IsActive IS NULL OR IsActive = @IsActive)", parameters);
+        }
 
-        public Task<object> GetByTimelineRequestAsync(TimelineRequestParameters parameters) => throw NotServed(nameof(GetByTimelineRequestAsync));
+        /// <summary>
+        /// Each day of the period with the active schedules of the user's monitors that play on it.
+        /// </summary>
+        public async Task<object> GetByTimelineRequestAsync(TimelineRequestParameters parameters)
+        {
+            var schedules = await UserSchedulesAsync("WHERE IsActive = 1", null);
+            var days = new List<object>();
+            for (var day = parameters.StartDate.Date; day <= parameters.EndDate.Date; day = day.AddDays(1))
+            {
+                days.Add(new { Date = day, Schedules = schedules.Where(s => PlaysOn(s, day)).ToList() });
+            }
+
+            return days;
+        }
 
         public Task<object> GetSchedulesByMachineAsync(string physicalAddress, bool includeInactive)
         {
@@ -52,9 +71,7 @@ namespace Zenlelin.Services
         public async Task<object> GetAllSchedulesByDateAsync(DateTime? date)
         {
             var day = (date ?? DateTime.Today).Date;
-            var monitors = new HashSet<string>((await _unitOfWork.MonitorsRepository.GetByUserAsync(_currentUser.UserId.Value, false))
-                .Select(m => m.MachinePhysicalAddress + "\n" + m.MonitorHandler));
-            return Load("WHERE IsActive = 1", null).Where(s => monitors.Contains(s.PhysicalAddress + "\n" + s.MonitorHandler) && PlaysOn(s, day)).ToList();
+            return (await UserSchedulesAsync("WHERE IsActive = 1", null)).Where(s => PlaysOn(s, day)).ToList();
         }
 
         public Task<object> GetScheduleByIdAsync(int id)
@@ -142,6 +159,16 @@ namespace Zenlelin.Services
 
                 return schedules;
             });
+        }
+
+        /// <summary>
+        /// The schedules that meet the condition, of the monitors the user may act on.
+        /// </summary>
+        private async Task<List<ScheduleRow>> UserSchedulesAsync(string where, object parameters)
+        {
+            var monitors = new HashSet<string>((await _unitOfWork.MonitorsRepository.GetByUserAsync(_currentUser.UserId.Value, false))
+                .Select(m => m.MachinePhysicalAddress + "\n" + m.MonitorHandler));
+            return Load(where, parameters).Where(s => monitors.Contains(s.PhysicalAddress + "\n" + s.MonitorHandler)).ToList();
         }
 
         private object Parameters(CreateScheduleDTO model)

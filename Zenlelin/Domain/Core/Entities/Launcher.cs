@@ -13,6 +13,11 @@ namespace Zenlelin.Domain.Core.Entities
 
         public string ExecutableName { get; set; }
 
+        /// <summary>
+        /// The media library's file shown for the launcher; none for the default image.
+        /// </summary>
+        public string ImageFileId { get; set; }
+
         public List<LauncherPath> Paths { get; set; } = new List<LauncherPath>();
     }
 }

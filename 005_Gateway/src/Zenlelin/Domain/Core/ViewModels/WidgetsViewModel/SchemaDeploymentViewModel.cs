@@ -1,9 +1,10 @@
 namespace Zenlelin.Domain.Core.ViewModels.WidgetsViewModel
 {
     /// <summary>
-    /// A widget application to create.
+    /// A widget application to create: its title and schema.
     /// </summary>
-    public class SchemaDeploymentViewModel
+    public class SchemaDeploymentViewModel : SchemaFEValidationViewModel
     {
+        public string Title { get; set; }
     }
 }

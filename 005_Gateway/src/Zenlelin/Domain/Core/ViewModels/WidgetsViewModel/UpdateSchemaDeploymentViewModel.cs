@@ -1,9 +1,10 @@
 namespace Zenlelin.Domain.Core.ViewModels.WidgetsViewModel
 {
     /// <summary>
-    /// A widget application's change.
+    /// A widget application's change, or the application as it is kept.
     /// </summary>
-    public class UpdateSchemaDeploymentViewModel
+    public class UpdateSchemaDeploymentViewModel : SchemaDeploymentViewModel
     {
+        public int Id { get; set; }
     }
 }
