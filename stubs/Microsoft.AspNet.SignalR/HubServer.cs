@@ -127,7 +127,7 @@ namespace Microsoft.AspNet.SignalR
                 case "abort":
                     _connections.TryRemove(connection.Id, out _);
                     connection.Abort();
-                    await Write(env, 200, "");
+                    env["owin.ResponseStatusCode"] = 200; // an empty answer: Mono's response stream refuses a zero-length write
                     break;
                 default:
                     long.TryParse(query.TryGetValue("messageId", out var messageId) ? messageId : null, out var after);
