@@ -73,6 +73,18 @@ namespace Gateway.Tests
             Assert.Equal(0, MachineRows("AA-00-00-00-00-03"));
         }
 
+        [Fact]
+        public async Task AbortedConnectionIsAnsweredWithoutError()
+        {
+            const string hub = "clientProtocol=1.5&transport=longPolling&connectionData=%5B%7B%22name%22%3A%22gatewayhub%22%7D%5D";
+            var token = Uri.EscapeDataString((string)Newtonsoft.Json.Linq.JObject.Parse(await _gateway.Client.GetStringAsync("signalr/negotiate?" + hub))["ConnectionToken"]);
+            await _gateway.Client.GetStringAsync($"signalr/connect?{hub}&connectionToken={token}");
+
+            var abort = await _gateway.Client.PostAsync($"signalr/abort?{hub}&connectionToken={token}", new StringContent(""));
+
+            Assert.Equal(HttpStatusCode.OK, abort.StatusCode);
+        }
+
         private async Task<string> Token(string email, string password)
         {
             return (string)(await _gateway.PasswordGrant("desktopToken", email, password))["access_token"];
@@ -137,12 +149,16 @@ namespace Gateway.Tests
             private readonly HttpListener _listener = new HttpListener();
             private readonly AppFunc _app;
 
-            public InProcessGateway()
+            public InProcessGateway() : this(Url)
+            {
+            }
+
+            internal InProcessGateway(Uri url)
             {
                 var builder = new AppBuilder();
                 new Startup().Configuration(builder);
                 _app = (AppFunc)builder.Build(typeof(AppFunc));
-                _listener.Prefixes.Add(Url.ToString());
+                _listener.Prefixes.Add(url.ToString());
                 _listener.Start();
                 Task.Run(Accept);
             }

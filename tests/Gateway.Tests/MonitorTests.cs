@@ -130,10 +130,10 @@ namespace Gateway.Tests
             await Register(admin, "AA-00-00-00-01-06");
             var unitOfWork = new UnitOfWork();
 
-            await new ClientService(unitOfWork, new User(UserId(admin)), HubContext()).RenameLocationAsync("AA-00-00-00-01-06", "Reception");
+            await new ClientService(unitOfWork, new User(UserId(admin)), null, HubContext()).RenameLocationAsync("AA-00-00-00-01-06", "Reception");
 
             Assert.Equal("Reception", (await unitOfWork.MachinesRepository.GetMachineShortModelByPhysicalAddressAsync("AA-00-00-00-01-06")).Title);
-            await Assert.ThrowsAsync<AccessRestrictedException>(() => new ClientService(unitOfWork, new User("someone-else"), HubContext()).SetIpAddressAsync("AA-00-00-00-01-06", "127.0.0.1"));
+            await Assert.ThrowsAsync<AccessRestrictedException>(() => new ClientService(unitOfWork, new User("someone-else"), null, HubContext()).SetIpAddressAsync("AA-00-00-00-01-06", "127.0.0.1"));
         }
 
         private static Microsoft.AspNet.SignalR.IHubContext HubContext() => Microsoft.AspNet.SignalR.GlobalHost.ConnectionManager.GetHubContext("GatewayHub");

@@ -174,3 +174,13 @@ CREATE TABLE Files (
     Duration TEXT,
     DateCreated DATETIME NOT NULL
 );
+
+-- Fleet operations: the companies users belong to (AspNetUsers.CompanyId); a machine's host name as its client
+-- registers it, and whether its primary screen is marked.
+CREATE TABLE Companies (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT NOT NULL
+);
+
+ALTER TABLE Machines ADD COLUMN HostName TEXT;
+ALTER TABLE Machines ADD COLUMN ShowPrimaryFlag BOOLEAN NOT NULL DEFAULT 0;

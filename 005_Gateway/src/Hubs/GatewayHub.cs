@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
+using Zenlelin.Common.Domain.Models.RemoteDesktopModels;
 using Zenlelin.Domain.Core.Common.MonitorKey;
 using Zenlelin.Domain.Core.Constants.Web;
 using Zenlelin.Domain.Core.Entities;
@@ -74,6 +75,36 @@ namespace Gateway.Hubs
         public async Task SendRemoteControlScaling(float scaling, string physicalAddress)
         {
             await Clients.Groups(new List<string> { "Web", physicalAddress }).ReceiveRemoteControlScaling(scaling);
+        }
+
+        public async Task ConnectToDesktopForRemoteControl(string monitorHandler, int showAreaHeight, int showAreaWidth, bool isConnect, string physicalAddress)
+        {
+            await Clients.Group(physicalAddress).ConnectToDesktopForRemoteControl(monitorHandler, showAreaHeight, showAreaWidth, isConnect);
+        }
+
+        public async Task SetCursorPosition(int xMousePos, int yMousePos, bool isHold, string monitorHandler, string physicalAddress)
+        {
+            await Clients.Group(physicalAddress).SetCursorPosition(xMousePos, yMousePos, isHold, monitorHandler);
+        }
+
+        public async Task SetClickEvent(ClickType clickType, int toX, int toY, string physicalAddress)
+        {
+            await Clients.Group(physicalAddress).SetClickEvent(clickType, toX, toY);
+        }
+
+        public async Task SetScrollEvent(int scroll, string physicalAddress)
+        {
+            await Clients.Group(physicalAddress).SetScrollEvent(scroll);
+        }
+
+        public async Task SetScrollEventHorizontal(int scroll, string physicalAddress)
+        {
+            await Clients.Group(physicalAddress).SetScrollEventHorizontal(scroll);
+        }
+
+        public async Task SetKeyCode(int keyCode, ShortcutKey shortcutKey, string physicalAddress)
+        {
+            await Clients.Group(physicalAddress).SetKeyCode(keyCode, shortcutKey);
         }
 
         public async Task RegisterToDesktopMachineGroup(Machine target)

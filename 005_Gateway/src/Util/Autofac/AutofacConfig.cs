@@ -43,6 +43,10 @@ namespace Gateway.Util.Autofac
             builder.RegisterType<LauncherService>().As<ILauncherService>();
             builder.RegisterType<ClientService>().As<IClientService>();
 
+            // Fleet operations: companies, and Android devices waiting for assignment.
+            builder.RegisterType<CompanyService>().As<ICompanyService>();
+            builder.RegisterType<AndroidService>().As<IAndroidService>();
+
             // Content and playback (job J7).
             builder.RegisterType<PlaylistService>().As<IPlaylistService>();
             builder.RegisterType<PlayerService>().As<IPlayerService>();

@@ -11,7 +11,7 @@ using Zenlelin.Domain.Core.ViewModels.LauncherViewModels;
 using Zenlelin.Domain.Core.ViewModels.MachineViewModels;
 using Zenlelin.Infrastructure.Interfaces;
 using Zenlelin.Services.Interfaces;
-using static Zenlelin.Services.MonitorService;
+using static Zenlelin.Infrastructure.Repositories.MachinesRepository;
 
 namespace Zenlelin.Services
 {
@@ -67,14 +67,14 @@ namespace Zenlelin.Services
             await _hubContext.Clients.Groups(await GetUsersRelatedToMachineAsync(physicalAddress)).MachineErrorOnDesktop(errorReport);
         }
 
-        public Task NotifyWebUserWithInfoAsync(Notification notification)
+        public async Task NotifyWebUserWithInfoAsync(Notification notification)
         {
-            throw NotServed(nameof(NotifyWebUserWithInfoAsync));
+            await _hubContext.Clients.Groups(await GetUsersRelatedToMachineAsync(notification.PhysicalAddress)).NotifyUserWithInfo(notification);
         }
 
         /// <summary>
-        /// The profiles of the machine's monitors as stored here (a machine not registered yet has none). Schedules
-        /// are not kept by this Gateway yet, so none is active.
+        /// The profiles of the machine's monitors as stored here, with their assigned playlists (a machine not
+        /// registered yet has none), and its active schedules.
         /// </summary>
         public async Task<object> GetSynchDataAsync(string physicalAddress)
         {
@@ -84,10 +84,12 @@ namespace Zenlelin.Services
             }
 
             EnsureAccess(physicalAddress);
+            var profiles = (await _unitOfWork.MonitorsRepository.GetByMachineAsync(physicalAddress)).ToList();
+            profiles.ForEach(m => m.AssignedPlaylist = m.IdAssignedPlaylist == null ? null : Query(c => PlaylistService.Load(c, m.IdAssignedPlaylist.Value)));
             return new MachineSynchPackage
             {
                 ActiveSchedules = ScheduleService.GetByMachine(physicalAddress, false).ToList<Schedule>(),
-                MonitorProfiles = (await _unitOfWork.MonitorsRepository.GetByMachineAsync(physicalAddress)).ToList()
+                MonitorProfiles = profiles
             };
         }
 
@@ -130,19 +132,44 @@ namespace Zenlelin.Services
             return (await GetAccessibleMachineAsync(physicalAddress)).Title;
         }
 
-        public Task UpdateMachineShowPrimaryFlagAsync(MachineShowPrimaryFlagViewModel model)
+        public async Task UpdateMachineShowPrimaryFlagAsync(MachineShowPrimaryFlagViewModel model)
         {
-            throw NotServed(nameof(UpdateMachineShowPrimaryFlagAsync));
+            await GetAccessibleMachineAsync(model.PhysicalAddress);
+            await Execute("UPDATE Machines SET ShowPrimaryFlag = @ShowPrimaryFlag WHERE PhysicalAddress = @PhysicalAddress", model);
+            await NotifyMachineProfileUpdatedAsync(model.PhysicalAddress);
         }
 
-        public Task SetUserLocationAsync(UpdateUserLocationViewModel model)
+        /// <summary>
+        /// Of the current user's machines, the user's locations become those listed: shared with the user, the others
+        /// no longer.
+        /// </summary>
+        public async Task SetUserLocationAsync(UpdateUserLocationViewModel model)
         {
-            throw NotServed(nameof(SetUserLocationAsync));
+            foreach (var physicalAddress in model.PhysicalAddresses)
+            {
+                await GetAccessibleMachineAsync(physicalAddress);
+            }
+
+            foreach (var machine in await GetMachinesByUserAsync())
+            {
+                if (model.PhysicalAddresses.Contains(machine.PhysicalAddress))
+                {
+                    await ShareMachineAsync(_unitOfWork, machine.PhysicalAddress, model.UserId);
+                }
+                else
+                {
+                    await Execute("DELETE FROM UserMachineRelations WHERE MachinePhysicalAddress = @PhysicalAddress AND UserId = @UserId; " +
+                        "DELETE FROM UserMonitorRelations WHERE MachinePhysicalAddress = @PhysicalAddress AND UserId = @UserId", new { machine.PhysicalAddress, model.UserId });
+                }
+            }
         }
 
-        public Task<object> GetUserLocationAsync(string userId)
+        /// <summary>
+        /// The machines (locations) the user owns or that are shared with the user.
+        /// </summary>
+        public async Task<object> GetUserLocationAsync(string userId)
         {
-            throw NotServed(nameof(GetUserLocationAsync));
+            return await _unitOfWork.MachinesRepository.GetByUserAsync(userId, true);
         }
 
         public async Task StopAllPlaylists(string physicalAddress)
@@ -176,19 +203,32 @@ namespace Zenlelin.Services
             await _unitOfWork.MachinesRepository.UpdateVersionAsync(physicalAddress, agentVersion);
         }
 
-        public Task ShowImageInSnapshotAsync(List<string> groupNames, bool isToShowImage)
+        /// <summary>
+        /// The monitors of the groups (monitor keys) send their image in the machine's snapshots, or leave it out.
+        /// </summary>
+        public async Task ShowImageInSnapshotAsync(List<string> groupNames, bool isToShowImage)
         {
-            throw NotServed(nameof(ShowImageInSnapshotAsync));
+            foreach (var groupName in groupNames)
+            {
+                var separator = groupName.IndexOf('_');
+                var (physicalAddress, monitorHandler) = (groupName.Substring(0, separator), groupName.Substring(separator + 1));
+                MachineAccess.EnsureMonitor(_unitOfWork, _currentUser.UserId.Value, physicalAddress, monitorHandler);
+                await _hubContext.Clients.Group(physicalAddress).ShowImageInSnapshot(monitorHandler, isToShowImage);
+            }
         }
 
-        public Task GetActiveWindowsAsync(string physicalAddress)
+        /// <summary>
+        /// The machine is asked for its open windows, which it sends back for the current user (SendActiveWindows).
+        /// </summary>
+        public async Task GetActiveWindowsAsync(string physicalAddress)
         {
-            throw NotServed(nameof(GetActiveWindowsAsync));
+            await GetAccessibleMachineAsync(physicalAddress);
+            await _hubContext.Clients.Group(physicalAddress).GetActiveWindows(_currentUser.UserId.Value);
         }
 
         public void SendActiveWindows(MachineWindowsInfoViewModel machineWindowsInfo)
         {
-            throw NotServed(nameof(SendActiveWindows));
+            _hubContext.Clients.Group(machineWindowsInfo.UserId).ActiveWindows(machineWindowsInfo);
         }
 
         /// <summary>

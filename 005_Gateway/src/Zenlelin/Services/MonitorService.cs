@@ -11,6 +11,7 @@ using Zenlelin.Domain.Core.Entities;
 using Zenlelin.Domain.Core.Exceptions;
 using Zenlelin.Domain.Core.ViewModels.MonitorViewModels;
 using Zenlelin.Infrastructure.Interfaces;
+using Zenlelin.Services.Enums;
 using Zenlelin.Services.Interfaces;
 
 namespace Zenlelin.Services
@@ -146,9 +147,23 @@ namespace Zenlelin.Services
             }
         }
 
-        public Task UpdateMonitorProfileAsync(UpdateMonitorProfileViewModel model)
+        /// <summary>
+        /// The monitor's title, start options and assigned playlist (one the user may use) change; the machine reads
+        /// them when it synchronises.
+        /// </summary>
+        public async Task UpdateMonitorProfileAsync(UpdateMonitorProfileViewModel model)
         {
-            throw NotServed(nameof(UpdateMonitorProfileAsync));
+            await GetAccessibleMonitorAsync(model.MachinePhysicalAddress, model.MonitorHandler);
+            if (model.IdAssignedPlaylist != null)
+            {
+                PlaylistService.GetAccessible(_currentUser.UserId.Value, model.IdAssignedPlaylist.Value, false);
+            }
+
+            await Infrastructure.Repositories.MachinesRepository.Execute(
+                "UPDATE Monitors SET MonitorTitle = @MonitorTitle, StartOptions = @StartOptions, IdAssignedPlaylist = @IdAssignedPlaylist " +
+                "WHERE MachinePhysicalAddress = @MachinePhysicalAddress AND MonitorHandler = @MonitorHandler", model);
+            var userIds = await _unitOfWork.MonitorsRepository.GetUsersRelatedToMachineAsync(model.MachinePhysicalAddress, true);
+            await _hubContext.Clients.Groups(userIds).MonitorProfileUpdated(await GetMonitorByHandlerAsync(model.MachinePhysicalAddress, model.MonitorHandler));
         }
 
         /// <summary>
@@ -190,9 +205,15 @@ namespace Zenlelin.Services
             }
         }
 
-        public Task ConnectedToWebMonitorGroupAsync(List<string> machineAddresses, bool isFromDashboard)
+        /// <summary>
+        /// The web now watches the machines' monitor groups: a dashboard's machines take a short cache policy, a single
+        /// machine a burst of one-second snapshots.
+        /// </summary>
+        public async Task ConnectedToWebMonitorGroupAsync(List<string> machineAddresses, bool isFromDashboard)
         {
-            throw NotServed(nameof(ConnectedToWebMonitorGroupAsync));
+            machineAddresses.ForEach(a => MachineAccess.EnsureMachine(_unitOfWork, _currentUser.UserId.Value, a));
+            var trigger = isFromDashboard ? SnapshotIntervalTrigger.TemporaryCachePolicy : SnapshotIntervalTrigger.DecreaseSnapshotInterval;
+            await _hubContext.Clients.Groups(machineAddresses).SetTemporarySnapshotInterval(((int)trigger).ToString());
         }
 
         /// <summary>

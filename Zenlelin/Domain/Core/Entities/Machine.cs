@@ -21,6 +21,8 @@ namespace Zenlelin.Domain.Core.Entities
 
         public int? CategoryId { get; set; }
 
+        public bool ShowPrimaryFlag { get; set; }
+
         public List<Monitor> Monitors { get; set; } = new List<Monitor>();
     }
 }

@@ -40,5 +40,7 @@ namespace Zenlelin.Infrastructure.Interfaces
         Task UpdateVersionAsync(string physicalAddress, string version);
 
         Task UpdatePhysicalAddressAsync(string oldPhysicalAddress, string newPhysicalAddress);
+
+        Task DeleteAsync(string physicalAddress);
     }
 }

@@ -143,6 +143,22 @@ namespace Zenlelin.Infrastructure.Repositories
                 new { oldPhysicalAddress, newPhysicalAddress });
         }
 
+        /// <summary>
+        /// The machine goes with its monitors, their sharing, schedules and tags, and its own launchers.
+        /// </summary>
+        public Task DeleteAsync(string physicalAddress)
+        {
+            return Execute(
+                "DELETE FROM UserMonitorRelations WHERE MachinePhysicalAddress = @physicalAddress; " +
+                "DELETE FROM UserMachineRelations WHERE MachinePhysicalAddress = @physicalAddress; " +
+                "DELETE FROM Schedules WHERE MachinePhysicalAddress = @physicalAddress; " +
+                "DELETE FROM MonitorTagMonitors WHERE MachinePhysicalAddress = @physicalAddress; " +
+                "DELETE FROM Launchers WHERE MachinePhysicalAddress = @physicalAddress; " +
+                "DELETE FROM Monitors WHERE MachinePhysicalAddress = @physicalAddress; " +
+                "DELETE FROM Machines WHERE PhysicalAddress = @physicalAddress",
+                new { physicalAddress });
+        }
+
         internal static T Query<T>(Func<IDbConnection, T> query)
         {
             using (var connection = DbConnectionFactory.Open())

@@ -16,19 +16,24 @@ namespace Zenlelin.Infrastructure.Repositories
     public class MonitorsRepository : IMonitorsRepository
     {
         /// <summary>
-        /// Stores the machine as it registers (title, owner, category) and adds the monitor if it is new.
+        /// Stores the machine as it registers (title, owner, category, addresses) and adds the monitor if it is new, or
+        /// takes what the machine knows of a known one (its client's version, primary screen and device ids); the
+        /// title, start options and playlist stay the Gateway's.
         /// </summary>
         public Task RefreshAsync(Machine machine, Monitor monitor)
         {
             Query(c =>
             {
                 c.Execute(
-                    "INSERT INTO Machines (PhysicalAddress, Title, UserId, CategoryId, Version) VALUES (@PhysicalAddress, @Title, @UserId, @CategoryId, @Version) " +
-                    "ON CONFLICT (PhysicalAddress) DO UPDATE SET Title = excluded.Title, UserId = excluded.UserId, CategoryId = excluded.CategoryId, Version = excluded.Version",
+                    "INSERT INTO Machines (PhysicalAddress, Title, UserId, CategoryId, Version, IpAddress, HostName) VALUES (@PhysicalAddress, @Title, @UserId, @CategoryId, @Version, @IpAddress, @HostName) " +
+                    "ON CONFLICT (PhysicalAddress) DO UPDATE SET Title = excluded.Title, UserId = excluded.UserId, CategoryId = excluded.CategoryId, Version = excluded.Version, " +
+                    "IpAddress = excluded.IpAddress, HostName = excluded.HostName",
                     machine);
                 return c.Execute(
-                    "INSERT OR IGNORE INTO Monitors (MachinePhysicalAddress, MonitorHandler, MonitorTitle, DesktopVersion, IsPrimary, StartOptions, IdAssignedPlaylist, ScreenUniqueId, DuplicatedDeviceId) " +
-                    "VALUES (@PhysicalAddress, @MonitorHandler, @MonitorTitle, @DesktopVersion, @IsPrimary, @StartOptions, @IdAssignedPlaylist, @ScreenUniqueId, @DuplicatedDeviceId)",
+                    "INSERT INTO Monitors (MachinePhysicalAddress, MonitorHandler, MonitorTitle, DesktopVersion, IsPrimary, StartOptions, IdAssignedPlaylist, ScreenUniqueId, DuplicatedDeviceId) " +
+                    "VALUES (@PhysicalAddress, @MonitorHandler, @MonitorTitle, @DesktopVersion, @IsPrimary, @StartOptions, @IdAssignedPlaylist, @ScreenUniqueId, @DuplicatedDeviceId) " +
+                    "ON CONFLICT (MachinePhysicalAddress, MonitorHandler) DO UPDATE SET DesktopVersion = excluded.DesktopVersion, IsPrimary = excluded.IsPrimary, " +
+                    "ScreenUniqueId = excluded.ScreenUniqueId, DuplicatedDeviceId = excluded.DuplicatedDeviceId",
                     new { machine.PhysicalAddress, monitor.MonitorHandler, monitor.MonitorTitle, monitor.DesktopVersion, monitor.IsPrimary, monitor.StartOptions,
                         monitor.IdAssignedPlaylist, monitor.ScreenUniqueId, monitor.DuplicatedDeviceId });
             });

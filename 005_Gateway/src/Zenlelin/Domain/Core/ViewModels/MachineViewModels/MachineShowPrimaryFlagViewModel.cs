@@ -5,5 +5,8 @@ namespace Zenlelin.Domain.Core.ViewModels.MachineViewModels
     /// </summary>
     public class MachineShowPrimaryFlagViewModel
     {
+        public string PhysicalAddress { get; set; }
+
+        public bool ShowPrimaryFlag { get; set; }
     }
 }
