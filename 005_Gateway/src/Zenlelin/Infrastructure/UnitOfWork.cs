@@ -1,4 +1,3 @@
-using System;
 using Zenlelin.Infrastructure.Interfaces;
 using Zenlelin.Infrastructure.Repositories;
 
@@ -6,7 +5,6 @@ namespace Zenlelin.Infrastructure
 {
     /// <summary>
     /// The Gateway's repositories. Each opens a connection per operation, so one instance serves every thread.
-    /// Repositories whose jobs are not served yet say so when they are asked for.
     /// </summary>
     public class UnitOfWork : IUnitOfWork
     {
@@ -19,10 +17,5 @@ namespace Zenlelin.Infrastructure
         public IFilesRepository FilesRepository { get; } = new FilesRepository();
 
         public IDeviceCategoryRepository DeviceCategoryRepository { get; } = new DeviceCategoryRepository();
-
-        private static NotImplementedException NotServed(string repository)
-        {
-            return new NotImplementedException(repository + " is not served yet");
-        }
     }
 }

@@ -253,10 +253,5 @@ namespace Zenlelin.Services
             MachineAccess.EnsureMonitor(_unitOfWork, _currentUser.UserId.Value, physicalAddress, monitorHandler);
             return await GetMonitorByHandlerAsync(physicalAddress, monitorHandler);
         }
-
-        internal static NotImplementedException NotServed(string member)
-        {
-            return new NotImplementedException(member + " is not served yet");
-        }
     }
 }
