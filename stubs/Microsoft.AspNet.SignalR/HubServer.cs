@@ -84,7 +84,9 @@ namespace Microsoft.AspNet.SignalR
 
             if (connection == null)
             {
-                await Write(env, operation == "poll" || operation == "reconnect" ? 200 : 400, "{\"D\":1}");
+                // A connection this server does not hold (it restarted): a poll gets an error, on which the client
+                // closes the connection and may start a new one; other requests are refused.
+                await Write(env, operation == "poll" || operation == "reconnect" ? 200 : 400, "{\"E\":\"The connection is not known to the server.\"}");
                 return;
             }
 

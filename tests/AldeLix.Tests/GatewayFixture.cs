@@ -17,7 +17,8 @@ namespace AldeLix.Tests
         public const string AdminEmail = "admin@localhost";
         public const string AdminPassword = "Admin123!";
 
-        private readonly Process _host;
+        private readonly string _hostPath;
+        private Process _host;
         private readonly string _work = Path.Combine(Path.GetTempPath(), "aldelix-tests-" + Guid.NewGuid().ToString("N"));
 
         public GatewayFixture()
@@ -33,7 +34,25 @@ namespace AldeLix.Tests
                 File.Copy(file, target);
             }
 
-            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(root, "stubs/AspNetHost/bin/Debug/net48/AspNetHost.exe")}\" \"{Site}\" 18651")
+            _hostPath = Path.Combine(root, "stubs/AspNetHost/bin/Debug/net48/AspNetHost.exe");
+            Start();
+        }
+
+        public string Site { get; }
+
+        /// <summary>
+        /// Stops the Gateway and starts it again over the same site and database.
+        /// </summary>
+        public void Restart()
+        {
+            _host.Kill();
+            _host.WaitForExit(10000);
+            Start();
+        }
+
+        private void Start()
+        {
+            var start = new ProcessStartInfo("mono", $"\"{_hostPath}\" \"{Site}\" 18651")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -52,8 +71,6 @@ namespace AldeLix.Tests
                 }
             }
         }
-
-        public string Site { get; }
 
         private static bool Answers(HttpClient client)
         {

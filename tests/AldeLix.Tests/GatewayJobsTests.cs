@@ -1,11 +1,21 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using AldeLix.Constants;
+using AldeLix.DraroLio.Data_management;
 using AldeLix.DraroLio.ScreenManager;
+using AldeLix.Forms;
 using AldeLix.Services.Auth;
 using AldeLix.Services.ClientControl;
 using AldeLix.Services.Singletones;
+using AldeLix.Services.UIworkers;
 using AldeLix.Walls.Helpers;
 using Microsoft.AspNet.SignalR.Client;
 using Mono.Data.Sqlite;
@@ -15,16 +25,85 @@ namespace AldeLix.Tests
 {
     /// <summary>
     /// The client's jobs against the Gateway its settings name: signing in, synchronising (behind the licence),
-    /// registering on the hub and taking its commands.
+    /// registering on the hub and taking its commands. The client runs as Program starts it: its tray on a thread with
+    /// the message loop (which shows the balloons), then a reload that joins the hub.
     /// </summary>
     [Collection("Gateway")]
     public class GatewayJobsTests
     {
+        private static readonly ConcurrentQueue<string> Balloons = new ConcurrentQueue<string>();
+        private static readonly Lazy<Thread> Ui = new Lazy<Thread>(() =>
+        {
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                _ = SetupService.Instance;
+                var icon = (NotifyIcon)typeof(TrayIconService).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TrayIconService.Instance);
+                icon.BalloonTipShown += (s, e) => Balloons.Enqueue(icon.BalloonTipText);
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return thread;
+        });
+
         private readonly GatewayFixture _gateway;
 
         public GatewayJobsTests(GatewayFixture gateway)
         {
             _gateway = gateway;
+            _ = Ui.Value;
+        }
+
+        private static async Task<string> Start()
+        {
+            var token = await LogIn();
+            SetupService.Instance.ForceReload();
+            return token;
+        }
+
+        private static async Task Within(Func<bool> condition, Action retry = null)
+        {
+            for (var deadline = DateTime.Now.AddSeconds(90); !condition(); await Task.Delay(200))
+            {
+                Assert.True(DateTime.Now < deadline, "timed out");
+                retry?.Invoke();
+            }
+        }
+
+        private HttpResponseMessage Post(string token, string route, string json)
+        {
+            using (var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18651/") })
+            {
+                client.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
+                return client.PostAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+            }
+        }
+
+        /// <summary>
+        /// The Gateway's own ChangeScreen push (api/Monitor/AssignAndPlay) for a playlist of the user.
+        /// </summary>
+        private int AssignAndPlay(string token, string title)
+        {
+            using (var connection = new SqliteConnection("Data Source=" + _gateway.Site + "/App_Data/Gateway.sqlite"))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = "INSERT INTO Playlists (PlaylistTitle, UserId) VALUES (@title, @user); SELECT last_insert_rowid()";
+                command.Parameters.AddWithValue("@title", title);
+                command.Parameters.AddWithValue("@user", new TokenManager().UserId);
+                var id = (int)(long)command.ExecuteScalar();
+                Play(token, id);
+                return id;
+            }
+        }
+
+        private void Play(string token, int playlistId)
+        {
+            var monitor = $"{{\"PhysicalAddress\":\"{PhysicalAddressHelper.GetLocalPhysicalAddress()}\",\"MonitorHandler\":\"{ScreenManager.ScreenInfoList.First().ScreenID}\"}}";
+            Assert.True(Post(token, "api/Monitor/AssignAndPlay", $"{{\"PlaylistId\":{playlistId},\"Monitors\":[{monitor}]}}").IsSuccessStatusCode);
         }
 
         private static async Task<string> LogIn()
@@ -67,12 +146,7 @@ namespace AldeLix.Tests
         [Fact]
         public async Task HubRegistersTheMachineAndPassesItsCommands()
         {
-            var token = await LogIn();
-            ScreenManager.Init(false);
-            SignalRService.Connection.OnCommandStarted += e => { };
-
-            Assert.True(SignalRService.Connection.Init());
-            SignalRService.Connection.RegisterMachine();
+            var token = await Start();
 
             using (var connection = new SqliteConnection("Data Source=" + _gateway.Site + "/App_Data/Gateway.sqlite"))
             {
@@ -104,6 +178,84 @@ namespace AldeLix.Tests
                 context.Response.Close();
             }
             service.Close();
+        }
+
+        [Fact]
+        public async Task TheGatewaysChangeScreenPlaysThePlaylistOnTheScreenAfterItsBalloon()
+        {
+            var token = await Start();
+
+            var playlist = AssignAndPlay(token, "Menu");
+
+            await Within(() => ScreenManager.ScreenInfoList.First().CurrentPlaylist?.Id == playlist && Balloons.Contains("\"Menu\""));
+        }
+
+        [Fact]
+        public async Task AfterTheGatewayRestartsItsCommandsReachTheMachineAgain()
+        {
+            var token = await Start();
+
+            _gateway.Restart();
+            var playlist = AssignAndPlay(token, "After restart");
+
+            var retries = 0;
+            await Within(() => ScreenManager.ScreenInfoList.First().CurrentPlaylist?.Id == playlist, () =>
+            {
+                if (++retries % 25 == 0)
+                {
+                    Play(token, playlist);
+                }
+            });
+        }
+
+        [Fact]
+        public async Task IdentifyScreensShowsTheSplashOnTheScreenAndTakesItAway()
+        {
+            var token = await Start();
+            var screen = ScreenManager.ScreenInfoList.First();
+
+            var key = $"[{{\"PhysicalAddress\":\"{PhysicalAddressHelper.GetLocalPhysicalAddress()}\",\"MonitorHandler\":\"{screen.ScreenID}\"}}]";
+            Assert.True(Post(token, "api/Monitor/enable-identify-screens?showScreenNameOnly=false", key).IsSuccessStatusCode);
+            await Within(() => screen.Splash?.Visible == true);
+            Assert.NotNull(((PictureBox)screen.Splash.Controls.Find("picLogo", true).Single()).BackgroundImage);
+
+            Assert.True(Post(token, "api/Monitor/disable-identify-screens", "").IsSuccessStatusCode);
+            await Within(() => screen.Splash.IsDisposed && !screen.SplashIsOpen);
+        }
+
+        [Fact]
+        public void TheTwoFactorDialogOpensWithItsIcon()
+        {
+            using (var dialog = new TwoFactorAuthenticationBox())
+            {
+                Assert.NotNull(dialog.Icon);
+            }
+        }
+
+        /// <summary>
+        /// The user logs out from the tray and in again through the login dialog: the screen keeps its id.
+        /// </summary>
+        [Fact]
+        public async Task ARelogInKeepsTheScreensId()
+        {
+            await Start();
+            var screenId = ScreenManager.ScreenInfoList.First().ScreenID;
+
+            var relogin = new Thread(() => SetupService.ReLogin(false));
+            relogin.SetApartmentState(ApartmentState.STA);
+            relogin.Start();
+            LoginBox login = null;
+            await Within(() => (login = Application.OpenForms.OfType<LoginBox>().FirstOrDefault()) != null);
+            login.Invoke(new Action(() =>
+            {
+                var boxes = login.Controls.OfType<TextBox>().ToList();
+                boxes[0].Text = GatewayFixture.AdminEmail;
+                boxes[1].Text = GatewayFixture.AdminPassword;
+                login.Controls.OfType<Button>().Single().PerformClick();
+            }));
+            await Within(() => !relogin.IsAlive);
+
+            Assert.Contains(new UnitOfWork().ScreensRepository.GetAllScreensFromDB(), s => s.ScreenID == screenId);
         }
     }
 }

@@ -61,6 +61,7 @@ namespace Gateway.Tests
             var command = await Hub.Within(step.Task);
             Assert.Equal("screen-1", (string)command["ScreenId"]);
             Assert.Equal((int)PlayerAction.Next, (int)command["PlayerAction"]);
+            Assert.Equal("Next", (string)command["NotifyIconText"]);
         }
 
         [Fact]
@@ -81,6 +82,8 @@ namespace Gateway.Tests
             Assert.DoesNotContain(changed.PlaylistItems, i => i.Id == playlist.PlaylistItems[1].Id);
             var push = _hub.Single("AA-00-00-00-02-02", "PlaylistChanged");
             Assert.Equal(playlist.Id, (int)push["Playlist"]["Id"]);
+            Assert.Equal("screen-1", (string)push["ScreenId"]);
+            Assert.Equal("\"Menu\"", (string)push["NotifyIconText"]);
         }
 
         [Fact]
@@ -145,6 +148,7 @@ namespace Gateway.Tests
             await schedules.TurnOffScheduleAsync(active.Id);
 
             Assert.Equal(new[] { (int)ScheduleAction.Create, (int)ScheduleAction.Create, (int)ScheduleAction.TurnOff }, _hub.Of("AA-00-00-00-02-05", "ScheduleUpdated").Select(c => (int)c["ScheduleAction"]));
+            Assert.Equal("TurnOff", (string)_hub.Of("AA-00-00-00-02-05", "ScheduleUpdated").Last()["NotifyIconText"]);
             Assert.Equal(3, ((IEnumerable<ScheduleService.ScheduleRow>)await schedules.GetSchedulesByMachineAsync("AA-00-00-00-02-05", true)).Count());
             await Assert.ThrowsAsync<AccessRestrictedException>(() => new ScheduleService(new UnitOfWork(), new MonitorTests.User("other-user"), _hub).RemoveScheduleAsync(active.Id));
         }

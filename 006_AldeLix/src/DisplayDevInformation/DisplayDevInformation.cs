@@ -1,26 +1,42 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using AldeLix.Helpers;
 
 namespace DisplayDevInformation
 {
     /// <summary>
-    /// The monitors attached to the machine's displays, one entry per monitor of a display
-    /// (Windows lists them in its registry; here they come from the screens WinForms reports, each display named
-    /// as the client names it: up to a space or NUL).
+    /// The monitors attached to the machine's displays, one entry per monitor of a display, as Windows lists them
+    /// (its display devices). Without them (Mono) they come from the screens WinForms reports, each display named as
+    /// the client names it (up to a space or NUL), under one fixed id each.
     /// </summary>
     public class DisplayDevInformation
     {
         public DisplayDevInformation()
         {
-            AllMonitors = Screen.AllScreens.Select((screen, index) => new MONITOR_INFORMATION
+            try
             {
-                Device_Name = DisplayName(screen) + "\\Monitor0",
-                Device_ID = "MONITOR" + index,
-                Device_String = DisplayName(screen),
-                Hardware_ID = "MONITOR\\Default_Monitor",
-                Registry_Key = string.Empty
-            }).ToList();
+                AllMonitors = ConnectedMonitorsHelper.GetMonitors().Select(monitor => new MONITOR_INFORMATION
+                {
+                    Device_Name = monitor.DeviceName,
+                    Device_ID = string.Join("\\", monitor.DeviceID.Split('\\').Skip(2)),
+                    Device_String = monitor.DeviceString,
+                    Hardware_ID = string.Join("\\", monitor.DeviceID.Split('\\').Take(2)),
+                    Registry_Key = monitor.DeviceKey
+                }).ToList();
+            }
+            catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException)
+            {
+                AllMonitors = Screen.AllScreens.Select((screen, index) => new MONITOR_INFORMATION
+                {
+                    Device_Name = DisplayName(screen) + "\\Monitor0",
+                    Device_ID = "MONITOR" + index,
+                    Device_String = DisplayName(screen),
+                    Hardware_ID = "MONITOR\\Default_Monitor",
+                    Registry_Key = string.Empty
+                }).ToList();
+            }
         }
 
         public List<MONITOR_INFORMATION> AllMonitors { get; }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace AldeLix.Helpers
@@ -70,6 +71,25 @@ namespace AldeLix.Helpers
 
             Disconnect = 0x2000000
         }        
+
+        /// <summary>
+        /// The monitors of the adapters attached to the desktop, as Windows lists them: DeviceName "\\.\DISPLAY1\Monitor0",
+        /// DeviceID "MONITOR\hardware id\instance".
+        /// </summary>
+        public static List<DISPLAY_DEVICE> GetMonitors()
+        {
+            var monitors = new List<DISPLAY_DEVICE>();
+            var adapter = new DISPLAY_DEVICE { cb = Marshal.SizeOf(typeof(DISPLAY_DEVICE)) };
+            for (uint id = 0; EnumDisplayDevices(null, id, ref adapter, 0); id++)
+            {
+                var monitor = new DISPLAY_DEVICE { cb = adapter.cb };
+                for (uint index = 0; adapter.StateFlags.HasFlag(DisplayDeviceStateFlags.AttachedToDesktop) && EnumDisplayDevices(adapter.DeviceName, index, ref monitor, 0); index++)
+                {
+                    monitors.Add(monitor);
+                }
+            }
+            return monitors;
+        }
 
         /// <summary>
         /// Finds the adapter named screenName and returns the DeviceID of its first monitor;

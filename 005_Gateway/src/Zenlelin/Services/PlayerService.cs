@@ -137,13 +137,13 @@ namespace Zenlelin.Services
 
         internal static async Task ChangeScreenAsync(IHubContext hubContext, string physicalAddress, string monitorHandler, Playlist playlist)
         {
-            await hubContext.Clients.Group(physicalAddress).ChangeScreen(new { ScreenId = monitorHandler, Playlist = playlist });
+            await hubContext.Clients.Group(physicalAddress).ChangeScreen(new { ScreenId = monitorHandler, Playlist = playlist, NotifyIconTitle = "Playlist started", NotifyIconText = $"\"{playlist.PlaylistTitle}\"" });
         }
 
         private async Task HandlePlaylistAsync(string userId, MonitorKey key, PlayerAction action, Playlist playlist)
         {
             MachineAccess.EnsureMonitor(_unitOfWork, userId, key.PhysicalAddress, key.MonitorHandler);
-            await _hubContext.Clients.Group(key.PhysicalAddress).HandlePlaylist(new { ScreenId = key.MonitorHandler, PlayerAction = action, Playlist = playlist });
+            await _hubContext.Clients.Group(key.PhysicalAddress).HandlePlaylist(new { ScreenId = key.MonitorHandler, PlayerAction = action, Playlist = playlist, NotifyIconTitle = "Player", NotifyIconText = action.ToString() });
         }
 
         private async Task<IEnumerable<MonitorKey>> AssignedMonitorsAsync(IEnumerable<int> playlistsIds)

@@ -63,9 +63,13 @@ namespace Zenlelin.Services
             Query(c => c.Execute("UPDATE Playlists SET PlaylistTitle = @PlaylistTitle, IsRepeated = @IsRepeated, PdfPlaylistId = @PdfPlaylistId WHERE Id = @Id", model));
             Query(c => SaveItems(c, model.Id, model.PlaylistItems));
             var playlist = Query(c => Load(c, model.Id));
-            foreach (var machine in Query(c => c.Query<string>("SELECT DISTINCT MachinePhysicalAddress FROM Monitors WHERE IdAssignedPlaylist = @Id", model)).ToList())
+            // A machine runs a command for one of its own screens: it is named one that has the playlist.
+            foreach (var monitor in Query(c => c.Query("SELECT MachinePhysicalAddress, MIN(MonitorHandler) AS MonitorHandler FROM Monitors WHERE IdAssignedPlaylist = @Id GROUP BY MachinePhysicalAddress", model)).ToList())
             {
-                await _hubContext.Clients.Group(machine).PlaylistChanged(new { Playlist = playlist });
+                await _hubContext.Clients.Group((string)monitor.MachinePhysicalAddress).PlaylistChanged(new
+                {
+                    ScreenId = (string)monitor.MonitorHandler, Playlist = playlist, NotifyIconTitle = "Playlist changed", NotifyIconText = $"\"{playlist.PlaylistTitle}\""
+                });
             }
 
             return playlist;

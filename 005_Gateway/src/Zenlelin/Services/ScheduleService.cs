@@ -162,7 +162,7 @@ namespace Zenlelin.Services
 
         private async Task NotifyAsync(ScheduleRow schedule, ScheduleAction action)
         {
-            await _hubContext.Clients.Group(schedule.PhysicalAddress).ScheduleUpdated(new { ScreenId = schedule.MonitorHandler, ScheduleAction = action, Schedule = schedule });
+            await _hubContext.Clients.Group(schedule.PhysicalAddress).ScheduleUpdated(new { ScreenId = schedule.MonitorHandler, ScheduleAction = action, Schedule = schedule, NotifyIconTitle = "Schedule", NotifyIconText = action.ToString() });
         }
 
         /// <summary>

@@ -361,8 +361,16 @@ namespace AldeLix.DraroLio.Info_classes
                 throw new ArgumentException();
             }
 
-            ScreenManager.ScreenManager.SetForegroundWindow(Splash.Handle.ToInt32());
-            ScreenManager.ScreenManager.SetForegroundWindow(Splash.Handle.ToInt32());
+            try
+            {
+                ScreenManager.ScreenManager.SetForegroundWindow(Splash.Handle.ToInt32());
+                ScreenManager.ScreenManager.SetForegroundWindow(Splash.Handle.ToInt32());
+            }
+            catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
+            {
+                // Without Windows (Mono) the splash stays where its form puts it: topmost, on its screen.
+                log.Warn("Splash not brought to the foreground: " + ex.Message);
+            }
         }
 
         public bool KillSplashNameId()

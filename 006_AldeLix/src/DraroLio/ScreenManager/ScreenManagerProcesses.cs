@@ -255,18 +255,19 @@ namespace AldeLix.DraroLio.ScreenManager
         }
 
         /// <summary>
-        /// Gives the registered screens the names, start options and playlists last synchronised with the Gateway.
+        /// Gives the registered screens the names, start options and playlists last synchronised with the Gateway, and
+        /// stores them again (a logout clears the stored screens), so that they keep their ids at the next start.
         /// </summary>
         public static void RefreshScreensInfoListWithSynchData()
         {
             var synchData = SynchService.Instance.SynchronizedScreens;
-            if (synchData == null || _screenInfoList == null)
+            if (_screenInfoList == null)
             {
                 return;
             }
             foreach (var screen in _screenInfoList)
             {
-                var monitor = synchData.Find(m => m.ScreenUniqueId == screen.ScreenUniqueID && m.DuplicatedDeviceId == screen.DuplicatedScreenDeviceId);
+                var monitor = synchData?.Find(m => m.ScreenUniqueId == screen.ScreenUniqueID && m.DuplicatedDeviceId == screen.DuplicatedScreenDeviceId);
                 if (monitor == null)
                 {
                     continue;
@@ -275,6 +276,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 screen.StartOptions = monitor.StartOptions;
                 screen.AssignedPlaylist = monitor.AssignedPlaylist;
             }
+            _unitOfWork.ScreensRepository.InsertAllScreensAtOnce(ref _screenInfoList);
         }
     }
 }

@@ -1,4 +1,6 @@
 using System.Linq;
+using AldeLix.Walls.Interfaces;
+using AldeLix.Walls.Managers;
 
 namespace AldeLix.DraroLio.Util
 {
@@ -24,7 +26,7 @@ namespace AldeLix.DraroLio.Util
         /// </summary>
         public static string GetClientIpByScreenName(string screenName)
         {
-            return null;
+            return (WallsSettingsManager.GetRegistryService() as ISpaceWallRegistryService)?.GetClientIpByDisplayName(screenName);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using AldeLix.DraroLio.ScreenManager;
@@ -15,8 +16,8 @@ using Zenlelin.Common.Domain.Models.RemoteDesktopModels;
 namespace AldeLix.Services.RemoteControl
 {
     /// <summary>
-    /// Streams one screen to the Gateway's remote-control viewer and takes its pointer. Clicks, scrolling and
-    /// keys need Windows input injection: here they are only logged.
+    /// Streams one screen to the Gateway's remote-control viewer and takes its pointer, clicks, scrolling and keys
+    /// through Windows' input calls (which fail under Mono, where they are logged).
     /// </summary>
     public static class RemoteControlService
     {
@@ -66,17 +67,75 @@ namespace AldeLix.Services.RemoteControl
             }
         }
 
+        private const uint LeftDown = 0x0002, LeftUp = 0x0004, RightDown = 0x0008, RightUp = 0x0010, Wheel = 0x0800, HorizontalWheel = 0x1000, KeyUp = 0x0002;
+        private static bool _isHeld;
+
+        [DllImport("user32.dll")]
+        private static extern void mouse_event(uint flags, int dx, int dy, int data, UIntPtr extraInfo);
+
+        [DllImport("user32.dll")]
+        private static extern void keybd_event(byte virtualKey, byte scanCode, uint flags, UIntPtr extraInfo);
+
+        /// <summary>
+        /// Moves the pointer to the viewer's point; a hold keeps the left button down (a drag) until it ends.
+        /// </summary>
         public static void SetCursorPosition(int x, int y, bool isHold, string monitorHandler)
+        {
+            MoveTo(x, y);
+            if (isHold != _isHeld)
+            {
+                _isHeld = isHold;
+                Inject(() => mouse_event(isHold ? LeftDown : LeftUp, 0, 0, 0, UIntPtr.Zero));
+            }
+        }
+
+        public static void SetClickEvent(ClickType clickType, int x, int y)
+        {
+            MoveTo(x, y);
+            var click = clickType == ClickType.Right ? RightDown | RightUp : LeftDown | LeftUp;
+            Inject(() =>
+            {
+                for (var i = clickType == ClickType.Double ? 2 : 1; i > 0; i--)
+                {
+                    mouse_event(click, 0, 0, 0, UIntPtr.Zero);
+                }
+            });
+        }
+
+        public static void SetScrollEvent(int scroll) => Inject(() => mouse_event(Wheel, 0, 0, scroll, UIntPtr.Zero));
+
+        public static void SetScrollEventHorizontal(int scroll) => Inject(() => mouse_event(HorizontalWheel, 0, 0, scroll, UIntPtr.Zero));
+
+        /// <summary>
+        /// Presses the key (a Windows virtual-key code), with the shortcut's modifier held around it.
+        /// </summary>
+        public static void SetKeyCode(int keyCode, ShortcutKey shortcutKey)
+        {
+            var modifier = shortcutKey == ShortcutKey.Ctrl ? Keys.ControlKey : shortcutKey == ShortcutKey.Alt ? Keys.Menu : shortcutKey == ShortcutKey.Shift ? Keys.ShiftKey : Keys.None;
+            Inject(() =>
+            {
+                if (modifier != Keys.None) keybd_event((byte)modifier, 0, 0, UIntPtr.Zero);
+                keybd_event((byte)keyCode, 0, 0, UIntPtr.Zero);
+                keybd_event((byte)keyCode, 0, KeyUp, UIntPtr.Zero);
+                if (modifier != Keys.None) keybd_event((byte)modifier, 0, KeyUp, UIntPtr.Zero);
+            });
+        }
+
+        private static void MoveTo(int x, int y)
         {
             Cursor.Position = new Point(_bounds.X + (int)(x / _scaling), _bounds.Y + (int)(y / _scaling));
         }
 
-        public static void SetClickEvent(ClickType clickType, int x, int y) => _logger.Info($"Remote click {clickType} at {x},{y}");
-
-        public static void SetScrollEvent(int scroll) => _logger.Info($"Remote scroll {scroll}");
-
-        public static void SetScrollEventHorizontal(int scroll) => _logger.Info($"Remote horizontal scroll {scroll}");
-
-        public static void SetKeyCode(int keyCode, ShortcutKey shortcutKey) => _logger.Info($"Remote key {keyCode} {shortcutKey}");
+        private static void Inject(Action input)
+        {
+            try
+            {
+                input();
+            }
+            catch (Exception e)
+            {
+                _logger.Error("Remote control input", e);
+            }
+        }
     }
 }

@@ -40,6 +40,7 @@ namespace AldeLix.Services.UIworkers
         #region Fields
 
         private readonly NotifyIcon notifyIcon;
+        private readonly Control uiThread = new Control();
         private readonly ContextMenus contextMenu = new ContextMenus();
         private bool isSettingLoaded = false;
 
@@ -68,6 +69,7 @@ namespace AldeLix.Services.UIworkers
             notifyIcon.BalloonTipClosed += ni_BalloonTipClosed;
 
             notifyIcon.ContextMenuStrip = contextMenu.Create();
+            _ = uiThread.Handle;
         }
 
         #region IDisposable
@@ -125,6 +127,14 @@ namespace AldeLix.Services.UIworkers
         /// </summary>
         public void ShowNotification(string title, string text, int delay = 1, ToolTipIcon toolTipIcon = ToolTipIcon.Info)
         {
+            // The balloon is a window of the icon's thread, the one that runs the message loop: other threads (hub
+            // commands, timers, a crashed thread that the exception handler then suspends) hand it over.
+            if (uiThread.InvokeRequired)
+            {
+                uiThread.BeginInvoke(new Action(() => ShowNotification(title, text, delay, toolTipIcon)));
+                return;
+            }
+
             notifyIcon.BalloonTipTitle = title;
             notifyIcon.BalloonTipText = text;
             notifyIcon.BalloonTipIcon = toolTipIcon;

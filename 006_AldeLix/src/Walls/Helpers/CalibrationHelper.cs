@@ -1,18 +1,32 @@
-using System.Reflection;
-using log4net;
+using System.Drawing.Imaging;
+using System.IO;
+using AldeLix.DraroLio.Util;
+using AldeLix.Properties;
 
 namespace AldeLix.Walls.Helpers
 {
     /// <summary>
-    /// The background a wall shows while it is calibrated; the calibration pictures are not in the code, so only logged.
+    /// The desktop a wall shows: the calibration picture as its wallpaper while the wall is calibrated, the wallpaper
+    /// it had before once it is calibrated or is no wall any more.
     /// </summary>
     public static class CalibrationHelper
     {
-        private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static string _wallpaperBeforeCalibration;
 
         public static void SetBackgroundImage(bool isCalibrated, int? wallIndex, bool isWall = true)
         {
-            _logger.Info($"Wall {wallIndex}: calibrated {isCalibrated}, wall background {isWall}");
+            if (isWall && !isCalibrated)
+            {
+                _wallpaperBeforeCalibration = _wallpaperBeforeCalibration ?? WallpaperHelper.Get();
+                var picture = Path.Combine(Path.GetTempPath(), "CalibrateImg.png");
+                Resources.CalibrateImg.Save(picture, ImageFormat.Png);
+                WallpaperHelper.Set(picture);
+            }
+            else if (_wallpaperBeforeCalibration != null)
+            {
+                WallpaperHelper.Set(_wallpaperBeforeCalibration);
+                _wallpaperBeforeCalibration = null;
+            }
         }
     }
 }

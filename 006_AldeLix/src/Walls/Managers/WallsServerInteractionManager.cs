@@ -9,6 +9,7 @@ using AldeLix.Helpers;
 using AldeLix.Services.Auth;
 using Newtonsoft.Json;
 using Zenlelin.Common.Domain.Models.WallsModels;
+using Zenlelin.Domain.Core.RealtimeInteraction.Notifications;
 
 namespace AldeLix.Walls.Managers
 {
@@ -19,20 +20,25 @@ namespace AldeLix.Walls.Managers
     {
         public static Task SendIsClientWasRestartedAsync(string userId, bool isRestarted) => SendAsync($"api/walls/wall-management/notify-user-with-restarting-status/{userId}?isRestarted={isRestarted}");
 
-        public static async Task SendPresetAsync(string userId, Preset preset)
-        {
-            using (var client = CreateClient())
-            {
-                var content = new StringContent(JsonConvert.SerializeObject(preset), Encoding.UTF8, "application/json");
-                await client.PostAsync($"api/walls/presets/notify-user-with-preset/{userId}", content);
-            }
-        }
+        public static Task SendPresetAsync(string userId, Preset preset) => PostAsync($"api/walls/presets/notify-user-with-preset/{userId}", preset);
+
+        public static Task SendAdbNotificationAsync(AdbNotification notification) => PostAsync("api/ADB/notify-user-adb", notification);
 
         public static Task SendApplicationNameAsync(string userId, string applicationName) => SendAsync($"api/walls/wall-drivers/notify-user-with-application-name/{userId}?applicationName={Uri.EscapeDataString(applicationName ?? string.Empty)}");
 
         public static Task SendIsClientRunningAsAdminAsync(string userId, bool isRunningAsAdmin) => SendAsync($"api/walls/wall-management/notify-user-with-client-rights/{userId}?isRunningAsAdmin={isRunningAsAdmin}");
 
         public static Task SendIsClientReadyToUsageAsync(string userId, bool isContentRunning) => SendAsync($"api/walls/wall-management/notify-user-with-client-availability/{userId}?isContentRunning={isContentRunning}");
+
+        public static Task SendOSBaseStateAsync(string userId, bool isRunning) => SendAsync($"api/walls/wall-drivers/notify-user-osbase-state/{userId}?isRunning={isRunning}");
+
+        private static async Task PostAsync(string route, object body)
+        {
+            using (var client = CreateClient())
+            {
+                await client.PostAsync(route, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
+            }
+        }
 
         private static async Task SendAsync(string route)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
@@ -7,9 +8,12 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using AldeLix.Constants;
 using AldeLix.DraroLio.ScreenManager;
+using AldeLix.Services.Singletones;
+using AldeLix.Walls.Constants;
 using AldeLix.Walls.Helpers;
 using AldeLix.Walls.Interfaces;
 using AldeLix.Walls.Services.SpaceWallServices;
+using AldeLix.Walls.Services.UsbWallServices;
 using log4net;
 using Newtonsoft.Json;
 using Zenlelin.Common.Domain.Models.WallsModels;
@@ -82,8 +86,11 @@ namespace AldeLix.Walls.Managers
 
         public static Task CalibrateWallAsync(Wall wall)
         {
-            CalibrationHelper.SetBackgroundImage(wall.IsCalibrated, wall.WallIndex);
-            return Task.CompletedTask;
+            return Run("CalibrateWall", () =>
+            {
+                CalibrationHelper.SetBackgroundImage(wall.IsCalibrated, wall.WallIndex);
+                return Task.CompletedTask;
+            });
         }
 
         public static Task CheckIfClientIsAbleForUsageAsync(string userId)
@@ -109,9 +116,45 @@ namespace AldeLix.Walls.Managers
             });
         }
 
-        public static void GenerateOSBaseLicenseValues(string userId, string configurationId) => _logger.Warn("GenerateOSBaseLicenseFile: the OSBase licence is not handled by this client");
+        /// <summary>
+        /// The OSBase driver keeps its licence under its registry key's License subkey: the configuration to license
+        /// is put there and the driver restarted to take it; the user is told whether it restarted.
+        /// </summary>
+        public static Task GenerateOSBaseLicenseValues(string userId, string configurationId) =>
+            SetOSBaseLicenseAsync("GenerateOSBaseLicenseFile", userId, "ConfigurationId", () => configurationId);
 
-        public static void ActivateOSBaseLicense(string userId, string filePath) => _logger.Warn("ActivateLicenseFile: the OSBase licence is not handled by this client");
+        /// <summary>
+        /// The licence file the Gateway names is downloaded into the OSBase folder and given to the driver the same way.
+        /// </summary>
+        public static Task ActivateOSBaseLicense(string userId, string filePath) =>
+            SetOSBaseLicenseAsync("ActivateLicenseFile", userId, "LicenseFile", () => Path.GetFullPath(ServerInteractionProvider.DownloadOSBaseLicenseFile(filePath)));
+
+        private static Task SetOSBaseLicenseAsync(string command, string userId, string name, Func<string> value)
+        {
+            return RunWithPresetService(command, presetService =>
+            {
+                if (!(presetService is UsbWallPresetService osBase))
+                {
+                    _logger.Warn($"{command}: no OSBase driver on this machine");
+                    return Task.CompletedTask;
+                }
+                using (var license = USBWallRegistryService.OsBaseRegistryKey.CreateSubKey(ValueConstants.LicenseKeysRegistryName))
+                {
+                    license.SetValue(name, value());
+                }
+                var isRunning = true;
+                try
+                {
+                    osBase.ApplyRegistryChanges();
+                }
+                catch (Exception e)
+                {
+                    _logger.Error(command, e);
+                    isRunning = false;
+                }
+                return WallsServerInteractionManager.SendOSBaseStateAsync(userId, isRunning);
+            });
+        }
 
         public static Task TurnOnScreenIdentificationAsync()
         {
