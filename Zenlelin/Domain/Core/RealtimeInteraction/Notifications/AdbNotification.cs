@@ -1,8 +1,8 @@
 namespace Zenlelin.Domain.Core.RealtimeInteraction.Notifications
 {
     /// <summary>
-    /// A notification about an Android device for web users: the answer to an adb command (the hub message's or the
-    /// server action's name) that a user sent, from the machine that ran it (none when the server ran it).
+    /// The answer to a web user's ADB command (its hub name or the server action's), about Android devices: from the
+    /// machine that ran it, or from the Gateway (no physical address) for the commands its own adb runs.
     /// </summary>
     public class AdbNotification
     {
@@ -13,5 +13,7 @@ namespace Zenlelin.Domain.Core.RealtimeInteraction.Notifications
         public string Command { get; set; }
 
         public object Result { get; set; }
+
+        public string Error { get; set; }
     }
 }
