@@ -380,6 +380,18 @@ namespace AldeLix.DraroLio.ScreenManager
             }
         }
 
+        /// <summary>
+        /// The screen's image is sent in the snapshots, or left out (the Gateway's web user asked).
+        /// </summary>
+        public static void ShowImageInSnapshot(string screenId, bool isToShowImage)
+        {
+            var screen = ScreenInfoList.FirstOrDefault(screenInfo => screenInfo.ScreenID == screenId);
+            if (screen != null)
+            {
+                screen.ShowImageInSnapshot = isToShowImage;
+            }
+        }
+
         public static void ChangeImageRefreshRateInterval(string screenId, int? refreshRate)
         {
             var screen = ScreenInfoList.FirstOrDefault(screenInfo => screenInfo.ScreenID == screenId);

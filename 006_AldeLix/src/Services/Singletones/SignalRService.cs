@@ -325,6 +325,8 @@ namespace AldeLix.Services.Singletones
 
             proxy.On<string, int?>(SignalRApiConstants.SetRefreshRate, ScreenManager.ChangeImageRefreshRateInterval);
 
+            proxy.On<string, bool>(SignalRApiConstants.ShowImageInSnapshot, ScreenManager.ShowImageInSnapshot);
+
             OnCommandStarted.Invoke(new SignalRCommandEventArgs
             {
                 Title = DesktopConstants.ConnectedToGateway,

@@ -66,6 +66,7 @@ namespace Zenlelin.Domain.Core.Constants
         public const string SetScrollEvent = "SetScrollEvent";
         public const string SetScrollEventHorizontal = "SetScrollEventHorizontal";
         public const string SetTemporarySnapshotInterval = "SetTemporarySnapshotInterval";
+        public const string ShowImageInSnapshot = "ShowImageInSnapshot";
         public const string ShutDown = "ShutDown";
         public const string StartPresetPackageCreation = "StartPresetPackageCreation";
         public const string StopAllContent = "StopAllContent";
