@@ -5,13 +5,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using System.Web;
 using Microsoft.AspNet.SignalR;
 using Zenlelin.Domain.Core.Enumerations;
 using Zenlelin.Domain.Core.RealtimeInteraction.Notifications;
 using Zenlelin.Domain.Core.ViewModels.AdbViewModels;
 using Zenlelin.Infrastructure.Interfaces;
 using Zenlelin.Services.Constants;
+using Zenlelin.Services.Helpers;
 using Zenlelin.Services.Interfaces;
 using static Zenlelin.Infrastructure.Repositories.MachinesRepository;
 
@@ -35,8 +35,6 @@ namespace Zenlelin.Services
         /// </summary>
         private const string SpacedeskConfiguration = "<?xml version='1.0' encoding='utf-8' standalone='yes' ?>\n<map>\n" +
                                                       "    <string name=\"serverIp\">FILL_IP_HERE</string>\n{0}</map>\n";
-
-        private readonly string _root = AppDomain.CurrentDomain.BaseDirectory;
 
         public AdbService(IUnitOfWork unitOfWork, ICurrentUserDataService currentUser, IHubContext hubContext)
             : base(unitOfWork, currentUser, hubContext)
@@ -86,25 +84,14 @@ namespace Zenlelin.Services
             foreach (var device in model)
             {
                 Machine(device.PhysicalAddress);
-                await RunOnServerAsync("UpdateAndroidAgent", "-s", device.IpAddress, "install", "-r", FilePath(StringConstants.AgentApkFileName));
+                await RunOnServerAsync("UpdateAndroidAgent", "-s", device.IpAddress, "install", "-r", SiteFilesHelper.PathOf(StringConstants.AgentApkFileName));
             }
         }
 
         /// <summary>
         /// Keeps the request's uploaded file as the named APK; false when the request holds no file.
         /// </summary>
-        public bool UploadFile(string fileName)
-        {
-            var files = HttpContext.Current?.Request.Files;
-            if (files == null || files.Count == 0)
-            {
-                return false;
-            }
-
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath(fileName)));
-            files[0].SaveAs(FilePath(fileName));
-            return true;
-        }
+        public bool UploadFile(string fileName) => SiteFilesHelper.SaveUpload(fileName) != null;
 
         public void UpdateSpacedeskConfiguration(string physicalAddress, string ipAddress, string configFile) => Machine(physicalAddress).AdbUpdateSpacedeskConfiguration(UserId, ipAddress, configFile);
 
@@ -129,10 +116,10 @@ namespace Zenlelin.Services
         /// </summary>
         public Stream DownloadSpacedeskFile(bool isLatestVersion)
         {
-            return OpenIfExists(isLatestVersion ? FilePath(StringConstants.SpacedeskApkFileName) : Path.Combine(_root, "App_Data", StringConstants.SpacedeskApkFileName));
+            return SiteFilesHelper.OpenIfExists(isLatestVersion ? SiteFilesHelper.PathOf(StringConstants.SpacedeskApkFileName) : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", StringConstants.SpacedeskApkFileName));
         }
 
-        public Stream DownloadAndroidAgentFile() => OpenIfExists(FilePath(StringConstants.AgentApkFileName));
+        public Stream DownloadAndroidAgentFile() => SiteFilesHelper.OpenIfExists(SiteFilesHelper.PathOf(StringConstants.AgentApkFileName));
 
         public void UpdateSpacedeskConfigurationForAllDevices(string physicalAddress, string serverIp, List<UpdateConfigurationDeviceViewModel> devices)
         {
@@ -180,10 +167,6 @@ namespace Zenlelin.Services
         {
             return string.Format(SpacedeskConfiguration, string.IsNullOrEmpty(encodingType) ? string.Empty : $"    <string name=\"encodingType\">{System.Security.SecurityElement.Escape(encodingType)}</string>\n");
         }
-
-        private string FilePath(string fileName) => Path.Combine(_root, "Files", fileName);
-
-        private static Stream OpenIfExists(string path) => File.Exists(path) ? File.OpenRead(path) : null;
 
         /// <summary>
         /// Runs adb on the server and hands its answer (output and errors, as adb gives them) to the user's web group.

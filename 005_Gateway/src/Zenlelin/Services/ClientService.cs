@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web;
 using Microsoft.AspNet.SignalR;
 using Zenlelin.Common.Domain.BindingModels;
 using Zenlelin.Domain.Core.Entities;
@@ -15,6 +14,7 @@ using Zenlelin.Domain.Core.ViewModels.AndroidViewModels;
 using Zenlelin.Domain.Core.ViewModels.MachineViewModels;
 using Zenlelin.Domain.Core.ViewModels.ScheduleViewModels;
 using Zenlelin.Infrastructure.Interfaces;
+using Zenlelin.Services.Helpers;
 using Zenlelin.Services.Interfaces;
 
 namespace Zenlelin.Services
@@ -132,10 +132,7 @@ namespace Zenlelin.Services
         /// </summary>
         public Task UploadClientInstallerFile()
         {
-            var file = HttpContext.Current.Request.Files.Count > 0 ? HttpContext.Current.Request.Files[0] : throw new ArgumentException("The file was lost");
-            var fileName = Path.GetFileName(file.FileName);
-            Directory.CreateDirectory(FilesFolder);
-            file.SaveAs(Path.Combine(FilesFolder, fileName));
+            var fileName = SiteFilesHelper.SaveUpload() ?? throw new ArgumentException("The file was lost");
             if (Path.GetExtension(fileName) == ".apk")
             {
                 new ServerSettings().UpdateApkFileName = fileName;
@@ -253,13 +250,7 @@ namespace Zenlelin.Services
             return addresses;
         }
 
-        private static string FilesFolder => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files");
-
-        private static Stream OpenInstaller(string fileName)
-        {
-            var path = fileName == null ? null : Path.Combine(FilesFolder, Path.GetFileName(fileName));
-            return path != null && System.IO.File.Exists(path) ? System.IO.File.OpenRead(path) : null;
-        }
+        private static Stream OpenInstaller(string fileName) => SiteFilesHelper.OpenIfExists(fileName == null ? null : SiteFilesHelper.PathOf(fileName));
 
         private List<string> UsersOf(string machineAddress)
         {

@@ -10,6 +10,7 @@ using Zenlelin.Domain.Core.ViewModels.LauncherViewModels;
 using Zenlelin.Domain.Core.Exceptions;
 using Zenlelin.Infrastructure.Interfaces;
 using Zenlelin.Infrastructure.Util;
+using Zenlelin.Services.Helpers;
 using Zenlelin.Services.Interfaces;
 using static Zenlelin.Infrastructure.Repositories.MachinesRepository;
 
@@ -72,7 +73,7 @@ namespace Zenlelin.Services
         /// </summary>
         public async Task<object> UploadLauncherImageAsync(HttpRequestMessage request)
         {
-            var root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files");
+            var root = SiteFilesHelper.Folder;
             Directory.CreateDirectory(root);
             var provider = await request.Content.ReadAsMultipartAsync(new MultipartFormDataStreamProvider(root));
             var upload = provider.FileData.FirstOrDefault() ?? throw new ArgumentException("The file was lost");
