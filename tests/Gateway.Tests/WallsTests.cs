@@ -3,8 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Security.Claims;
 using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.Controllers;
 using Autofac;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json.Linq;
@@ -115,6 +119,25 @@ namespace Gateway.Tests
             Assert.False(Service<IAdbService>().RegisterDeviceKey("not-a-key", "127.0.0.1"));
             Assert.False(Service<IAdbService>().RegisterDeviceKey(Guid.NewGuid().ToString(), "no-address"));
             Assert.True(Service<IAdbService>().RegisterDeviceKey(Guid.NewGuid().ToString(), "127.0.0.1"));
+        }
+
+        // The 006 client on a machine with no video-wall driver answers with an empty name, through Web API's own
+        // pipeline as the site configures it (binding, model-state filter), signed in as the administrator.
+        [Fact]
+        public async Task WallClientWithNoApplicationNameReachesTheUserWithAnEmptyName()
+        {
+            var name = new TaskCompletionSource<string>();
+            var web = await Hub.ConnectAsync(InProcessSite.Url, _site.Token, p => p.On<string>("NotifyUserWithApplicationName", n => name.TrySetResult(n)));
+            await web.Invoke("RegisterToWebUserGroup");
+            var config = new HttpConfiguration { DependencyResolver = GlobalConfiguration.Configuration.DependencyResolver };
+            WebApiConfig.Register(config);
+            var request = new HttpRequestMessage(HttpMethod.Get, $"http://localhost/api/walls/wall-drivers/notify-user-with-application-name/{_site.UserId}?applicationName=");
+            request.SetRequestContext(new HttpRequestContext { Principal = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("UserId", _site.UserId), new Claim("LoggedOn", DateTime.Now.ToString()) }, "Bearer")) });
+
+            var response = await new HttpClient(new HttpServer(config)).SendAsync(request);
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("", await Hub.Within(name.Task));
         }
 
         /// <summary>

@@ -70,6 +70,28 @@ namespace Wizard.Tests
             Assert.Empty(engine.PlannedPackages);
         }
 
+        // The window's close on a finish page quits with the status, as the page's button does, but not after it.
+        [Fact]
+        public void ClosingTheWindowOnAFinishPageQuitsWithTheStatusOnce()
+        {
+            var closed = Install("InstallationType=Client");
+            var wizard = Wizard(closed);
+            var quitByButton = Install("InstallationType=Client");
+            var buttonWizard = Wizard(quitByButton);
+
+            wizard.CurrentPage = WizardPage.Finish;
+            wizard.Status = 3010;
+            wizard.Close();
+            buttonWizard.CurrentPage = WizardPage.FinishError;
+            buttonWizard.Status = 1603;
+            new FinishErrorPageViewModel(buttonWizard).NextPageCommand.Execute(null);
+            buttonWizard.Status = 1602;
+            buttonWizard.Close();
+
+            Assert.Equal(3010, closed.ExitCode);
+            Assert.Equal(1603, quitByButton.ExitCode);
+        }
+
         [Fact]
         public void ServerConfigurationPicksSqlExpressAndClientOptionsPickTheirPackages()
         {

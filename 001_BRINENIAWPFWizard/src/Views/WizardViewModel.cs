@@ -15,6 +15,7 @@ namespace BRINENIA.WPFWizard.Views
         public const int UserExitCode = 1602;
 
         private WizardPage _currentPage;
+        private bool _quit;
 
         public WizardViewModel(WixBootstrapper bootstrapper) : base(bootstrapper)
         {
@@ -87,7 +88,7 @@ namespace BRINENIA.WPFWizard.Views
 
         /// <summary>
         /// The window closed: before the finish pages it cancels the setup; a plan or apply under way quits with its
-        /// status once it ends, as no page is left to show it.
+        /// status once it ends, as no page is left to show it. On the finish pages it quits as their buttons do.
         /// </summary>
         public void Close()
         {
@@ -95,6 +96,22 @@ namespace BRINENIA.WPFWizard.Views
             if (CurrentPage < WizardPage.Finish)
             {
                 Cancel();
+            }
+            else
+            {
+                Quit();
+            }
+        }
+
+        /// <summary>
+        /// Quits the setup with the wizard's status, once (a finish button, then the window's close).
+        /// </summary>
+        public void Quit()
+        {
+            if (!_quit)
+            {
+                _quit = true;
+                Bootstrapper.Engine.Quit(Status);
             }
         }
     }

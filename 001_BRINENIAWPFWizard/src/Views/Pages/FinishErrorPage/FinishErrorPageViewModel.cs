@@ -22,7 +22,7 @@ namespace BRINENIA.WPFWizard.Views.Pages.FinishErrorPage
             : base(wizardViewModel)
         {
             NextButtonText = Localisation.FinishPage_ExitButtonText;
-            NextPageCommand = new ExecuteCommands(_ => { Bootstrapper.Engine.Quit(wizardViewModel.Status); },
+            NextPageCommand = new ExecuteCommands(_ => { wizardViewModel.Quit(); },
                 _ => true);
             CanCancel = false;
             CanGoToPreviousPage = false;

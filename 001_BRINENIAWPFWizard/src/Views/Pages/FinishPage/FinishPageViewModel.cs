@@ -35,18 +35,18 @@ namespace BRINENIA.WPFWizard.Views.Pages.FinishPage
                     // Set before Quit so the bootstrapper can see the restart was accepted when
                     // the engine shuts down.
                     wizardViewModel.RestartConfirmed = true;
-                    wizardViewModel.Bootstrapper.Engine.Quit(wizardViewModel.Status);
+                    wizardViewModel.Quit();
                 }
                 else
                 {
-                    Bootstrapper.Engine.Quit(wizardViewModel.Status);
+                    wizardViewModel.Quit();
                 }
             }, _ => true);
 
             // Quits with the same status as the next button, but leaves RestartConfirmed unset.
             PreviousPageCommand = new ExecuteCommands(_ =>
             {
-                Bootstrapper.Engine.Quit(wizardViewModel.Status);
+                wizardViewModel.Quit();
             }, _ => restartRequired);
 
             CanCancel = false;

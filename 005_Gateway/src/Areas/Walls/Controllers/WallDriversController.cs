@@ -1,6 +1,8 @@
 namespace Gateway.Areas.Walls.Controllers
 {
     using System.ComponentModel.DataAnnotations;
+    using System.Linq;
+    using System.Net.Http;
     using System.Threading.Tasks;
     using System.Web.Http;
     using Filters;
@@ -30,12 +32,13 @@ namespace Gateway.Areas.Walls.Controllers
 
         /// <summary>
         /// userId and applicationName are not validated here, so null or empty values reach the
-        /// service.
+        /// service: applicationName is read from the query as sent, since model binding refuses an empty one.
         /// </summary>
         [HttpGet]
         [Route("notify-user-with-application-name/{userId}")]
-        public async Task<IHttpActionResult> NotifyUserWithApplicationNameAsync(string userId, string applicationName)
+        public async Task<IHttpActionResult> NotifyUserWithApplicationNameAsync(string userId)
         {
+            var applicationName = Request.GetQueryNameValuePairs().FirstOrDefault(pair => pair.Key == "applicationName").Value;
             // The service takes the application name first and the user id second, which is the
             // reverse of this method's parameter order.
             await _wallDriversService.NotifyUserWithApplicationNameAsync(applicationName, userId);
