@@ -259,8 +259,9 @@ namespace AldeLix.DraroLio.Content_manager
             catch (Exception exception)
             {
                 // Stop aborts this thread when Join times out, so ThreadAbortException is the
-                // expected way out and is not reported.
-                if (exception is ThreadAbortException)
+                // expected way out and is not reported; nor is the error of a worker Stop gave up on,
+                // which leaves the newer run alone.
+                if (exception is ThreadAbortException || threadRef != Thread.CurrentThread)
                 {
                     // do nothing, it's an expected excetption
                 }
@@ -470,7 +471,7 @@ namespace AldeLix.DraroLio.Content_manager
             }
             catch (Exception exception)
             {
-                if (exception is ThreadAbortException)
+                if (exception is ThreadAbortException || threadRef != Thread.CurrentThread)
                 {
                     // do nothing, it's an expected excetption
                 }
@@ -702,8 +703,11 @@ namespace AldeLix.DraroLio.Content_manager
             {
                 log.Error("Error in StartAndMoveToScreen method:", e);
                 log.Error("applicationPath was: '" + applicationPath + "'");
-                // Clears the running flag before rethrowing, so the playing loops exit.
-                this.IsContentRunning = false;
+                // Clears the running flag before rethrowing, so the playing loops exit (a newer run's is left alone).
+                if (threadRef == Thread.CurrentThread)
+                {
+                    this.IsContentRunning = false;
+                }
                 throw e;
             }
         }
@@ -1636,11 +1640,12 @@ namespace AldeLix.DraroLio.Content_manager
 
             // Set before the thread starts, because both loops exit as soon as this is false.
             this.IsContentRunning = true;
-            threadRef.Start();
-            // Playlist starts block until the worker thread has chosen its first app.
+            var worker = threadRef;
+            worker.Start();
+            // Playlist starts block until the worker thread has chosen its first app, or has ended without one.
             if (mode == ScreenContentMode.Playlist)
             {
-                while ((firstapp == null) && (app == null)) Thread.Sleep(1);
+                while ((firstapp == null) && (app == null) && worker.IsAlive) Thread.Sleep(1);
             }
             log.Info("Start ended on " + screen.Name + ".");
             return true;
