@@ -40,7 +40,7 @@ namespace Gateway.Areas.Walls.Controllers
         {
             var applicationName = Request.GetQueryNameValuePairs().FirstOrDefault(pair => pair.Key == "applicationName").Value;
             // The service takes the application name first and the user id second, which is the
-            // reverse of this method's parameter order.
+            // reverse of this route's order (the user id in the path, the name in the query).
             await _wallDriversService.NotifyUserWithApplicationNameAsync(applicationName, userId);
             return Ok();
         }
