@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
+using Zenlelin.Domain.Core.Constants.Desktop;
 using Zenlelin.Domain.Core.ViewModels.ScheduleViewModels;
 
 namespace RenmeMex.Tests
@@ -105,6 +106,29 @@ namespace RenmeMex.Tests
                 install.Start();
 
                 Assert.Equal("\"Invalid server domain.\"", ServiceInstall.Get("UpdateClient?clientInstallerPath=setup.exe&serverDomain=a%20b&serverPortNumber=80"));
+            }
+        }
+
+        [Fact]
+        public void UpdateClientRunsTheInstallerTheClientDownloaded()
+        {
+            var installer = Path.Combine(Path.GetDirectoryName(DesktopConstants.UpdateClientInstallerPath), Guid.NewGuid() + ".exe");
+            try
+            {
+                using (var install = new ServiceInstall("Desktop.Client"))
+                {
+                    File.WriteAllText(installer, $"#!/bin/sh\necho \"$@\" > '{install.ProgramsLog}'\n");
+                    Process.Start("chmod", $"+x \"{installer}\"").WaitForExit();
+                    install.Start();
+
+                    Assert.Equal("\"OK\"", ServiceInstall.Get("UpdateClient?clientInstallerPath=" + Uri.EscapeDataString(installer) + "&serverDomain=127.0.0.1&serverPortNumber=8080"));
+                    Assert.True(ServiceInstall.WaitFor(() => install.Programs != "", 10));
+                    Assert.Equal("/s InstallationType=Client ServerDomain=127.0.0.1 ServerPortNumber=8080\n", install.Programs);
+                }
+            }
+            finally
+            {
+                File.Delete(installer);
             }
         }
 

@@ -1,9 +1,11 @@
+using Zenlelin.Domain.Core.Constants.Desktop;
 using Zenlelin.Domain.Core.Entities;
 using Zenlelin.Domain.Core.Helpers;
 using Zenlelin.Domain.Core.ViewModels.ScheduleViewModels;
 using RenmeMex.Service.AutoShutdown;
 using Schedule = RenmeMex.Service.AutoShutdown.Schedule;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
 
@@ -38,7 +40,14 @@ namespace RenmeMex.Service.Http
                     return "Invalid server domain.";
                 }
 
-                var startInfo = new ProcessStartInfo($"\"{clientInstallerPath}\"", $"/s InstallationType=Client ServerDomain={serverDomain} ServerPortNumber={serverPortNumber}");
+                // Only an installer in the folder the client downloads it to is run.
+                var installerFolder = Path.GetDirectoryName(DesktopConstants.UpdateClientInstallerPath) + Path.DirectorySeparatorChar;
+                if (clientInstallerPath == null || !Path.GetFullPath(clientInstallerPath).StartsWith(installerFolder, System.StringComparison.OrdinalIgnoreCase))
+                {
+                    return "Invalid client installer path.";
+                }
+
+                var startInfo = new ProcessStartInfo(Path.GetFullPath(clientInstallerPath), $"/s InstallationType=Client ServerDomain={serverDomain} ServerPortNumber={serverPortNumber}");
                 Process.Start(startInfo);
                 return StaticData.OkResponse;
             }

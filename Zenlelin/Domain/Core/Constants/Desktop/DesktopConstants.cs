@@ -26,7 +26,12 @@ namespace Zenlelin.Domain.Core.Constants.Desktop
         /// Starts the MutexName of the browser player (SelraRen); the screen id ends it.
         /// </summary>
         public const string FilePrefix = "SelraRen";
-        public static readonly string UpdateClientInstallerPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "AldeLixSetup.exe");
+        /// <summary>
+        /// In the client's data folder under ProgramData, which the service (another account) finds too: it runs an
+        /// installer only from that folder.
+        /// </summary>
+        public static readonly string UpdateClientInstallerPath = System.IO.Path.Combine(
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), GreenwareFolderName, "zenlelin-client", "AldeLixSetup.exe");
         public const int MaxLoopCountForFixBrowserProcess = 20;
         public const int MaxLoopCountForFixHandle = 20;
         public const int LoopDelayToFixBrowserProcess = 500;
