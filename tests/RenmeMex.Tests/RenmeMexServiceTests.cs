@@ -148,16 +148,21 @@ namespace RenmeMex.Tests
         }
 
         [Fact]
-        public void CleanupRemovesAnOldPlaylistFileAndKeepsANewOne()
+        public void CleanupRemovesAnOldPlaylistFileAndKeepsANewOneAndOneItCannotWrite()
         {
             var folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Bravavan Technologies", "zenlelin-client", "playlist-data")).FullName;
             var oldFile = Path.Combine(folder, Guid.NewGuid() + ".rss");
             var newFile = Path.Combine(folder, Guid.NewGuid() + ".rss");
+            var lockedFile = Path.Combine(folder, Guid.NewGuid() + ".rss");
             File.WriteAllText(oldFile, "old");
             File.WriteAllText(newFile, "new");
+            File.WriteAllText(lockedFile, "old, not writable");
             File.SetLastAccessTime(oldFile, DateTime.Now.AddDays(-31));
             File.SetLastAccessTime(newFile, DateTime.Now.AddDays(-29));
+            File.SetLastAccessTime(lockedFile, DateTime.Now.AddDays(-31));
+            // Not even root may write or delete an immutable file.
+            Process.Start("chattr", $"+i \"{lockedFile}\"").WaitForExit();
             try
             {
                 using (var install = new ServiceInstall("Desktop.Client"))
@@ -166,10 +171,14 @@ namespace RenmeMex.Tests
 
                     Assert.True(ServiceInstall.WaitFor(() => !File.Exists(oldFile), 10));
                     Assert.True(File.Exists(newFile));
+                    Thread.Sleep(1000);
+                    Assert.Contains("ScheduleType", ServiceInstall.Get("GetSchedule"));
                 }
             }
             finally
             {
+                Process.Start("chattr", $"-i \"{lockedFile}\"").WaitForExit();
+                File.Delete(lockedFile);
                 File.Delete(newFile);
             }
         }

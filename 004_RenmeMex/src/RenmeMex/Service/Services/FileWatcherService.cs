@@ -120,6 +120,11 @@ namespace RenmeMex.Service.Services
             {
                 return true;
             }
+            catch (UnauthorizedAccessException)
+            {
+                // A read-only file, or one this account may not write, cannot be deleted either: it is kept.
+                return true;
+            }
         }
     }
 }
