@@ -57,6 +57,8 @@ namespace RenmeMex.Service.ClientControl
                         try
                         {
                             process.Kill();
+                            // Kill only starts the ending; Run after Close must no longer see the process.
+                            process.WaitForExit();
                         }
                         catch
                         {
