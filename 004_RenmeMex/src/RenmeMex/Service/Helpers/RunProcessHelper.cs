@@ -153,6 +153,7 @@ namespace RenmeMex.Service.Helpers
             {
                 Service.EventLogger.WriteEntry("LookupPrivilegeValue failed: " + Marshal.GetLastWin32Error(),
                     EventLogEntryType.Error);
+                CloseHandle(hT);
                 return false;
             }
 
@@ -162,6 +163,7 @@ namespace RenmeMex.Service.Helpers
             {
                 Service.EventLogger.WriteEntry("OpenProcessToken failed: " + Marshal.GetLastWin32Error(),
                     EventLogEntryType.Error);
+                CloseHandle(hT);
                 return false;
             }
 
@@ -280,8 +282,9 @@ namespace RenmeMex.Service.Helpers
                         }
 
                         // The working directory is the executable's folder, e.g.
-                        // "C:\App\Client.exe" runs in "C:\App".
-                        if (!CreateProcessAsUser(hPToken, appName, cmdLineArgs ?? string.Empty,
+                        // "C:\App\Client.exe" runs in "C:\App". The command line starts with the
+                        // program's name, as the child reads its arguments only after that.
+                        if (!CreateProcessAsUser(hPToken, appName, "\"" + appName + "\" " + cmdLineArgs,
                             ref sa, ref tSa, true, dwCreationFlags, lpEnvironment,
                             appName.Substring(0, appName.LastIndexOf('\\')), ref si, out pi))
                         {
