@@ -35,6 +35,7 @@ namespace RenmeMex.Client.Service
         static extern bool GetSystemMetrics(int index);
 
         private static string _clientConfigPath;
+        private bool _stoppedAtLogoff;
 
         private Thread _autoShutdownThread;
         private SchedulesWorker _schedulesWorker;
@@ -167,8 +168,10 @@ namespace RenmeMex.Client.Service
                         EventLogger.WriteEntry("Service status: = " + serviceStatus.ToString(), EventLogEntryType.Information);
 
 
-                        if (serviceStatus == ServiceControllerStatus.Stopped)
+                        // The process runs on after a logoff stopped the host and the workers, so they start again here.
+                        if (serviceStatus == ServiceControllerStatus.Stopped || _stoppedAtLogoff)
                         {
+                            _stoppedAtLogoff = false;
                             OnStart(new string[0]);
                         }
                         else
@@ -178,9 +181,12 @@ namespace RenmeMex.Client.Service
 
                         break;
                     case SessionChangeReason.SessionLogoff:
-                        if (!GetSystemMetrics(REMOTE_SESSION))
+                        // The service's own session is never remote: it stops only once no user session (one with
+                        // explorer) is left.
+                        if (!Process.GetProcessesByName("explorer").Any(process => process.SessionId > 0 && process.SessionId != sessionChangeDescription.SessionId))
                         {
                             OnStop();
+                            _stoppedAtLogoff = true;
                         }
                         break;
                 }

@@ -24,6 +24,8 @@ namespace RenmeMex.Service.ClientControl
         public static void Start()
         {
             var startIpChangerCommand = ApplicationPath + @"\Common\IPChanger.exe";
+            // Stop cleared it; a start after a stop runs the loop again.
+            enabled = true;
             while (enabled)
             {
                 try
