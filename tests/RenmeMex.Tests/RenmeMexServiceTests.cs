@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
+using Zenlelin.Domain.Core.Constants.Desktop;
 using Zenlelin.Domain.Core.ViewModels.ScheduleViewModels;
 
 namespace RenmeMex.Tests
@@ -109,6 +110,29 @@ namespace RenmeMex.Tests
         }
 
         [Fact]
+        public void UpdateClientRunsTheInstallerTheClientDownloaded()
+        {
+            var installer = Path.Combine(Path.GetDirectoryName(DesktopConstants.UpdateClientInstallerPath), Guid.NewGuid() + ".exe");
+            try
+            {
+                using (var install = new ServiceInstall("Desktop.Client"))
+                {
+                    File.WriteAllText(installer, $"#!/bin/sh\necho \"$@\" > '{install.ProgramsLog}'\n");
+                    Process.Start("chmod", $"+x \"{installer}\"").WaitForExit();
+                    install.Start();
+
+                    Assert.Equal("\"OK\"", ServiceInstall.Get("UpdateClient?clientInstallerPath=" + Uri.EscapeDataString(installer) + "&serverDomain=127.0.0.1&serverPortNumber=8080"));
+                    Assert.True(ServiceInstall.WaitFor(() => install.Programs != "", 10));
+                    Assert.Equal("/s InstallationType=Client ServerDomain=127.0.0.1 ServerPortNumber=8080\n", install.Programs);
+                }
+            }
+            finally
+            {
+                File.Delete(installer);
+            }
+        }
+
+        [Fact]
         public void ClientPathGivenAtStartIsRememberedAndGivesTheClientVersion()
         {
             using (var install = new ServiceInstall("Desktop.Client"))
@@ -124,16 +148,21 @@ namespace RenmeMex.Tests
         }
 
         [Fact]
-        public void CleanupRemovesAnOldPlaylistFileAndKeepsANewOne()
+        public void CleanupRemovesAnOldPlaylistFileAndKeepsANewOneAndOneItCannotWrite()
         {
             var folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Bravavan Technologies", "zenlelin-client", "playlist-data")).FullName;
             var oldFile = Path.Combine(folder, Guid.NewGuid() + ".rss");
             var newFile = Path.Combine(folder, Guid.NewGuid() + ".rss");
+            var lockedFile = Path.Combine(folder, Guid.NewGuid() + ".rss");
             File.WriteAllText(oldFile, "old");
             File.WriteAllText(newFile, "new");
+            File.WriteAllText(lockedFile, "old, not writable");
             File.SetLastAccessTime(oldFile, DateTime.Now.AddDays(-31));
             File.SetLastAccessTime(newFile, DateTime.Now.AddDays(-29));
+            File.SetLastAccessTime(lockedFile, DateTime.Now.AddDays(-31));
+            // Not even root may write or delete an immutable file.
+            Process.Start("chattr", $"+i \"{lockedFile}\"").WaitForExit();
             try
             {
                 using (var install = new ServiceInstall("Desktop.Client"))
@@ -142,10 +171,14 @@ namespace RenmeMex.Tests
 
                     Assert.True(ServiceInstall.WaitFor(() => !File.Exists(oldFile), 10));
                     Assert.True(File.Exists(newFile));
+                    Thread.Sleep(1000);
+                    Assert.Contains("ScheduleType", ServiceInstall.Get("GetSchedule"));
                 }
             }
             finally
             {
+                Process.Start("chattr", $"-i \"{lockedFile}\"").WaitForExit();
+                File.Delete(lockedFile);
                 File.Delete(newFile);
             }
         }
