@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
@@ -19,6 +20,7 @@ using AldeLix.Services.UIworkers;
 using AldeLix.Walls.Helpers;
 using Microsoft.AspNet.SignalR.Client;
 using Mono.Data.Sqlite;
+using Zenlelin.Domain.Core.Entities;
 using Xunit;
 
 namespace AldeLix.Tests
@@ -256,6 +258,103 @@ namespace AldeLix.Tests
             await Within(() => !relogin.IsAlive);
 
             Assert.Contains(new UnitOfWork().ScreensRepository.GetAllScreensFromDB(), s => s.ScreenID == screenId);
+        }
+
+        [Fact]
+        public async Task AReloadStopsThePlayerTimerOfTheLastOne()
+        {
+            await Start();
+            var first = SetupService.playerTimer;
+
+            SetupService.Instance.ForceReload();
+
+            Assert.NotSame(first, SetupService.playerTimer);
+            Assert.False(first.Enabled);
+        }
+
+        /// <summary>
+        /// Fetches the files of items as a sync does, from a listener in place of the Gateway: each file once, however
+        /// many items link it or have it as their feed; an item without its links makes it ask the Gateway anew.
+        /// </summary>
+        [Fact]
+        public async Task SyncFetchesEachFileOnce()
+        {
+            await LogIn();
+            var id = Guid.NewGuid().ToString("N");
+            PlaylistItem Item(string file, string feed) => new PlaylistItem
+            {
+                PlaylistItemLinks = file == null ? new List<PlaylistItemLink>() : new List<PlaylistItemLink> { new PlaylistItemLink { IsFile = true, FileId = file, File = new PlaylistFile { Id = file, FileName = file } } },
+                RssConfigs = feed == null ? null : new RssTickerSettings { FileId = feed, File = new PlaylistFile { Id = feed, FileName = feed } }
+            };
+            var synch = "[]";
+            var requests = new ConcurrentQueue<string>();
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:18671/");
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = await listener.GetContextAsync();
+                    requests.Enqueue(context.Request.Url.AbsolutePath);
+                    var bytes = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath.Contains("GetSynchDataAsync") ? synch : "file");
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+            var config = Services.Singletones.SettingsService.SettingsService.Instance.Config;
+            var port = config.GatewayPort;
+            var synchFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bravavan Technologies", "zenlelin-client", "synch.json");
+            var synchBefore = File.Exists(synchFile) ? File.ReadAllBytes(synchFile) : null;
+            config.GatewayPort = 18671;
+            try
+            {
+                SynchService.SynchFiles(new List<PlaylistItem> { Item("a" + id, "f" + id), Item(null, "f" + id), new PlaylistItem { PlaylistItemLinks = null } });
+                Assert.Equal(new[] { "/api/File/GetFile/a" + id, "/api/File/GetFile/f" + id }, requests.Where(r => r.Contains(id)).OrderBy(r => r));
+
+                synch = "{\"ActiveSchedules\":[{\"Playlist\":null},{\"Playlist\":{\"PlaylistItems\":[" + Newtonsoft.Json.JsonConvert.SerializeObject(Item("b" + id, null)) + "]}}]}";
+                SynchService.SynchFiles(new List<PlaylistItem> { new PlaylistItem { PlaylistItemLinks = null } });
+                Assert.Contains("/api/File/GetFile/b" + id, requests);
+            }
+            finally
+            {
+                config.GatewayPort = port;
+                listener.Close();
+                if (synchBefore == null) SynchService.Instance.DeleteFile(); else File.WriteAllBytes(synchFile, synchBefore);
+                foreach (var file in new[] { "a", "f", "b" })
+                {
+                    File.Delete(Path.Combine(DraroLio.Util.DirectoryHelper.GetPlaylistDataFilesPath(), file + id));
+                }
+            }
+        }
+
+        /// <summary>
+        /// A two-factor dialog that the user closes unanswered after one whose login failed gives no result.
+        /// </summary>
+        [Fact]
+        public async Task ATwoFactorDialogClosedUnansweredGivesNoResult()
+        {
+            async Task<AuthenticationManager.AuthenticationResult> Dialog(string password, bool submit)
+            {
+                AuthenticationManager.AuthenticationResult result = null;
+                var thread = new Thread(() => TwoFactorAuthenticationBox.Show(GatewayFixture.AdminEmail, password, out result));
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                TwoFactorAuthenticationBox box = null;
+                await Within(() => (box = Application.OpenForms.OfType<TwoFactorAuthenticationBox>().FirstOrDefault()) != null);
+                if (submit)
+                {
+                    var error = box.Controls.Find("errorLabel", true).Single();
+                    box.Invoke(new Action(((Button)box.Controls.Find("submitBtn", true).Single()).PerformClick));
+                    await Within(() => (string)box.Invoke(new Func<string>(() => error.Text)) != "");
+                }
+                box.Invoke(new Action(box.Close));
+                await Within(() => !thread.IsAlive);
+                return result;
+            }
+
+            Assert.False((await Dialog("wrong", true)).Success);
+            Assert.Null(await Dialog(GatewayFixture.AdminPassword, false));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using AldeLix.Walls.Constants;
 using AldeLix.Walls.Helpers;
+using AldeLix.Walls.Interfaces;
 using AldeLix.Walls.Managers;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -89,6 +90,17 @@ namespace AldeLix.Tests
             Assert.Equal(60, MonitorValue("monitor1", MonitorFieldNamesConstants.Contrast));
             Assert.Equal(60, PresetReaderWriter.ReadLastPreset().GetMonitorByMonitorHandler("monitor1").Contrast);
             PresetReaderWriter.DeleteLastPreset();
+        }
+
+        /// <summary>
+        /// A splash asks for the client of a display that is gone (no display has the name): there is none.
+        /// </summary>
+        [Fact]
+        public void ADisplayThatIsGoneHasNoClientIp()
+        {
+            var service = (ISpaceWallRegistryService)WallsSettingsManager.GetRegistryService();
+
+            Assert.Null(service.GetClientIpByDisplayName(@"\\.\DISPLAY9"));
         }
     }
 }

@@ -65,7 +65,7 @@ namespace AldeLix.Forms
             {
                 const int wsExTransparent = 0x00000020;
                 const int wsExNoActivate = 0x08000000;
-                const int wsExToolWindow = 0x00000008;
+                const int wsExToolWindow = 0x00000080;
                 CreateParams cp = base.CreateParams;
                 // Makes clicks pass through the layered window (TransparencyKey makes it layered),
                 // stops it taking focus when shown, and keeps it out of Alt+Tab.

@@ -28,7 +28,7 @@ namespace AldeLix.Forms
     
         /// <summary>
         /// Always returns null. The outcome is only in result, which is the last value Login
-        /// returned; it is kept across dialogs and is null if Login has never returned.
+        /// returned in this dialog; it is null if the dialog closed before Login returned.
         /// </summary>
         public static DialogResult? Show(string email, string password, out AuthenticationManager.AuthenticationResult result)
         {
@@ -38,6 +38,7 @@ namespace AldeLix.Forms
                 if (_instance is null)
                 {
                     _instance = new();
+                    _authenticationResult = null;
                     _email = email;
                     _password = password;
                     IsFormLoaded = true;

@@ -41,6 +41,10 @@ namespace AldeLix.Helpers
 
             using (Process process = Process.Start(processInfo))
             {
+                // The output is drained as it comes, so a tool writing more than the pipes hold
+                // does not block before it exits.
+                process.StandardOutput.ReadToEndAsync();
+                process.StandardError.ReadToEndAsync();
                 // A negative timeout waits without limit; any other value waits at most that many
                 // milliseconds.
                 if (milliseconds < 0)
@@ -94,8 +98,8 @@ namespace AldeLix.Helpers
 
 
         /// <summary>
-        /// Waits up to 40 seconds (1000 * 40 ms) for the process to exit, then reads all of its
-        /// standard output.
+        /// Reads standard output while waiting up to 40 seconds (1000 * 40 ms) for the process to
+        /// exit, then returns all of it.
         /// </summary>
         public static string WaitGetOutput(string command)
         {
@@ -117,11 +121,13 @@ namespace AldeLix.Helpers
             process.EnableRaisingEvents = true;
             process.StartInfo = startInfo;
             process.Start();
+            var output = process.StandardOutput.ReadToEndAsync();
+            process.StandardError.ReadToEndAsync();
             if (process != null && !process.HasExited)
             {
                 process.WaitForExit(1000 * 40);
             }
-            return process.StandardOutput.ReadToEnd();
+            return output.Result;
         }
     }
 }

@@ -147,13 +147,14 @@ namespace AldeLix.Helpers
                     if (displayInformation.StateFlags.HasFlag(DisplayDeviceStateFlags.AttachedToDesktop) && !displayInformation.StateFlags.HasFlag(DisplayDeviceStateFlags.MirroringDriver))
                     {
                         displayInformation.cb = Marshal.SizeOf(displayInformation);
-                        // This call replaces the adapter data with the monitor's data, so
-                        // DeviceName here is the monitor's name.
+                        // This call replaces the adapter data with the monitor's data, so the
+                        // adapter's name is kept first.
+                        var adapterName = displayInformation.DeviceName;
                         EnumDisplayDevices(displayInformation.DeviceName, 0, ref displayInformation, 0);
 
                         if(displayInformation.DeviceID == screenID)
                         {
-                            screenName = displayInformation.DeviceName;
+                            screenName = adapterName;
                             break;
                         }
                     }

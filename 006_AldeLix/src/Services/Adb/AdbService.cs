@@ -48,6 +48,9 @@ namespace AldeLix.Services.Adb
             foreach (var deviceRow in devicesRow)
             {
                 var rowComponents = deviceRow.Split('\t');
+                // Status lines of the daemon (e.g. "* daemon started successfully") hold no tab.
+                if (rowComponents.Length < 2)
+                    continue;
 
                 devicesToIpAdress.Add(rowComponents[0], rowComponents[1]);
             }
@@ -293,7 +296,7 @@ namespace AldeLix.Services.Adb
             var rows = result.Split('\n', '\r')
                                        .Where(t => !string.IsNullOrWhiteSpace(t));
 
-            var status = rows.FirstOrDefault(t => t.Contains(AdbTemplates.VersionName)).Split('=')[1];
+            var status = rows.FirstOrDefault(t => t.Contains(AdbTemplates.VersionName))?.Split('=')[1];
             return status;
         }
         public static bool PingDevice(string ipadress)

@@ -19,10 +19,9 @@ namespace AldeLix.Services.Auth
         protected override string ConfigFilename => "auth.json";
 
         /// <summary>
-        /// Keeps refresh calls made through the same instance from running at the same time;
-        /// separate instances have separate locks.
+        /// Keeps refresh calls from running at the same time, through any instance.
         /// </summary>
-        private object RefreshTokenLocker = new object();
+        private static readonly object RefreshTokenLocker = new object();
 
         /// <summary>
         /// Reading this property can block on a network refresh, delete the stored token, and start
@@ -38,8 +37,11 @@ namespace AldeLix.Services.Auth
                 {
                     if (token.RefreshToken != null)
                     {
-                        lock (this.RefreshTokenLocker)
+                        lock (RefreshTokenLocker)
                         {
+                            // Another caller refreshed (or dropped) the token meanwhile.
+                            if (this.GetActualToken()?.RefreshToken != token.RefreshToken)
+                                return this.Token;
                             // Blocks on the async refresh with .Result; on a thread with a
                             // synchronization context, such as the UI thread, this can deadlock.
                             var authResult = AuthenticationManager.RefreshToken(token.RefreshToken).Result;
@@ -94,7 +96,7 @@ namespace AldeLix.Services.Auth
             {
                 if (token.RefreshToken != null)
                 {
-                    lock (this.RefreshTokenLocker)
+                    lock (RefreshTokenLocker)
                     {
                         var authResult = AuthenticationManager.RefreshToken(token.RefreshToken).Result;
                         if (authResult != null && authResult.Success)

@@ -224,7 +224,7 @@ namespace AldeLix.Services.Singletones
                         throw new InternalServerErrorException(ExceptionMessagesDesktopConstants.InternalServerErrorWhileSendingLocalDataPackage);
                 }
             }
-            catch (WebException webEx)
+            catch (HttpRequestException httpEx) when (httpEx.InnerException is WebException webEx)
             {
                 WebLoggerError(webEx);
             }
@@ -278,7 +278,7 @@ namespace AldeLix.Services.Singletones
                         throw new InternalServerErrorException(ExceptionMessagesDesktopConstants.InternalServerErrorWhileSendingLocalDataPackage);
                 }
             }
-            catch (WebException webEx)
+            catch (HttpRequestException httpEx) when (httpEx.InnerException is WebException webEx)
             {
                 WebLoggerError(webEx);
             }
@@ -333,7 +333,7 @@ namespace AldeLix.Services.Singletones
                         throw new InternalServerErrorException(ExceptionMessagesDesktopConstants.InternalServerErrorWhileSendingNotificationPackage);
                 }
             }
-            catch (WebException webEx)
+            catch (HttpRequestException httpEx) when (httpEx.InnerException is WebException webEx)
             {
                 WebLoggerError(webEx);
             }
@@ -395,7 +395,7 @@ namespace AldeLix.Services.Singletones
                         throw new InternalServerErrorException(ExceptionMessagesDesktopConstants.InternalServerErrorWhileSendingNotificationPackage);
                 }
             }
-            catch (WebException webEx)
+            catch (HttpRequestException httpEx) when (httpEx.InnerException is WebException webEx)
             {
                 WebLoggerError(webEx);
             }
@@ -453,7 +453,7 @@ namespace AldeLix.Services.Singletones
                         throw new InternalServerErrorException(ExceptionMessagesDesktopConstants.InternalServerErrorWhileSendingNotificationPackage);
                 }
             }
-            catch (WebException webEx)
+            catch (HttpRequestException httpEx) when (httpEx.InnerException is WebException webEx)
             {
                 WebLoggerError(webEx);
             }
@@ -493,7 +493,7 @@ namespace AldeLix.Services.Singletones
                     request.Dispose();
                 }
             }
-            catch (WebException webEx)
+            catch (HttpRequestException httpEx) when (httpEx.InnerException is WebException webEx)
             {
                 WebLoggerError(webEx);
             }
@@ -568,7 +568,7 @@ namespace AldeLix.Services.Singletones
                         throw new InternalServerErrorException(ExceptionMessagesDesktopConstants.InternalServerErrorWhileSendingLocalDataPackage);
                 }
             }
-            catch (WebException webEx)
+            catch (HttpRequestException httpEx) when (httpEx.InnerException is WebException webEx)
             {
                 WebLoggerError(webEx);
             }
@@ -624,7 +624,7 @@ namespace AldeLix.Services.Singletones
                         throw new InternalServerErrorException(ExceptionMessagesDesktopConstants.InternalServerErrorWhileSendingMachineTitleNotification);
                 }
             }
-            catch (WebException webEx)
+            catch (HttpRequestException httpEx) when (httpEx.InnerException is WebException webEx)
             {
                 WebLoggerError(webEx);
             }
@@ -691,7 +691,7 @@ namespace AldeLix.Services.Singletones
                         throw new InternalServerErrorException(ExceptionMessagesDesktopConstants.InternalServerErrorWhileSendingMachineTitleNotification);
                 }
             }
-            catch (WebException webEx)
+            catch (HttpRequestException httpEx) when (httpEx.InnerException is WebException webEx)
             {
                 WebLoggerError(webEx);
             }

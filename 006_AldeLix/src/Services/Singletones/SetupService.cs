@@ -347,11 +347,13 @@ namespace AldeLix.Services.Singletones
                     ForceReloadEnded = false;
                     // The old timer is only disabled and its tick handler stays attached. The
                     // timer is not disposed, so ticks it has already raised can still run. Any
-                    // timer created before this point is replaced without being disposed.
+                    // snapshot timer created before this point is replaced without being disposed;
+                    // the old player timer is disposed, so only one polls the trigger file.
                     stopTimer();
                     timer = new Timer();
                     timer.Elapsed += timer_Tick;
                     timer.Interval = SettingsService.SettingsService.Instance.Config.SnapshotInterval * 1000;
+                    playerTimer?.Dispose();
                     playerTimer = new Timer();
                     playerTimer.Interval = 1200;
                     // The player timer starts right away, but the snapshot timer is only started

@@ -80,10 +80,9 @@ namespace AldeLix.Services.Singletones
             // properties reflect it even if downloads fail.
             instance.WriteInstance(res);
 
-            // SelectMany over a null PlaylistItems sequence throws, so a schedule whose Playlist
-            // or PlaylistItems is null makes this line fail; ToList never returns null, so the
-            // check below always passes.
-            var items = res.ActiveSchedules.SelectMany(p => p.Playlist?.PlaylistItems?.Where(i => i?.PlaylistItemLinks?.Any(l => l?.File != null) == true)).ToList();
+            // A schedule whose Playlist or PlaylistItems is null adds no items; ToList never
+            // returns null, so the check below always passes.
+            var items = res.ActiveSchedules.SelectMany(p => p.Playlist?.PlaylistItems?.Where(i => i?.PlaylistItemLinks?.Any(l => l?.File != null) == true) ?? Enumerable.Empty<PlaylistItem>()).ToList();
 
             if (items != null)
                 SynchFiles(items);
@@ -123,7 +122,7 @@ namespace AldeLix.Services.Singletones
                     {
                         instance.WriteInstance(res);
 
-                        items = res.ActiveSchedules.SelectMany(p => p.Playlist?.PlaylistItems?.Where(i => i?.PlaylistItemLinks?.Any(l => l?.IsFile == true) == true)).ToList();
+                        items = res.ActiveSchedules.SelectMany(p => p.Playlist?.PlaylistItems?.Where(i => i?.PlaylistItemLinks?.Any(l => l?.IsFile == true) == true) ?? Enumerable.Empty<PlaylistItem>()).ToList();
                     }
                 }
 
@@ -135,9 +134,8 @@ namespace AldeLix.Services.Singletones
                 {
                     List<PlaylistItem> itemsToList = new List<PlaylistItem>();
 
-                    // PlaylistItemLinks is dereferenced without a null check, so an item still
-                    // lacking links here throws.
-                    IEnumerable<PlaylistItem> itemWithFiles = items.Where(x => x.PlaylistItemLinks.Any(l => l.File != null) || x.RssConfigs?.File != null);
+                    // An item still lacking links here (the server gave no fresh copy) is skipped.
+                    IEnumerable<PlaylistItem> itemWithFiles = items.Where(x => x.PlaylistItemLinks != null && (x.PlaylistItemLinks.Any(l => l.File != null) || x.RssConfigs?.File != null));
 
                     foreach (PlaylistItem itemWithFilesItem in itemWithFiles)
                     {
@@ -162,10 +160,10 @@ namespace AldeLix.Services.Singletones
                                 bool isFileDownloaded = File.Exists(Path.Combine(filesFolderPath, itemWithFilesItem.RssConfigs.File.FileName));
 
 
-                                // The feed file's Id is compared with link FileIds of queued
-                                // items, not with other feed files, so two items sharing one feed
-                                // file can both be queued.
-                                if (itemsToList.All(x => x.PlaylistItemLinks.All(pil => pil.FileId != itemWithFilesItem.RssConfigs.File.Id)) &&
+                                // The item is queued once, and only when no queued item links
+                                // the feed file or has it as its own feed file.
+                                if (!itemsToList.Contains(itemWithFilesItem) &&
+                                    itemsToList.All(x => x.PlaylistItemLinks.All(pil => pil.FileId != itemWithFilesItem.RssConfigs.File.Id) && x.RssConfigs?.File?.Id != itemWithFilesItem.RssConfigs.File.Id) &&
                                     !isFileDownloaded)
                                 {
                                     itemsToList.Add(itemWithFilesItem);

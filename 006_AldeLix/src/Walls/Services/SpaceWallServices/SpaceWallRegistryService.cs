@@ -440,6 +440,8 @@ namespace AldeLix.Walls.Services.SpaceWallServices
             // The first display with the given name is used.
             Display currentDisplay = Display.GetDisplays().Where(d => d.DisplayName == displayName)
                 .FirstOrDefault();
+            if (currentDisplay == null)
+                return null;
 
             string uId = Regex.Match(currentDisplay.DevicePath, @"(UID)\d+").ToString();
 
@@ -752,17 +754,19 @@ namespace AldeLix.Walls.Services.SpaceWallServices
             {
                 var sk = HKeyLocalMachine.OpenSubKey(SpacedeskConstants.ServiceKey, true);
                 // The service is restarted only when the key had to be created, not on every
-                // write.
+                // write, and after the value is written, so that it reads it.
+                var isCreated = sk == null;
                 if (sk == null)
                 {
                     sk = HKeyLocalMachine.CreateSubKey(SpacedeskConstants.ServiceKey, true);
-                    WindowsServiceHelper.RestartService(ValueConstants.SpacedeskServiceName);
                 }
 
                 // The bool is stored as a DWORD 1 or 0.
                 sk.SetValue(SpacedeskConstants.VideoWallEnabled, Convert.ToInt32(value));
 
                 sk.Close();
+                if (isCreated)
+                    WindowsServiceHelper.RestartService(ValueConstants.SpacedeskServiceName);
             }
         }
 

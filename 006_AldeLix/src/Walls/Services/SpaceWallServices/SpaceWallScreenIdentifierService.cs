@@ -30,7 +30,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                 if (registryService == null)
                     throw new Exception("No drivers intalled");
                 var screenDetails = registryService?.GetScreensDetails();
-                _wallSplashes = new List<WallSplashNameId>();
+                var splashes = _wallSplashes = new List<WallSplashNameId>();
                 var screens = Screen.AllScreens;
                 if (screens == null)
                     return;
@@ -49,8 +49,14 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                             {
                                 if (wallSplash == null)
                                     throw new Exception("Monitor couldn't found");
+                                // The window handle is made first, so TurnOffIdentifyScreens can
+                                // post the close to this thread at once.
+                                _ = wallSplash.Handle;
                                 lock (_lockIdentifyOff)
                                 {
+                                    // Identification was turned off (or on anew) meanwhile.
+                                    if (_wallSplashes != splashes)
+                                        return;
                                     _wallSplashes.Add(wallSplash);
                                 }
                                 // Centered by hand from the screen bounds before the window is
@@ -82,12 +88,16 @@ namespace AldeLix.Walls.Services.SpaceWallServices
                 {
                     foreach (var form in _wallSplashes)
                     {
-                        // EndInvoke waits until each splash has closed before the list is cleared,
+                        // A splash the user has closed already is skipped.
+                        if (form.IsDisposed)
+                            continue;
+                        // EndInvoke waits until each splash has closed before the list is dropped,
                         // so this call blocks while the splash threads process the close.
                         var t = form.BeginInvoke((Action)form.Close);
                         form.EndInvoke(t);
                     }
-                    _wallSplashes.Clear();
+                    // Splash threads still starting see that their list is gone and show nothing.
+                    _wallSplashes = null;
                 }
             }
         }

@@ -582,9 +582,10 @@ namespace AldeLix.Walls.Services.UsbWallServices
 
         private static string GetValueFromRegistryByKeyAndSubKeyName(RegistryKey registryKey, string name)
         {
-            // A missing value becomes 0, since Convert.ToInt64 of null returns 0, so absent
-            // properties read as zero rather than failing.
-            return Convert.ToInt64(registryKey.GetValue(name)).ToString(OsBaseConstants.DwordToStringFormat);
+            // A missing value gives null, which no TryParse takes, so absent properties read as
+            // zero where the callers default them and are not taken as values of their own.
+            var value = registryKey.GetValue(name);
+            return value == null ? null : Convert.ToInt64(value).ToString(OsBaseConstants.DwordToStringFormat);
         }
 
         private void CreateRegistryKeys()

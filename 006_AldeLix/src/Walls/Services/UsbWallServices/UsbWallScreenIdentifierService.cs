@@ -29,7 +29,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 TurnOffIdentifyScreens();
                 var registryService = WallsSettingsManager.GetRegistryService() as IUSBWallRegistryService;
                 var currentPreset = registryService.GetPresetFromRegistry();
-                _wallSplashes = new List<WallSplashNameId>();
+                var splashes = _wallSplashes = new List<WallSplashNameId>();
 
                 foreach (var screenInfo in ScreenManager.ScreenInfoList)
                 {
@@ -44,10 +44,16 @@ namespace AldeLix.Walls.Services.UsbWallServices
                             var wallSplash = new WallSplashNameId(screenInfo.Name, screenInfo.IndexByUID.ToString(), screenInfo.ScreenBounds);
                             try
                             {
+                                // The window handle is made first, so TurnOffIdentifyScreens can
+                                // post the close to this thread at once.
+                                _ = wallSplash.Handle;
                                 lock (_lockIdentifyOff)
                                 {
                                     // Added under the off lock so TurnOffIdentifyScreens never
-                                    // walks the list while it changes.
+                                    // walks the list while it changes; a list that identification
+                                    // turned off (or on anew) meanwhile is gone, and no splash shows.
+                                    if (_wallSplashes != splashes)
+                                        return;
                                     _wallSplashes.Add(wallSplash);
                                 }
                                 wallSplash.WindowState = FormWindowState.Normal;
@@ -76,14 +82,14 @@ namespace AldeLix.Walls.Services.UsbWallServices
                 {
                     foreach (var form in _wallSplashes)
                     {
-                        if (form != null)
+                        if (form != null && !form.IsDisposed)
                         {
                             // Close has to run on the splash's own thread; BeginInvoke posts it
                             // there without waiting.
                             form.BeginInvoke((Action) form.Close);
                         }
                     }
-                    _wallSplashes.Clear();
+                    _wallSplashes = null;
                 }
             }
         }

@@ -376,12 +376,12 @@ namespace AldeLix.Walls.WinApi.Implementations
                     // get screen Positions and rectangles by associate POINT X,Y with its Rectangle
                     var windowsScreenIds = WindowsIdByScreenRectangle();
 
-                    // Keeps modes whose id is the source id of some active path. Id 0 is excluded
-                    // because several screens may share it. This also keeps target modes whose id
-                    // happens to equal a source id; they are read through the sourceMode view of
-                    // the union like the rest.
+                    // Keeps source modes whose id is the source id of some active path. Id 0 is
+                    // excluded because several screens may share it. Target modes are left out, as
+                    // only a source mode holds a position to read through the sourceMode view.
                     var modes = displayModes.Where(modeInfo =>
-                          new List<uint>(displayPaths.Select(pathInfo => pathInfo.sourceInfo.id)).Contains(modeInfo.id)
+                          modeInfo.infoType == DISPLAYCONFIG_MODE_INFO_TYPE.DISPLAYCONFIG_MODE_INFO_TYPE_SOURCE
+                          && new List<uint>(displayPaths.Select(pathInfo => pathInfo.sourceInfo.id)).Contains(modeInfo.id)
                           && modeInfo.id != 0 // there may be multiple screens using the same ID, and this isn't a screen ID
                           );
 
@@ -404,9 +404,10 @@ namespace AldeLix.Walls.WinApi.Implementations
 
                         if (rectAndId != null)
                         {
-                            // Add throws on a duplicate key, and the catch then keeps only the
-                            // entries added before the duplicate.
-                            _positionsAndWindowsIdsByScreenNumber.Add(key, rectAndId);
+                            // A source of another adapter with the same id keeps the first entry,
+                            // and the screens after it are still added.
+                            if (!_positionsAndWindowsIdsByScreenNumber.ContainsKey(key))
+                                _positionsAndWindowsIdsByScreenNumber.Add(key, rectAndId);
                         }
                         else
                         {
@@ -524,9 +525,8 @@ namespace AldeLix.Walls.WinApi.Implementations
                     try
                     {
                         var os = Environment.OSVersion;
-                        // Minor >= 1 is also required when Major is above 6, so a version such as
-                        // 10.0 fails this test and takes the old-OS branch with an empty list.
-                        if (os.Platform == PlatformID.Win32NT && os.Version.Major >= 6 && os.Version.Minor >= 1) // Windows 7 or newer?
+                        // 6.1 or any later major version, such as 10.0.
+                        if (os.Platform == PlatformID.Win32NT && (os.Version.Major > 6 || os.Version.Major == 6 && os.Version.Minor >= 1)) // Windows 7 or newer?
                         {
                             // get List of monitors
                             var displayDevInformation = new DisplayDevInformation.DisplayDevInformation();

@@ -1,4 +1,5 @@
 using MonitorInfo = AldeLix.Helpers.MonitorInfo;
+using System;
 using System.Runtime.InteropServices;
 
 namespace AldeLix.Walls.WinApi.Interfaces
@@ -43,6 +44,24 @@ namespace AldeLix.Walls.WinApi.Interfaces
             [return: MarshalAs(UnmanagedType.U4)]
             uint GetBackgroundColor();
 
-            bool Enable();
+            void SetPosition([MarshalAs(UnmanagedType.I4)] int position);
+
+            [return: MarshalAs(UnmanagedType.I4)]
+            int GetPosition();
+
+            void SetSlideshow(IntPtr items);
+
+            IntPtr GetSlideshow();
+
+            void SetSlideshowOptions([MarshalAs(UnmanagedType.U4)] uint options, uint slideshowTick);
+
+            void GetSlideshowOptions(out uint options, out uint slideshowTick);
+
+            void AdvanceSlideshow([MarshalAs(UnmanagedType.LPWStr)] string monitorID, [MarshalAs(UnmanagedType.I4)] int direction);
+
+            [return: MarshalAs(UnmanagedType.U4)]
+            uint GetStatus();
+
+            void Enable([MarshalAs(UnmanagedType.Bool)] bool enable);
         }
 }
