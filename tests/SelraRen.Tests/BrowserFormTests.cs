@@ -8,6 +8,12 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Diagnostics;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -92,6 +98,60 @@ namespace SelraRen.Tests
                 Assert.Equal(2, layout.GetPositionFromControl(browsers[1]).Column);
                 Assert.Equal(Color.FromArgb(255, 128, 0).ToArgb(), layout.BackColor.ToArgb());
                 Assert.NotNull(browsers[0].RequestContext);
+            }
+        }
+
+        // A links file without a duration, and a page served over TLS with a self-signed certificate.
+        [Fact]
+        public void LinkWithoutDurationStaysOnItsFirstPageAndAnUntrustedCertificateIsRefused()
+        {
+            var pages = new[] { Page("one"), Page("two") };
+            var linksFile = Path.GetTempFileName();
+            System.IO.File.WriteAllLines(linksFile, pages);
+            var pfx = Path.GetTempFileName();
+            Process.Start("sh", $"-c \"openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -days 2 -keyout {pfx}.key -out {pfx}.crt 2>/dev/null && openssl pkcs12 -export -legacy -in {pfx}.crt -inkey {pfx}.key -passout pass: -out {pfx}\"").WaitForExit();
+            var certificate = new X509Certificate2(pfx, "");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            listener.BeginAcceptTcpClient(accepted =>
+            {
+                using (var client = listener.EndAcceptTcpClient(accepted))
+                using (var tls = new SslStream(client.GetStream()))
+                {
+                    try
+                    {
+                        tls.AuthenticateAsServer(certificate);
+                        tls.Read(new byte[4096], 0, 4096);
+                        var answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        tls.Write(answer, 0, answer.Length);
+                    }
+                    catch (IOException) { }
+                }
+            }, null);
+            var argument = Argument(Guid.NewGuid().ToString(), new object[]
+            {
+                new { Link = linksFile, ZoomLevel = 100, Duration = (TimeSpan?)null },
+                new { Link = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/", ZoomLevel = 100, Duration = TimeSpan.FromMinutes(1) }
+            }, LayoutSplitViewType.TwoXOne);
+            try
+            {
+                using (var form = Show(argument))
+                {
+                    var shown = new List<string>();
+                    var errors = new List<CefSharp.Enums.CefErrorCode>();
+                    Browsers(form)[0].FrameLoadEnd += (sender, e) => shown.Add(e.Browser.MainFrame.Url);
+                    Browsers(form)[1].FrameLoadEnd += (sender, e) => shown.Add(e.Browser.MainFrame.Url);
+                    Browsers(form)[1].LoadError += (sender, e) => errors.Add(e.ErrorCode);
+                    var end = DateTime.Now.AddSeconds(3);
+                    Pump(() => DateTime.Now > end && shown.Count + errors.Count >= 2);
+
+                    Assert.Equal(new[] { pages[0] }, shown);
+                    Assert.Single(errors);
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
 

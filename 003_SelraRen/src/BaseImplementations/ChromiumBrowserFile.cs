@@ -50,8 +50,8 @@ namespace SelraRen.BaseImplementations
 			try
 			{
 				// Starts the rotation on the first loaded frame; later loads leave the running
-				// timer alone.
-				if (!_monitoringTimer.Enabled)
+				// timer alone. A link without a duration stays on its first page.
+				if (!_monitoringTimer.Enabled && _duration.HasValue)
 				{
 					_monitoringTimer.Start();
 				}
@@ -88,8 +88,12 @@ namespace SelraRen.BaseImplementations
 			this.FrameLoadEnd += ChromiumBrowserFile_FrameLoadEnd;
 			this.LoadError += ChromiumBrowserFile_LoadError;
 			_monitoringTimer = new Timer();
-			// Throws if no duration was given, so the parameterless constructor fails here.
-			_monitoringTimer.Interval = (int)_duration.Value.TotalMilliseconds;
+			// Without a duration (or through the parameterless constructor) the timer keeps its
+			// default interval and is never started.
+			if (_duration.HasValue)
+			{
+				_monitoringTimer.Interval = (int)_duration.Value.TotalMilliseconds;
+			}
 			_monitoringTimer.Tick += Timer_Tick;
 
 			this.BrowserSettings.Javascript = CefState.Enabled;

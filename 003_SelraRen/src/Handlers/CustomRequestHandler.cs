@@ -11,7 +11,7 @@ namespace SelraRen.Handlers
             if (errorCode == CefErrorCode.CertCommonNameInvalid ||
                 errorCode == CefErrorCode.CertAuthorityInvalid)
             {
-                callback.Continue(true);
+                callback.Continue(false);
                 return true;
             }
             return base.OnCertificateError(chromiumWebBrowser, browser, errorCode, requestUrl, sslInfo, callback);
