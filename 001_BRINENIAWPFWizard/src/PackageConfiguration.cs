@@ -224,7 +224,7 @@ namespace BRINENIA.WPFWizard
                 new Common.Package<PackageCombinationConfiguration, InstallationType>(
                     PackageConstants.UninstallVlcInstallerIdx86ReservedId,
                     InstallationType.None,
-                    c => c.IsInstallVLCChecked && !c.IsVLCInstalled() || c.IsVLCInstalled()),
+                    c => c.IsInstallVLCChecked && c.IsVLCInstalled() && c.IsVLCVersionObsolete(PackageConstants.VlcRequiredVersion)),
                 new Common.Package<PackageCombinationConfiguration, InstallationType>(
                     PackageConstants.PowerPointViewerX86,
                     InstallationType.None,

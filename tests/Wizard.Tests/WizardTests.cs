@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using BRINENIA.WPFWizard;
+using BRINENIA.WPFWizard.Constants;
 using BRINENIA.WPFWizard.Views;
 using BRINENIA.WPFWizard.Views.Pages.DesktopSettings;
 using BRINENIA.WPFWizard.Views.Pages.FinishErrorPage;
@@ -23,7 +24,7 @@ namespace Wizard.Tests
             PackageConfiguration.Sql2014ExpressUpgradePackage86Id, PackageConfiguration.Sql2022ExpressPackage64Id,
             PackageConfiguration.Netfx462RedistPackageId, PackageConfiguration.VCRedistPackage64Id,
             PackageConfiguration.VLCInstallerIdx86Id, PackageConfiguration.VLCInstallerIdx86ReservedId,
-            PackageConfiguration.BrineniaInstallerMsi
+            PackageConstants.UninstallVlcInstallerIdx86ReservedId, PackageConfiguration.BrineniaInstallerMsi
         };
 
         private static BurnEngine.BurnEngine Install(params string[] args)

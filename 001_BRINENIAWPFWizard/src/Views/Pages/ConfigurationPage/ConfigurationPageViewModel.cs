@@ -88,7 +88,7 @@ namespace BRINENIA.WPFWizard.Views.Pages.ConfigurationPage
                 // The default instance MSSQLSERVER is reached by the bare machine name; named ones
                 // by machine\instance.
                 string connectionString = instances[i] == "MSSQLSERVER"
-                        ? $"Data Source={Environment.MachineName}\\; Integrated Security=True;Connect Timeout=15;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False;"
+                        ? $"Data Source={Environment.MachineName}; Integrated Security=True;Connect Timeout=15;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False;"
                         : $"Data Source={Environment.MachineName}\\{instances[i]};Integrated Security=True;Connect Timeout=15;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False;";
 
                 if (IsServerConnected(connectionString))
