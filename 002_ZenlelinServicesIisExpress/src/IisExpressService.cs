@@ -53,7 +53,8 @@ namespace Zenlelin.Services.IisExpress
             // The timer is only created when the network is down at start and uptime is still
             // within the watchdog window.
             Thread.Sleep(5000);
-            var timer = new Timer(ServiceConstants.ReconfigureIISExpressTimerInterval);
+            // It ticks once per Start, so a slow tick (ping and two scripts) is never overlapped by the next.
+            var timer = new Timer(ServiceConstants.ReconfigureIISExpressTimerInterval) { AutoReset = false };
             timer.Start();
             // The handler is attached after Start, which works only because the first tick comes a
             // full interval later.
@@ -114,9 +115,9 @@ namespace Zenlelin.Services.IisExpress
                 return;
             }
 
-            // A failed ping leaves the timer running, so the check repeats every interval until
+            // A failed ping starts the timer again, so the check repeats every interval until
             // the window closes.
-            if (!CheckInternetConnection()) return; // Connection still not ready.
+            if (!CheckInternetConnection()) { ((Timer)sender).Start(); return; } // Connection still not ready.
 
             // The timer stops only after the startup script has run; if the script file is
             // missing, the timer keeps ticking until the uptime limit.
@@ -128,6 +129,10 @@ namespace Zenlelin.Services.IisExpress
                     RunScript(ServiceConstants.StartScheduledTaskCommand); // Start local database scheduled task.
                 }
                 ((Timer)sender).Stop();
+            }
+            else
+            {
+                ((Timer)sender).Start();
             }
         }
 
