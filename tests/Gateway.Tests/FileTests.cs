@@ -66,6 +66,11 @@ namespace Gateway.Tests
 
             Assert.Equal("clip___" + video.Id + "_preview.jpg", preview.Content.Headers.ContentDisposition.FileName);
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, (await preview.Content.ReadAsByteArrayAsync()).Take(2));
+            var shared = Directory.CreateDirectory(Path.Combine(_gateway.Site, "Shared")).FullName;
+            File.WriteAllBytes(Path.Combine(shared, "hall.mp4"), MakeVideo());
+            await new UnitOfWork().FilesRepository.AddAsync(new FileEntity { Id = "shared-video", UserId = "video-user", Title = "hall.mp4", FileName = "hall.mp4", SharedDirectoryPath = shared });
+            var sharedPreview = await Controller("video-user").GetFile("shared-video", true);
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, (await sharedPreview.Content.ReadAsByteArrayAsync()).Take(2));
         }
 
         [Fact]
@@ -79,6 +84,22 @@ namespace Gateway.Tests
             Assert.Equal("movie___" + video.Id + ".webm", webm.FileName);
             Assert.Equal(webm.FileName, (await new UnitOfWork().FilesRepository.GetOneAsync(webm.Id)).Title);
             Assert.IsType<BadRequestErrorMessageResult>(await Controller("webm-user").ConvertMP4ToWebmAsync(new string[0], CancellationToken.None));
+        }
+
+        [Fact]
+        public async Task CanceledConversionStoresNothingAndLeavesOtherConversionsRunning()
+        {
+            var video = await Upload("cancel-user", "movie.mp4", MakeVideo());
+            using (var other = Process.Start(new ProcessStartInfo("ffmpeg", "-nostdin -loglevel error -re -f lavfi -i testsrc -t 60 -f null -") { UseShellExecute = false }))
+            {
+                var canceled = await Controller("cancel-user").ConvertMP4ToWebmAsync(new[] { video.Id }, new CancellationToken(true));
+
+                Assert.Equal(new OperationCanceledException().Message, ((BadRequestErrorMessageResult)canceled).Message);
+                Assert.False(other.WaitForExit(500));
+                other.Kill();
+            }
+
+            Assert.Single(((OkNegotiatedContentResult<IEnumerable<FileEntity>>)await Controller("cancel-user").GetRecentFiles(5)).Content);
         }
 
         [Fact]
@@ -128,13 +149,13 @@ namespace Gateway.Tests
         }
 
         [Fact]
-        public async Task AgentLogsReplaceTheOnesSentBefore()
+        public async Task AgentLogsLeaveTheLibrarysFilesAlone()
         {
-            await Controller("logs-user", Multipart("aldelix.log", new byte[] { 1 })).GetFileFromAgent();
+            var file = await Upload("logs-user", "aldelix.log", new byte[] { 1 });
 
-            Assert.IsType<OkResult>(await Controller("logs-user", Multipart("aldelix.log", new byte[] { 2 })).GetFileFromAgent());
+            Assert.IsType<OkResult>(await Controller("logs-user", Multipart(file.FileName, new byte[] { 2 })).GetFileFromAgent());
 
-            Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(Path.Combine(_gateway.Site, "Files", "aldelix.log")));
+            Assert.Equal(new byte[] { 1 }, await (await Controller("logs-user").GetFile(file.Id)).Content.ReadAsByteArrayAsync());
         }
 
         [Theory]

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Claims;
 using System.Threading.Tasks;
+using System.Web.Http.Results;
 using Gateway.Controllers;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Owin.Builder;
@@ -62,6 +63,29 @@ namespace Gateway.Tests
 
             await Assert.ThrowsAnyAsync<InvalidOperationException>(() => other.Invoke("TriggerFetchingLocalData", "AA-00-00-00-00-02"));
             Assert.NotSame(fetched.Task, await Task.WhenAny(fetched.Task, Task.Delay(1000)));
+        }
+
+        [Fact]
+        public async Task RemoteControlStreamReachesOnlyTheMachinesViewers()
+        {
+            var token = await Token(GatewayFixture.AdminEmail, GatewayFixture.AdminPassword);
+            var desktop = await Hub.ConnectAsync(_gateway.Client.BaseAddress, token);
+            await desktop.Invoke("RegisterToDesktopMachineGroup", Hub.Machine("AA-00-00-00-00-06"));
+            var viewerHeard = new TaskCompletionSource<string>();
+            var viewer = await Hub.ConnectAsync(_gateway.Client.BaseAddress, token, p => p.On<string>("ReceiveRemoteControlStream", s => viewerHeard.TrySetResult(s)));
+            await viewer.Invoke("AddRemoteControlGroup", "AA-00-00-00-00-06");
+            _gateway.AddUser("other@localhost", "Other123!", 0, true);
+            var otherHeard = new TaskCompletionSource<string>();
+            var other = await Hub.ConnectAsync(_gateway.Client.BaseAddress, await Token("other@localhost", "Other123!"), p => p.On<string>("ReceiveRemoteControlStream", s => otherHeard.TrySetResult(s)));
+            await other.Invoke("RegisterToWebUserGroup");
+            await Assert.ThrowsAnyAsync<InvalidOperationException>(() => other.Invoke("AddRemoteControlGroup", "AA-00-00-00-00-06"));
+            await Assert.ThrowsAnyAsync<InvalidOperationException>(() => other.Invoke("RegisterToTemporaryGroup", "AA-00-00-00-00-06"));
+            await other.Invoke("RegisterToTemporaryGroup", (string)Newtonsoft.Json.Linq.JObject.Parse(await _gateway.Client.GetStringAsync("api/Android/Assign?deviceId=device-6"))["SessionKey"]);
+
+            await desktop.Invoke("RemoteControlStreaming", "frame", "AA-00-00-00-00-06");
+
+            Assert.Equal("frame", await Hub.Within(viewerHeard.Task));
+            Assert.NotSame(otherHeard.Task, await Task.WhenAny(otherHeard.Task, Task.Delay(1000)));
         }
 
         [Fact]
@@ -131,6 +155,27 @@ namespace Gateway.Tests
             controller.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("UserId", "viewer") }, "Bearer"));
             var response = await controller.Get(key);
             Assert.Equal(image, await response.Content.ReadAsByteArrayAsync());
+        }
+
+        [Fact]
+        public async Task ScreenWithABadImageIsReportedAndTheOthersStillGoOut()
+        {
+            var frame = new TaskCompletionSource<ScreenFrame>();
+            var viewer = await Hub.ConnectAsync(InProcessGateway.Url, null, p => p.On<ScreenFrame>("GetServerUpdate", f => frame.TrySetResult(f)));
+            await viewer.Invoke("RegisterToWebMonitorGroup", "screen-2", "AA-00-00-00-00-06");
+            var controller = new ImageCacheController();
+
+            var result = controller.Post(new ScreenFramesContainer
+            {
+                MachinePhysicalAddress = "AA-00-00-00-00-06",
+                Screens = new List<ClientScreen> { new ClientScreen { ScreenId = "screen-1", Image = "not an image" }, new ClientScreen { ScreenId = "screen-2", Image = "AQID" } }
+            });
+
+            Assert.IsType<BadRequestErrorMessageResult>(result);
+            Assert.Equal("screen-2", (await Hub.Within(frame.Task)).MonitorHandler);
+            Assert.Throws<FormatException>(() => controller.PostImage(new ClientScreenImage { MachinePhysicalAddress = "AA-00-00-00-00-06", ScreenId = "screen-2", Image = "not an image" }));
+            Assert.IsType<OkResult>(controller.ChangeCachePolicy(5, "AA-00-00-00-00-06"));
+            Assert.IsType<OkResult>(controller.ScreenCacheChanged("AA-00-00-00-00-06"));
         }
 
         [Fact]

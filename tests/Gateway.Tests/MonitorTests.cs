@@ -62,6 +62,7 @@ namespace Gateway.Tests
                 new UpdateMonitorTitleViewModel { MachinePhysicalAddress = "AA-00-00-00-01-02", MonitorHandler = "screen-1", Title = "Mine" });
 
             Assert.Equal(HttpStatusCode.BadRequest, renamed.StatusCode);
+            Assert.DoesNotContain("StackTrace", await renamed.Content.ReadAsStringAsync());
             Assert.Empty(JArray.Parse(await (await Send(HttpMethod.Get, "api/Monitor/all-monitors", other)).Content.ReadAsStringAsync()));
             Assert.Equal(HttpStatusCode.Gone, (await Send(HttpMethod.Get, "api/Monitor/AA-00-00-00-01-02/none", null)).StatusCode);
         }

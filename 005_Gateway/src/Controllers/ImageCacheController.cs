@@ -51,13 +51,23 @@ namespace Gateway.Controllers
                 }
 
                 _monitorCache.SetAll(data.Screens, data.MachinePhysicalAddress);
+                FormatException invalidImage = null;
 
                 foreach (var screen in data.Screens)
                 {
                     byte[] screenImage = null;
                     if (screen.Image != null)
                     {
-                        screenImage = Convert.FromBase64String(screen.Image);
+                        try
+                        {
+                            screenImage = Convert.FromBase64String(screen.Image);
+                        }
+                        catch (FormatException ex)
+                        {
+                            // the screen's state still goes out, without an image; the caller hears of it below
+                            _log.Error($"Post - the image of screen {screen.ScreenId} is not base64", ex);
+                            invalidImage = ex;
+                        }
                     }
 
                   
@@ -93,10 +103,16 @@ namespace Gateway.Controllers
                     string group = MonitorKey.CreateFormattedString(data.MachinePhysicalAddress, screen.ScreenId);
                     _gatewayHubContext.Clients.Group(group).GetServerUpdate(container);
                 }
+
+                if (invalidImage != null)
+                {
+                    return BadRequest(invalidImage.Message);
+                }
             }
             catch (Exception ex)
             {
-
+                _log.Error("Post exception", ex);
+                throw;
             }
 
             return Ok();
@@ -148,9 +164,10 @@ namespace Gateway.Controllers
             catch (Exception ex)
             {
                 _log.Error("ChangeCachePolicy exception", ex);
+                throw;
             }
 
-            return null;
+            return Ok();
         }
 
         [HttpPost]
@@ -164,9 +181,10 @@ namespace Gateway.Controllers
             catch (Exception ex)
             {
                 _log.Error("ScreenCacheChanged exception", ex);
+                throw;
             }
 
-            return null;
+            return Ok();
         }
 
         [HttpPost]
@@ -203,7 +221,8 @@ namespace Gateway.Controllers
             }
             catch (Exception ex)
             {
-
+                _log.Error("PostImage exception", ex);
+                throw;
             }
 
             return Ok();

@@ -52,7 +52,7 @@ namespace Gateway.Filters
             }
 
             context.Response = context.Request.CreateResponse(status, new {
-                Exception = context.Exception,
+                Exception = context.Exception.GetType().Name,
                 ErrorMessage = context.Exception.Message
             });
         }

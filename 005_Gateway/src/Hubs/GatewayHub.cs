@@ -26,6 +26,7 @@ namespace Gateway.Hubs
     {
         private static readonly IUnitOfWork _unitOfWork;
         private static readonly IMonitorCache _monitorCache;
+        private static readonly IAndroidService _androidService;
         private static readonly ILog _log;
 
         static GatewayHub()
@@ -34,6 +35,7 @@ namespace Gateway.Hubs
             var dependencyResolver = GlobalConfiguration.Configuration.DependencyResolver;
             _unitOfWork = (IUnitOfWork)dependencyResolver.GetService(typeof(IUnitOfWork));
             _monitorCache = (IMonitorCache)dependencyResolver.GetService(typeof(IMonitorCache));
+            _androidService = (IAndroidService)dependencyResolver.GetService(typeof(IAndroidService));
         }
 
         public async Task CheckAndroidConnection(string physicalAddress)
@@ -64,17 +66,17 @@ namespace Gateway.Hubs
 
         public async Task RemoteControlSessionDisconnect(string monitorKey, string physicalAddress)
         {
-            await Clients.Groups(new List<string> { "Web", physicalAddress }).RemoteControlSessionDisconnected(monitorKey);
+            await Clients.Group(physicalAddress).RemoteControlSessionDisconnected(monitorKey);
         }
 
         public async Task RemoteControlStreaming(string sigBase64, string physicalAddress)
         {
-            await Clients.Groups(new List<string> { "Web", physicalAddress }).ReceiveRemoteControlStream(sigBase64);
+            await Clients.Group(physicalAddress).ReceiveRemoteControlStream(sigBase64);
         }
 
         public async Task SendRemoteControlScaling(float scaling, string physicalAddress)
         {
-            await Clients.Groups(new List<string> { "Web", physicalAddress }).ReceiveRemoteControlScaling(scaling);
+            await Clients.Group(physicalAddress).ReceiveRemoteControlScaling(scaling);
         }
 
         public async Task ConnectToDesktopForRemoteControl(string monitorHandler, int showAreaHeight, int showAreaWidth, bool isConnect, string physicalAddress)
@@ -173,10 +175,22 @@ namespace Gateway.Hubs
 
         public async Task RegisterToTemporaryGroup(string key)
         {
+            if (!_androidService.IsSessionKey(key))
+            {
+                throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToPerformAction);
+            }
+
             await Groups.Add(Context.ConnectionId, key);
         }
         public async Task AddRemoteControlGroup(string physicalAddress)
         {
+            var userId = ((ClaimsIdentity)Context.User?.Identity)?.FindFirst("UserId")?.Value;
+
+            if (userId == null || !await _unitOfWork.MachinesRepository.CheckUserMachineAccessAsync(userId, physicalAddress))
+            {
+                throw new AccessRestrictedException(ExceptionMessagesWebConstants.YouHaveNotPermissionToAccessMachine);
+            }
+
             await Groups.Add(Context.ConnectionId, physicalAddress);
         }
 

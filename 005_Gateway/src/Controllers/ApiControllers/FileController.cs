@@ -190,7 +190,7 @@ namespace Gateway.Controllers.ApiControllers
                         throw new ArgumentException("Incorrect file name");
                     }
 
-                    string filePath = $"{_root}\\{fileName}";
+                    string filePath = $"{_root}\\{Path.GetFileNameWithoutExtension(fileName)}___{Guid.NewGuid()}{Path.GetExtension(fileName)}";
 
                     if (File.Exists(filePath))
                     {
@@ -242,7 +242,7 @@ namespace Gateway.Controllers.ApiControllers
 
             if (isImagePreview)
             {
-                var videoFilePath = Path.Combine(_root, fileName);
+                var videoFilePath = filePath;
                 filePath = Path.Combine(_root, Path.GetFileNameWithoutExtension(fileName) + "_preview.jpg");
                 if (!File.Exists(filePath))
                 {
@@ -742,11 +742,8 @@ namespace Gateway.Controllers.ApiControllers
                     {
                         _log.Info("Conversion to webm canceled by the user.");
 
-                        foreach (var process2 in Process.GetProcessesByName("ffmpeg"))
-                        {
-                            process2.Kill();
-                        }
-                        return;
+                        process.Kill();
+                        throw;
                     }
                     catch (Exception ex)
                     {

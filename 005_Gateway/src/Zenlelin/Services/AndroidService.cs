@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Threading.Tasks;
 using Zenlelin.Domain.Core.ViewModels.AndroidViewModels;
 using Zenlelin.Services.Interfaces;
@@ -22,6 +23,14 @@ namespace Zenlelin.Services
             }
 
             return Task.FromResult(Sessions.GetOrAdd(deviceId, id => new TemporarySessionViewModel { DeviceId = id, SessionKey = Guid.NewGuid().ToString("N") }));
+        }
+
+        /// <summary>
+        /// Whether the key is one handed out by Assign, so that only a session's hub group can be joined by its key.
+        /// </summary>
+        public bool IsSessionKey(string key)
+        {
+            return Sessions.Values.Any(s => s.SessionKey == key);
         }
     }
 }

@@ -9,5 +9,7 @@ namespace Zenlelin.Services.Interfaces
     public interface IAndroidService
     {
         Task<TemporarySessionViewModel> Assign(string deviceId);
+
+        bool IsSessionKey(string key);
     }
 }
