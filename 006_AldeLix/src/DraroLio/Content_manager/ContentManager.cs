@@ -278,7 +278,7 @@ namespace AldeLix.DraroLio.Content_manager
                         this.screen,
                         exception);
 
-                    // Stop runs on this worker thread here, and Join times out on it.
+                    // Stop runs on this worker thread here, and does not join or abort it.
                     Stop();
                 }
 
@@ -658,7 +658,7 @@ namespace AldeLix.DraroLio.Content_manager
                             FixEdgeFullScreenElements(appInfo);
                         }
 
-                        while (!Make_sure_app_on_screen(ref appInfo))
+                        for (var tryCount = 1; !Make_sure_app_on_screen(ref appInfo, false, tryCount); tryCount++)
                         {
                         }
 
@@ -677,7 +677,7 @@ namespace AldeLix.DraroLio.Content_manager
                             // wait.
                             Thread.Sleep(DesktopConstants.FreezeBetweenStartingBigRealVNC);
 
-                            while (!Make_sure_app_on_screen(ref appInfo))
+                            for (var tryCount = 1; !Make_sure_app_on_screen(ref appInfo, false, tryCount); tryCount++)
                             {
                             }
                             Thread.Sleep(DesktopConstants.FreezeThreadTimeToRunRealVNC);
@@ -692,7 +692,7 @@ namespace AldeLix.DraroLio.Content_manager
                         // no extra wait.
                         var afterOpenFreezeTime = GetFreezeTimeAfterStartApp(findRealVnc);
                         StartApp(ref appInfo);
-                        while (!Make_sure_app_on_screen(ref appInfo))
+                        for (var tryCount = 1; !Make_sure_app_on_screen(ref appInfo, false, tryCount); tryCount++)
                         {
                         }
                         Thread.Sleep(afterOpenFreezeTime);
@@ -852,9 +852,13 @@ namespace AldeLix.DraroLio.Content_manager
                     Thread.Sleep(1000);
                 }
 
+                // A process that exited during the wait is replaced as above, and the app tracks the
+                // replacement (the exited one stays when there is none).
                 if (execProcess.Process.HasExited)
                 {
-                    execProcess.Process = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(appInfo.FullPath)).LastOrDefault();
+                    execProcess.Process = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(appInfo.FullPath)).LastOrDefault() ?? execProcess.Process;
+                    appInfo.proc = execProcess.Process;
+                    appInfo.PID = execProcess.Process.Id;
                 }
                 else
                 {
@@ -1180,7 +1184,9 @@ namespace AldeLix.DraroLio.Content_manager
                 {
                     if (myapp.FullPath.Contains("Novisign Player"))
                     {
-                        Process[] novisign = Process.GetProcessesByName(myapp.proc.ProcessName);
+                        // The name comes from the path, as the tracked process is missing or has
+                        // exited.
+                        Process[] novisign = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(myapp.FullPath));
 
                         if (novisign.Any())
                         {
@@ -1669,10 +1675,12 @@ namespace AldeLix.DraroLio.Content_manager
                 ScreenManager.ScreenManager.LockChromeOperations = false;
 
                 this.IsContentRunning = false;
-                // Cancel first, then wait up to 3 s for the thread to end before aborting it.
+                // Cancel first, then wait up to 3 s for the thread to end before aborting it. The
+                // worker stopping itself after an error is neither waited for nor aborted, so the
+                // app is still ended below.
                 cancellationTokenSource.Cancel();
 
-                var shouldJoin = threadRef != null && threadRef.Join(3000);
+                var shouldJoin = threadRef != null && (threadRef == Thread.CurrentThread || threadRef.Join(3000));
 
                 if (!shouldJoin)
                 {
@@ -1823,35 +1831,44 @@ namespace AldeLix.DraroLio.Content_manager
             if (ScheduleTriggersQueue.Count == 0) { return; }
 
             // The timer is paused while a trigger runs, because starting or stopping content can
-            // take longer than the 1 s interval.
+            // take longer than the 1 s interval. It starts again even when the trigger fails.
             CalendarTimer.Stop();
 
-            // Take the first trigger in queue
-            var trigger = RemoveNotNeededTriggers(ScheduleTriggersQueue.Peek());
-
-            // A trigger runs once its time has come. A trigger still in the future is left in the
-            // queue.
-            if (trigger != null && trigger.TriggerTime <= DateTime.Now)
+            try
             {
-                log.Info($"Trigger is ready. From overall {ScheduleTriggersQueue.Count} triggers");
-                log.Info($"Trigger to be launched: TokenEvent - {trigger.TokenEvent}, TriggerTime - {trigger.TriggerTime}, MonitorHandler - {trigger.Schedule.MonitorHandler}");
+                // Triggers queued since the last tick (a stopped schedule's next occurrence) join the
+                // queue at its end, so it is sorted by trigger time again before its head is taken.
+                ScheduleTriggersQueue = new Queue<ScheduleTrigger>(ScheduleTriggersQueue.OrderBy(x => x.TriggerTime));
 
-                if (ScheduleTriggersQueue != null && ScheduleTriggersQueue.Any())
+                // Take the first trigger in queue
+                var trigger = RemoveNotNeededTriggers(ScheduleTriggersQueue.Peek());
+
+                // A trigger runs once its time has come. A trigger still in the future is left in the
+                // queue.
+                if (trigger != null && trigger.TriggerTime <= DateTime.Now)
                 {
-                    ScheduleTriggersQueue.Dequeue();
-                }
+                    log.Info($"Trigger is ready. From overall {ScheduleTriggersQueue.Count} triggers");
+                    log.Info($"Trigger to be launched: TokenEvent - {trigger.TokenEvent}, TriggerTime - {trigger.TriggerTime}, MonitorHandler - {trigger.Schedule.MonitorHandler}");
+
+                    if (ScheduleTriggersQueue != null && ScheduleTriggersQueue.Any())
+                    {
+                        ScheduleTriggersQueue.Dequeue();
+                    }
                 
-                if (trigger.TokenEvent == TokenEvent.Start)
-                {
-                    OnStartScheduledPlaylist(trigger);
-                }
-                else if (trigger.TokenEvent == TokenEvent.Stop)
-                {
-                    OnStopScheduledPlaylist(trigger);
+                    if (trigger.TokenEvent == TokenEvent.Start)
+                    {
+                        OnStartScheduledPlaylist(trigger);
+                    }
+                    else if (trigger.TokenEvent == TokenEvent.Stop)
+                    {
+                        OnStopScheduledPlaylist(trigger);
+                    }
                 }
             }
-
-            CalendarTimer.Start();
+            finally
+            {
+                CalendarTimer.Start();
+            }
         }
 
         /// <summary>
@@ -1915,9 +1932,9 @@ namespace AldeLix.DraroLio.Content_manager
 
         private void OnStartScheduledPlaylist(ScheduleTrigger trigger)
         {
-            // Only a schedule-driven run is saved for resuming. A manually started playlist is
-            // replaced.
-            if (this.ContentMode == ScreenContentMode.Scheduler)
+            // Only a schedule-driven run (content still playing its schedule's playlist) is saved
+            // for resuming. A manually started playlist is replaced.
+            if (this.ContentMode != ScreenContentMode.NoContent && currentPlaylist == currentSchedule?.Playlist)
             {
                 if (currentSchedule != null)
                 {
@@ -1962,7 +1979,7 @@ namespace AldeLix.DraroLio.Content_manager
                 if (latest != null)
                 {
                     var stopTrigger = ScheduleTriggers.FirstOrDefault(x => x.TokenEvent == TokenEvent.Stop && x.Schedule.Id == latest.Id);
-                    if (stopTrigger.TriggerTime < DateTime.Now)
+                    if (stopTrigger != null && stopTrigger.TriggerTime < DateTime.Now)
                     {
                         ScheduleTriggers.RemoveAll(x => x == stopTrigger);
                         SetNextScheduleTriggers(stopTrigger.Schedule);

@@ -88,15 +88,23 @@ namespace AldeLix.DraroLio.HttpManagement
         {
             return new AsyncCompletedEventHandler((sender, e) =>
             {
-                if (e.Error == null)
+                // A failed notification (already logged) leaves the handler here: the timer is
+                // stopped all the same.
+                try
                 {
-                    SendNotificationWebClientWithUpdatePercentage(_currentPercentage).Wait();
-                    SendNotificationToWebClient("Client successfully downloaded installer.", ApplicationNotificationTypes.Success).Wait();
-                    ClientService.UpdateClient();
+                    if (e.Error == null)
+                    {
+                        SendNotificationWebClientWithUpdatePercentage(_currentPercentage).Wait();
+                        SendNotificationToWebClient("Client successfully downloaded installer.", ApplicationNotificationTypes.Success).Wait();
+                        ClientService.UpdateClient();
+                    }
+                    else
+                    {
+                        SendNotificationToWebClient(e.Error.Message, ApplicationNotificationTypes.Error).Wait();
+                    }
                 }
-                else
+                catch (Exception)
                 {
-                    SendNotificationToWebClient(e.Error.Message, ApplicationNotificationTypes.Error).Wait();
                 }
 
                 StopTimer();
@@ -177,7 +185,15 @@ namespace AldeLix.DraroLio.HttpManagement
         {
             if (_currentPercentage > 0)
             {
-                await SendNotificationWebClientWithUpdatePercentage(_currentPercentage);
+                // A failed post (already logged) must not leave this async void handler: it would
+                // end the process.
+                try
+                {
+                    await SendNotificationWebClientWithUpdatePercentage(_currentPercentage);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 

@@ -598,6 +598,7 @@ namespace AldeLix.DraroLio.ScreenManager
             var indexCounter = 0;
             foreach (var screenAppData in _screenAppDataList)
             {
+                indexCounter = 0;
                 var appInfoInScreen = screenAppData.ApplicationsData;
                 var appInfoToRemove = new List<ApplicationInfo>();
                 foreach (var applicationInfo in appInfoInScreen)
@@ -628,9 +629,8 @@ namespace AldeLix.DraroLio.ScreenManager
                     }
                     else if (applicationInfo.ID == null)
                     {
-                        // indexCounter is set to 0 once, before the outer loop, and is never reset
-                        // for each screen. An ID-less entry with no process is removed unless it
-                        // sits at a position the counter treats as the last one; that entry is
+                        // indexCounter is the entry's position in this screen's list. An ID-less
+                        // entry with no process is removed unless it is the last one; that entry is
                         // kept and reset to the default path text to act as a blank slot.
                         if (indexCounter + 1 < appInfoInScreen.Count)
                         {
@@ -731,6 +731,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 {
                     if (processInfo.ScreenID == screenID)
                     {
+                        bIsDuplicatePid = false;
                         foreach (ApplicationInfo appInfo in appInfoList)
                         {
                             var bIsDuplicatePName = false;
@@ -752,71 +753,71 @@ namespace AldeLix.DraroLio.ScreenManager
                                 }
 
                                 appInfo.Hwnd = processInfo.WindowHandle;
+                                break;
                             }
                             else
                             {
                                 bIsDuplicatePid = false;
                             }
-                            // This check runs once per existing entry, so a process that differs
-                            // from several entries is built and inserted once for each of them.
-                            // The flag only reflects the last entry compared.
-                            if (bIsDuplicatePid == false)
+                        }
+                        // A process that matches no entry is built and inserted once. The flag
+                        // is reset for each process and set by the first entry it matches.
+                        if (bIsDuplicatePid == false)
+                        {
+                            Process process = null;
+                            try
                             {
-                                Process process = null;
-                                try
+                                process = Process.GetProcessById(processInfo.PID);
+                            }
+                            catch
+                            {
+                                // If any process listed for this screen has already exited,
+                                // the whole scan stops here, so later processes on the same
+                                // screen are not added on this call.
+                                return;
+                            }
+                            try
+                            {
+                                ApplicationInfo app = new ApplicationInfo
                                 {
-                                    process = Process.GetProcessById(processInfo.PID);
+                                    FullPath = GetMainModuleFilepath(process.Id),
+                                    ScreenID = processInfo.ScreenID,
+                                    PID = processInfo.PID,
+                                    PName = process.ProcessName,
+                                    Title = process.MainWindowTitle,
+                                    HideIconInTaskbar = false,
+                                    TimeDuration = new TimeSpan(0, 0, 0, 60),
+                                    WindowStateMaximized = true,
+                                    Hwnd = processInfo.WindowHandle
+                                };
+                                if (app.IsChromeLauncher())
+                                {
+                                    MclHelper.FixChromeLauncherProcess(ref app, processInfo.ScreenID);
                                 }
-                                catch
-                                {
-                                    // If any process listed for this screen has already exited,
-                                    // the whole scan stops here, so later processes on the same
-                                    // screen are not added on this call.
-                                    return;
-                                }
-                                try
-                                {
-                                    ApplicationInfo app = new ApplicationInfo
-                                    {
-                                        FullPath = GetMainModuleFilepath(process.Id),
-                                        ScreenID = processInfo.ScreenID,
-                                        PID = processInfo.PID,
-                                        PName = process.ProcessName,
-                                        Title = process.MainWindowTitle,
-                                        HideIconInTaskbar = false,
-                                        TimeDuration = new TimeSpan(0, 0, 0, 60),
-                                        WindowStateMaximized = true,
-                                        Hwnd = processInfo.WindowHandle
-                                    };
-                                    if (app.IsChromeLauncher())
-                                    {
-                                        MclHelper.FixChromeLauncherProcess(ref app, processInfo.ScreenID);
-                                    }
 
-                                    if (appInfoList.Count == 0)
-                                    {
-                                        appInfoList.Add(app);
-                                    }
-                                    else
-                                    {
-                                        // When the list already has entries, the new app goes just
-                                        // before the last one, so whatever entry is last stays
-                                        // last.
-                                        appInfoList.Insert(appInfoList.Count - 1, app);
-                                    }
-                                }
-                                catch (System.ComponentModel.Win32Exception e)
+                                if (appInfoList.Count == 0)
                                 {
-                                    _log.Error($"AddScreenAppRunning error. Trying to access {process.ProcessName}. Exception: {e.Message}.");
+                                    appInfoList.Add(app);
                                 }
+                                else
+                                {
+                                    // When the list already has entries, the new app goes just
+                                    // before the last one, so whatever entry is last stays
+                                    // last.
+                                    appInfoList.Insert(appInfoList.Count - 1, app);
+                                }
+                            }
+                            catch (System.ComponentModel.Win32Exception e)
+                            {
+                                _log.Error($"AddScreenAppRunning error. Trying to access {process.ProcessName}. Exception: {e.Message}.");
                             }
                         }
                     }
                 }
             }
-            // If _processesData or appInfoList is null, this log line throws, even though the loop
-            // above was skipped for that case.
-            _log.Info($"Inside AddScreenAppRunning - processesData count: {_processesData.Count}, isDuplicatePid: {bIsDuplicatePid}, appInfoList count: {appInfoList.Count}");
+            // _processesData or appInfoList may be null here, as the loop above was skipped for that
+            // case.
+            _log.Info($"Inside AddScreenAppRunning - processesData count: {_processesData?.Count}, isDuplicatePid: {bIsDuplicatePid}, appInfoList count: {appInfoList?.Count}");
         }
 
         private static string GetMainModuleFilepath(int processId)
@@ -2020,13 +2021,15 @@ namespace AldeLix.DraroLio.ScreenManager
         }
 
         /// <summary>
-        /// Loops with no timeout until it finds a new parent window that is not in the snapshot or
-        /// in existingHwnd. If no such process ever appears, this method never returns.
+        /// Loops until it finds a new parent window that is not in the snapshot or in existingHwnd,
+        /// for as long as the browser fix waits (MaxLoopCountForFixBrowserProcess rounds of
+        /// LoopDelayToFixBrowserProcess); if no such process appears by then, process is left as it was.
         /// </summary>
         private static void UpdateStartedProcess(string processName, ref Process process, Dictionary<int, IntPtr> browserProcessesIDsHwndBeforeStart, List<IntPtr> existingHwnd = null)
         {
             var gotProcess = false;
-            while (!gotProcess)
+            var deadline = DateTime.Now.AddMilliseconds(DesktopConstants.MaxLoopCountForFixBrowserProcess * DesktopConstants.LoopDelayToFixBrowserProcess);
+            while (!gotProcess && DateTime.Now < deadline)
             {
                 // Looks for windowless child processes that are new since the snapshot. Their
                 // parent process is the one that owns the new window.
@@ -2111,10 +2114,10 @@ namespace AldeLix.DraroLio.ScreenManager
                     if (differentBrowserAppName || doesNotContainSameWindows)
                         UsedChromeProcessesForSeveralScreens = new Dictionary<IntPtr, string>();
                 }
-                // When every candidate is already taken, res is IntPtr.Zero. Zero is then added as
-                // a key, and a second Add of zero throws.
+                // When every candidate is already taken, res is IntPtr.Zero, which is not recorded.
                 res = titles.FirstOrDefault(h => !UsedChromeProcessesForSeveralScreens.Keys.Contains(h));
-                UsedChromeProcessesForSeveralScreens.Add(res, titleFromWeb);
+                if (res != IntPtr.Zero)
+                    UsedChromeProcessesForSeveralScreens.Add(res, titleFromWeb);
             }
             return res;
         }

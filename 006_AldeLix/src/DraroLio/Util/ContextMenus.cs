@@ -76,7 +76,8 @@ namespace AldeLix.DraroLio.Util
         {
             if (!SettingsBox.IsFormLoaded)
             {
-                for (var i = 0; i < Application.OpenForms.Count; i++)
+                // From the last form down, as closing one takes it out of the collection.
+                for (var i = Application.OpenForms.Count - 1; i >= 0; i--)
                 {
                     try
                     {
@@ -110,8 +111,11 @@ namespace AldeLix.DraroLio.Util
                 else
                     HostChange.RemoveGatewayFromHostsFile(hostname);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The hosts file is unchanged, so the checkmark goes back to what it showed.
+                _logger.Error(ex);
+                ((ToolStripMenuItem)sender).Checked = !((ToolStripMenuItem)sender).Checked;
             }
         }
 

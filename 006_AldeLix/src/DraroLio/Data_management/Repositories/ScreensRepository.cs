@@ -32,8 +32,10 @@ namespace AldeLix.DraroLio.Data_management.Repositories
 
             // Only the ID, name and unique ID are stored at first. Background, time period and
             // automatic mode are applied afterwards by the update calls below, which need the
-            // entry already saved. That means four full writes per insert.
-            dataSet.ScreenInfoCollection.Add(new ScreenInfo1
+            // entry already saved. That means four full writes per insert. The entry goes first,
+            // so those calls, which update the first screen with the ID, reach it when the ID is
+            // the current user's and other screens share it.
+            dataSet.ScreenInfoCollection.Insert(0, new ScreenInfo1
             {
                 ScreenID = screenInfo.ScreenID,
                 Name = screenInfo.Name,

@@ -31,10 +31,14 @@ namespace AldeLix.DraroLio.Content_manager.ScheduleFactory.Actions
                 var now = DateTime.Now;
                 // Moves to tomorrow once today's end time has passed. Example: at 22:00 with
                 // 08:00–18:00, both triggers fall tomorrow; at 10:00 they stay today, so the start
-                // trigger may already be in the past.
-                var nextDate = now.TimeOfDay > item.EndTime
+                // trigger may already be in the past. A window that spans midnight (end before
+                // start) starts a day earlier and stops on the day after its start: with
+                // 22:00–06:00 it runs from yesterday 22:00 at 03:00, and from today 22:00 at 12:00.
+                var spansMidnight = item.EndTime < item.StartTime;
+                var nextDate = (now.TimeOfDay > item.EndTime
                     ? now.AddDays(1)
-                    : now;
+                    : now).AddDays(spansMidnight ? -1 : 0);
+                var stopDate = nextDate.AddDays(spansMidnight ? 1 : 0);
 
                 var startTrigger = new ScheduleTrigger
                 {
@@ -47,7 +51,7 @@ namespace AldeLix.DraroLio.Content_manager.ScheduleFactory.Actions
                 {
                     Schedule = item,
                     TokenEvent = TokenEvent.Stop,
-                    TriggerTime = new DateTime(nextDate.Year, nextDate.Month, nextDate.Day,
+                    TriggerTime = new DateTime(stopDate.Year, stopDate.Month, stopDate.Day,
                         item.EndTime.Value.Hours, item.EndTime.Value.Minutes, item.EndTime.Value.Seconds)
                 };
 

@@ -6,8 +6,8 @@ using AldeLix.DraroLio.Util;
 namespace AldeLix.DraroLio.Content_manager.ScheduleFactory.Actions
 {
     /// <summary>
-    /// Covers a fixed date range and returns null once the range has ended or today's window has
-    /// closed.
+    /// Covers a fixed date range and returns null once the range has ended or its last day's window
+    /// has closed.
     /// </summary>
     public class DateScheduler : IScheduler
     {
@@ -45,25 +45,29 @@ namespace AldeLix.DraroLio.Content_manager.ScheduleFactory.Actions
             }
             else
             {
-                // Once today's end time has passed there is no trigger for the rest of the day,
-                // and null is returned.
-                if (item.EndTime < DateTime.Now.TimeOfDay)
+                // A timed window falls on StartDate while the range has not begun, else on today,
+                // or on the next day once today's end time has passed; past EndDate there is none,
+                // and null is returned. A window that spans midnight (end before start) stops on
+                // the day after its start.
+                var spansMidnight = item.EndTime < item.StartTime;
+                var date = item.StartDate.Value.Date > DateTime.Today ? item.StartDate.Value.Date
+                    : DateTime.Today.AddDays(!spansMidnight && item.EndTime < DateTime.Now.TimeOfDay ? 1 : 0);
+                if (date > item.EndDate.Value.Date)
                     return null;
 
-                // Timed windows are always placed on today's date; the trigger times come only
-                // from StartTime and EndTime.
+                var stopDate = date.AddDays(spansMidnight ? 1 : 0);
                 var startTrigger = new ScheduleTrigger
                 {
                     Schedule = item,
                     TokenEvent = TokenEvent.Start,
-                    TriggerTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day,
+                    TriggerTime = new DateTime(date.Year, date.Month, date.Day,
                         item.StartTime.Value.Hours, item.StartTime.Value.Minutes, item.StartTime.Value.Seconds)
                 };
                 var stopTrigger = new ScheduleTrigger
                 {
                     Schedule = item,
                     TokenEvent = TokenEvent.Stop,
-                    TriggerTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day,
+                    TriggerTime = new DateTime(stopDate.Year, stopDate.Month, stopDate.Day,
                         item.EndTime.Value.Hours, item.EndTime.Value.Minutes, item.EndTime.Value.Seconds)
                 };
 

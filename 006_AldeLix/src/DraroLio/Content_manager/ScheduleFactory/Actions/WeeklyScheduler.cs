@@ -18,9 +18,13 @@ namespace AldeLix.DraroLio.Content_manager.ScheduleFactory.Actions
                 var now = DateTime.Now;
                 var daysOfWeek = item.GetDaysOfWeek();
 
-                var nextDate = now;
+                // A window that spans midnight (end before start) stops on the day after its start,
+                // so before its end time the search starts from yesterday's window, and today's
+                // window has not passed at any later hour.
+                var spansMidnight = !item.AllDay && item.EndTime < item.StartTime;
+                var nextDate = spansMidnight && now.TimeOfDay <= item.EndTime ? now.AddDays(-1) : now;
                 // If EndTime is null, this comparison is false and today stays eligible.
-                var isPastEndTime = nextDate.TimeOfDay > item.EndTime;
+                var isPastEndTime = !spansMidnight && nextDate.TimeOfDay > item.EndTime;
                 // Day numbers follow DayOfWeek, with Sunday as 0. Example: on a Monday at 18:00,
                 // with days {1, 3} and an end time of 17:00, today is skipped and Wednesday is
                 // chosen.
@@ -55,6 +59,7 @@ namespace AldeLix.DraroLio.Content_manager.ScheduleFactory.Actions
                 }
                 else
                 {
+                    var stopDate = nextDate.AddDays(spansMidnight ? 1 : 0);
                     var startTrigger = new ScheduleTrigger
                     {
                         Schedule = item,
@@ -66,7 +71,7 @@ namespace AldeLix.DraroLio.Content_manager.ScheduleFactory.Actions
                     {
                         Schedule = item,
                         TokenEvent = TokenEvent.Stop,
-                        TriggerTime = new DateTime(nextDate.Year, nextDate.Month, nextDate.Day,
+                        TriggerTime = new DateTime(stopDate.Year, stopDate.Month, stopDate.Day,
                             item.EndTime.Value.Hours, item.EndTime.Value.Minutes, item.EndTime.Value.Seconds)
                     };
 
