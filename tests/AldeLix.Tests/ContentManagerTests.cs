@@ -23,6 +23,19 @@ namespace AldeLix.Tests
     {
         private static readonly FieldInfo Worker = typeof(ContentManager).GetField("threadRef", BindingFlags.NonPublic | BindingFlags.Instance);
 
+        /// <summary>
+        /// The tray icon and its menu, on a thread with a message loop, as Program runs them.
+        /// </summary>
+        private static readonly Lazy<NotifyIcon> Tray = new Lazy<NotifyIcon>(() =>
+        {
+            var ready = new ManualResetEventSlim();
+            var tray = new Thread(() => { _ = TrayIconService.Instance; ready.Set(); Application.Run(); }) { IsBackground = true };
+            tray.SetApartmentState(ApartmentState.STA);
+            tray.Start();
+            ready.Wait();
+            return (NotifyIcon)typeof(TrayIconService).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TrayIconService.Instance);
+        });
+
         [Fact]
         public async Task PlaylistStartReturnsWhenItsWorkerEndsBeforeItPicksAnApp()
         {
@@ -58,17 +71,13 @@ namespace AldeLix.Tests
         }
 
         /// <summary>
-        /// A worker whose app fails to start reports it (the tray icon lives on a thread with a message loop, as
-        /// Program runs it) and stops the content itself, without waiting on or aborting its own thread.
+        /// A worker whose app fails to start reports it on the tray and stops the content itself, without
+        /// waiting on or aborting its own thread.
         /// </summary>
         [Fact]
         public void WorkerStoppingAfterItsErrorEndsWithoutWaitingOnItself()
         {
-            var ready = new ManualResetEventSlim();
-            var tray = new Thread(() => { _ = TrayIconService.Instance; ready.Set(); Application.Run(); }) { IsBackground = true };
-            tray.SetApartmentState(ApartmentState.STA);
-            tray.Start();
-            ready.Wait();
+            _ = Tray.Value;
             var manager = new ContentManager(new ScreenInfo1 { AutomaticMode = true });
             var missing = new ApplicationInfo { ID = 1, FullPath = "/nonexistent/player", TimeDuration = TimeSpan.FromMinutes(1) };
 
@@ -86,9 +95,10 @@ namespace AldeLix.Tests
         [Fact]
         public void ProxyItemStaysUncheckedWhenTheHostsFileIsNotChanged()
         {
-            var proxy = (ToolStripMenuItem)new ContextMenus().Create().Items[1];
+            var menu = Tray.Value.ContextMenuStrip;
+            var proxy = (ToolStripMenuItem)menu.Items[1];
 
-            proxy.PerformClick();
+            menu.Invoke(new Action(() => proxy.PerformClick()));
 
             Assert.False(proxy.Checked);
         }
