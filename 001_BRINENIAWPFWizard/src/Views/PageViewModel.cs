@@ -10,7 +10,7 @@ namespace BRINENIA.WPFWizard.Views
     public class PageViewModel : BootstrapperAwareViewModel
     {
         private bool _canGoToNextPage;
-        private bool _isLoaded;
+        private bool _isLoading;
 
         public PageViewModel(WizardViewModel wizardViewModel) : base(wizardViewModel.Bootstrapper)
         {
@@ -43,13 +43,13 @@ namespace BRINENIA.WPFWizard.Views
         /// <summary>
         /// True while the page waits for work in the background.
         /// </summary>
-        public bool IsLoaded
+        public bool IsLoading
         {
-            get => _isLoaded;
+            get => _isLoading;
             set
             {
-                _isLoaded = value;
-                OnPropertyChanged(nameof(IsLoaded));
+                _isLoading = value;
+                OnPropertyChanged(nameof(IsLoading));
             }
         }
 

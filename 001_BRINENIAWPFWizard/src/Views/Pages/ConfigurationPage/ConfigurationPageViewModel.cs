@@ -60,9 +60,9 @@ namespace BRINENIA.WPFWizard.Views.Pages.ConfigurationPage
         /// </summary>
         public async Task SetDefaultSqlInstanceIfExist(List<String> instances)
         {
-            // IsLoaded stays true for the whole probe, which can take up to 15 seconds per
+            // IsLoading stays true for the whole probe, which can take up to 15 seconds per
             // instance.
-            IsLoaded = true;
+            IsLoading = true;
 
             if (instances is not null && instances.Count >= 0)
             {
@@ -76,7 +76,7 @@ namespace BRINENIA.WPFWizard.Views.Pages.ConfigurationPage
                 }
             }
 
-            IsLoaded = false;
+            IsLoading = false;
         }
 
         private List<string> FilterActiveSqlInstances(List<string> instances)
@@ -218,9 +218,9 @@ namespace BRINENIA.WPFWizard.Views.Pages.ConfigurationPage
                 // A cancelled dialog performs no connection test and changes no settings.
                 if (sqlRemoteConnectModal.DialogResult == true)
                 {
-                    IsLoaded = true;
+                    IsLoading = true;
                     await cnn.OpenAsync();
-                    IsLoaded = false;
+                    IsLoading = false;
                     cnn.Close();
                     WizardViewModel.PackageCombinationConfiguration.IsInstallLocalDBChecked = false;
                     WizardViewModel.PackageCombinationConfiguration.IsInstallRemoteDBChecked = true;
@@ -233,7 +233,7 @@ namespace BRINENIA.WPFWizard.Views.Pages.ConfigurationPage
             }
             catch (Exception e)
             {
-                IsLoaded = false;
+                IsLoading = false;
                 MessageBox.Show(e.Message);
                 // After a failure the dialog opens again, and this repeats until the test succeeds
                 // or the user cancels.
@@ -452,7 +452,7 @@ namespace BRINENIA.WPFWizard.Views.Pages.ConfigurationPage
         /// </summary>
         public async void LoadSqlInstanceNames()
         {
-            IsLoaded = true;
+            IsLoading = true;
             List<string> result = new List<string>();
             try
             {
@@ -470,7 +470,7 @@ namespace BRINENIA.WPFWizard.Views.Pages.ConfigurationPage
 
             SqlInstanceNames = result;
             WizardViewModel.PackageCombinationConfiguration.SqlInstanceNames = result;
-            IsLoaded = false;
+            IsLoading = false;
             IsSqlInstance = false;
         }
         /// <summary>
