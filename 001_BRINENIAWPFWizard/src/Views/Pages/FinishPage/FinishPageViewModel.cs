@@ -73,8 +73,8 @@ namespace BRINENIA.WPFWizard.Views.Pages.FinishPage
         /// </summary>
         private void CreateShortcut(string link)
         {
-            string exeName = "RenmeMex.url";
-            using (var writer = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "\\" + exeName))
+            string shortcutFileName = "RenmeMex.url";
+            using (var writer = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "\\" + shortcutFileName))
             {
                 writer.WriteLine("[InternetShortcut]");
                 writer.WriteLine("URL=" + link);
