@@ -144,7 +144,6 @@ namespace BRINENIA.WPFWizard.Views.Pages.ConfigurationPage
                     {
                         while (reader.Read())
                         {
-                            var login = reader["Login"].ToString();
                             var role = reader["Role"].ToString();
                             // Any of these four fixed server roles counts as enough rights; other
                             // roles leave the result at NoPermission.
@@ -404,7 +403,6 @@ namespace BRINENIA.WPFWizard.Views.Pages.ConfigurationPage
                     {
                         while (reader.Read())
                         {
-                            var login = reader["Login"].ToString();
                             var role = reader["Role"].ToString();
                             if (role == "sysadmin" || role == "dbcreator" || role == "diskadmin" || role == "serveradmin")
                             {
