@@ -42,7 +42,7 @@ namespace BRINENIA.Domain
 
         public bool? RemoteSqlServerIsWindowsAuthEnabledHelper
         {
-            get => bool.TryParse(Get(nameof(RemoteSqlServerIsWindowsAuthEnabledHelper)), out var value) ? value : (bool?)null;
+            get => bool.TryParse(Get(nameof(RemoteSqlServerIsWindowsAuthEnabledHelper)), out var value) ? value : null;
             set => Set(nameof(RemoteSqlServerIsWindowsAuthEnabledHelper), value?.ToString());
         }
 
