@@ -26,7 +26,7 @@ namespace RenmeMex.Client.Service
             EventLogger.WriteEntry("RenmeMex Service constructor called.", EventLogEntryType.Information);
         }
 
-        private int _sessionId = -1;
+        private int _sessionId = ServiceConstants.InvalidSessionId;
         private SessionChangeReason _reason = SessionChangeReason.ConsoleDisconnect;
         private DateTime _lastAppRunningTime = DateTime.Now;
         private static readonly object _lockRunApplication = new object();

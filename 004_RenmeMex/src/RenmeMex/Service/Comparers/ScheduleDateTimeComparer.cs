@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using RenmeMex.Service.Constants;
 
 namespace RenmeMex.Service.Comparers
 {
@@ -11,22 +12,22 @@ namespace RenmeMex.Service.Comparers
         /// </summary>
         public int Compare(DateTime time1, DateTime time2)
         {
-            var result = 0;
+            var result = ServiceConstants.TwoDatesAreEqual;
             if (time1.Hour < time2.Hour)
             {
-                result = -1;
+                result = ServiceConstants.FirstDateIsLowerThanSecondOne;
             }
             else if (time1.Hour > time2.Hour)
             {
-                result = 1;
+                result = ServiceConstants.FirstDateIsGreaterThanSecondOne;
             }
             else if (time1.Minute < time2.Minute)
             {
-                result = -1;
+                result = ServiceConstants.FirstDateIsLowerThanSecondOne;
             }
             else if (time1.Minute > time2.Minute)
             {
-                result = 1;
+                result = ServiceConstants.FirstDateIsGreaterThanSecondOne;
             }
 
             return result;
