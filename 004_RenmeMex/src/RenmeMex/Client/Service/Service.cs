@@ -56,7 +56,7 @@ namespace RenmeMex.Client.Service
                     using (ChannelFactory<IClientWebService> cf = new ChannelFactory<IClientWebService>(new WebHttpBinding(), StaticData.Uri))
                     {
                         cf.Endpoint.Behaviors.Add(new WebHttpBehavior());
-                        IClientWebService channel = cf.CreateChannel();
+                        cf.CreateChannel();
                     }
                 }
                 catch (CommunicationException ex)
@@ -96,8 +96,7 @@ namespace RenmeMex.Client.Service
                 var schedule = SchedulesWorker.GetSchedules();
                 schedule.IsDisplaysStateOff = false;
                 SchedulesWorker.AddSchedule(schedule);
-                ThreadStart threadStart = _schedulesWorker.Start;
-                _autoShutdownThread = new Thread(threadStart);
+                _autoShutdownThread = new Thread(_schedulesWorker.Start);
                 _autoShutdownThread.Start();
             }
 
