@@ -229,9 +229,7 @@ namespace RenmeMex.Service.Helpers
                     {
                          // Asks for whatever access the service's rights allow on explorer's
                          // token.
-                         var primaryToken = MAXIMUM_ALLOWED;
-
-                        if (!OpenProcessToken(userProcess.Handle, primaryToken, ref hUserToken))
+                        if (!OpenProcessToken(userProcess.Handle, MAXIMUM_ALLOWED, ref hUserToken))
                         {
                             Service.EventLogger.WriteEntry("Unable to OpenProcessToken " + Marshal.GetLastWin32Error(),
                                 EventLogEntryType.Error);
@@ -243,7 +241,7 @@ namespace RenmeMex.Service.Helpers
 
                         // CreateProcessAsUser accepts only a primary token, so the
                         // impersonation-capable copy is made primary.
-                        if (!DuplicateTokenEx(hUserToken, primaryToken, ref sec,
+                        if (!DuplicateTokenEx(hUserToken, MAXIMUM_ALLOWED, ref sec,
                             (int)SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation, (int)TOKEN_TYPE.TokenPrimary, ref hPToken))
                         {
                             Service.EventLogger.WriteEntry("Unable to duplicate token " + Marshal.GetLastWin32Error(),
@@ -301,15 +299,11 @@ namespace RenmeMex.Service.Helpers
                         }
 
 
-                        var isExecuted = true;
                         var process = Process.GetProcessById(Convert.ToInt32(pi.dwProcessId));
                         process.StartInfo.LoadUserProfile = true;
-                        if (isExecuted)
-                        {
-                            // Stops after the first successful launch; later sessions in the list
-                            // are not started.
-                            break;
-                        }
+                        // Stops after the first successful launch; later sessions in the list
+                        // are not started.
+                        break;
                     }
                     finally
                     {
