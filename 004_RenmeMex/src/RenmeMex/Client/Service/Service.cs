@@ -26,7 +26,7 @@ namespace RenmeMex.Client.Service
             EventLogger.WriteEntry("RenmeMex Service constructor called.", EventLogEntryType.Information);
         }
 
-        private int _sessionId = -1;
+        private int _sessionId = ServiceConstants.InvalidSessionId;
         private SessionChangeReason _reason = SessionChangeReason.ConsoleDisconnect;
         private DateTime _lastAppRunningTime = DateTime.Now;
         private static readonly object _lockRunApplication = new object();
@@ -56,7 +56,7 @@ namespace RenmeMex.Client.Service
                     using (ChannelFactory<IClientWebService> cf = new ChannelFactory<IClientWebService>(new WebHttpBinding(), StaticData.Uri))
                     {
                         cf.Endpoint.Behaviors.Add(new WebHttpBehavior());
-                        IClientWebService channel = cf.CreateChannel();
+                        cf.CreateChannel();
                     }
                 }
                 catch (CommunicationException ex)
@@ -96,8 +96,7 @@ namespace RenmeMex.Client.Service
                 var schedule = SchedulesWorker.GetSchedules();
                 schedule.IsDisplaysStateOff = false;
                 SchedulesWorker.AddSchedule(schedule);
-                ThreadStart threadStart = _schedulesWorker.Start;
-                _autoShutdownThread = new Thread(threadStart);
+                _autoShutdownThread = new Thread(_schedulesWorker.Start);
                 _autoShutdownThread.Start();
             }
 
