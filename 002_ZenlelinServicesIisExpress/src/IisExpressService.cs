@@ -48,7 +48,7 @@ namespace Zenlelin.Services.IisExpress
                 }
             }
 
-            if (!NeedReconfigureServerAfterSturtup(rootPath)) return;
+            if (!NeedReconfigureServerAfterStartup(rootPath)) return;
                    
             // The timer is only created when the network is down at start and uptime is still
             // within the watchdog window.
@@ -136,7 +136,7 @@ namespace Zenlelin.Services.IisExpress
             }
         }
 
-        private bool NeedReconfigureServerAfterSturtup(string rootPath)
+        private bool NeedReconfigureServerAfterStartup(string rootPath)
         {
             var anyTimeAfterMachineStartup = UpTimeMinutes() <= ServiceConstants.WatchdogTimeoutAfterMachineStartup;
             // This checks for the deploy script, but the timer handler runs the startup config
