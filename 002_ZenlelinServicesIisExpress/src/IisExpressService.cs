@@ -24,8 +24,7 @@ namespace Zenlelin.Services.IisExpress
 
         protected override void OnStart(string[] args)
         {
-            var workerRef = new ThreadStart(StartService);
-            Worker = new Thread(workerRef);
+            Worker = new Thread(StartService);
             Worker.Start();
         }
 
