@@ -125,8 +125,8 @@ namespace SelraRen.Models
             input = Helper.FixRssInput(input);
             HtmlDocument doc = new HtmlDocument();
             doc.LoadHtml(input);
-            var input2 = doc.DocumentNode.InnerText.Replace(";", " • ");
-            var result = SplitString(input2, 100);
+            var text = doc.DocumentNode.InnerText.Replace(";", " • ");
+            var result = SplitString(text, 100);
             foreach (var textToAdd in result)
             {
                 RssFeed.Enqueue(textToAdd);
