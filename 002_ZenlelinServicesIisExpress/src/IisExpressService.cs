@@ -24,8 +24,7 @@ namespace Zenlelin.Services.IisExpress
 
         protected override void OnStart(string[] args)
         {
-            var workerRef = new ThreadStart(StartService);
-            Worker = new Thread(workerRef);
+            Worker = new Thread(StartService);
             Worker.Start();
         }
 
@@ -48,7 +47,7 @@ namespace Zenlelin.Services.IisExpress
                 }
             }
 
-            if (!NeedReconfigureServerAfterSturtup(rootPath)) return;
+            if (!NeedReconfigureServerAfterStartup(rootPath)) return;
                    
             // The timer is only created when the network is down at start and uptime is still
             // within the watchdog window.
@@ -136,7 +135,7 @@ namespace Zenlelin.Services.IisExpress
             }
         }
 
-        private bool NeedReconfigureServerAfterSturtup(string rootPath)
+        private bool NeedReconfigureServerAfterStartup(string rootPath)
         {
             var anyTimeAfterMachineStartup = UpTimeMinutes() <= ServiceConstants.WatchdogTimeoutAfterMachineStartup;
             // This checks for the deploy script, but the timer handler runs the startup config
