@@ -20,8 +20,8 @@ using Zenlelin.Services;
 namespace Gateway.Tests
 {
     /// <summary>
-    /// Backups (J13) and server settings (J14), behind the licence check, so called in process over the database of a
-    /// site the IIS stand-in started on 127.0.0.1:18900; the Swagger document (J15) through that host.
+    /// Backups and server settings, behind the licence check, so called in process over the database of a
+    /// site the IIS stand-in started on 127.0.0.1:18900; the Swagger document through that host.
     /// </summary>
     [Collection("Site database")] // one at a time: each points the process-wide DataDirectory at its own site
     public class BackupTests : IClassFixture<BackupTests.Site>

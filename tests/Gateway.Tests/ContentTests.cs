@@ -28,7 +28,7 @@ using Zenlelin.Services;
 namespace Gateway.Tests
 {
     /// <summary>
-    /// Content and playback (job J7). Its routes sit behind the licence check (423 on a fresh install), so the services
+    /// Content and playback. Its routes sit behind the licence check (423 on a fresh install), so the services
     /// are called in process over the database of the site on 127.0.0.1:18860, with the hub's pushes recorded; the
     /// anonymous physical-button route is called through the Gateway and reaches a machine on its hub.
     /// </summary>

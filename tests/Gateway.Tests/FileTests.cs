@@ -23,7 +23,7 @@ using FileEntity = Zenlelin.Domain.Core.Entities.File;
 namespace Gateway.Tests
 {
     /// <summary>
-    /// The media library (job J8). api/File sits behind the licence check (423 on a fresh install), so the controller
+    /// The media library. api/File sits behind the licence check (423 on a fresh install), so the controller
     /// is called in process over the site's database and Files folder, as the site would make it for a request; the
     /// site is laid out as installed (Web.Server under Monitors AnyWhere) and ffmpeg is Debian's.
     /// </summary>

@@ -21,7 +21,7 @@ using Zenlelin.Services.Interfaces;
 namespace Gateway.Tests
 {
     /// <summary>
-    /// Machines and monitors (job J6). api/Monitor is outside the licence check, so it is called through the Gateway
+    /// Machines and monitors. api/Monitor is outside the licence check, so it is called through the Gateway
     /// on 127.0.0.1:18820; the machine, device-category and client services sit behind the check (423 on a fresh
     /// install), so they are called in process over the same site's database.
     /// </summary>

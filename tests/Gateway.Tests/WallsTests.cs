@@ -25,7 +25,7 @@ using Zenlelin.Services.Interfaces.Walls;
 namespace Gateway.Tests
 {
     /// <summary>
-    /// ADB and video walls (jobs J10, J11). Their routes sit behind the licence check (423 on a fresh install), so the
+    /// ADB and video walls. Their routes sit behind the licence check (423 on a fresh install), so the
     /// services are resolved from the Gateway's own container, in process, where its OWIN pipeline (tokens, hub) is
     /// served on 127.0.0.1:18960 for the real SignalR 2.4.2 client standing for a registered desktop and a web user.
     /// </summary>

@@ -99,7 +99,7 @@ CREATE TABLE UserDeviceCategoryRelations (
     PRIMARY KEY (CategoryId, UserId)
 );
 
--- Content and playback (job J7): playlists (their items' links, ticker and borders kept as JSON), the users they are
+-- Content and playback: playlists (their items' links, ticker and borders kept as JSON), the users they are
 -- shared with, schedules of playlists on monitors, monitor tags, and the launchers' company and place in the list.
 CREATE TABLE Playlists (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -161,7 +161,7 @@ CREATE TABLE LegalConsents (
     DateCreated DATETIME NOT NULL
 );
 
--- Media library (job J8): files uploaded by a user into the site's Files folder, or kept in a shared directory.
+-- Media library: files uploaded by a user into the site's Files folder, or kept in a shared directory.
 -- Duration is the file's play time (TimeSpan text), Size its size in KB.
 CREATE TABLE Files (
     Id TEXT NOT NULL PRIMARY KEY,
@@ -175,7 +175,7 @@ CREATE TABLE Files (
     DateCreated DATETIME NOT NULL
 );
 
--- Video walls and ADB (jobs J10, J11): presets of a machine's monitor layout (the client's Preset as JSON) and the
+-- Video walls and ADB: presets of a machine's monitor layout (the client's Preset as JSON) and the
 -- device keys of Android devices by their IP address.
 CREATE TABLE Presets (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -189,7 +189,7 @@ CREATE TABLE AdbDeviceKeys (
     DeviceKey TEXT NOT NULL
 );
 
--- Content and playback, the rest (job J7): a launcher's image (a file of the media library, none for the default one),
+-- Content and playback, the rest: a launcher's image (a file of the media library, none for the default one),
 -- the features set on a launcher for a playlist item, and the users' widget applications (a title and a JSON schema).
 ALTER TABLE Launchers ADD COLUMN ImageFileId TEXT;
 

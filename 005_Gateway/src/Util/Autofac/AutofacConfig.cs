@@ -38,7 +38,7 @@ namespace Gateway.Util.Autofac
             builder.RegisterType<CurrentUserDataService>().As<ICurrentUserDataService>();
             builder.RegisterType<DirectoriesCheckerService>().As<IDirectoriesCheckerService>().SingleInstance();
 
-            // Machines, monitors, device categories (job J6).
+            // Machines, monitors, device categories.
             builder.RegisterType<MachineService>().As<IMachineService>();
             builder.RegisterType<MonitorService>().As<IMonitorService>();
             builder.RegisterType<DeviceCategoriesService>().As<IDeviceCategoriesService>();
@@ -49,7 +49,7 @@ namespace Gateway.Util.Autofac
             builder.RegisterType<CompanyService>().As<ICompanyService>();
             builder.RegisterType<AndroidService>().As<IAndroidService>();
 
-            // Content and playback (job J7).
+            // Content and playback.
             builder.RegisterType<PlaylistService>().As<IPlaylistService>();
             builder.RegisterType<PlayerService>().As<IPlayerService>();
             builder.RegisterType<ScheduleService>().As<IScheduleService>();
@@ -59,14 +59,14 @@ namespace Gateway.Util.Autofac
             // Accounts.
             builder.RegisterType<AccountService>().As<IAccountService>();
 
-            // ADB and video walls (jobs J10, J11).
+            // ADB and video walls.
             builder.RegisterType<AdbService>().As<IAdbService>();
             builder.RegisterType<PresetService>().As<IPresetService>();
             builder.RegisterType<SpaceWallManagementService>().As<ISpaceWallManagementService>();
             builder.RegisterType<WallDriversService>().As<IWallDriversService>();
             builder.RegisterType<WallManagementService>().As<IWallManagementService>();
 
-            // Backups (job J13).
+            // Backups.
             builder.RegisterType<BackupService>().As<IBackupService>();
 
             // Every edition lets any user with an account sign in; none is limited to administrators.
