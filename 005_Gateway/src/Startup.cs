@@ -95,13 +95,13 @@ namespace Gateway
                 AllowInsecureHttp = true
             });
 
-            var providerdDesktop = (IAuthAuthorizationServerProviderdDesktopEdition)GlobalConfiguration.Configuration.DependencyResolver.GetService(typeof(IAuthAuthorizationServerProviderdDesktopEdition));
+            var providerDesktop = (IAuthAuthorizationServerProviderDesktopEdition)GlobalConfiguration.Configuration.DependencyResolver.GetService(typeof(IAuthAuthorizationServerProviderDesktopEdition));
 
             //added for desktop edition
             app.UseOAuthAuthorizationServer(new OAuthAuthorizationServerOptions
             {
                 TokenEndpointPath = new Microsoft.Owin.PathString("/desktopToken"),
-                Provider = (OAuthAuthorizationServerProvider)providerdDesktop,
+                Provider = (OAuthAuthorizationServerProvider)providerDesktop,
                 AccessTokenExpireTimeSpan = TimeSpan.FromDays(30),
                 RefreshTokenProvider = new ApplicationRefreshTokenProvider(),
                 AllowInsecureHttp = true
@@ -110,7 +110,7 @@ namespace Gateway
             app.UseOAuthAuthorizationServer(new OAuthAuthorizationServerOptions
             {
                 TokenEndpointPath = new Microsoft.Owin.PathString("/androidToken"),
-                Provider = (OAuthAuthorizationServerProvider)providerdDesktop,
+                Provider = (OAuthAuthorizationServerProvider)providerDesktop,
                 AccessTokenExpireTimeSpan = TimeSpan.FromDays(365000),
                 RefreshTokenProvider = new ApplicationRefreshTokenProvider(),
                 AllowInsecureHttp = true

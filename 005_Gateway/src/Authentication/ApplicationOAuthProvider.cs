@@ -22,7 +22,7 @@ namespace Gateway.Authentication
     using Microsoft.Owin.Security;
     using Microsoft.Owin.Security.OAuth;
 
-    public class ApplicationOAuthProvider : OAuthAuthorizationServerProvider, IAuthAuthorizationServerProviderCommonEdition, IAuthAuthorizationServerProviderdDesktopEdition, IAuthAuthorizationServerProviderdAndroidEdition
+    public class ApplicationOAuthProvider : OAuthAuthorizationServerProvider, IAuthAuthorizationServerProviderCommonEdition, IAuthAuthorizationServerProviderDesktopEdition, IAuthAuthorizationServerProviderAndroidEdition
     {
         private readonly ILog _log;
         private readonly bool _onlyAdminAllowed;

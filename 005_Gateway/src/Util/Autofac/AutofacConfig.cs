@@ -72,8 +72,8 @@ namespace Gateway.Util.Autofac
             // Every edition lets any user with an account sign in; none is limited to administrators.
             builder.Register(c => new ApplicationOAuthProvider(c.Resolve<ILog>(), false))
                 .As<IAuthAuthorizationServerProviderCommonEdition>()
-                .As<IAuthAuthorizationServerProviderdDesktopEdition>()
-                .As<IAuthAuthorizationServerProviderdAndroidEdition>();
+                .As<IAuthAuthorizationServerProviderDesktopEdition>()
+                .As<IAuthAuthorizationServerProviderAndroidEdition>();
 
             return builder.Build();
         }
