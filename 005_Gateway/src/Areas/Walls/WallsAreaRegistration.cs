@@ -1,4 +1,4 @@
-namespace Gateway.Areas.WallsControllers
+namespace Gateway.Areas.Walls
 {
     using System.Web.Mvc;
 
