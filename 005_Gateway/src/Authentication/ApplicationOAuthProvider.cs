@@ -134,7 +134,7 @@ namespace Gateway.Authentication
                     {
                         var form = await context.Request.ReadFormAsync();
 
-                        if (!ValidateTwoFactorAuthenticationCodeAsync(user, form["code_digit"]))
+                        if (!ValidateTwoFactorAuthenticationCode(user, form["code_digit"]))
                         {
                             _log.Info(string.Format("{0} Failed login attempt for user {1}", ++_loginAttempts, context.UserName));
                             context.SetError("invalid_code");
@@ -284,7 +284,7 @@ namespace Gateway.Authentication
             return await _userManager.FindAsync(context.UserName, context.Password);
         }
 
-        private bool ValidateTwoFactorAuthenticationCodeAsync(ApplicationUser user, string code)
+        private bool ValidateTwoFactorAuthenticationCode(ApplicationUser user, string code)
         {
             if (user == null || user.AccountStatus == AccountStatus.Disabled || !user.IsActive)
             {
