@@ -73,9 +73,9 @@ namespace Gateway.Filters
             if (apiTokenId != null)
             {
                 var uow = (IUnitOfWork)GlobalConfiguration.Configuration.DependencyResolver.GetService(typeof(IUnitOfWork));
-                var isRevoked =
+                var apiToken =
                     uow.UserRepository.GetUserApiTokenById(int.Parse(apiTokenId));
-                if (isRevoked == null || (isRevoked != null && isRevoked.UserId != userId))
+                if (apiToken == null || (apiToken != null && apiToken.UserId != userId))
                 {
                     throw new UnauthorizedAccessException(ExceptionMessagesWebConstants.ApiKeyRevoked);
                 }
