@@ -313,8 +313,8 @@ namespace Gateway.Hubs
         private async Task NotifyUsersAboutScreenCacheChanged(Machine machine, Machine machineOldInstance)
         {
             var userIds = await _unitOfWork.MonitorsRepository.GetUsersRelatedToMachineAsync(machine.PhysicalAddress, true);
-            var user = await _unitOfWork.UserRepository.GetUsersByRoleAsync(Convert.ToInt32(UserRole.Companyadmin), _unitOfWork.UserRepository.GetCompanyByUser(machine.UserId), true);
-            userIds.AddRange(user);
+            var admins = await _unitOfWork.UserRepository.GetUsersByRoleAsync(Convert.ToInt32(UserRole.Companyadmin), _unitOfWork.UserRepository.GetCompanyByUser(machine.UserId), true);
+            userIds.AddRange(admins);
 
             if (machineOldInstance != null && machine.UserId != machineOldInstance.UserId)
             {
