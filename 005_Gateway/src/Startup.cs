@@ -74,10 +74,10 @@ namespace Gateway
                 map.UseOAuthBearerAuthentication(new OAuthBearerAuthenticationOptions()
                 {
                     Provider = new QueryStringOAuthBearerProvider(
-                        new Func<IOwinRequest, string>( req => req.Query.Get("bearer_token")),
-                        new Func<IOwinRequest, string>( req => req.Query.Get("access_token")),
-                        new Func<IOwinRequest, string>( req => req.Query.Get("token")),
-                        new Func<IOwinRequest, string>( req => req.Headers.Get("X-Token"))
+                        req => req.Query.Get("bearer_token"),
+                        req => req.Query.Get("access_token"),
+                        req => req.Query.Get("token"),
+                        req => req.Headers.Get("X-Token")
                     )
                 });
 
