@@ -43,7 +43,6 @@ namespace Gateway.Controllers
         [System.Web.Mvc.HttpGet]
         public string GetUser()
         {
-            var isAuth = User.Identity.IsAuthenticated;
             return User.Identity.Name;
         }
     }
