@@ -74,10 +74,10 @@ namespace Gateway
                 map.UseOAuthBearerAuthentication(new OAuthBearerAuthenticationOptions()
                 {
                     Provider = new QueryStringOAuthBearerProvider(
-                        new Func<IOwinRequest, string>( req => req.Query.Get("bearer_token")),
-                        new Func<IOwinRequest, string>( req => req.Query.Get("access_token")),
-                        new Func<IOwinRequest, string>( req => req.Query.Get("token")),
-                        new Func<IOwinRequest, string>( req => req.Headers.Get("X-Token"))
+                        req => req.Query.Get("bearer_token"),
+                        req => req.Query.Get("access_token"),
+                        req => req.Query.Get("token"),
+                        req => req.Headers.Get("X-Token")
                     )
                 });
 
@@ -95,13 +95,13 @@ namespace Gateway
                 AllowInsecureHttp = true
             });
 
-            var providerdDesktop = (IAuthAuthorizationServerProviderdDesktopEdition)GlobalConfiguration.Configuration.DependencyResolver.GetService(typeof(IAuthAuthorizationServerProviderdDesktopEdition));
+            var providerDesktop = (IAuthAuthorizationServerProviderDesktopEdition)GlobalConfiguration.Configuration.DependencyResolver.GetService(typeof(IAuthAuthorizationServerProviderDesktopEdition));
 
             //added for desktop edition
             app.UseOAuthAuthorizationServer(new OAuthAuthorizationServerOptions
             {
                 TokenEndpointPath = new Microsoft.Owin.PathString("/desktopToken"),
-                Provider = (OAuthAuthorizationServerProvider)providerdDesktop,
+                Provider = (OAuthAuthorizationServerProvider)providerDesktop,
                 AccessTokenExpireTimeSpan = TimeSpan.FromDays(30),
                 RefreshTokenProvider = new ApplicationRefreshTokenProvider(),
                 AllowInsecureHttp = true
@@ -110,7 +110,7 @@ namespace Gateway
             app.UseOAuthAuthorizationServer(new OAuthAuthorizationServerOptions
             {
                 TokenEndpointPath = new Microsoft.Owin.PathString("/androidToken"),
-                Provider = (OAuthAuthorizationServerProvider)providerdDesktop,
+                Provider = (OAuthAuthorizationServerProvider)providerDesktop,
                 AccessTokenExpireTimeSpan = TimeSpan.FromDays(365000),
                 RefreshTokenProvider = new ApplicationRefreshTokenProvider(),
                 AllowInsecureHttp = true
