@@ -39,7 +39,7 @@ namespace AldeLix.Tests
         [Fact]
         public async Task PlaylistStartReturnsWhenItsWorkerEndsBeforeItPicksAnApp()
         {
-            var manager = new ContentManager(new ScreenInfo1 { AutomaticMode = true });
+            var manager = new ContentManager(new ScreenInfo { AutomaticMode = true });
 
             var start = Task.Run(() => manager.Start(new List<ApplicationInfo>(), StartContentOption.Playlist, ScreenContentMode.Playlist));
             for (var i = 0; i < 100 && !((Worker.GetValue(manager) as Thread)?.IsAlive ?? false); i++) await Task.Delay(50);
@@ -55,7 +55,7 @@ namespace AldeLix.Tests
         [Fact]
         public async Task StaleWorkersErrorLeavesTheNewerRunPlaying()
         {
-            var manager = new ContentManager(new ScreenInfo1 { AutomaticMode = true });
+            var manager = new ContentManager(new ScreenInfo { AutomaticMode = true });
             var missing = new ApplicationInfo { ID = 1, FullPath = "/nonexistent/player", TimeDuration = TimeSpan.FromMinutes(1) };
             Assert.True(manager.Start(new List<ApplicationInfo> { missing }, StartContentOption.SingleApp, ScreenContentMode.Application));
             var stale = (Thread)Worker.GetValue(manager);
@@ -78,7 +78,7 @@ namespace AldeLix.Tests
         public void WorkerStoppingAfterItsErrorEndsWithoutWaitingOnItself()
         {
             _ = Tray.Value;
-            var manager = new ContentManager(new ScreenInfo1 { AutomaticMode = true });
+            var manager = new ContentManager(new ScreenInfo { AutomaticMode = true });
             var missing = new ApplicationInfo { ID = 1, FullPath = "/nonexistent/player", TimeDuration = TimeSpan.FromMinutes(1) };
 
             Assert.True(manager.Start(new List<ApplicationInfo> { missing }, StartContentOption.SingleApp, ScreenContentMode.Application));
@@ -120,7 +120,7 @@ namespace AldeLix.Tests
         public async Task CalendarGoesOnInTriggerOrderAfterAFailedStart()
         {
             var now = DateTime.Now;
-            var screen = new ScreenInfo1 { ScreenID = "calendar-test-screen" };
+            var screen = new ScreenInfo { ScreenID = "calendar-test-screen" };
             var manager = new ContentManager(screen);
             var daily = new Schedule { Id = 990001, MonitorHandler = screen.ScreenID, ScheduleType = ScheduleType.Daily, StartTime = now.TimeOfDay - TimeSpan.FromMinutes(1), EndTime = now.TimeOfDay + TimeSpan.FromSeconds(3) };
             var period = new Schedule { Id = 990002, MonitorHandler = screen.ScreenID, ScheduleType = ScheduleType.DatePeriod, AllDay = true, StartDate = now.Date.AddDays(2), EndDate = now.Date.AddDays(3), Playlist = new Playlist() };

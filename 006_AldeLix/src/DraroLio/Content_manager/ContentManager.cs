@@ -79,7 +79,7 @@ namespace AldeLix.DraroLio.Content_manager
         private List<ScheduleTrigger> ScheduleTriggers = new List<ScheduleTrigger>();
         private Queue<ScheduleTrigger> ScheduleTriggersQueue = new Queue<ScheduleTrigger>();
         public bool IsContentRunning { get; protected set; } = false;
-        protected ScreenInfo1 screen = null;
+        protected ScreenInfo screen = null;
         /// <summary>
         /// Since the application will crash due GC or when we remove assets we need an answer to see
         /// if scheduler is alive still and if it doesn't onstart event should be triggered - and kill the process
@@ -106,7 +106,7 @@ namespace AldeLix.DraroLio.Content_manager
         public Playlist Playlist => currentPlaylist;
         public int? PdfPlaylistId => currentPdfPlaylist;
 
-        public ContentManager(ScreenInfo1 screen)
+        public ContentManager(ScreenInfo screen)
         {
             try
             {

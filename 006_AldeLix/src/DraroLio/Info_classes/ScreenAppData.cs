@@ -7,12 +7,12 @@ namespace AldeLix.DraroLio.Info_classes
     /// </summary>
     public class ScreenAppData
     {
-        public ScreenAppData(ScreenInfo1 screenInfo)
+        public ScreenAppData(ScreenInfo screenInfo)
         {
             ScreenInfo = screenInfo;
         }
 
-        public ScreenInfo1 ScreenInfo { get; }
+        public ScreenInfo ScreenInfo { get; }
 
         public List<ApplicationInfo> ApplicationsData = new List<ApplicationInfo>();
     }

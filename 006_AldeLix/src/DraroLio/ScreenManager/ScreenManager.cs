@@ -299,7 +299,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         public static void ChangeScreenImageResolution(UpdateMonitorImageResolution updateMonitorImageResolution, bool isToDecreaseResolutionForScreensExceptFullScreen = true)
         {
-            ScreenInfo1 screenForUpdate = null;
+            ScreenInfo screenForUpdate = null;
             try
             {
                 // SingleOrDefault throws when several entries share a ScreenID. The catch removes
@@ -373,10 +373,10 @@ namespace AldeLix.DraroLio.ScreenManager
         public static void ResetScreensImageResolution(IEnumerable<string> screenIds)
         {
             var screens = ScreenInfoList.Where(screen => screenIds.Any(screenId => screenId == screen.ScreenID));
-            foreach (var screenInfo1 in screens)
+            foreach (var screenInfo in screens)
             {
-                screenInfo1.ImageResolutionWidth = 220;
-                screenInfo1.ImageResolutionHeight = 140;
+                screenInfo.ImageResolutionWidth = 220;
+                screenInfo.ImageResolutionHeight = 140;
             }
         }
 
@@ -482,7 +482,7 @@ namespace AldeLix.DraroLio.ScreenManager
             SetCursorPos((rct.left + rct.right) / 2, (rct.bottom + rct.top) / 2);
         }
 
-        private static void DeleteObsoleteScreens(IEnumerable<ScreenInfo1> newScreenInfoList)
+        private static void DeleteObsoleteScreens(IEnumerable<ScreenInfo> newScreenInfoList)
         {
             foreach (var screenInfo in newScreenInfoList)
             {
@@ -505,7 +505,7 @@ namespace AldeLix.DraroLio.ScreenManager
             RefreshScreensInfoListWithSynchData();
             var folder = DirectoryHelper.GetPlaylistDataFilesPath();
             DirectoryHelper.EnsurePath(folder);
-            foreach (ScreenInfo1 screenInfo in runNewScreens)
+            foreach (ScreenInfo screenInfo in runNewScreens)
             {
                 screenInfo.AssignedPlaylist.PlaylistItems.ForEach(pi => pi.PlaylistItemLinks?.RemoveAll(pil => pil?.File != null && !File.Exists(Path.Combine(folder, pil?.File?.FileName))));
                 screenInfo.AssignedPlaylist.PlaylistItems.RemoveAll(pi => pi.PlaylistItemLinks != null && !pi.PlaylistItemLinks.Any());
@@ -563,7 +563,7 @@ namespace AldeLix.DraroLio.ScreenManager
         private static int GetScreenInfoIndexByScreenID(string screenID)
         {
             int indexCounter = 0;
-            foreach (ScreenInfo1 screenInfo in _screenInfoList)
+            foreach (ScreenInfo screenInfo in _screenInfoList)
             {
                 if (screenInfo.ScreenID == screenID)
                 {
@@ -577,7 +577,7 @@ namespace AldeLix.DraroLio.ScreenManager
             throw new Exception(string.Format(ExceptionMessagesDesktopConstants.ScreenIDNotExist, screenID));
         }
 
-        private static ScreenInfo1 GetScreenInfoByScreenID(string screenID)
+        private static ScreenInfo GetScreenInfoByScreenID(string screenID)
         {
             int screenIndex = GetScreenInfoIndexByScreenID(screenID);
 
@@ -674,10 +674,10 @@ namespace AldeLix.DraroLio.ScreenManager
 
 
         #region Fields
-        private static List<ScreenInfo1> _myRegisteredScreens;
+        private static List<ScreenInfo> _myRegisteredScreens;
         private static List<ProcessInfo> _processesData;
         private static List<ScreenAppData> _screenAppDataList;
-        private static List<ScreenInfo1> _screenInfoList;
+        private static List<ScreenInfo> _screenInfoList;
 
         [DllImport("user32.dll")]
         public static extern bool ShowWindowAsync(IntPtr hWnd, int nCmdShow);
@@ -689,7 +689,7 @@ namespace AldeLix.DraroLio.ScreenManager
         private static readonly UnitOfWork _unitOfWork = new UnitOfWork();
         public static dynamic Splash { get; set; }
         public static bool IsSplashFinished { get; set; }
-        public static List<ScreenInfo1> ScreenInfoList
+        public static List<ScreenInfo> ScreenInfoList
         {
             get { return _screenInfoList; }
         }
@@ -701,7 +701,7 @@ namespace AldeLix.DraroLio.ScreenManager
         private static void FillApplications()
         {
             _screenAppDataList = new List<ScreenAppData>();
-            foreach (ScreenInfo1 si in _screenInfoList)
+            foreach (ScreenInfo si in _screenInfoList)
             {
                 // The splash is touched only while it exists and has not finished. AdvancePG is
                 // marshalled with Invoke because this may run off the splash's UI thread.
@@ -901,9 +901,9 @@ namespace AldeLix.DraroLio.ScreenManager
         /// <param name="dbScreensDataList">List of database screens data.</param>
         /// <param name="screenUniqueId">Screen's unique id received from Windows.</param>
         /// <returns>Windows according screen data if found in database, else return null.</returns>
-        private static ScreenInfo1 GetScreenInfo(List<ScreenInfo1> dbScreensDataList, string screenUniqueId)
+        private static ScreenInfo GetScreenInfo(List<ScreenInfo> dbScreensDataList, string screenUniqueId)
         {
-            foreach (ScreenInfo1 si in dbScreensDataList)
+            foreach (ScreenInfo si in dbScreensDataList)
             {
                 // The comparison throws if a stored record has a null ScreenUniqueID.
                 if (si.ScreenUniqueID.Equals(screenUniqueId))
@@ -914,13 +914,13 @@ namespace AldeLix.DraroLio.ScreenManager
             return null;
         }
 
-        private static ScreenInfo1 GetScreenInfo(int windowsIndex)
+        private static ScreenInfo GetScreenInfo(int windowsIndex)
         {
             var i = FindRelevantIndexInScreenInfoList(windowsIndex);
             return _screenInfoList.ElementAt(i);//get screen info by windows index
         }
 
-        private static ScreenInfo1 GetScreenInfoByScreenInfoIndex(int screenIndex)
+        private static ScreenInfo GetScreenInfoByScreenInfoIndex(int screenIndex)
         {
             return _screenInfoList.ElementAt(screenIndex); //get screen info by internal index
         }
@@ -937,7 +937,7 @@ namespace AldeLix.DraroLio.ScreenManager
         /// a process of background image screen display begins.
         /// </summary>
         /// <param name="screenInfo">Screen Info.</param>
-        private static void SetBackgroundScreen(ref ScreenInfo1 screenInfo)
+        private static void SetBackgroundScreen(ref ScreenInfo screenInfo)
         {
             // The image path is saved even when the background is turned off, so the stored path
             // always matches screenInfo.
@@ -1022,12 +1022,12 @@ namespace AldeLix.DraroLio.ScreenManager
         {
             // Screens whose splash forms are open are captured before the list is rebuilt, so that
             // state can be passed on to the new entries.
-            IEnumerable<ScreenInfo1> splashes = _screenInfoList?.Where(s => s.SplashIsOpen) ?? new List<ScreenInfo1>();
-            IEnumerable<ScreenInfo1> simplifiedSplashes = _screenInfoList?.Where(s => s.SimplifiedSplashIsOpen) ?? new List<ScreenInfo1>();// A simplified version of the splash.
+            IEnumerable<ScreenInfo> splashes = _screenInfoList?.Where(s => s.SplashIsOpen) ?? new List<ScreenInfo>();
+            IEnumerable<ScreenInfo> simplifiedSplashes = _screenInfoList?.Where(s => s.SimplifiedSplashIsOpen) ?? new List<ScreenInfo>();// A simplified version of the splash.
 
-            List<ScreenInfo1> dbScreensDataList = _unitOfWork.ScreensRepository.GetAllScreensFromDB();
+            List<ScreenInfo> dbScreensDataList = _unitOfWork.ScreensRepository.GetAllScreensFromDB();
 
-            _screenInfoList = new List<ScreenInfo1>();
+            _screenInfoList = new List<ScreenInfo>();
             var allScreens = SynchService.Instance.SynchronizedScreens;
             SetUpScreenInfoList(_myRegisteredScreens, dbScreensDataList, allScreens, splashes, simplifiedSplashes);
             
@@ -1071,7 +1071,7 @@ namespace AldeLix.DraroLio.ScreenManager
         /// </summary>
         ///
         /// <returns>List of screens information.</returns>
-        private static List<ScreenInfo1> GetActualScreens()
+        private static List<ScreenInfo> GetActualScreens()
         {
             #region Collecting Screens Data From PC
 
@@ -1099,7 +1099,7 @@ namespace AldeLix.DraroLio.ScreenManager
             var windowsScreenIndex = 0;
             // The counter is incremented inside Select, so each display gets its position in the
             // name-sorted list as its index, starting at 0. ToList makes this run exactly once.
-            var actualScreenInfoList = windowsDisplays.Select(display => new ScreenInfo1(
+            var actualScreenInfoList = windowsDisplays.Select(display => new ScreenInfo(
                 display.DeviceName,
                 Screen.PrimaryScreen.BitsPerPixel,
                 Screen.PrimaryScreen.DeviceName == display.DeviceName,
@@ -1171,11 +1171,11 @@ namespace AldeLix.DraroLio.ScreenManager
             return duplicatedDisplayNames;
         }
 
-        private static void RemoveChangedOrDisconnectedMonitors(List<ScreenInfo1> actualScreens)
+        private static void RemoveChangedOrDisconnectedMonitors(List<ScreenInfo> actualScreens)
         {
             // Changed screens are collected first and removed afterwards, because removing from
             // _screenInfoList while iterating over it would throw.
-            var screensToBeRemoved = new List<ScreenInfo1>();
+            var screensToBeRemoved = new List<ScreenInfo>();
             foreach (var oldScreen in _screenInfoList)
             {
                 var actualScreenMonitorIsDisconnected = IsMonitorChangedOrDisconnected(oldScreen, actualScreens);
@@ -1197,7 +1197,7 @@ namespace AldeLix.DraroLio.ScreenManager
             }
         }
 
-        private static void SetDuplicatedScreenDeviceId(List<string> duplicatedDisplayNames, IEnumerable<ScreenInfo1> actualScreens)
+        private static void SetDuplicatedScreenDeviceId(List<string> duplicatedDisplayNames, IEnumerable<ScreenInfo> actualScreens)
         {
             var areThereDuplicatedDisplayNames = duplicatedDisplayNames.Any();
             if (!areThereDuplicatedDisplayNames)
@@ -1231,7 +1231,7 @@ namespace AldeLix.DraroLio.ScreenManager
         /// Any difference in identity, name, bounds, working area or duplicate ID counts as a
         /// change. The screen is then removed and registered again as new.
         /// </summary>
-        private static bool IsMonitorChangedOrDisconnected(ScreenInfo1 oldScreen, IEnumerable<ScreenInfo1> actualScreens)
+        private static bool IsMonitorChangedOrDisconnected(ScreenInfo oldScreen, IEnumerable<ScreenInfo> actualScreens)
         {
             var actualScreen =
                 actualScreens.FirstOrDefault(
@@ -1265,15 +1265,15 @@ namespace AldeLix.DraroLio.ScreenManager
             return false;
         }
 
-        private static async Task RegisterNewScreensAsync(IEnumerable<ScreenInfo1> actualScreens)
+        private static async Task RegisterNewScreensAsync(IEnumerable<ScreenInfo> actualScreens)
         {
             SynchService.SynchWithServer();
             var synchData = SynchService.Instance.SynchronizedScreens; //local list if the server registered monitors
             var dbScreensBackup = _unitOfWork.ScreensRepository.GetAllScreensFromDB();
             // These are captured before new screens are added, so splash state from the current
             // list can be carried over to re-registered screens by ScreenID.
-            var splashOpenScreens = _screenInfoList?.Where(s => s.SplashIsOpen) ?? new List<ScreenInfo1>();
-            var simplifiedSplashOpenScreens = _screenInfoList?.Where(s => s.SimplifiedSplashIsOpen) ?? new List<ScreenInfo1>();
+            var splashOpenScreens = _screenInfoList?.Where(s => s.SplashIsOpen) ?? new List<ScreenInfo>();
+            var simplifiedSplashOpenScreens = _screenInfoList?.Where(s => s.SimplifiedSplashIsOpen) ?? new List<ScreenInfo>();
             var licensedMonitorsCount = LicenseRegistryManager.GetLicensedMonitorsCount(SoftwareTypes.Mcp);
 
             // A screen is new only when neither its WindowsName nor its ScreenUniqueID matches any
@@ -1312,11 +1312,11 @@ namespace AldeLix.DraroLio.ScreenManager
         }
 
         private static void SetUpScreenInfoList(
-            IEnumerable<ScreenInfo1> screenInfos,
-            List<ScreenInfo1> dbScreensBackup,
+            IEnumerable<ScreenInfo> screenInfos,
+            List<ScreenInfo> dbScreensBackup,
             List<Zenlelin.Domain.Core.Entities.Monitor> synchData,
-            IEnumerable<ScreenInfo1> splashOpenScreens,
-            IEnumerable<ScreenInfo1> simplifiedSplashOpenScreens)
+            IEnumerable<ScreenInfo> splashOpenScreens,
+            IEnumerable<ScreenInfo> simplifiedSplashOpenScreens)
         {
             foreach (var screenToBeAdded in screenInfos)
             {
@@ -1391,7 +1391,7 @@ namespace AldeLix.DraroLio.ScreenManager
             }
         }
 
-        private static void SetScreenName(ScreenInfo1 screenFromClientBackup, Zenlelin.Domain.Core.Entities.Monitor screenSynchronizedWithServer, ScreenInfo1 screenToBeAdded)
+        private static void SetScreenName(ScreenInfo screenFromClientBackup, Zenlelin.Domain.Core.Entities.Monitor screenSynchronizedWithServer, ScreenInfo screenToBeAdded)
         {
             // In a remote session the name is always the user name. It overrides any name from the
             // server or the backup.
@@ -1720,7 +1720,7 @@ namespace AldeLix.DraroLio.ScreenManager
         /// The ref windowHandle is set only on the PotPlayer path. On every other path the caller's
         /// value is left as it was.
         /// </summary>
-        private static void OpenWindowAccordingToSettings(IntPtr handle, ScreenInfo1 scr, Guid uniqeLogGuid, Process myProcess, ref IntPtr? windowHandle, bool windowStateMaximized = true)
+        private static void OpenWindowAccordingToSettings(IntPtr handle, ScreenInfo scr, Guid uniqeLogGuid, Process myProcess, ref IntPtr? windowHandle, bool windowStateMaximized = true)
         {
             if (windowStateMaximized)
             {
@@ -1803,7 +1803,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         }
 
-        private static void EnsureWindowIsOnCorrectScreen(IntPtr handle, ScreenInfo1 scr)
+        private static void EnsureWindowIsOnCorrectScreen(IntPtr handle, ScreenInfo scr)
         {
             RECT rect = new RECT();
             GetWindowRect(handle, ref rect);
@@ -1821,7 +1821,7 @@ namespace AldeLix.DraroLio.ScreenManager
             Task.Run(() => SendAppToCorrectScreenIfNeeded(handle, scr.ScreenBounds));
         }
 
-        private static void MoveLogicityWindowsToScreen(Process myProcess, ScreenInfo1 scr)
+        private static void MoveLogicityWindowsToScreen(Process myProcess, ScreenInfo scr)
         {
             // Waits half a second so that the process has time to create its windows before they
             // are enumerated.
@@ -2139,7 +2139,7 @@ namespace AldeLix.DraroLio.ScreenManager
         /// </summary>
         private static int UpTimeMinutes() => (int)TimeSpan.FromMilliseconds(Environment.TickCount).TotalMinutes;
 
-        private static ScreenInfo1 GetMainScreen() => _screenInfoList?.FirstOrDefault(s => s.IsPrimaryScreen);
+        private static ScreenInfo GetMainScreen() => _screenInfoList?.FirstOrDefault(s => s.IsPrimaryScreen);
 
 
         #region ============== Kill Process ==============
@@ -2311,13 +2311,13 @@ namespace AldeLix.DraroLio.ScreenManager
             return _unitOfWork.ScreensRepository.IsAutomaticMode(screenID);
         }
 
-        public static void SetAutomaticModeStatus(ScreenInfo1 screenInfo, bool isChecked)
+        public static void SetAutomaticModeStatus(ScreenInfo screenInfo, bool isChecked)
         {
             screenInfo.AutomaticMode = isChecked;
             ScreenManager.UpdateAutomaticModeInPlaylist(screenInfo.ScreenID, isChecked);
         }
 
-        public static void StopPlaylistAppsScheduler(ScreenInfo1 screen)
+        public static void StopPlaylistAppsScheduler(ScreenInfo screen)
         {
             screen.ContentManager.StopContent(false);
         }
@@ -2335,7 +2335,7 @@ namespace AldeLix.DraroLio.ScreenManager
         public static bool ScreenConnected(String screenID)
         {
             _log.InfoFormat("Start ScreenConnected with  screenID: {0}", screenID);
-            var screenInfo = new ScreenInfo1(screenID);
+            var screenInfo = new ScreenInfo(screenID);
             _log.InfoFormat("ScreenConnected, screenID: {0}, screenInfo: {1} ", screenID, screenInfo);
             bool screenConnected = screenInfo.WindowsScreenIndex != -1;
             _log.ErrorFormat("End ScreenConnected,  screenID: {0}, screenInfo.WindowsScreenIndex: {1}, Connected: {2}", screenID, screenInfo.WindowsScreenIndex, screenConnected);

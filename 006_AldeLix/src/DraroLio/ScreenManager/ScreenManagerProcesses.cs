@@ -212,7 +212,7 @@ namespace AldeLix.DraroLio.ScreenManager
         /// Places the process's window (the given one, else its main window) on the screen as the application asks,
         /// hides its taskbar button when asked, and checks that it landed there.
         /// </summary>
-        public static void SendWindowToScreen(int pid, ScreenInfo1 screen, bool hideIconInTaskbar, bool windowStateMaximized, IntPtr? hwnd)
+        public static void SendWindowToScreen(int pid, ScreenInfo screen, bool hideIconInTaskbar, bool windowStateMaximized, IntPtr? hwnd)
         {
             var process = Process.GetProcessById(pid);
             var handle = hwnd ?? process.MainWindowHandle;

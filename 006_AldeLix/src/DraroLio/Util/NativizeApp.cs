@@ -16,7 +16,7 @@ namespace AldeLix.DraroLio.Util
 
         private static readonly TimeSpan DefaultDuration = TimeSpan.FromMinutes(1);
 
-        public static ApplicationInfo Nativize(PlaylistItem item, ScreenInfo1 screen)
+        public static ApplicationInfo Nativize(PlaylistItem item, ScreenInfo screen)
         {
             if (item?.PlaylistItemLinks == null || !item.PlaylistItemLinks.Any())
             {

@@ -20,10 +20,10 @@ namespace AldeLix.DraroLio.Util
     public class SnapshotManager : IDisposable
     {
         private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private readonly ScreenInfo1 _screen;
+        private readonly ScreenInfo _screen;
         private readonly Timer _timer;
 
-        public SnapshotManager(ScreenInfo1 screen)
+        public SnapshotManager(ScreenInfo screen)
         {
             _screen = screen;
             _timer = new Timer(_ => SendImage(), null, 0, screen.RefreshRateInMiliSeconds);

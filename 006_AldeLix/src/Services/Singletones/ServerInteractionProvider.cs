@@ -640,7 +640,7 @@ namespace AldeLix.Services.Singletones
         /// lookups run even when the token is missing. Screen is optional, and the monitor fields
         /// stay null without it.
         /// </summary>
-        public static async Task ReportErrorAsync(string messageToShow, ScreenInfo1 screen = null, Exception exception = null, ErrorType errorType = ErrorType.Info)
+        public static async Task ReportErrorAsync(string messageToShow, ScreenInfo screen = null, Exception exception = null, ErrorType errorType = ErrorType.Info)
         {
             var errorReport = new ErrorReport
             {

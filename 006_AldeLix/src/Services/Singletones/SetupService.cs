@@ -515,7 +515,7 @@ namespace AldeLix.Services.Singletones
         /// address. Failures are handled like reload failures, except that other errors are only
         /// logged. An unauthorized response only stops the snapshot timer.
         /// </summary>
-        public static async Task AddNewMonitorsAsync(IEnumerable<ScreenInfo1> newScreens)
+        public static async Task AddNewMonitorsAsync(IEnumerable<ScreenInfo> newScreens)
         {
             var machineName = SettingsService.SettingsService.Instance.Config.LocationName;
             var clientVersion = ClientService.GetClientVersion();
@@ -666,7 +666,7 @@ namespace AldeLix.Services.Singletones
         {
             try
             {
-                var screenShotsMapping = new Dictionary<ScreenInfo1, string>();
+                var screenShotsMapping = new Dictionary<ScreenInfo, string>();
                 var screensThreads = ScreenManager.ScreenInfoList.Select(scr => new Thread(() =>
                 {
                     try

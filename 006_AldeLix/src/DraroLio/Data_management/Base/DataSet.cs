@@ -12,7 +12,7 @@ namespace AldeLix.DraroLio.Data_management.Base
     {
         public DataSet()
         {
-            ScreenInfoCollection = new List<ScreenInfo1>();
+            ScreenInfoCollection = new List<ScreenInfo>();
             ApplicationInfoCollection = new List<ApplicationInfo>();
             SchedulesCollection = new List<Schedule>();
         }
@@ -21,7 +21,7 @@ namespace AldeLix.DraroLio.Data_management.Base
         /// Deserialized files that lack one of these keys keep the empty list from the constructor.
         /// An explicit null in the JSON sets it to null.
         /// </summary>
-        public List<ScreenInfo1> ScreenInfoCollection { get; set; }
+        public List<ScreenInfo> ScreenInfoCollection { get; set; }
         public List<ApplicationInfo> ApplicationInfoCollection { get; set; }
         public List<Schedule> SchedulesCollection { get; set; }
     }

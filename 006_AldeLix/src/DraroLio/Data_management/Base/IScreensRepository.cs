@@ -6,13 +6,13 @@ namespace AldeLix.DraroLio.Data_management.Base
 {
     public interface IScreensRepository
     {
-        List<ScreenInfo1> GetAllScreensFromDB();
+        List<ScreenInfo> GetAllScreensFromDB();
         /// <summary>
         /// Takes the screen by ref so the implementation can write back values it assigns on
         /// insert; the returned string is the stored id.
         /// </summary>
-        string InsertScreenToDb(ref ScreenInfo1 screenInfo);
-        void InsertAllScreensAtOnce(ref List<ScreenInfo1> screenInfo);
+        string InsertScreenToDb(ref ScreenInfo screenInfo);
+        void InsertAllScreensAtOnce(ref List<ScreenInfo> screenInfo);
         /// <summary>
         /// Maps a screen's unique id to its stored id; GetScreenUniqueIDByID goes the other way.
         /// </summary>
@@ -21,11 +21,11 @@ namespace AldeLix.DraroLio.Data_management.Base
         string GetScreenNamebyID(String id);
         double GetTimePeriod(String screenID);
         bool IsAutomaticMode(String screenID);
-        void UpdateScreenBackgoundImagePath(ScreenInfo1 info);
+        void UpdateScreenBackgoundImagePath(ScreenInfo info);
 
-        void UpdateScreenProfile(ScreenInfo1 info);
+        void UpdateScreenProfile(ScreenInfo info);
 
-        void UpdateScreenSchedulerTimePeriod(ScreenInfo1 screenInfo);
+        void UpdateScreenSchedulerTimePeriod(ScreenInfo screenInfo);
         void UpdateAutomaticMode(String screenID, bool isAutomaticMode);
         void ClearScreensData();
     }

@@ -14,7 +14,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
     /// </summary>
     public class ScreensRepository : BaseRepository, IScreensRepository
     {
-        public List<ScreenInfo1> GetAllScreensFromDB()
+        public List<ScreenInfo> GetAllScreensFromDB()
         {
             return ReadInstance().ScreenInfoCollection;
         }
@@ -22,7 +22,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
         /// The caller's object receives the newly generated ScreenID through the ref parameter as
         /// well as the return value.
         /// </summary>
-        public string InsertScreenToDb(ref ScreenInfo1 screenInfo)
+        public string InsertScreenToDb(ref ScreenInfo screenInfo)
         {
             // When the setting is on, every screen inserted gets the same current-user ID.
             // Otherwise each screen gets a new GUID.
@@ -35,7 +35,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
             // entry already saved. That means four full writes per insert. The entry goes first,
             // so those calls, which update the first screen with the ID, reach it when the ID is
             // the current user's and other screens share it.
-            dataSet.ScreenInfoCollection.Insert(0, new ScreenInfo1
+            dataSet.ScreenInfoCollection.Insert(0, new ScreenInfo
             {
                 ScreenID = screenInfo.ScreenID,
                 Name = screenInfo.Name,
@@ -53,13 +53,13 @@ namespace AldeLix.DraroLio.Data_management.Repositories
         /// Replaces all existing screens with the given ones. Any screen not in the list is
         /// dropped.
         /// </summary>
-        public void InsertAllScreensAtOnce(ref List<ScreenInfo1> screenInfos)
+        public void InsertAllScreensAtOnce(ref List<ScreenInfo> screenInfos)
         {
             DataSet dataSet = ReadInstance();
-            dataSet.ScreenInfoCollection = new List<ScreenInfo1>();
+            dataSet.ScreenInfoCollection = new List<ScreenInfo>();
             foreach (var screenInfo in screenInfos)
             {
-                ScreenInfo1 newScreenInfo = new ScreenInfo1
+                ScreenInfo newScreenInfo = new ScreenInfo
                 {
                     ScreenID = screenInfo.ScreenID,
                     Name = screenInfo.Name,
@@ -78,17 +78,17 @@ namespace AldeLix.DraroLio.Data_management.Repositories
         }
         public string GetIDByScreenUniqueID(string screenUniqueID)
         {
-            ScreenInfo1 screenInfo = ReadInstance().ScreenInfoCollection.FirstOrDefault(x => x.ScreenUniqueID == screenUniqueID);
+            ScreenInfo screenInfo = ReadInstance().ScreenInfoCollection.FirstOrDefault(x => x.ScreenUniqueID == screenUniqueID);
             return screenInfo?.ScreenID;
         }
         public string GetScreenUniqueIDByID(string id)
         {
-            ScreenInfo1 screenInfo = ReadInstance().ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == id);
+            ScreenInfo screenInfo = ReadInstance().ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == id);
             return screenInfo?.ScreenUniqueID;
         }
         public string GetScreenNamebyID(string id)
         {
-            ScreenInfo1 screenInfo = ReadInstance().ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == id);
+            ScreenInfo screenInfo = ReadInstance().ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == id);
             return screenInfo?.Name;
         }
         /// <summary>
@@ -96,7 +96,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
         /// </summary>
         public double GetTimePeriod(string screenID)
         {
-            ScreenInfo1 screenInfo = ReadInstance().ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == screenID);
+            ScreenInfo screenInfo = ReadInstance().ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == screenID);
             return screenInfo?.TimePeriod ?? 1;
         }
         /// <summary>
@@ -105,17 +105,17 @@ namespace AldeLix.DraroLio.Data_management.Repositories
         public bool IsAutomaticMode(string screenID)
         {
             bool isAutoMode = true;
-            ScreenInfo1 screenInfo = ReadInstance().ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == screenID);
+            ScreenInfo screenInfo = ReadInstance().ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == screenID);
             return screenInfo?.AutomaticMode ?? isAutoMode;
         }
         /// <summary>
         /// A null image path also forces DisplayBackgroundImage to false, whatever the caller
         /// passed. Unknown screen IDs are ignored without writing.
         /// </summary>
-        public void UpdateScreenBackgoundImagePath(ScreenInfo1 info)
+        public void UpdateScreenBackgoundImagePath(ScreenInfo info)
         {
             DataSet dataSet = ReadInstance();
-            ScreenInfo1 screenInfo = dataSet.ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == info.ScreenID);
+            ScreenInfo screenInfo = dataSet.ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == info.ScreenID);
 
             if (screenInfo != null)
             {
@@ -136,10 +136,10 @@ namespace AldeLix.DraroLio.Data_management.Repositories
         /// <summary>
         /// Updates only the name, start options and assigned playlist. Other fields are kept.
         /// </summary>
-        public void UpdateScreenProfile(ScreenInfo1 info)
+        public void UpdateScreenProfile(ScreenInfo info)
         {
             DataSet dataSet = ReadInstance();
-            ScreenInfo1 screenInfo = dataSet.ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == info.ScreenID);
+            ScreenInfo screenInfo = dataSet.ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == info.ScreenID);
             if (screenInfo != null)
             {
                 int idx = dataSet.ScreenInfoCollection.IndexOf(screenInfo);
@@ -149,11 +149,11 @@ namespace AldeLix.DraroLio.Data_management.Repositories
                 WriteInstance(dataSet);
             }
         }
-        public void UpdateScreenSchedulerTimePeriod(ScreenInfo1 screenInfo)
+        public void UpdateScreenSchedulerTimePeriod(ScreenInfo screenInfo)
         {
             double timePeriod = (screenInfo.TimePeriod == 0) ? 60000 : screenInfo.TimePeriod;
             DataSet dataSet = ReadInstance();
-            ScreenInfo1 existingScreenInfo = dataSet.ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == screenInfo.ScreenID);
+            ScreenInfo existingScreenInfo = dataSet.ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == screenInfo.ScreenID);
             if (existingScreenInfo != null)
             {
                 int idx = dataSet.ScreenInfoCollection.IndexOf(existingScreenInfo);
@@ -164,7 +164,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
         public void UpdateAutomaticMode(string screenID, bool isAutomaticMode)
         {
             DataSet dataSet = ReadInstance();
-            ScreenInfo1 existingScreenInfo = dataSet.ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == screenID);
+            ScreenInfo existingScreenInfo = dataSet.ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == screenID);
             if (existingScreenInfo != null)
             {
                 int idx = dataSet.ScreenInfoCollection.IndexOf(existingScreenInfo);
@@ -182,7 +182,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
         /// Only an exactly empty name is rejected. Null or whitespace names are stored.
         /// </summary>
         [Obsolete]
-        public void UpdateScreenName(ScreenInfo1 info)
+        public void UpdateScreenName(ScreenInfo info)
         {
             if (info.Name == "")
             {
@@ -190,7 +190,7 @@ namespace AldeLix.DraroLio.Data_management.Repositories
             }
 
             DataSet dataSet = ReadInstance();
-            ScreenInfo1 screenInfo = dataSet.ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == info.ScreenID);
+            ScreenInfo screenInfo = dataSet.ScreenInfoCollection.FirstOrDefault(x => x.ScreenID == info.ScreenID);
             if (screenInfo != null)
             {
                 int idx = dataSet.ScreenInfoCollection.IndexOf(screenInfo);

@@ -21,7 +21,7 @@ using System.Windows.Forms;
 
 namespace AldeLix.DraroLio.Info_classes
 {
-    public class ScreenInfo1
+    public class ScreenInfo
     {
         [JsonIgnore]
         public Playlist CurrentPlaylist
@@ -190,15 +190,15 @@ namespace AldeLix.DraroLio.Info_classes
             return p;
         }
 
-        public ScreenInfo1() { }
+        public ScreenInfo() { }
 
-        public ScreenInfo1(string id)
+        public ScreenInfo(string id)
         {
             this.ScreenUniqueID = unitOfWork.ScreensRepository.GetScreenUniqueIDByID(id);
             SetAllScreensIndexByScreenUniqueId();
         }
 
-        public ScreenInfo1(Screen scr, int windowsScreenIndex)
+        public ScreenInfo(Screen scr, int windowsScreenIndex)
         {
             ScreenID = null;
             Name = null;
@@ -228,7 +228,7 @@ namespace AldeLix.DraroLio.Info_classes
             ScaledBounds = MonitorInfoHelper.GetBounds(WindowsName);
         }
 
-        public ScreenInfo1(string screenName, int bitsPerPixel, bool isPrimary, Rectangle bounds, Rectangle workingArea, int windowsScreenIndex)
+        public ScreenInfo(string screenName, int bitsPerPixel, bool isPrimary, Rectangle bounds, Rectangle workingArea, int windowsScreenIndex)
         {
             ScreenID = null;
             Name = null;
@@ -425,7 +425,7 @@ namespace AldeLix.DraroLio.Info_classes
 
         public static int GetAllScreenIndex(string screenID)
         {
-            ScreenInfo1 screen = new ScreenInfo1(screenID);
+            ScreenInfo screen = new ScreenInfo(screenID);
 
             return screen.WindowsScreenIndex;
         }
@@ -465,9 +465,9 @@ namespace AldeLix.DraroLio.Info_classes
             setAllScreensIndexByDeviceName(deviceName);
         }
 
-        public static ScreenInfo1 Clone(ScreenInfo1 scr)
+        public static ScreenInfo Clone(ScreenInfo scr)
         {
-            ScreenInfo1 ret = new ScreenInfo1
+            ScreenInfo ret = new ScreenInfo
             {
                 ScreenID = scr.ScreenID,
                 Name = scr.Name,
