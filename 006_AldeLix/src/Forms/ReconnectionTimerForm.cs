@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace AldeLix.Forms.Forms
+namespace AldeLix.Forms
 {
     /// <summary>
     /// Asks, while the Gateway cannot be reached, whether to try again now (OK), keep waiting (No) or quit (Abort).

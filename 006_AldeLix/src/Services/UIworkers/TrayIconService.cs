@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using AldeLix.Helpers;
-using AldeLix.Forms.Forms;
+using AldeLix.Forms;
 using AldeLix.Properties;
 using AldeLix.DraroLio.Util;
 using AldeLix.Services.Singletones;
