@@ -321,7 +321,7 @@ namespace AldeLix.Services.Singletones
                 try
                 {
                     SnapshotIntervalFileHelper.WriteFile(SnapshotIntervalTrigger.ForceReload.GetHashCode().ToString());
-                    var cacheDuration = (int)SettingsService.SettingsService.Instance.Config.SnapshotInterval;
+                    var cacheDuration = SettingsService.SettingsService.Instance.Config.SnapshotInterval;
                     CacheFileHelper.WriteFile(StringConstants.CacheCheckerFile, cacheDuration);
                     
                     var host = new UriBuilder

@@ -161,8 +161,8 @@ namespace AldeLix.Services.UIworkers
                     // the collection during the loop.
                     foreach (var form in Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList())
                     {
-                        (form as System.Windows.Forms.Form).Hide();
-                        (form as System.Windows.Forms.Form).Close();
+                        form.Hide();
+                        form.Close();
                     }
                     var result = ReconnectionTimerForm.Show(ReconnectionTimerHelper.CurrentTime);
                     // A null result means the dialog gave no choice, so nothing else happens.

@@ -48,12 +48,12 @@ namespace AldeLix.DraroLio.Content_manager.ScheduleFactory
 
         public static IScheduler Create(Schedule schedule)
         {
-            // The stored value is cast to the enum, so a number with no named member reaches the
+            // The stored value is read as the enum, so a number with no named member reaches the
             // lookup and fails there.
-            var create = GetScheduler((ScheduleType) schedule.ScheduleType);
+            var create = GetScheduler(schedule.ScheduleType);
             // Daily, Weekly and DatePeriod are the only supported types; any other type throws
             // here instead of returning a null scheduler.
-            if (create == null) throw new UnsupportedScheduleTypeException((ScheduleType) schedule.ScheduleType);
+            if (create == null) throw new UnsupportedScheduleTypeException(schedule.ScheduleType);
 
             return create(schedule);
         }
