@@ -1004,7 +1004,7 @@ namespace AldeLix.DraroLio.ScreenManager
             SetWindowPos(handle, 0, s.Bounds.X, s.Bounds.Y, s.Bounds.Width, s.Bounds.Height, 0x0044);
             // nCmdShow 3 is SW_SHOWMAXIMIZED, which maximizes the window on the screen it was just
             // moved to.
-            ShowWindowAsync(handle, 3);
+            ShowWindowAsync(handle, WindowAPIconstants.ShowWindowMaximized);
         }
 
         #endregion SetScreenBackground
@@ -1551,8 +1551,8 @@ namespace AldeLix.DraroLio.ScreenManager
             SetWindowLong(pMainWindow, GWL_EXSTYLE, 0x00000008); //changes window in order to be shown in taskbar
             // The window is hidden and then shown again, so the taskbar picks up the new extended
             // style.
-            ShowWindow(pMainWindow, 0);
-            ShowWindow(pMainWindow, 5);
+            ShowWindow(pMainWindow, ShowWindowEnum.Hide);
+            ShowWindow(pMainWindow, ShowWindowEnum.Show);
             RefreshWindowsExplorer();
             
             _log.InfoFormat($"Finish ShowWindowInTaskbar");
@@ -2393,7 +2393,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
             // Restoring first brings a minimized window back to its normal size before it is
             // raised.
-            ShowWindow(h, /*SW_RESTORE*/9);
+            ShowWindow(h, ShowWindowEnum.Restore);
             ForceForegroundWindow(h);
         }
 
