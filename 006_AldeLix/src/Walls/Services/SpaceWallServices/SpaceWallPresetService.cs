@@ -55,13 +55,13 @@ namespace AldeLix.Walls.Services.SpaceWallServices
 
         private void SetPhantomMonitorsAsExtended()
         {
-            Preset latsPreset = PresetReaderWriter.ReadLastPreset();
+            Preset lastPreset = PresetReaderWriter.ReadLastPreset();
             Preset presetFromRegistry = _registryService.GetPresetFromRegistry();
 
             IEnumerable<WallMonitor> registryPresetAdjustedMonitors = presetFromRegistry.Walls.SelectMany(wall => wall.Monitors)
                     .Concat(presetFromRegistry.MirrorGroups.SelectMany(mirror => mirror.Monitors));
-            IEnumerable<WallMonitor> latsPresetAdjustedMonitors = latsPreset.Walls.SelectMany(wall => wall.Monitors)
-                .Concat(latsPreset.MirrorGroups.SelectMany(mirror => mirror.Monitors));
+            IEnumerable<WallMonitor> lastPresetAdjustedMonitors = lastPreset.Walls.SelectMany(wall => wall.Monitors)
+                .Concat(lastPreset.MirrorGroups.SelectMany(mirror => mirror.Monitors));
 
             // A phantom is a monitor that the registry places in a wall or mirror group but that
             // no wall or mirror group of the saved copy holds, matched by MonitorHandler. For
@@ -69,7 +69,7 @@ namespace AldeLix.Walls.Services.SpaceWallServices
             // true on an empty sequence, so if the saved copy has no grouped monitors, every
             // grouped registry monitor counts as a phantom.
             List<WallMonitor> phantomMonitors = registryPresetAdjustedMonitors.Where(registryMonitor =>
-                latsPresetAdjustedMonitors.All(lastPresetMonitor => registryMonitor.MonitorHandler != lastPresetMonitor.MonitorHandler)).ToList();
+                lastPresetAdjustedMonitors.All(lastPresetMonitor => registryMonitor.MonitorHandler != lastPresetMonitor.MonitorHandler)).ToList();
 
             if (phantomMonitors.Count > 0)
             {

@@ -336,13 +336,13 @@ namespace AldeLix.Walls.Services.UsbWallServices
             var currentPresetMonitors = currentPreset.Walls.SelectMany(wall => wall.Monitors)
                 .Concat(currentPreset.MirrorGroups.SelectMany(mirror => mirror.Monitors));
 
-            var latsPresetAdjustedMonitors = lastPreset.Walls.SelectMany(wall => wall.Monitors)
+            var lastPresetAdjustedMonitors = lastPreset.Walls.SelectMany(wall => wall.Monitors)
                 .Concat(lastPreset.MirrorGroups.SelectMany(mirror => mirror.Monitors));
 
             // Phantom monitors are those the registry places in a wall or mirror group whose
             // handler appears in no group of the saved layout.
             var phantomMonitors = currentPresetMonitors
-                .Where(registryMonitor => latsPresetAdjustedMonitors
+                .Where(registryMonitor => lastPresetAdjustedMonitors
                     .All(lastPresetMonitor => registryMonitor.MonitorHandler != lastPresetMonitor.MonitorHandler)).ToList();
 
             if (phantomMonitors.Count > 0)
