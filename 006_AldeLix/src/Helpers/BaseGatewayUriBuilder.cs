@@ -9,11 +9,9 @@ namespace AldeLix.Helpers
             // The scheme comes from the same setting that decides whether ClientBuilder attaches
             // the client certificate.
             var protocol = SettingsService.Instance.Config.UseHttpsConnection ? "https" : "http";
-            var uri = protocol + string.Format("://{0}:{1}",
+            return protocol + string.Format("://{0}:{1}",
                           SettingsService.Instance.Config.GatewayIp,
-                          SettingsService.Instance.Config.GatewayPort)
-                      ;
-            return uri;
+                          SettingsService.Instance.Config.GatewayPort);
         }
     }
 }

@@ -10,8 +10,7 @@ namespace AldeLix.Helpers
         {
             // Only HTTPS connections get the certificate handler; passing true means the client
             // disposes that handler along with itself.
-            var client = SettingsService.Instance.Config.UseHttpsConnection ? new HttpClient(CertificateHelper.ClientCertificateHandler(), true) : new HttpClient();
-            return client;
+            return SettingsService.Instance.Config.UseHttpsConnection ? new HttpClient(CertificateHelper.ClientCertificateHandler(), true) : new HttpClient();
         }
 
         public static WebClient GetWebClient(bool isUrlSecured)

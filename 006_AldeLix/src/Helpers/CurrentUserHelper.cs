@@ -7,8 +7,7 @@ namespace AldeLix.Helpers
         public static string GetCurrentUserId()
         {
             // Builds a new TokenManager on every call to read the user id.
-            var userId = new TokenManager().UserId;
-            return userId;
+            return new TokenManager().UserId;
         }
     }
 }

@@ -613,9 +613,7 @@ namespace AldeLix.DraroLio.Content_manager
             ManagementBaseObject queryObj = enumerator.Current;
             UInt32 parentId = (UInt32)queryObj["ParentProcessId"];
 
-            Process parent = Process.GetProcessById((int)parentId);
-
-            return parent;
+            return Process.GetProcessById((int)parentId);
         }
 
         /// <summary>

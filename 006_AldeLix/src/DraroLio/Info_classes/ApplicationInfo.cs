@@ -65,24 +65,20 @@ namespace AldeLix.DraroLio.Info_classes
         /// </summary>
         public bool IsChrome()
         {
-            var res = !string.IsNullOrWhiteSpace(fullPath) && fullPath.Trim().EndsWith("chrome" + ".exe");
-            return res;
+            return !string.IsNullOrWhiteSpace(fullPath) && fullPath.Trim().EndsWith("chrome" + ".exe");
         }
 
         public bool IsChromeLauncher()
         {
             // "SelraRen.exe" does not end with "chrome.exe" because of the capital C, so
             // the two checks never both pass.
-            var res = !string.IsNullOrWhiteSpace(fullPath) && fullPath.Trim().EndsWith("SelraRen" + ".exe");
-            return res;
+            return !string.IsNullOrWhiteSpace(fullPath) && fullPath.Trim().EndsWith("SelraRen" + ".exe");
 
         }
 
         public bool IsEdge()
         {
-            var res = !string.IsNullOrWhiteSpace(fullPath) && fullPath.Trim().EndsWith("msedge" + ".exe");
-
-            return res;
+            return !string.IsNullOrWhiteSpace(fullPath) && fullPath.Trim().EndsWith("msedge" + ".exe");
         }
     }
 }

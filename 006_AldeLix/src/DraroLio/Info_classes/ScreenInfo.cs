@@ -78,8 +78,7 @@ namespace AldeLix.DraroLio.Info_classes
                             throw new Exception(string.Format(ExceptionMessagesDesktopConstants.MonitorNameIsNotPresentInMonitorsInfo, this.WindowsName));
                         }
 
-                        var i = Screen.AllScreens.ToList().IndexOf(screen) + 1;
-                        index = i;
+                        index = Screen.AllScreens.ToList().IndexOf(screen) + 1;
                     }
                     catch (Exception ex)
                     {
@@ -185,9 +184,7 @@ namespace AldeLix.DraroLio.Info_classes
         {
             int x = Screen.AllScreens[WindowsScreenIndex].Bounds.Location.X;
             int y = Screen.AllScreens[WindowsScreenIndex].Bounds.Location.Y;
-            Point p = new Point(x, y);
-
-            return p;
+            return new Point(x, y);
         }
 
         public ScreenInfo() { }

@@ -441,9 +441,7 @@ namespace AldeLix.DraroLio.ScreenManager
 
         public static bool CheckIsPlaylistsRunning()
         {
-            var result =
-                _screenInfoList.Where(x => x.ContentManager.IsContentRunning).Any();
-            return result;
+            return _screenInfoList.Where(x => x.ContentManager.IsContentRunning).Any();
         }
 
         public static void StopAllContent()
@@ -550,8 +548,7 @@ namespace AldeLix.DraroLio.ScreenManager
                 // belong to the expected screen, so callers keep the app instead of dropping it.
                 var actualScreen = Screen.FromHandle((IntPtr)handle);
                 var expectedScreen = Screen.AllScreens[allScreenIndex];
-                var result = expectedScreen.GetHashCode() == actualScreen.GetHashCode();
-                return result;
+                return expectedScreen.GetHashCode() == actualScreen.GetHashCode();
             }
             catch (Exception exc)
             {
@@ -1014,8 +1011,7 @@ namespace AldeLix.DraroLio.ScreenManager
             // When no screen has this Windows index, IndexOf(null) returns -1, and GetScreenInfo
             // then throws from ElementAt.
             var relevantS = _screenInfoList.FirstOrDefault(s => s.WindowsScreenIndex == windowsIndex);
-            var i = _screenInfoList.IndexOf(relevantS);
-            return i;
+            return _screenInfoList.IndexOf(relevantS);
         }
 
         private static void FillScreensInfoList()

@@ -90,9 +90,7 @@ namespace AldeLix.Services.Adb
         public static int EnableWirelessAccess(string device)
         {
             var command = AdbConstants.AdbEnableTcpCommand.Replace(AdbTemplates.Device, device);
-            var result = CLIHelper.ExecuteAdbCommand(command);
-
-            return result;
+            return CLIHelper.ExecuteAdbCommand(command);
         }
         public static ConnectAdbStatus ConnectDevice(string ipadress)
         {
@@ -114,9 +112,7 @@ namespace AldeLix.Services.Adb
         public static int DisconnectDevice(string ipadress)
         {
             var command = AdbConstants.AdbDisconnectCommand.Replace(AdbTemplates.IpAddress, ipadress);
-            var result = CLIHelper.ExecuteAdbCommand(command);
-
-            return result;
+            return CLIHelper.ExecuteAdbCommand(command);
         }
         public static bool ReconnectDevice(string ipadress, string deviceKey)
         {
@@ -133,23 +129,17 @@ namespace AldeLix.Services.Adb
         public static int RebootDevice(string ipadress)
         {
             var command = AdbConstants.RebootDeviceCommand.Replace(AdbTemplates.IpAddress, ipadress);
-            var result = CLIHelper.ExecuteAdbCommand(command, 2000);
-
-            return result;
+            return CLIHelper.ExecuteAdbCommand(command, 2000);
         }
         public static int StopSpacedesk(string ipadress)
         {
             var command = AdbConstants.StopSpacedeskCommand.Replace(AdbTemplates.IpAddress, ipadress);
-            var result = CLIHelper.ExecuteAdbCommand(command);
-
-            return result;
+            return CLIHelper.ExecuteAdbCommand(command);
         }
         public static int StartSpacedesk(string ipadress)
         {
             var command = AdbConstants.StartSpacedeskCommand.Replace(AdbTemplates.IpAddress, ipadress);
-            var result = CLIHelper.ExecuteAdbCommand(command);
-
-            return result;
+            return CLIHelper.ExecuteAdbCommand(command);
         }
         public static int RestartSpacedesk(string ipadress)
         {
@@ -255,9 +245,7 @@ namespace AldeLix.Services.Adb
                 CLIHelper.ExecuteAdbCommand(command);
 
                 command = AdbConstants.PushSpacedeskConfigurationCommand.Replace(AdbTemplates.IpAddress, ipadress);
-                var result = CLIHelper.ExecuteAdbCommand(command);
-
-                return result;
+                return CLIHelper.ExecuteAdbCommand(command);
             }
         }
         public static int UpdateSpacedeskConfiguration(string ipadress, string configFile)
@@ -269,9 +257,7 @@ namespace AldeLix.Services.Adb
                 CLIHelper.ExecuteAdbCommand(command);
 
                 command = AdbConstants.PushSpacedeskConfigurationCommand.Replace(AdbTemplates.IpAddress, ipadress);
-                var result = CLIHelper.ExecuteAdbCommand(command);
-
-                return result;
+                return CLIHelper.ExecuteAdbCommand(command);
             }
         }
         public static string GetSpacedeskConfiguration(string ipadress)
@@ -280,9 +266,7 @@ namespace AldeLix.Services.Adb
             CLIHelper.ExecuteAdbCommand(command);
 
             command = AdbConstants.PullSpacedeskConfigurationCommand.Replace(AdbTemplates.IpAddress, ipadress);
-            var result = CLIHelper.GetOutput(command);
-
-            return result;
+            return CLIHelper.GetOutput(command);
         }
         public static string GetSpacedeskStatus(string ipadress)
         {
@@ -296,8 +280,7 @@ namespace AldeLix.Services.Adb
             var rows = result.Split('\n', '\r')
                                        .Where(t => !string.IsNullOrWhiteSpace(t));
 
-            var status = rows.FirstOrDefault(t => t.Contains(AdbTemplates.VersionName))?.Split('=')[1];
-            return status;
+            return rows.FirstOrDefault(t => t.Contains(AdbTemplates.VersionName))?.Split('=')[1];
         }
         public static bool PingDevice(string ipadress)
         {

@@ -128,16 +128,12 @@ namespace AldeLix.Services.Auth
 
         private TokenModel GetActualToken()
         {
-            var item = this.getToken();
-
-            return item == null ? null : item;
+            return this.getToken();
         }
 
         private TokenModel getToken()
         {
-            var instance = ReadInstance();
-            
-            return instance;
+            return ReadInstance();
         }
 
         /// <summary>

@@ -642,9 +642,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
 
         private RegistryKey OpenOsBaseRegistrySubKey(string subKeyName)
         {
-            var registryKey = OsBaseRegistryKey.OpenSubKey(subKeyName, true);
-
-            return registryKey;
+            return OsBaseRegistryKey.OpenSubKey(subKeyName, true);
         }
 
         private void SetQualityFromRegistry()
@@ -941,10 +939,7 @@ namespace AldeLix.Walls.Services.UsbWallServices
 
         private uint GetMirrorGroupNumberFormat(int groupId)
         {
-            uint tempValue = OsBaseConstants.BaseGroupId;
-            var result = tempValue + (uint)groupId;
-
-            return result;
+            return OsBaseConstants.BaseGroupId + (uint)groupId;
         }
 
         private void SaveExtendedMonitors(IList<WallMonitor> monitors)
