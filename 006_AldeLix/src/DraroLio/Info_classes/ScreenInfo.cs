@@ -21,7 +21,7 @@ using System.Windows.Forms;
 
 namespace AldeLix.DraroLio.Info_classes
 {
-    public class ScreenInfo1
+    public class ScreenInfo
     {
         [JsonIgnore]
         public Playlist CurrentPlaylist
@@ -78,8 +78,7 @@ namespace AldeLix.DraroLio.Info_classes
                             throw new Exception(string.Format(ExceptionMessagesDesktopConstants.MonitorNameIsNotPresentInMonitorsInfo, this.WindowsName));
                         }
 
-                        var i = Screen.AllScreens.ToList().IndexOf(screen) + 1;
-                        index = i;
+                        index = Screen.AllScreens.ToList().IndexOf(screen) + 1;
                     }
                     catch (Exception ex)
                     {
@@ -185,20 +184,18 @@ namespace AldeLix.DraroLio.Info_classes
         {
             int x = Screen.AllScreens[WindowsScreenIndex].Bounds.Location.X;
             int y = Screen.AllScreens[WindowsScreenIndex].Bounds.Location.Y;
-            Point p = new Point(x, y);
-
-            return p;
+            return new Point(x, y);
         }
 
-        public ScreenInfo1() { }
+        public ScreenInfo() { }
 
-        public ScreenInfo1(string id)
+        public ScreenInfo(string id)
         {
             this.ScreenUniqueID = unitOfWork.ScreensRepository.GetScreenUniqueIDByID(id);
             SetAllScreensIndexByScreenUniqueId();
         }
 
-        public ScreenInfo1(Screen scr, int windowsScreenIndex)
+        public ScreenInfo(Screen scr, int windowsScreenIndex)
         {
             ScreenID = null;
             Name = null;
@@ -228,7 +225,7 @@ namespace AldeLix.DraroLio.Info_classes
             ScaledBounds = MonitorInfoHelper.GetBounds(WindowsName);
         }
 
-        public ScreenInfo1(string screenName, int bitsPerPixel, bool isPrimary, Rectangle bounds, Rectangle workingArea, int windowsScreenIndex)
+        public ScreenInfo(string screenName, int bitsPerPixel, bool isPrimary, Rectangle bounds, Rectangle workingArea, int windowsScreenIndex)
         {
             ScreenID = null;
             Name = null;
@@ -425,7 +422,7 @@ namespace AldeLix.DraroLio.Info_classes
 
         public static int GetAllScreenIndex(string screenID)
         {
-            ScreenInfo1 screen = new ScreenInfo1(screenID);
+            ScreenInfo screen = new ScreenInfo(screenID);
 
             return screen.WindowsScreenIndex;
         }
@@ -465,9 +462,9 @@ namespace AldeLix.DraroLio.Info_classes
             setAllScreensIndexByDeviceName(deviceName);
         }
 
-        public static ScreenInfo1 Clone(ScreenInfo1 scr)
+        public static ScreenInfo Clone(ScreenInfo scr)
         {
-            ScreenInfo1 ret = new ScreenInfo1
+            ScreenInfo ret = new ScreenInfo
             {
                 ScreenID = scr.ScreenID,
                 Name = scr.Name,
