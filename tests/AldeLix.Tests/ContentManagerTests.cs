@@ -26,15 +26,8 @@ namespace AldeLix.Tests
         /// <summary>
         /// The tray icon and its menu, on a thread with a message loop, as Program runs them.
         /// </summary>
-        private static readonly Lazy<NotifyIcon> Tray = new Lazy<NotifyIcon>(() =>
-        {
-            var ready = new ManualResetEventSlim();
-            var tray = new Thread(() => { _ = TrayIconService.Instance; ready.Set(); Application.Run(); }) { IsBackground = true };
-            tray.SetApartmentState(ApartmentState.STA);
-            tray.Start();
-            ready.Wait();
-            return (NotifyIcon)typeof(TrayIconService).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TrayIconService.Instance);
-        });
+        private static readonly Lazy<NotifyIcon> Tray = new Lazy<NotifyIcon>(() => TrayThread.Invoke(() =>
+            (NotifyIcon)typeof(TrayIconService).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TrayIconService.Instance)));
 
         [Fact]
         public async Task PlaylistStartReturnsWhenItsWorkerEndsBeforeItPicksAnApp()

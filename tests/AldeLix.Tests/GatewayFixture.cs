@@ -6,6 +6,10 @@ using System.Net.Http;
 using System.Threading;
 using Xunit;
 
+// One test class at a time: the client's singletons, its tray, the driver's registry keys and child processes are
+// shared by every class, and classes running side by side under Mono stalled or broke one another now and then.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AldeLix.Tests
 {
     /// <summary>

@@ -34,22 +34,13 @@ namespace AldeLix.Tests
     public class GatewayJobsTests
     {
         private static readonly ConcurrentQueue<string> Balloons = new ConcurrentQueue<string>();
-        private static readonly Lazy<Thread> Ui = new Lazy<Thread>(() =>
+        private static readonly Lazy<NotifyIcon> Ui = new Lazy<NotifyIcon>(() => TrayThread.Invoke(() =>
         {
-            var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
-            {
-                _ = SetupService.Instance;
-                var icon = (NotifyIcon)typeof(TrayIconService).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TrayIconService.Instance);
-                icon.BalloonTipShown += (s, e) => Balloons.Enqueue(icon.BalloonTipText);
-                ready.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            ready.Wait();
-            return thread;
-        });
+            _ = SetupService.Instance;
+            var icon = (NotifyIcon)typeof(TrayIconService).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TrayIconService.Instance);
+            icon.BalloonTipShown += (s, e) => Balloons.Enqueue(icon.BalloonTipText);
+            return icon;
+        }));
 
         private readonly GatewayFixture _gateway;
 
@@ -243,9 +234,7 @@ namespace AldeLix.Tests
             await Start();
             var screenId = ScreenManager.ScreenInfoList.First().ScreenID;
 
-            var relogin = new Thread(() => SetupService.ReLogin(false));
-            relogin.SetApartmentState(ApartmentState.STA);
-            relogin.Start();
+            var relogin = TrayThread.Post(() => SetupService.ReLogin(false));
             LoginBox login = null;
             await Within(() => (login = Application.OpenForms.OfType<LoginBox>().FirstOrDefault()) != null);
             login.Invoke(new Action(() =>
@@ -255,7 +244,8 @@ namespace AldeLix.Tests
                 boxes[1].Text = GatewayFixture.AdminPassword;
                 login.Controls.OfType<Button>().Single().PerformClick();
             }));
-            await Within(() => !relogin.IsAlive);
+            await Within(() => relogin.IsCompleted);
+            await relogin;
 
             Assert.Contains(new UnitOfWork().ScreensRepository.GetAllScreensFromDB(), s => s.ScreenID == screenId);
         }
@@ -337,9 +327,7 @@ namespace AldeLix.Tests
             async Task<AuthenticationManager.AuthenticationResult> Dialog(string password, bool submit)
             {
                 AuthenticationManager.AuthenticationResult result = null;
-                var thread = new Thread(() => TwoFactorAuthenticationBox.Show(GatewayFixture.AdminEmail, password, out result));
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.Start();
+                var dialog = TrayThread.Post(() => TwoFactorAuthenticationBox.Show(GatewayFixture.AdminEmail, password, out result));
                 TwoFactorAuthenticationBox box = null;
                 await Within(() => (box = Application.OpenForms.OfType<TwoFactorAuthenticationBox>().FirstOrDefault()) != null);
                 if (submit)
@@ -349,7 +337,8 @@ namespace AldeLix.Tests
                     await Within(() => (string)box.Invoke(new Func<string>(() => error.Text)) != "");
                 }
                 box.Invoke(new Action(box.Close));
-                await Within(() => !thread.IsAlive);
+                await Within(() => dialog.IsCompleted);
+                await dialog;
                 return result;
             }
 
